@@ -1,0 +1,238 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using Alarmmonitor.Class.CallNet;
+using Alarmmonitor.Class;
+using AlarmJobs;
+using Localization;
+
+namespace Alarmmonitor.Form.Call
+{
+    public partial class FrmCall : Window
+    {
+		private async Task<Boolean> ExecuteJobAsync(
+			AlarmJobData job,
+			CallJobContext callContext
+		)
+		{
+			String jobType = job.Type;
+			if (jobType == StringTable.Pz())
+			{
+				return await this.A(callContext);
+			}
+			if (jobType == StringTable.GetCachedString73())
+			{
+				return await this.B(job, callContext);
+			}
+			if (jobType == StringTable.sW())
+			{
+				return await this.b(job, callContext);
+			}
+			if (jobType == StringTable.pd())
+			{
+				// The & is not short-circuiting, so c still runs after C fails, and the result is
+				// true only if both succeed.
+				bool result = await this.C(job, callContext);
+				if (job.BrivoZaToo)
+				{
+					result = await this.c(job, callContext) & result;
+				}
+				return result;
+			}
+			if (jobType == StringTable.TextAt1168())
+			{
+				return await this.d(job, callContext);
+			}
+			if (jobType == StringTable.pA())
+			{
+				return await this.B(callContext);
+			}
+			if (jobType == StringTable.GetCachedString241())
+			{
+				return await this.c(job);
+			}
+			if (jobType == StringTable.PZ())
+			{
+				return await this.D(job, callContext);
+			}
+			if (jobType == StringTable.pa())
+			{
+				return await this.c(job, callContext);
+			}
+			if (jobType == StringTable.GetCachedString330())
+			{
+				return await this.b(callContext);
+			}
+			if (jobType == StringTable.Go())
+			{
+				return await this.C(callContext);
+			}
+			if (jobType == StringTable.hH())
+			{
+				return await FrmCall.b(job);
+			}
+			// An unknown type counts as failure, so the caller records the failure status.
+			return false;
+		}
+
+		private async Task ExecuteJobForCallAsync(
+			String callId,
+			AlarmJobData requestedJob
+		)
+		{
+			try
+			{
+				CallAlarmData callAlarm = AlarmService.LoadCallAlarmData(callId);
+				if (callAlarm == null)
+				{
+					Log.AddLine(
+						StringTable.BEz() + callId + StringTable.GetString5096(),
+						Log.Mode.minimal, StringTable.TextAt955());
+					return;
+				}
+
+				Alarmmonitor.Class.CallNet.CallNetwork.NormalizeJobIds(callAlarm);
+				// Matches by instance only; a job not found in the loaded record is appended to it
+				// so the status changes below are saved.
+				AlarmJobData job = callAlarm.AlarmJobs.FirstOrDefault(x => ReferenceEquals(x, requestedJob));
+				if (job == null)
+				{
+					job = requestedJob;
+					callAlarm.AlarmJobs.Add(job);
+				}
+
+				// The Pn status is saved and broadcast before the job runs, so other stations see
+				// it in progress.
+				job.Status = StringTable.Pn();
+				AlarmService.SaveAlarmData(callAlarm);
+				Alarmmonitor.Class.CallNet.CallNetwork.BroadcastIncident(callAlarm);
+				if (this.IsLoaded && string.Equals(callId, this.currentEmergencyNumber, StringComparison.Ordinal))
+					this.B(callAlarm);
+
+				bool isSuccess = await this.ExecuteJobAsync(job, CallJobContext.FromAlarm(callAlarm));
+				job.Status = isSuccess ? StringTable.PN() : StringTable.GetCachedString26();
+				// Time and operator are recorded only on success.
+				if (isSuccess)
+				{
+					job.AusgefuehrtAm = DateTime.Now;
+					job.AusgefuehrtVon = Alarmmonitor.Class.Call.Operator.ForProtocol();
+				}
+
+				AlarmService.SaveAlarmData(callAlarm);
+				Alarmmonitor.Class.CallNet.CallNetwork.BroadcastIncident(callAlarm);
+				Log.AddLine(
+					StringTable.Bea() + AlarmJobUtilities.BuildJobLabel(job)
+					+ StringTable.BeB() + callId
+					+ StringTable.Beb() + job.Status + StringTable.GZ(),
+					Log.Mode.most, StringTable.TextAt955());
+
+				if (this.IsLoaded && string.Equals(callId, this.currentEmergencyNumber, StringComparison.Ordinal))
+				{
+					this.B(callAlarm);
+					this.u();
+				}
+				callAlarm = null;
+				job = null;
+			}
+			catch (Exception ex)
+			{
+				Log.AddLine(
+					StringTable.BeC() + ex.Message,
+					Log.Mode.minimal, StringTable.TextAt955());
+			}
+		}
+
+		private async Task StartJobAsync(AlarmJobData job)
+		{
+			this.A(job, StringTable.Pn());
+			CallJobContext callContext = this.BuildCallJobContext();
+			// With server suggestions on, the job is handed to the network instead of run here,
+			// and u() is skipped.
+			if (CallNetwork.UseServerSuggestions)
+			{
+				this.T();
+				this.SaveAlarm();
+				CallNetwork.RequestJob(callContext.Einsatznummer, job);
+				return;
+			}
+
+			await this.A(job, callContext);
+			this.T();
+			this.SaveAlarm();
+			this.u();
+		}
+
+		private async void JobsDataGrid_MouseDoubleClick(
+			Object sender,
+			MouseButtonEventArgs e
+			)
+		{
+			if (this.CheckBusy(true))
+				return;
+
+			AlarmJobData selectedJob = this.JobsDataGrid.SelectedItem as AlarmJobData;
+			if (selectedJob == null)
+				return;
+
+			// A job already at Pn status is not started again.
+			if (selectedJob.Status == StringTable.Pn())
+				return;
+
+			// For a job already at PN, a(selectedJob) runs and then the first entry of
+			// iqy.AlarmJobs is started, not the clicked job.
+			if (selectedJob.Status == StringTable.PN())
+			{
+				this.a(selectedJob);
+				await this.StartJobAsync(this.iqy.AlarmJobs[0]);
+			}
+			else
+				await this.StartJobAsync(selectedJob);
+		}
+
+		private async void ReloadCalls_Click(
+			Object sender,
+			RoutedEventArgs e
+			)
+		{
+			await this.a(false);
+		}
+
+		private async void ReloadFilteredCalls_Click(
+			Object sender,
+			RoutedEventArgs e
+			)
+		{
+			await this.a(true);
+		}
+
+		private async void ViewModeOn_Click(
+			Object sender,
+			RoutedEventArgs e
+			)
+		{
+			await this.RefreshAsync(true);
+		}
+
+		private async void ViewModeOff_Click(
+			Object sender,
+			RoutedEventArgs e
+			)
+		{
+			await this.RefreshAsync(false);
+		}
+
+		private async void EnsureCallsLoaded_Click(
+			Object sender,
+			RoutedEventArgs e
+			)
+		{
+			if (this.CheckBusy(true))
+				return;
+
+			await this.o();
+		}
+	}
+}

@@ -1,0 +1,16 @@
+using System.Runtime.Versioning;
+using Alarmmonitor.Class;
+using Alarmmonitor.Class.Helper;
+
+namespace Alarmmonitor.Form.SettingsUI
+{
+    [SupportedOSPlatform("windows")]
+    public class ScreenItem
+    {
+        /// <summary>
+        /// Starts from a string table value instead of null.
+        /// </summary>
+        public string Name { get; set; } = Localization.StringTable.GetCachedString20();
+        public bool Active { get; set; }
+    }
+}
