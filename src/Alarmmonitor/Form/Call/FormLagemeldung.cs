@@ -112,6 +112,7 @@ namespace Alarmmonitor.Form.Call
 
             public string GetKey() => _nummer;
             public string GetDisplay() => _beschriftung;
+            public string Beschriftung => _beschriftung;
         }
 
         private void btnEintragen_Click(object sender, RoutedEventArgs e)
