@@ -45,15 +45,15 @@ internal partial class ClientRegistry
 			}
 			if (!string.IsNullOrEmpty(clientKey))
 			{
-				if (await SendCommandAsync(clientKey, line))
+				if (await RouteCommandAsync(clientKey, line))
 				{
 					continue;
 				}
-				if (await PushConfigAsync(clientKey, line))
+				if (await HandleSettingsSyncAsync(clientKey, line))
 				{
 					continue;
 				}
-				if (await NotifyAsync(clientKey, line))
+				if (await HandleConfigCommandAsync(clientKey, line))
 				{
 					continue;
 				}
@@ -61,15 +61,15 @@ internal partial class ClientRegistry
 				{
 					continue;
 				}
-				if (await ForwardAsync(clientKey, line))
+				if (await HandleRemoteCommandAsync(clientKey, line))
 				{
 					continue;
 				}
-				if (await ReportAsync(clientKey, line))
+				if (await HandleStatusQueryAsync(clientKey, line))
 				{
 					continue;
 				}
-				if (await ScheduleAsync(clientKey, line))
+				if (await HandleLicenseCommandAsync(clientKey, line))
 				{
 					continue;
 				}
@@ -217,7 +217,7 @@ internal partial class ClientRegistry
 		await TrySendToRemoteAsync(machineId, $"{StringTable.BHj()}{origin}{StringTable.GetCachedString159()}{subject}{StringTable.GetCachedString159()}{detail}{StringTable.GetCachedString159()}{target}");
 	}
 
-	private static async Task<bool> SendToMachineAsync(string group, string message)
+	internal static async Task<bool> SendToMachineAsync(string group, string message)
 	{
 		List<string> members = GetOnlineRemotes(group);
 		if (members.Count == 0)

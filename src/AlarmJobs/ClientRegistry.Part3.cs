@@ -118,12 +118,12 @@ namespace AlarmJobs
 
             internal async Task RunKeepAliveAsync()
             {
-                // Runs until the server is gone, sending one keep-alive every 60 seconds.
+                // Runs until the server or the client is gone, sending one keep-alive every 60 seconds.
                 while (ClientRegistry.Server != null)
                 {
                     try
                     {
-                        await ClientRegistry.TrySendToRemoteAsync(RecipientId, StringTable.BHa());
+                        if (!await ClientRegistry.TrySendToRemoteAsync(RecipientId, StringTable.BHa())) break;
                     }
                     catch
                     {
@@ -196,80 +196,6 @@ namespace AlarmJobs
             /// Inclusive bound: an alarm stamped exactly at MinAlarmTime is kept.
             /// </summary>
             internal bool IsAtOrAfter(FullAlarmData alarm) => alarm.DateTimeAlarm >= MinAlarmTime;
-        }
-
-        private sealed partial class MessageLineProcessor : System.Runtime.CompilerServices.IAsyncStateMachine
-        {
-            public int State;
-            public System.Runtime.CompilerServices.AsyncTaskMethodBuilder Builder;
-            public string RequestId;
-            public string Input;
-
-            private string[] Lines;
-            private string LoggedLine;
-            private string[] PendingLines;
-            private int LineIndex;
-            private string CurrentLine;
-            private bool IsRecent;
-            private DateTime LastSent;
-            private bool IsSuppressed;
-            private bool PageSent;
-            private bool AlertSent;
-            private bool CallSent;
-            private bool VoiceSent;
-            private bool TonesSent;
-            private bool StatusSent;
-            private bool NotifySent;
-            private string CommandArgs;
-            private string RequestId2;
-            private PagerRequest CommandRequest;
-            private PagerResult CommandResult;
-            private string CommandResultText;
-            private string CommandResultBase64;
-            private PagerResult CommandResultHolder;
-            private string CommandBody;
-            private string MonitorSource;
-            private FormMonitor.MessageType MonitorMessageType;
-            private FormMonitor.MessageDirection MonitorDirection;
-            private string MonitorText;
-            private string MonitorTag;
-            private string MonitorUser;
-            private string MonitorSite;
-            private string MonitorDevice;
-            private string StateName;
-            private string StateKey;
-            private string StateValue;
-            private string QueryText;
-            private Version AppVersion;
-            private string VersionText;
-            private string LogPayload;
-            private string[] ParsedParts;
-            private string PagerId;
-            private int PagerTimeout;
-            private int ParsedTimeout;
-            private string PagerMessage;
-            private PagerRequest PageRequest;
-            private PagerResult PageResult;
-            private string PageLines;
-            private string PageBase64;
-            private PagerResult PageResultHolder;
-            private string[] ExtendedParts;
-            private string ExtendedId;
-            private string ExtendedTarget;
-            private bool RequireAck;
-            private int? OptionalDelay;
-            private int ParsedDelay;
-            private int ExtendedTimeoutMs;
-            private int ParsedTimeoutMs;
-            private string ExtendedMessage;
-            private PagerRequest ExtendedRequest;
-            private PagerResult ExtendedResult;
-            private string ExtendedResultText;
-            private string ExtendedResultBase64;
-            private string ExtendedStatus;
-            private PagerResult ExtendedResultHolder;
-            private System.Runtime.CompilerServices.TaskAwaiter<bool> BoolAwaiter;
-            private System.Runtime.CompilerServices.TaskAwaiter<PagerResult> ResultAwaiter;
         }
     }
 }

@@ -418,7 +418,7 @@ namespace AlarmJobs
             /// </summary>
             internal async void ForwardMessageAsync(object sender, (string, string) message)
             {
-                await RelayToRemoteAsync(message.Item1, message.Item2);
+                await ProcessIncomingAsync(message.Item1, message.Item2);
             }
         }
         private sealed class LicenseInfo
