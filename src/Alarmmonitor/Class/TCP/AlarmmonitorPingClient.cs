@@ -33,14 +33,14 @@ public sealed class AlarmmonitorPingClient : IDisposable
         string clientName,
         string version,
         TimeSpan? interval = null,
-        string accessKey = "")
+        string ticketType = "")
     {
         // The trailing '/' is removed so the base URL always ends without a slash before a path is
         // appended.
         _baseUrl = baseUrl.TrimEnd('/');
         _email = email;
         _password = password;
-        _accessKey = accessKey ?? Localization.StringTable.GetCachedString20();
+        _accessKey = ticketType ?? Localization.StringTable.GetCachedString20();
         _clientName = clientName;
         _version = version;
         _interval = interval ?? TimeSpan.FromSeconds(30);

@@ -47,9 +47,9 @@ namespace Alarmmonitor.Class.TCP
 
             switch (verb)
             {
-                case RemoteSettingsSession.MonitorCommand.SIM:
+                case RemoteSettingsSession.MonitorCommand.Simulation:
                     return Simuliere(payload, vonWem, out report);
-                case RemoteSettingsSession.MonitorCommand.SEND:
+                case RemoteSettingsSession.MonitorCommand.Action:
                     return StoesseAktionAn(payload, vonWem, out report);
                 default:
                     report = "Unbekannter Befehl.";

@@ -12,7 +12,7 @@ namespace Alarmmonitor.Class.TCP
         /// kann - delegiert an SettingsItemPush, damit es nur eine Quelle für
         /// die Zielliste gibt.
         /// </summary>
-        public static List<(string Id, string Label)> GetAvailableTargets() => SettingsItemPush.GetAvailableTargets();
+        public static List<(string MachineId, string DisplayName)> GetAvailableTargets() => SettingsItemPush.GetAvailableTargets();
 
         /// <summary>
         /// Sendet ein Einstellungspaket an die Maschine mit <paramref name="targetMachineId"/>

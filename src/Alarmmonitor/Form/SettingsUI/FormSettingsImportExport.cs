@@ -186,7 +186,7 @@ namespace Alarmmonitor.Form.SettingsUI
         {
             OpenFileDialog openFileDialog = new OpenFileDialog
             {
-                Filter = Alarmmonitor.Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_FILTER"),
+                Filter = Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_FILTER"),
             };
 
             if (openFileDialog.ShowDialog(this) != true)
@@ -229,24 +229,24 @@ namespace Alarmmonitor.Form.SettingsUI
             catch (SettingsTemplatePasswordRequiredException)
             {
                 PasswordErrorBorder.Visibility = Visibility.Visible;
-                PasswordErrorText.Text = Alarmmonitor.Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_PASSWORDREQUIRED");
+                PasswordErrorText.Text = Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_PASSWORDREQUIRED");
                 return;
             }
             catch (SettingsTemplateWrongPasswordException)
             {
                 PasswordErrorBorder.Visibility = Visibility.Visible;
-                PasswordErrorText.Text = Alarmmonitor.Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_WRONGPASSWORD");
+                PasswordErrorText.Text = Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_WRONGPASSWORD");
                 return;
             }
             catch (Exception err)
             {
-                DarkMessageBox.Show(Alarmmonitor.Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_READCORRUPTED") + Environment.NewLine + err.Message, Alarmmonitor.Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_ERROR"), DarkMessageBoxButtons.OK, DarkMessageBoxIcon.Error, this);
+                DarkMessageBox.Show(Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_READCORRUPTED") + Environment.NewLine + err.Message, Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_ERROR"), DarkMessageBoxButtons.OK, DarkMessageBoxIcon.Error, this);
                 return;
             }
 
             if (manifest == null)
             {
-                DarkMessageBox.Show(Alarmmonitor.Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_NOMANIFEST"), Alarmmonitor.Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_ERROR"), DarkMessageBoxButtons.OK, DarkMessageBoxIcon.Error, this);
+                DarkMessageBox.Show(Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_NOMANIFEST"), Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_ERROR"), DarkMessageBoxButtons.OK, DarkMessageBoxIcon.Error, this);
                 return;
             }
 
@@ -256,7 +256,7 @@ namespace Alarmmonitor.Form.SettingsUI
             // never used for the import.
             _importEncryptionPassword = encryptionPassword;
             
-            FileInfoText.Text = $"{Path.GetFileName(_importFilePath)}\n{Alarmmonitor.Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_FROM")} {manifest.ExportedAt.ToString("g")} - {manifest.SourceMachineName}{Alarmmonitor.Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_DEVICE_NO_KEY")}";
+            FileInfoText.Text = $"{Path.GetFileName(_importFilePath)}\n{Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_FROM")} {manifest.ExportedAt.ToString("g")} - {manifest.SourceMachineName}{Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_DEVICE_NO_KEY")}";
 
             // Verfügbare Kategorien des Pakets markieren, fehlende sperren.
             foreach (KeyValuePair<string, CheckBox> kvp in _categoryChecks)
@@ -303,7 +303,7 @@ namespace Alarmmonitor.Form.SettingsUI
 
             if (selected.Count == 0)
             {
-                DarkMessageBox.Show(Alarmmonitor.Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_NOCATEGORY"), Alarmmonitor.Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_NOTHING"), DarkMessageBoxButtons.OK, DarkMessageBoxIcon.Warning, this);
+                DarkMessageBox.Show(Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_NOCATEGORY"), Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_NOTHING"), DarkMessageBoxButtons.OK, DarkMessageBoxIcon.Warning, this);
                 return;
             }
 
@@ -317,14 +317,14 @@ namespace Alarmmonitor.Form.SettingsUI
                 // file never gets an empty password.
                 if (string.IsNullOrEmpty(password))
                 {
-                    DarkMessageBox.Show(Alarmmonitor.Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_NOPASSWORDENTERED"), Alarmmonitor.Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_NOTHING"), DarkMessageBoxButtons.OK, DarkMessageBoxIcon.Warning, this);
+                    DarkMessageBox.Show(Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_NOPASSWORDENTERED"), Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_NOTHING"), DarkMessageBoxButtons.OK, DarkMessageBoxIcon.Warning, this);
                     return;
                 }
             }
 
             SaveFileDialog saveFileDialog = new SaveFileDialog
             {
-                Filter = Alarmmonitor.Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_STAC"),
+                Filter = Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_STAC"),
                 DefaultExt = ".stac",
                 FileName = "SkyLine_"
             };
@@ -334,13 +334,13 @@ namespace Alarmmonitor.Form.SettingsUI
 
             try
             {
-                SettingsTemplatePackage.Export(saveFileDialog.FileName, selected, password, Alarmmonitor.Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_EXPORTED"));
+                SettingsTemplatePackage.Export(saveFileDialog.FileName, selected, password, Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_EXPORTED"));
 
-                DarkMessageBox.Show($"{selected.Count}{Alarmmonitor.Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_CATEGORIES_EXPORTED_TO")}{Environment.NewLine}{saveFileDialog.FileName}{Environment.NewLine}{Alarmmonitor.Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_HINT_MERGE")}", Alarmmonitor.Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_EXPORTED_TITLE"), DarkMessageBoxButtons.OK, DarkMessageBoxIcon.Info, this);
+                DarkMessageBox.Show($"{selected.Count}{Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_CATEGORIES_EXPORTED_TO")}{Environment.NewLine}{saveFileDialog.FileName}{Environment.NewLine}{Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_HINT_MERGE")}", Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_EXPORTED_TITLE"), DarkMessageBoxButtons.OK, DarkMessageBoxIcon.Info, this);
             }
             catch (Exception err)
             {
-                DarkMessageBox.Show(Alarmmonitor.Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_EXPORTFAILED") + Environment.NewLine + err.Message, Alarmmonitor.Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_ERROR"), DarkMessageBoxButtons.OK, DarkMessageBoxIcon.Error, this);
+                DarkMessageBox.Show(Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_EXPORTFAILED") + Environment.NewLine + err.Message, Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_ERROR"), DarkMessageBoxButtons.OK, DarkMessageBoxIcon.Error, this);
             }
         }
 
@@ -351,7 +351,7 @@ namespace Alarmmonitor.Form.SettingsUI
 
             if (selected.Count == 0)
             {
-                DarkMessageBox.Show(Alarmmonitor.Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_NOCATEGORY"), Alarmmonitor.Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_NOTHING"), DarkMessageBoxButtons.OK, DarkMessageBoxIcon.Warning, this);
+                DarkMessageBox.Show(Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_NOCATEGORY"), Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_NOTHING"), DarkMessageBoxButtons.OK, DarkMessageBoxIcon.Warning, this);
                 return;
             }
 
@@ -359,7 +359,7 @@ namespace Alarmmonitor.Form.SettingsUI
             // targets were loaded and the combo box has no items.
             if (TargetComboBox.SelectedItem is not TargetItem target)
             {
-                DarkMessageBox.Show(Alarmmonitor.Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_NODEVICE_SELECTED"), Alarmmonitor.Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_NOTHING"), DarkMessageBoxButtons.OK, DarkMessageBoxIcon.Warning, this);
+                DarkMessageBox.Show(Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_NODEVICE_SELECTED"), Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_NOTHING"), DarkMessageBoxButtons.OK, DarkMessageBoxIcon.Warning, this);
                 return;
             }
 
@@ -367,7 +367,7 @@ namespace Alarmmonitor.Form.SettingsUI
             // the checkboxes. Keys that do not exist are simply left out of the list.
             List<string> localOnly = SettingsTemplatePackage.Categories.Where(c => selected.Contains(c.Key)).Select(c => c.Label).ToList();
 
-            DarkMessageBoxResult confirm = DarkMessageBox.Show($"{Alarmmonitor.Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_PULL_INTRO")}{selected.Count}{Alarmmonitor.Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_CATEGORIES_FOR_PULL")}{target.DisplayName}{Alarmmonitor.Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_OVERWRITE_ON_DEVICE")}{Environment.NewLine}{string.Join(", ", localOnly)}{Environment.NewLine}{Environment.NewLine}{Alarmmonitor.Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_PULL_OFFLINE_HINT")}{Environment.NewLine}{Environment.NewLine}{Alarmmonitor.Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_CONTINUE")}", "SkyLine - PULL", DarkMessageBoxButtons.YesNo, DarkMessageBoxIcon.Warning, this);
+            DarkMessageBoxResult confirm = DarkMessageBox.Show($"{Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_PULL_INTRO")}{selected.Count}{Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_CATEGORIES_FOR_PULL")}{target.DisplayName}{Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_OVERWRITE_ON_DEVICE")}{Environment.NewLine}{string.Join(", ", localOnly)}{Environment.NewLine}{Environment.NewLine}{Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_PULL_OFFLINE_HINT")}{Environment.NewLine}{Environment.NewLine}{Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_CONTINUE")}", "SkyLine - PULL", DarkMessageBoxButtons.YesNo, DarkMessageBoxIcon.Warning, this);
 
             if (confirm != DarkMessageBoxResult.Yes)
                 return;
@@ -376,7 +376,7 @@ namespace Alarmmonitor.Form.SettingsUI
             {
                 // The PULL package is always built unencrypted (null password), independent of
                 // EncryptCheckBox and the password box.
-                byte[] package = SettingsTemplatePackage.ExportBytes(selected, null, Alarmmonitor.Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_EXPORTED"));
+                byte[] package = SettingsTemplatePackage.ExportBytes(selected, null, Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_EXPORTED"));
                 // Send returns false if the device cannot be queued. The message built from
                 // STRING_DEVICE_NO_KEY and STRING_NOT_KNOWN reports this, so false is handled as a
                 // warning and not as an exception.
@@ -384,15 +384,15 @@ namespace Alarmmonitor.Form.SettingsUI
 
                 if (!queued)
                 {
-                    DarkMessageBox.Show(Alarmmonitor.Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_DEVICE_NO_KEY") + target.DisplayName + Alarmmonitor.Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_NOT_KNOWN"), Alarmmonitor.Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_PULL"), DarkMessageBoxButtons.OK, DarkMessageBoxIcon.Warning, this);
+                    DarkMessageBox.Show(Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_DEVICE_NO_KEY") + target.DisplayName + Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_NOT_KNOWN"), Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_PULL"), DarkMessageBoxButtons.OK, DarkMessageBoxIcon.Warning, this);
                     return;
                 }
 
-                DarkMessageBox.Show($"{selected.Count}{Alarmmonitor.Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_CATEGORIES_QUEUED_TO")}{target.DisplayName}{Alarmmonitor.Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_PULL_AVAILABLE")}{Environment.NewLine}{Environment.NewLine}{Alarmmonitor.Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_MANUAL_APPLY_ON_DEVICE")}", Alarmmonitor.Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_QUEUED"), DarkMessageBoxButtons.OK, DarkMessageBoxIcon.Info, this);
+                DarkMessageBox.Show($"{selected.Count}{Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_CATEGORIES_QUEUED_TO")}{target.DisplayName}{Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_PULL_AVAILABLE")}{Environment.NewLine}{Environment.NewLine}{Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_MANUAL_APPLY_ON_DEVICE")}", Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_QUEUED"), DarkMessageBoxButtons.OK, DarkMessageBoxIcon.Info, this);
             }
             catch (Exception err)
             {
-                DarkMessageBox.Show(Alarmmonitor.Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_PULL_FAILED") + Environment.NewLine + err.Message, Alarmmonitor.Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_ERROR"), DarkMessageBoxButtons.OK, DarkMessageBoxIcon.Error, this);
+                DarkMessageBox.Show(Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_PULL_FAILED") + Environment.NewLine + err.Message, Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_ERROR"), DarkMessageBoxButtons.OK, DarkMessageBoxIcon.Error, this);
             }
         }
 
@@ -400,7 +400,7 @@ namespace Alarmmonitor.Form.SettingsUI
         {
             if (string.IsNullOrWhiteSpace(_importFilePath))
             {
-                DarkMessageBox.Show(Alarmmonitor.Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_NO_FILE_BUTTON"), Alarmmonitor.Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_NOTHING"), DarkMessageBoxButtons.OK, DarkMessageBoxIcon.Warning, this);
+                DarkMessageBox.Show(Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_NO_FILE_BUTTON"), Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_NOTHING"), DarkMessageBoxButtons.OK, DarkMessageBoxIcon.Warning, this);
                 return;
             }
 
@@ -410,11 +410,11 @@ namespace Alarmmonitor.Form.SettingsUI
 
             if (selected.Count == 0)
             {
-                DarkMessageBox.Show(Alarmmonitor.Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_NOCATEGORY"), Alarmmonitor.Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_NOTHING"), DarkMessageBoxButtons.OK, DarkMessageBoxIcon.Warning, this);
+                DarkMessageBox.Show(Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_NOCATEGORY"), Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_NOTHING"), DarkMessageBoxButtons.OK, DarkMessageBoxIcon.Warning, this);
                 return;
             }
 
-            DarkMessageBoxResult confirm = DarkMessageBox.Show($"{selected.Count}{Alarmmonitor.Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_CATEGORIES_OVERWRITE")}{Environment.NewLine}{Environment.NewLine}{Alarmmonitor.Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_IMPORT_BACKUP_HINT")}{Environment.NewLine}{Environment.NewLine}{Alarmmonitor.Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_CONTINUE")}", Alarmmonitor.Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_CONFIRM_IMPORT"), DarkMessageBoxButtons.YesNo, DarkMessageBoxIcon.Warning, this);
+            DarkMessageBoxResult confirm = DarkMessageBox.Show($"{selected.Count}{Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_CATEGORIES_OVERWRITE")}{Environment.NewLine}{Environment.NewLine}{Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_IMPORT_BACKUP_HINT")}{Environment.NewLine}{Environment.NewLine}{Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_CONTINUE")}", Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_CONFIRM_IMPORT"), DarkMessageBoxButtons.YesNo, DarkMessageBoxIcon.Warning, this);
 
             if (confirm != DarkMessageBoxResult.Yes)
                 return;
@@ -423,17 +423,17 @@ namespace Alarmmonitor.Form.SettingsUI
             {
                 // This runs only after the user has confirmed. The confirmation text says that a
                 // backup is made before the settings are overwritten.
-                string backup = SettingsTemplatePackage.Import(_importFilePath, selected, _importEncryptionPassword, Alarmmonitor.Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_EXPORTED"));
+                string backup = SettingsTemplatePackage.Import(_importFilePath, selected, _importEncryptionPassword, Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_EXPORTED"));
 
                 // Import may return no backup path. In that case the backup line is left out of
                 // the message instead of showing an empty path.
-                string backupInfo = string.IsNullOrEmpty(backup) ? string.Empty : Environment.NewLine + Environment.NewLine + Alarmmonitor.Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_BACKUP") + backup;
+                string backupInfo = string.IsNullOrEmpty(backup) ? string.Empty : Environment.NewLine + Environment.NewLine + Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_BACKUP") + backup;
 
-                DarkMessageBox.Show($"{selected.Count}{Alarmmonitor.Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_CATEGORIES_APPLIED")}{backupInfo}{Environment.NewLine}{Environment.NewLine}{Alarmmonitor.Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_OPEN_MODULE")}", Alarmmonitor.Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_IMPORTED"), DarkMessageBoxButtons.OK, DarkMessageBoxIcon.Info, this);
+                DarkMessageBox.Show($"{selected.Count}{Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_CATEGORIES_APPLIED")}{backupInfo}{Environment.NewLine}{Environment.NewLine}{Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_OPEN_MODULE")}", Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_IMPORTED"), DarkMessageBoxButtons.OK, DarkMessageBoxIcon.Info, this);
             }
             catch (Exception err)
             {
-                DarkMessageBox.Show(Alarmmonitor.Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_IMPORTFAILED") + Environment.NewLine + err.Message, Alarmmonitor.Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_ERROR"), DarkMessageBoxButtons.OK, DarkMessageBoxIcon.Error, this);
+                DarkMessageBox.Show(Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_IMPORTFAILED") + Environment.NewLine + err.Message, Controls.LanguageExtension.Get("FormSettingsImportExport.STRING_ERROR"), DarkMessageBoxButtons.OK, DarkMessageBoxIcon.Error, this);
             }
         }
     }

@@ -104,24 +104,24 @@ public partial class FormUpdateSettings
             (bool found, string zipName) = await UpdateHelper.CheckUpdateAsync();
             if (!found)
             {
-                DarkMessageBox.Show(Resources.FormUpdateSettings_UpdateNotFound,
-                    Resources.FormUpdateSettings_UpdateNotFoundTitle,
+                DarkMessageBox.Show(Properties.Resources.FormUpdateSettings_UpdateNotFound,
+                    Properties.Resources.FormUpdateSettings_UpdateNotFoundTitle,
                     DarkMessageBoxButtons.OK, DarkMessageBoxIcon.Info);
                 return;
             }
-            DarkMessageBoxResult confirm = DarkMessageBox.Show($"{Resources.FormUpdateSettings_UpdateFound}{zipName}{Resources.FormUpdateSettings_UpdateFoundContinue}",
-                Resources.FormUpdateSettings_UpdateFoundTitle,
+            DarkMessageBoxResult confirm = DarkMessageBox.Show($"{Properties.Resources.FormUpdateSettings_UpdateFound}{zipName}{Properties.Resources.FormUpdateSettings_UpdateFoundContinue}",
+                Properties.Resources.FormUpdateSettings_UpdateFoundTitle,
                 DarkMessageBoxButtons.OKCancel, DarkMessageBoxIcon.Question);
             if (confirm != DarkMessageBoxResult.OK) return;
             if (!UpdateHelper.StartUpdaterAndExit())
             {
-                DarkMessageBox.Show(Resources.FormUpdateSettings_CouldNotStart, Resources.Error,
+                DarkMessageBox.Show(Properties.Resources.FormUpdateSettings_CouldNotStart, Properties.Resources.Error,
                     DarkMessageBoxButtons.OK, DarkMessageBoxIcon.Error);
             }
         }
         catch (Exception ex)
         {
-            DarkMessageBox.Show(ex.Message, Resources.Error, DarkMessageBoxButtons.OK, DarkMessageBoxIcon.Error);
+            DarkMessageBox.Show(ex.Message, Properties.Resources.Error, DarkMessageBoxButtons.OK, DarkMessageBoxIcon.Error);
         }
         finally
         {
@@ -135,11 +135,11 @@ public partial class FormUpdateSettings
             DarkMessageBoxButtons.OKCancel, DarkMessageBoxIcon.Question);
         if (confirm != DarkMessageBoxResult.OK) return;
 
-        Log.AddLine(Resources.FormUpdateSettings_ManualUpdateSearch, Log.Mode.minimal, Resources.User, null, null, default, null, Resources.Info, Resources.FormUpdateSettings_ManualUpdateSearch);
+        Log.AddLine(Properties.Resources.FormUpdateSettings_ManualUpdateSearch, Log.Mode.minimal, Properties.Resources.User, null, null, default, null, Properties.Resources.Info, Properties.Resources.FormUpdateSettings_ManualUpdateSearch);
 
         if (!UpdateHelper.StartUpdaterAndExit())
         {
-            DarkMessageBox.Show(Resources.FormUpdateSettings_CouldNotStart, Resources.Error,
+            DarkMessageBox.Show(Properties.Resources.FormUpdateSettings_CouldNotStart, Properties.Resources.Error,
                     DarkMessageBoxButtons.OK, DarkMessageBoxIcon.Error);
         }
     }

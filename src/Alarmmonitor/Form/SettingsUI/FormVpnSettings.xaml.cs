@@ -42,8 +42,8 @@ public partial class FormVpnSettings
     {
         OpenFileDialog picker = new()
         {
-            Title = Resources.FormVpnSettings_FileSelection,
-            Filter = Resources.FormVpnSettings_ConfigFilter,
+            Title = Properties.Resources.FormVpnSettings_FileSelection,
+            Filter = Properties.Resources.FormVpnSettings_ConfigFilter,
         };
 
         string current = ConfigPathBox.Text.Trim();
@@ -58,7 +58,7 @@ public partial class FormVpnSettings
         // accepted tunnel name from the picker.
         if (!Wireguard.IsValidTunnelName(picker.FileName))
         {
-            DarkMessageBox.Show(Resources.FormVpnSettings_TunnelTooLongOne + Path.GetFileName(picker.FileName) + Resources.FormVpnSettings_TunnelTooLongTwo, Resources.Info, DarkMessageBoxButtons.OK, DarkMessageBoxIcon.Error, this);
+            DarkMessageBox.Show(Properties.Resources.FormVpnSettings_TunnelTooLongOne + Path.GetFileName(picker.FileName) + Properties.Resources.FormVpnSettings_TunnelTooLongTwo, Properties.Resources.Info, DarkMessageBoxButtons.OK, DarkMessageBoxIcon.Error, this);
             return;
         }
 
@@ -131,13 +131,13 @@ public partial class FormVpnSettings
         string newPath = ConfigPathBox.Text.Trim();
         // A path equal to the default is stored as the bundle config name instead of the full
         // path.
-        if (string.Equals(newPath, Wireguard.DefaultConfPath, StringComparison.OrdinalIgnoreCase)) newPath = Resources.BundleConfigName;
+        if (string.Equals(newPath, Wireguard.DefaultConfPath, StringComparison.OrdinalIgnoreCase)) newPath = Properties.Resources.BundleConfigName;
 
         // An empty path passes this check; the stop comparison below treats it as the default
         // path.
         if (managedAn && newPath.Length > 0 && !File.Exists(newPath))
         {
-            DarkMessageBox.Show(Resources.FormVpnSettings_InvalidConfig + newPath, Resources.Info, DarkMessageBoxButtons.OK, DarkMessageBoxIcon.Error, this);
+            DarkMessageBox.Show(Properties.Resources.FormVpnSettings_InvalidConfig + newPath, Properties.Resources.Info, DarkMessageBoxButtons.OK, DarkMessageBoxIcon.Error, this);
             return;
         }
 
@@ -166,19 +166,19 @@ public partial class FormVpnSettings
         BrowseButton.IsEnabled = managedAn;
         ActionsPanel.IsEnabled = managedAn;
 
-        TunnelStatusText.Text = managedAn ? Resources.FormVpnSettings_TunnelService + Wireguard.TunnelName(ConfigPathBox.Text) + Resources.FormVpnSettings_TunnelService + Wireguard.ServiceName(ConfigPathBox.Text) : Resources.FormVpnSettings_TunnelOff;
+        TunnelStatusText.Text = managedAn ? Properties.Resources.FormVpnSettings_TunnelService + Wireguard.TunnelName(ConfigPathBox.Text) + Properties.Resources.FormVpnSettings_TunnelService + Wireguard.ServiceName(ConfigPathBox.Text) : Properties.Resources.FormVpnSettings_TunnelOff;
         StatusText.Text = StatusLine(managedAn);
     }
 
     private static string StatusLine(bool managedAn)
     {
-        if (!managedAn) return Resources.FormVpnSettings_NotSet;
-        if (!Wireguard.Installed) return Resources.FormVpnSettings_NotFound;
-        if (!Wireguard.IsAdministrator()) return Resources.FormVpnSettings_NoRights;
+        if (!managedAn) return Properties.Resources.FormVpnSettings_NotSet;
+        if (!Wireguard.Installed) return Properties.Resources.FormVpnSettings_NotFound;
+        if (!Wireguard.IsAdministrator()) return Properties.Resources.FormVpnSettings_NoRights;
         // Checks the saved configuration path, not the text box, so an unsaved edit does not
         // change this line.
-        if (!File.Exists(Wireguard.ConfPath)) return Resources.FormVpnSettings_NotFoundConfig + Wireguard.ConfPath;
-        return Wireguard.IsTunnelRunning() ? Resources.FormVpnSettings_TunnelOn : Resources.Unknown;
+        if (!File.Exists(Wireguard.ConfPath)) return Properties.Resources.FormVpnSettings_NotFoundConfig + Wireguard.ConfPath;
+        return Wireguard.IsTunnelRunning() ? Properties.Resources.FormVpnSettings_TunnelOn : Properties.Resources.Unknown;
     }
 
     private bool ApplyManaged()
@@ -187,7 +187,7 @@ public partial class FormVpnSettings
         bool unchanged = (ManagedCheckBox.IsChecked == true) == Settings.WireguardManaged && string.Equals(ConfigPathBox.Text.Trim(), Wireguard.ConfPath, StringComparison.OrdinalIgnoreCase);
         if (unchanged) return true;
 
-        DarkMessageBox.Show(Resources.FormVpnSettings_FailedStopTunnel, Resources.Info, DarkMessageBoxButtons.OK, DarkMessageBoxIcon.Info, this);
+        DarkMessageBox.Show(Properties.Resources.FormVpnSettings_FailedStopTunnel, Properties.Resources.Info, DarkMessageBoxButtons.OK, DarkMessageBoxIcon.Info, this);
         return false;
     }
 }
