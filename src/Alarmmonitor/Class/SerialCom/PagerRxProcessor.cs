@@ -74,7 +74,7 @@ namespace Alarmmonitor.Class.SerialCom
                 return;
 
             // Filter out unwanted characters and strings
-            if ((!rxData.Contains('*') && !rxData.Contains(';') && !rxData.Contains('>')) ||
+            if (rxData.Contains('*') || rxData.Contains(';') || rxData.Contains('>') ||
                  rxData.Contains("Msg ACK"))
                 return;
 
@@ -661,7 +661,7 @@ namespace Alarmmonitor.Class.SerialCom
                 if ((!hex.Contains(StringTable.aCM()) && hex.Substring(0, 3) == Schluesselwort.CTSDSRRAW) ||
                     hex.Substring(0, 3) == Schluesselwort.TYPO0FFFFFFF)
                 {
-                    SdsIncoming.HandleTextSds(SdsIncoming.HexToText(hex.Substring(8)), issi, senderName, device);
+                    SdsIncoming.HandleTextSds(SdsIncoming.HexToText(hex.Substring(8)), issi, senderName, device, Lip.ProcessorLogTopic);
                 }
 
                 // Response to a sent status request

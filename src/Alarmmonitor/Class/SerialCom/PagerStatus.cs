@@ -41,6 +41,19 @@ public static class PagerStatus
 		Changed?.Invoke();
 	}
 
+	/// <summary>Timeslot, ISSI and current task the pager reported; null keeps the stored value.</summary>
+	public static string? Timeslot { get; private set; }
+	public static string? Issi { get; private set; }
+	public static string? Task { get; private set; }
+
+	public static void SetDeviceInfo(string? timeslot, string? issi, string? task)
+	{
+		if (timeslot != null) Timeslot = timeslot;
+		if (issi != null) Issi = issi;
+		if (task != null) Task = task;
+		Changed?.Invoke();
+	}
+
 	public static void SetBattery(int value)
 	{
 		// Negative readings are dropped and an unchanged value raises no Changed event.

@@ -1,4 +1,4 @@
-using Alarmmonitor.Form.SettingsUI.FormQualification;
+using static Alarmmonitor.Form.SettingsUI.FormQualification;
 using Localization;
 using System.Globalization;
 using System.Text;
