@@ -360,10 +360,10 @@ namespace Alarmmonitor.Class.TCP
                         UseShellExecute = false,
                         WorkingDirectory = workDir
                     };
-                    startInfo.ArgumentList.Add("--remote-settings");
+                    startInfo.ArgumentList.Add("--print-params");
                     // Each argument is added separately, so a label with spaces reaches the child
                     // process as one argument.
-                    startInfo.ArgumentList.Add("--label=" + pending.Label);
+                    startInfo.ArgumentList.Add("--config=" + pending.Label);
                     using Process? process = Process.Start(startInfo);
                     if (process == null) return;
                     using var cancel = new CancellationTokenSource();
