@@ -19,7 +19,19 @@ namespace Alarmmonitor.Class
         /// The order matters: an entry is logged only when its level is not above LogMode, so
         /// minimal entries always pass while logging is on.
         /// </summary>
-        public enum Mode { minimal, most, all }
+        public enum Mode { minimal, most, all, important = minimal, normal = most, full = all }
+
+        /// <summary>Hervorhebungen, Bereiche und Ebenen, wie Aufrufer sie an AddLine geben.</summary>
+        public enum Type { error }
+        public enum type { none }
+        public enum Area { Debug }
+        public const string red = "red";
+        public const string AlbeLor = "AlbeLor";
+        public static class LAYER { public const string API = "API", Intern = "Intern", Webserver = "Webserver", Berechtigung = "Berechtigung"; }
+        public static class SUB_LAYER { public const string ALL = "ALL"; }
+        public static class Level { public const string information = "information"; }
+        /// <summary>Vorsilbe der temporaeren Berichtsdateien.</summary>
+        public const string tmpTransmission = "tmpTransmission_";
 
         [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
         private static Mode logMode = Mode.all;
@@ -148,13 +160,28 @@ namespace Alarmmonitor.Class
             return combined.Length < MemberWidth ? combined : Shorten(memberName, MemberWidth);
         }
 
-        public static void AddLine(string logText, Mode level, string topic = null, string direction = null, string source = null, TimeSpan repeatEvery = default, string repeatKey = null, [CallerMemberName] string member = null, [CallerFilePath] string file = null)
+        /// <summary>
+        /// The call form most callers use: a highlight (colour, subsystem), then software type,
+        /// device name, repeat interval and key, topic and direction. The file log has no colour,
+        /// so the highlight only stands in for a missing topic when it is a text.
+        /// </summary>
+        public static void AddLine(string logText, Mode mode, object highlight, string softwareType = null, string deviceName = null, TimeSpan timeout = default, string timeoutidentifier = null, string topic = null, string direction = null, [CallerMemberName] string member = null, [CallerFilePath] string file = null)
+            => AddLine(logText, mode, topic ?? highlight as string, direction, deviceName ?? softwareType, timeout, timeoutidentifier, member, file);
+
+        /// <summary>The same form with a flag after the topic (remote commands pass false); the file log writes the line either way.</summary>
+        public static void AddLine(string logText, Mode mode, object highlight, string softwareType, string deviceName, TimeSpan timeout, string timeoutidentifier, string topic, bool remote, [CallerMemberName] string member = null, [CallerFilePath] string file = null)
+            => AddLine(logText, mode, highlight, softwareType, deviceName, timeout, timeoutidentifier, topic, null, member, file);
+
+        public static void AddLine(string logText, Mode mode, object highlight, TimeSpan timespan, string id, [CallerMemberName] string member = null, [CallerFilePath] string file = null)
+            => AddLine(logText, mode, highlight, null, null, timespan, id, null, null, member, file);
+
+        public static void AddLine(string logText, Mode mode = Mode.minimal, string topic = null, string direction = null, string source = null, TimeSpan repeatEvery = default, string repeatKey = null, [CallerMemberName] string member = null, [CallerFilePath] string file = null)
         {
             // Attaching a debugger switches encryption off for the rest of the process, so files
             // written while debugging stay readable. It is never switched back on here.
             if (System.Diagnostics.Debugger.IsAttached) EncryptLog = false;
             if (!UseLog) return;
-            if (level > LogMode) return;
+            if (mode > LogMode) return;
 
             var data = new LogEntry
             {
@@ -363,7 +390,7 @@ namespace Alarmmonitor.Class
             Console.Error.WriteLine("Kritischer Fehler: Crash-Log konnte nach " + 5 + " Versuchen nicht geschrieben werden.");
         }
 
-        public static string DescribeCrash(string headline, object error, bool terminating)
+        public static string DescribeCrash(string headline, object error, bool terminating = false)
         {
             var log = new StringBuilder();
             log.AppendLine(headline);

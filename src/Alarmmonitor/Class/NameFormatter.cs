@@ -1,5 +1,8 @@
 namespace Alarmmonitor.Class
 {
+    /// <summary>Die Schemata von <see cref="NameFormatter.Labels"/>, in derselben Reihenfolge (Settings.ContactNameFormat).</summary>
+    public enum NameFormat { VornameNachname, NachnameVorname, NurNachname, NurVPunkt, VornameNPunkt, VPunktNachname }
+
     // NameFormatter: Kontaktnamen aus Vorname + Nachname zusammensetzen (und zerlegen), nach
     // konfigurierbarem Schema.
     //  - Leerzeichen werden entschlackt (kein Doppel-Leerzeichen bei fehlenden Teilen)

@@ -303,6 +303,32 @@ namespace Alarmmonitor.Class
         public static string EinsatzmittelRowSplit = string.Empty;
         public static string CallBearbeiter = string.Empty;
         public static bool CallBearbeiterAnmeldung = true;
+        public static bool UseWege2Alarming;
+        public static string Wege2AlarmingBaseUrl = string.Empty;
+        public static string Wege2RouteApiKey = string.Empty;
+        public static Wege2RouteProvider Wege2RouteProvider;
+        public static string MtsQueryPerson = "SPRECHWUNSCH?";
+        public static string PrintDocument = string.Empty;
+
+        // Dateien und Ordner unter data/
+        public const string dataDir = "data";
+        public const string FilePath = dataDir;
+        public const string Verzeichnise = dataDir;
+        public const string DbFileName = "Settings.xml";
+        public const string filenameUser = "Subscriber.json";
+        public const string DomainSettingsFileName = "DomainSettings.json";
+        public static readonly string HouseControlConfigPath = Path.Combine(dataDir, "HouseControl.csv");
+        public static readonly string SignaturePath = Path.Combine(dataDir, "Signatur.txt");
+        public static readonly string Pfad_Alarm_Icons = Path.Combine(dataDir, "Icons");
+        public const string Pfad_Status_Icons = "Status";
+        public const string icon_Endung = ".png";
+        public static readonly string machine = Environment.MachineName;
+
+        public static class Default
+        {
+            /// <summary>Status eines Fahrzeugs, das ausgerueckt ist.</summary>
+            public static string SDS_StatusOut = "3";
+        }
 
         /// <summary>Benutzername fuer den SIP-Proxy-Auth; Fallback auf <see cref="SipUser"/>.</summary>
         public static string SipAuthName() =>

@@ -16,6 +16,9 @@ using System.Xml.Serialization;
 
 namespace Alarmmonitor.Class.Alarm
 {
+    /// <summary>Teilsystem, unter dem Callout-Meldungen ins Log gehen.</summary>
+    public enum SubSys { dsk }
+
     [SupportedOSPlatform("windows")]
 
     public class CallOut
