@@ -20,8 +20,8 @@ namespace Alarmmonitor.Class.TCP
         private const char Sep = '\x1F';
 
         /// <summary>
-        /// Baut den Nutzlast-Teil einer SIM-Anforderung (alles nach dem Verb
-        /// "SIM ") in fester Reihenfolge: Schreiben, Schwere, Status-Meldung
+        /// Baut den Nutzlast-Teil einer Simulations-Anforderung (alles nach dem Verb
+        /// "SIMULATION:") in fester Reihenfolge: Schreiben, Schwere, Status-Meldung
         /// (ja/nein), Hausalarm-Klingel-Text (ja/nein), Alarmierte Einheiten.
         /// Base64, damit der Freitext keine Trennzeichen verfälscht.
         /// </summary>
