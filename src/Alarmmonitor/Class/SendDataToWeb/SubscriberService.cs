@@ -1,4 +1,4 @@
-using static Alarmmonitor.Class.Tetra;
+using Alarmmonitor.Class.Tetra;
 
 namespace Alarmmonitor.Class.SendDataToWeb
 {

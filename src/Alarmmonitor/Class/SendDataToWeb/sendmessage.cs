@@ -334,6 +334,18 @@ namespace Alarmmonitor.Class.SendDataToWeb
             return success;
         }
 
+        /// <summary>The same send, called with the alarm it belongs to.</summary>
+        public static Task<bool> Send(string msg, SendType st, List<Subscriber> subRecipients, List<Gssi> gssiRecipients, bool confirmation, bool userResponse, int severity, Alarm.FullAlarmData alarm)
+            => Send(msg, st, subRecipients, gssiRecipients, confirmation, userResponse, severity);
+
+        /// <summary>The same send to single subscribers on a chosen device; notidy asks for the user response.</summary>
+        public static Task<bool> Send(string msg, SendType st, List<Subscriber> subRecipients, bool confirmation, bool notidy, int timeOut, IRadioDevice deviceKey)
+            => Send(msg, st, subRecipients, null, confirmation, notidy, 0, deviceKey);
+
+        /// <summary>Posts the text as a DIVERA news message under the global access key.</summary>
+        public static Task<bool> SendMessageToDIVERA(string text)
+            => DiveraDispatcher.PostNewsAsync(Alarm.DIVERAAlarm.GlobalAccessKey, Guid.NewGuid().ToString(StringTable.GD()), StringTable.GetCachedString100(), text);
+
         /// <summary>
         /// Returns the current callout sequence and persists the next one.
         /// </summary>
@@ -972,7 +984,7 @@ namespace Alarmmonitor.Class.SendDataToWeb
                     await FormMonitor.SendTextToServerAndClientAsync(StringTable.GetCachedString6721(), MessageType.Status, MessageDirection.Send, nameReceiver, StringTable.GetCachedString20(), device.DisplayName, StringTable.GetCachedString97(), default(CancellationToken));
                     // The report is started without awaiting; this path does not wait for its
                     // completion.
-                    ReportGenerator.GenerateReportAsync();
+                    AlarmNotifications.ReportGenerator.GenerateReportAsync();
                     return true;
                 }
                 finally
