@@ -14,6 +14,8 @@ namespace Alarmmonitor.Form.Call
     /// </summary>
     public class IncidentResource : INotifyPropertyChanged
     {
+        /// <summary>Zustand eines entbundenen Einsatzmittels; es zählt nicht mehr zu den aktiven.</summary>
+        public const string ZustandRueckmeldung = EinsatzZustand.Verfuegbar;
         public string Id { get; set; } = System.Guid.NewGuid().ToString();
         /// <summary>GUID eines alarmierten Einsatzmittels.</summary>
         public string Guid { get; set; }

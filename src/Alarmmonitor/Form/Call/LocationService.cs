@@ -11,6 +11,8 @@ namespace Alarmmonitor.Form.Call
     {
         public string? Gemeinde { get; set; } = null;
         public string? Ort { get; set; } = null;
+        /// <summary>Der Ortsteil steht in Ort.</summary>
+        public string? Ortsteil => Ort;
         public string? Straße { get; set; } = null;
         public string? Hausnummer { get; set; } = null;
         public double Lat { get; set; }
