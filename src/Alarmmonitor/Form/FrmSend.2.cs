@@ -158,10 +158,10 @@ namespace Alarmmonitor.Form
             switch (requestedType)
             {
                 case SendMessage.SendType.WeatherData:
-                    flag = await SendMessage.Send(global::AlarmJobs.ServiceStarter.J(), SendMessage.SendType.mSDS, rList, list, this.CheckBoxAck.IsChecked == true, this.CheckBoxSilent.IsChecked == true, this.dji.SelectedIndex, radioDevice, prioAddSomeComas: false);
+                    flag = await SendMessage.Send(global::AlarmJobs.ServiceStarter.J(), SendMessage.SendType.mSDS, rList, list, this.CheckBoxAck.IsChecked == true, this.CheckBoxSilent.IsChecked == true, this.dji.SelectedIndex, radioDevice, isFallbackAttempt: false);
                     break;
                 case SendMessage.SendType.WeatherWarning:
-                    flag = await SendMessage.Send(ScreenWeatherWarnings.GetSendText(), SendMessage.SendType.mSDS, rList, list, this.CheckBoxAck.IsChecked == true, this.CheckBoxSilent.IsChecked == true, this.dji.SelectedIndex, radioDevice, prioAddSomeComas: false);
+                    flag = await SendMessage.Send(ScreenWeatherWarnings.GetSendText(), SendMessage.SendType.mSDS, rList, list, this.CheckBoxAck.IsChecked == true, this.CheckBoxSilent.IsChecked == true, this.dji.SelectedIndex, radioDevice, isFallbackAttempt: false);
                     break;
                 case SendMessage.SendType.AGT:
                 {
@@ -173,24 +173,24 @@ namespace Alarmmonitor.Form
                     }
                     Subscriber firstDevice = rList.First();
                     string text = await Florix.GetSendText(firstDevice);
-                    flag = await SendMessage.Send(text, SendMessage.SendType.mSDS, rList, list, this.CheckBoxAck.IsChecked == true, this.CheckBoxSilent.IsChecked == true, this.dji.SelectedIndex, radioDevice, prioAddSomeComas: false);
+                    flag = await SendMessage.Send(text, SendMessage.SendType.mSDS, rList, list, this.CheckBoxAck.IsChecked == true, this.CheckBoxSilent.IsChecked == true, this.dji.SelectedIndex, radioDevice, isFallbackAttempt: false);
                     break;
                 }
                 case SendMessage.SendType.Status:
                     // With no status selected, the fallback string is converted instead. What that
                     // produces is up to GetHexStatusCodeFromName.
-                    flag = await SendMessage.Send(Status.GetHexStatusCodeFromName(this.djz.SelectedItem?.ToString() ?? StringTable.GetCachedString20()), SendMessage.SendType.Status, rList, list, this.CheckBoxAck.IsChecked == true, this.CheckBoxSilent.IsChecked == true, this.dji.SelectedIndex, radioDevice, prioAddSomeComas: false);
+                    flag = await SendMessage.Send(Status.GetHexStatusCodeFromName(this.djz.SelectedItem?.ToString() ?? StringTable.GetCachedString20()), SendMessage.SendType.Status, rList, list, this.CheckBoxAck.IsChecked == true, this.CheckBoxSilent.IsChecked == true, this.dji.SelectedIndex, radioDevice, isFallbackAttempt: false);
                     break;
                 case SendMessage.SendType.BrivoZaAlarm:
                     flag = await this.SendMessagesAsync(rList, list);
                     break;
                 case SendMessage.SendType.PegelData:
-                    flag = await SendMessage.Send(global::AlarmJobs.Sample.BuildReport(), SendMessage.SendType.mSDS, rList, list, this.CheckBoxAck.IsChecked == true, this.CheckBoxSilent.IsChecked == true, this.dji.SelectedIndex, radioDevice, prioAddSomeComas: false);
+                    flag = await SendMessage.Send(global::AlarmJobs.Sample.BuildReport(), SendMessage.SendType.mSDS, rList, list, this.CheckBoxAck.IsChecked == true, this.CheckBoxSilent.IsChecked == true, this.dji.SelectedIndex, radioDevice, isFallbackAttempt: false);
                     break;
                 // Every other mode sends the typed text with the mode itself as the SendType. The
                 // special report modes above all go out as mSDS.
                 default:
-                    flag = await SendMessage.Send(this.TextMessage.Text, requestedType, rList, list, this.CheckBoxAck.IsChecked == true, this.CheckBoxSilent.IsChecked == true, this.dji.SelectedIndex, radioDevice, prioAddSomeComas: false);
+                    flag = await SendMessage.Send(this.TextMessage.Text, requestedType, rList, list, this.CheckBoxAck.IsChecked == true, this.CheckBoxSilent.IsChecked == true, this.dji.SelectedIndex, radioDevice, isFallbackAttempt: false);
                     break;
             }
             // Nothing below runs unless the send itself succeeded, so a failed call-out never

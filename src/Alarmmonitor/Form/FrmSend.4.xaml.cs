@@ -38,6 +38,9 @@ namespace Alarmmonitor.Form
         public string Name { get; set; } = null!;
         public int Gssi { get; set; }
         public string Sub { get; set; } = null!;
+        public int Number => Gssi;
+
+        public Alarmmonitor.Class.Alarm.PreplannedSend.GssiEntry ToEntry() => new() { Gssi = Gssi, Sub = Sub };
 
         public override string ToString() => Name;
     }

@@ -18,6 +18,140 @@ using Localization;
 
 public partial class FrmSend
 {
+    public System.Collections.ObjectModel.ObservableCollection<SendLogEntry> SendItems { get; } = new();
+    public System.Collections.ObjectModel.ObservableCollection<SendLogEntry> ReceiveItems { get; } = new();
+
+    // Duplicate guards of the receiver list: ISSIs of subscribers, (GSSI, sub-address) of groups.
+    // The code reaches each set under several names.
+    private readonly HashSet<int> receiverIssiSet = new();
+    private readonly HashSet<(int, string)> receiverSet = new();
+    private HashSet<int> _issis => receiverIssiSet;
+    private HashSet<int> _issiById => receiverIssiSet;
+    private HashSet<(int, string)> _tsi => receiverSet;
+    private HashSet<(int, string)> _gssiByDisplay => receiverSet;
+
+    private bool isFiltering, _sendCheckboxHandlerAttached, _licenseCheked;
+    private string? searchText, selectedGroupName, _ctxIdentifier, _ctxBody;
+    private List<RadioGroupEntry> selectedGroupEntries = new();
+    private SendMessage.SendType _lastSdsSendType;
+    private readonly Dictionary<SendMessage.SendType, ModeConfig> _modeConfigs;
+
+    // Other names the code uses for controls of the view.
+    private ComboBox CmbSeverity => CmbCallOutCycle;
+    private ComboBox ComboMessage => CmbCallOutCycle;
+    private ComboBox listboxFilter => CmbCallOutCycle;
+    private ComboBox dji => CmbCallOutCycle;
+    private ComboBox djz => CmbStatus;
+    private CheckBox djg => ChkSendBrivoZa;
+    private RadioButton rbRemoteControl => RadioRemoteControl;
+    private RadioButton RdbMonitor => D_BtnStandardSDS;
+    private RadioButton RdbMonitorEmpf => RadioMsds;
+    private RadioButton RdbDisplay => RadioBrivoZa;
+    private RadioButton RdbLaufkarte => RadioRemoteControl;
+    private RadioButton RdbAlarm24 => RadioPrivateCall;
+    private RadioButton RdbTelegram => RadioTelegram;
+    private RadioButton RdbFlorix => RadioAgt;
+    private RadioButton RdbTelAlarmCall => RadioCall;
+    private RadioButton RdbEAIKTokenEmail => RadioEmergencyEye;
+
+    private enum ReceiverTab { Blacklist }
+
+    public FrmSend()
+    {
+        var textModes = new[] { SendMessage.SendType.StandardSDS, SendMessage.SendType.FlashSDS, SendMessage.SendType.mSDS, SendMessage.SendType.CallOut, SendMessage.SendType.BrivoZaAlarm, SendMessage.SendType.FireboardAlarm, SendMessage.SendType.DIVERAAlarm, SendMessage.SendType.DIVERAMessage, SendMessage.SendType.TelegramMessage };
+        _modeConfigs = Enum.GetValues<SendMessage.SendType>().Where(t => t != SendMessage.SendType.Null).ToDictionary(t => t, t => new ModeConfig(
+            textModes.Contains(t), t == SendMessage.SendType.CallOut,
+            t is SendMessage.SendType.StandardSDS or SendMessage.SendType.FlashSDS or SendMessage.SendType.mSDS,
+            t == SendMessage.SendType.CallOut, SendMessage.GetSDSLength(t),
+            t == SendMessage.SendType.CallOut ? StringTable.GetCachedString251() : t == SendMessage.SendType.Action ? StringTable.GetCachedString288() : "Senden"));
+
+        InitializeComponent();
+        CmbCallOutCycle.ItemsSource = Alarmmonitor.Class.Alarm.Severity.All;
+        LbDelivery.ItemsSource = SendItems;
+        LbDeliveryResult.ItemsSource = ReceiveItems;
+        SendItems.CollectionChanged += UpdateSendItemsVisibility;
+        ReceiveItems.CollectionChanged += UpdateReceiveItemsVisibility;
+        ApplyTooltips();
+        BuildContextMenus();
+        LoadSendPosition();
+        UpdatePrePlanButtons();
+        Activated += (_, _) => FrmSend_Activated();
+        // The window is one instance for the whole run (FormMonitor.FrmSend): closing only hides it.
+        Closing += (_, e) =>
+        {
+            e.Cancel = true;
+            SaveLayout();
+            Settings.LocationSend = WindowPlacement.FormatPair(Left, Top);
+            Settings.SizeSend = WindowPlacement.FormatPair(Width, Height);
+            Settings.SaveXML();
+            Hide();
+        };
+    }
+
+    private void FrmSend_Activated()
+    {
+        string? key = (CmbRadioDevice.SelectedItem as RadioDeviceOption)?.Key;
+        CmbRadioDevice.ItemsSource = RadioDeviceResolver.GetOptions();
+        CmbRadioDevice.SelectedItem = CmbRadioDevice.Items.OfType<RadioDeviceOption>().FirstOrDefault(o => o.Key == key) ?? CmbRadioDevice.Items.OfType<RadioDeviceOption>().FirstOrDefault();
+        ValidateLicense();
+        UpdateServiceVisibility();
+        UpdatePrePlanButtons();
+        ReloadFromInput();
+        UpdateSendState();
+    }
+
+    private IRadioDevice? GetSelectedRadioDevice() => RadioDeviceResolver.Resolve((CmbRadioDevice.SelectedItem as RadioDeviceOption)?.Key);
+    private IRadioDevice? c() => GetSelectedRadioDevice();
+
+    private ComToMotorola? GetSelectedMotorola() =>
+        FormMonitor.ComToMotorolaList.FirstOrDefault(m => m.Id == (CmbRadioDevice.SelectedItem as RadioDeviceOption)?.Key);
+    private ComToMotorola? GetRemoteControlComPort() => GetSelectedMotorola();
+
+    // The send paths under the names their callers use.
+    private System.Threading.Tasks.Task SaveAsync() => Send();
+    private System.Threading.Tasks.Task SendMessageAsync() => HandleSendContentAsync();
+    private System.Threading.Tasks.Task ReloadAsync() => StartRemotePrivateCallAsync();
+    public System.Threading.Tasks.Task<bool> Call(string number) => CallNumberAsync(number);
+    public void UpdateGUISchedule() => UpdatePrePlanButtons();
+
+    /// <summary>A private call takes no text, so the preset texts are hidden in that mode.</summary>
+    private void SetSelectionPanels(bool privateCall) =>
+        ListPresets.Visibility = privateCall ? Visibility.Collapsed : Visibility.Visible;
+
+    // The groups (folders of the radio's group list) offered for a remote-control group switch.
+    private void OnRcGroupDropDown(object? sender, EventArgs e)
+    {
+        string? radioKey = GetRemoteControlComPort()?.Id;
+        CmbRcGroup.ItemsSource = radioKey == null ? null : RadioGroupStore.GetGroups(radioKey).Select(g => g.Folder).Distinct().ToList();
+    }
+
+    private void OnRcGroupSelected(object sender, SelectionChangedEventArgs e)
+    {
+        selectedGroupName = CmbRcGroup.SelectedItem as string;
+        string? radioKey = GetRemoteControlComPort()?.Id;
+        selectedGroupEntries = radioKey == null || selectedGroupName == null ? new() : RadioGroupStore.GetGroups(radioKey).Where(g => g.Folder == selectedGroupName).ToList();
+    }
+
+    // -- Context menu of the search, GSSI and message lists (acts on the right-clicked entry) --
+
+    private void RemoveReceiver() => OnRemoveReceiverClicked(this, new RoutedEventArgs());
+
+    /// <summary>Adds the subscriber of the clicked entry to the receivers.</summary>
+    private void MoveReceivers(ReceiverTab tab)
+    {
+        Subscriber? sub = ParseNullableInt(_ctxIdentifier) is int issi ? Subscriber.GetSubscriberFromIssi(issi) : FindSubscriber(_ctxIdentifier ?? "");
+        if (sub != null) AddReceiver(sub);
+    }
+
+    /// <summary>Copies the text (0) or the identifier of the clicked entry to the clipboard.</summary>
+    private void SendLageinfo(int part) => Clipboard.SetText((part == 0 ? _ctxBody : _ctxIdentifier) ?? "");
+
+    /// <summary>Calls the number of the clicked entry, or the subscriber it names.</summary>
+    private void LaunchTruppEinsatzkarte()
+    {
+        string number = ExtractPhoneNumber(_ctxIdentifier);
+        _ = CallNumberAsync(number != SendText.msgUnknown ? number : _ctxIdentifier ?? "");
+    }
 
 
     private void FindSubscriber(object sender, SelectionChangedEventArgs e)

@@ -122,7 +122,7 @@ public partial class FrmSend : Window
 
         CmbCallOutCycle.SelectedIndex = 0;
         D_BtnStandardSDS.IsChecked = true;
-        ApplyModeAsync(SdsSendType);
+        RefreshList(searchText);
         FrmSend_Activated();
     }
 
@@ -191,7 +191,7 @@ public partial class FrmSend : Window
         }
     }
 
-    void OnSendClick(object sender, RoutedEventArgs e)
+    void OnSendModeChecked(object sender, RoutedEventArgs e)
     {
         ApplyModeConfig(GetSelectedSendType());
     }
@@ -382,7 +382,7 @@ public partial class FrmSend : Window
         // The current type must be recorded before the next call, so the check above can detect a
         // switch away from Action.
         _lastSdsSendType = type;
-        ApplyModeAsync(SdsSendType);
+        RefreshList(searchText);
         UpdateSendState();
     }
 

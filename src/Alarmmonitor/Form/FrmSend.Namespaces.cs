@@ -1,0 +1,8 @@
+// FrmSend.xaml.cs and FrmSend.2.cs import these namespaces. The program holds no type in them and
+// the send window uses none; they are declared so that the imports resolve.
+namespace Alarmmonitor.Class.GDI { }
+namespace Alarmmonitor.Class.IQ { }
+namespace Alarmmonitor.Class.SoundSystem { }
+namespace Alarmmonitor.Class.Querschlaeger { }
+namespace Alarmmonitor.Config { }
+namespace Alarmmonitor.Extern { }
