@@ -5,7 +5,7 @@ using System.Runtime.Versioning;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using static Alarmmonitor.Class.SendDataToWeb;
+using Alarmmonitor.Class.SendDataToWeb;
 
 namespace Alarmmonitor.Form
 {

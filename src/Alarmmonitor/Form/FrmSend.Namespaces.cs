@@ -1,4 +1,4 @@
-// FrmSend.xaml.cs and FrmSend.2.cs import these namespaces. The program holds no type in them and
+// FrmSend.xaml.cs, FrmSend.2.cs and Messaging/FormMessage.xaml.cs import these namespaces. The program holds no type in them and
 // the send window uses none; they are declared so that the imports resolve.
 namespace Alarmmonitor.Class.GDI { }
 namespace Alarmmonitor.Class.IQ { }
@@ -6,3 +6,4 @@ namespace Alarmmonitor.Class.SoundSystem { }
 namespace Alarmmonitor.Class.Querschlaeger { }
 namespace Alarmmonitor.Config { }
 namespace Alarmmonitor.Extern { }
+namespace Alarmmonitor.Translations { }

@@ -19,6 +19,9 @@ namespace Alarmmonitor.Form.Messaging
     [SupportedOSPlatform("windows")]
     public partial class FormMessage
     {
+        // The texts; the name would otherwise mean the window's inherited Language property.
+        private new class Language : Alarmmonitor.Language { }
+
         /// <summary>
         /// This is the record currently shown. Edits are written into this object directly rather
         /// than into a copy.
