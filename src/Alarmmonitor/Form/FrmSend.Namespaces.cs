@@ -4,6 +4,5 @@ namespace Alarmmonitor.Class.GDI { }
 namespace Alarmmonitor.Class.IQ { }
 namespace Alarmmonitor.Class.SoundSystem { }
 namespace Alarmmonitor.Class.Querschlaeger { }
-namespace Alarmmonitor.Config { }
 namespace Alarmmonitor.Extern { }
 namespace Alarmmonitor.Translations { }

@@ -8,7 +8,7 @@ using Alarmmonitor.Class.SoundSystem;
 using Alarmmonitor.Class.TCP;
 using Alarmmonitor.Class.Tetra;
 using Alarmmonitor.Class.Weather;
-using Alarmmonitor.Config;
+using static Alarmmonitor.Class.Config;
 using Alarmmonitor.Extern;
 using Alarmmonitor.Form.Styles;
 using NAudio.Wave;
