@@ -7,7 +7,8 @@ using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
-using static Alarmmonitor.Class.Alarm;
+using Alarmmonitor.Class.Alarm;
+using Tetra = Alarmmonitor.Class.Tetra;
 
 namespace AlarmJobs
 {
@@ -19,6 +20,19 @@ namespace AlarmJobs
     internal class FireboardClient
     {
         public static string PendingOutput;
+        /// <summary>Einsatznummer of the alarm last handed to Fireboard, so the monitor posts each alarm once.</summary>
+        public static string einsatznummer;
+
+        // The callers' names for the posts below.
+        public static Task<bool> SendAlarmAsync(FullAlarmData alarmData) => PostAlarmAsync(alarmData);
+        public static Task<bool> A(FullAlarmData alarmData) => PostAlarmAsync(alarmData);
+        public static Task<bool> HandleAlarm(FullAlarmData alarmData) => PostAlarmAsync(alarmData);
+        public static void A(string alarmLine) => SendAlarm(alarmLine);
+        public static void HandleAlarm(string alarmLine) => SendAlarm(alarmLine);
+        public static Task<bool> SendAlarmAsync(string einsatznummer, string stichwort, string meldebild, string ort, string strasse, string hausnummer, string latitude, string longitude, string ortshinweis, string bemerkung, string comment, string notes, string ortsteil)
+            => PostMessageAsync(einsatznummer, stichwort, meldebild, ort, strasse, hausnummer, latitude, longitude, ortshinweis, bemerkung, comment, notes, ortsteil);
+        public static Task<bool> SendStatusAsync(string status, int issi, double latitude, double longitude, double? accuracy = null) => PostStatusAsync(status, issi, latitude, longitude, accuracy);
+        public static Task<bool> SetPosAsync(string status, int issi, double latitude, double longitude, double? accuracy = null) => PostStatusAsync(status, issi, latitude, longitude, accuracy);
 
         /// <summary>
         /// Formats with the current culture, so numbers may carry a comma as decimal separator. It

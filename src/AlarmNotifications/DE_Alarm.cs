@@ -90,6 +90,8 @@ namespace AlarmNotifications
             }
             return alarmIds;
         }
+        /// <summary>Fetches one alarm's details and reads them as T (the relay reads a Root).</summary>
+        public async Task<T> FindRecentAlarmIdsAsync<T>(string alarmId) => Json.Read<T>(await FetchDetailAsync(alarmId));
         public async Task<string> FetchDetailAsync(string alarmId)
         {
             if (string.IsNullOrEmpty(authToken))

@@ -19,6 +19,7 @@ namespace Alarmmonitor.Class.Alarm
         public List<string> subadress = new List<string>();
         public DateTime _alarmedAt;
         public bool isAlarmed;
+        public bool IsActive => isAlarmed;
 
         public DIVERAAlarm()
         {

@@ -19,6 +19,13 @@ namespace Alarmmonitor.Class.Alarm
         public string _acceskey = null;
         public int _gssi = 0;
         public List<String> subadress = null;
+        /// <summary>Vehicle and ticket type of the point; no CSV column fills them, so they stay null.</summary>
+        public string Vehicle;
+        public string TicketType;
+        public string Bezeichnung => _name;
+        public int ID => _gssi;
+        /// <summary>The CSV that ReadCsv loads and the settings window writes.</summary>
+        public static string csv_path => Config.Alarmprotokoll.Brivozadatei;
         //####################### S T A T I C #####################################################
 
         public static void ReadCsv()

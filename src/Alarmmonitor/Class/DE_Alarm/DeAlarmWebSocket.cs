@@ -33,6 +33,11 @@ namespace Alarmmonitor.Class.DE_Alarm
             cancellation = new CancellationTokenSource();
         }
 
+        // The monitor registers its handlers through AddFaulted; each overload joins one event.
+        public void AddFaulted(Action handler) => Connected += handler;
+        public void AddFaulted(Action<Exception> handler) => Disconnected += handler;
+        public void AddFaulted(Action<string> handler) => MessageReceived += handler;
+
         public async Task ConnectAsync(string url)
         {
             urlSupplier = () => Task.FromResult(url);
@@ -165,3 +170,8 @@ namespace Alarmmonitor.Class.DE_Alarm
         }
     }
 }
+// Namespaces imported above that hold no types of their own.
+namespace Alarmmonitor.Initialization { }
+namespace Alarmmonitor.Absende { }
+namespace Alarmmonitor.Class.NA_Alarm { }
+namespace Alarmmonitor.Class.RD_SichtungMsg { }

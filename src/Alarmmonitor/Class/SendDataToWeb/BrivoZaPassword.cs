@@ -33,7 +33,7 @@ public static class BrivoZaPassword
     public static bool Enabled =>
         Settings.UseBrivoZa &&
         !string.IsNullOrWhiteSpace(Settings.BrivoZaAccessKey) &&
-        Settings.BrivoZaAccessKey != Alarmmonitor.SendDataToWeb.Sync.DefaultApiKey;
+        Settings.BrivoZaAccessKey != BrivoZaContactSync.DefaultApiKey;
 
     /// False, wenn dieser Stab keinen Zugangsschluessel hat. Dann taugt das
     /// Passwort hier nicht zum Abgleich im Clientbereich, und die Passwortprüfung

@@ -41,7 +41,7 @@ public class SendMsgToTelegram
     /// <summary>
     /// Welcher Informationstyp wird gesendet
     /// </summary>
-    public enum MsgType : int { Alarm, Request, Action, Status, PegelWeather }
+    public enum MsgType : int { Alarm, Request, Action, Status, PegelWeather, VehicleStatus, Information, Generally }
 
     // ************************************************************
     // Einstellungen für einen Nachrichtenversand 
@@ -49,7 +49,7 @@ public class SendMsgToTelegram
     /// <summary>
     /// Telegram - Wichtig: AccessKey, Sender, Empfaenger oder Text dürfen nicht leer sein!!
     /// </summary>
-    public static async Task<bool> Send(MsgType typ, TextPicture tp, string text, string path = "", bool manual = false)
+    public static async Task<bool> Send(MsgType typ, TextPicture tp, string text, string path = "", bool manual = false, bool PlayInternalTone = true)
     {
         bool sendOk;
         string messageId = Permanent.NotUse;
@@ -119,10 +119,10 @@ public class SendMsgToTelegram
     {
         return typ switch
         {
-            MsgType.Alarm => Trans.TelegramGroupAlarm,
+            MsgType.Alarm or MsgType.Generally => Trans.TelegramGroupAlarm,
             MsgType.Request => Trans.TelegramGroupRequest,
             MsgType.Action => Trans.TelegramGroupHouse,
-            MsgType.Status => Trans.TelegramGroupStatus,
+            MsgType.Status or MsgType.VehicleStatus or MsgType.Information => Trans.TelegramGroupStatus,
             MsgType.PegelWeather => Trans.TelegramGroupPegelWeather,
             _ => "."
         };
@@ -135,10 +135,13 @@ public class SendMsgToTelegram
     {
         switch (typ)
         {
-            case MsgType.Alarm: return GroupIdAlarm;
+            case MsgType.Alarm:
+            case MsgType.Generally: return GroupIdAlarm;
             case MsgType.Request: return GroupIdRequest;
             case MsgType.Action: return GroupIdHouse;
-            case MsgType.Status: return GroupIdStatus;
+            case MsgType.Status:
+            case MsgType.VehicleStatus:
+            case MsgType.Information: return GroupIdStatus;
             case MsgType.PegelWeather: return GroupIdPegelWeather;
             default: return 0;
         }

@@ -301,8 +301,8 @@ public partial class FormBrivoZaSettings : Window
         {
             // Settings are synced before contacts, and each call waits for the one before it to
             // finish.
-            var settingsResult = await BrivoZaSettingsSync.SyncNow(silent: true);
-            var contactResult = await BrivoZaContactSync.SyncNow(silent: true);
+            var settingsResult = await BrivoZaSettingsSync.SyncNow(manual: true);
+            var contactResult = await BrivoZaContactSync.SyncNow(manual: true);
             DarkMessageBox.Show(
                 "Synchronisierung abgeschlossen.\n\n" +
                 (settingsResult ?? "-") + Environment.NewLine + "\n" +
