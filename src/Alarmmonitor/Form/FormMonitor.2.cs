@@ -573,7 +573,7 @@ namespace Alarmmonitor.Form
         {
             // An AlarmViewIndex of 2 selects Panel2. Any other value shows the map, and the log
             // line reports 1 in that case.
-            TabShell.TabControl.SelectedItem = Settings.AlarmViewIndex == 2 ? TabShell.Panel2 : TabShell.ShowMap;
+            TabShell.tcMain.SelectedItem = Settings.AlarmViewIndex == 2 ? TabShell.Panel2 : TabShell.ShowMap;
             Log.AddLine(StringTable.GetCachedString167() + (Settings.AlarmViewIndex == 2 ? 2 : 1) + StringTable.GetCachedString168(), Log.Mode.all, StringTable.GetCachedString45(), softwareType: StringTable.GetCachedString169());
         }
 

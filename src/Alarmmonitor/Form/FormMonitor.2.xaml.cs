@@ -80,22 +80,22 @@ namespace Alarmmonitor.Form
             window.IsVisibleChanged += hiddenHandler;
         }
 
-        private static bool MatchesStatus(Alarmmonitor.Class.Tetra.Status status, Alarm.AlarmResponseData alarmResponse)
+        private static bool MatchesStatus(Alarmmonitor.Class.Tetra.Status status, Class.Alarm.AlarmResponseData alarmResponse)
             => status._statusName == alarmResponse.Status;
 
-        private static async Task SendAlarmAsync(Alarm.FullAlarmData alarm)
+        private static async Task SendAlarmAsync(Class.Alarm.FullAlarmData alarm)
         {
             await FireboardClient.A(alarm);
         }
 
-        private static bool MatchesSub(Alarm.SubAddress subAddress, string subName)
+        private static bool MatchesSub(Class.Alarm.SubAddress subAddress, string subName)
             => string.Equals(subAddress.Sub, subName, StringComparison.OrdinalIgnoreCase);
 
         /// <summary>
         /// The stored subgroup name must equal the table prefix followed by the sub-address,
         /// ignoring case. Only entries with _Telegram set can match.
         /// </summary>
-        private static bool MatchesSubGroup(Alarmmonitor.Class.Tetra.SubGroups subGroup, Alarm.SubAddress subAddress)
+        private static bool MatchesSubGroup(Alarmmonitor.Class.Tetra.SubGroups subGroup, Class.Alarm.SubAddress subAddress)
             => subGroup._GSSI == subAddress.Gssi
                && string.Equals(subGroup._SubGroup, StringTable.hk() + subAddress.Sub, StringComparison.OrdinalIgnoreCase)
                && subGroup._Telegram;
@@ -103,7 +103,7 @@ namespace Alarmmonitor.Form
         /// <summary>
         /// The alarmed subgroups are synced before each one is logged.
         /// </summary>
-        private void SyncAndLogAlarm(Alarm.FullAlarmData alarm)
+        private void SyncAndLogAlarm(Class.Alarm.FullAlarmData alarm)
         {
             List<string> subs = GetAlarmSubGroups(alarm);
             SyncAlarmedSubs(subs);
@@ -123,7 +123,7 @@ namespace Alarmmonitor.Form
         /// either. The stored name may carry leading '&amp;' characters, which are stripped before
         /// the case-insensitive comparison.
         /// </summary>
-        private static bool MatchesActiveSubGroup(Alarmmonitor.Class.Tetra.SubGroups subGroup, Alarm.SubAddress subAddress)
+        private static bool MatchesActiveSubGroup(Alarmmonitor.Class.Tetra.SubGroups subGroup, Class.Alarm.SubAddress subAddress)
             => subGroup._GSSI == subAddress.Gssi
                && subGroup._ShowAlarm != 2
                && !string.IsNullOrWhiteSpace(subAddress.Sub)
@@ -140,7 +140,7 @@ namespace Alarmmonitor.Form
         }
 
         [SupportedOSPlatform("windows")]
-        private async Task SendPdfAsync(Alarm.FullAlarmData alarm)
+        private async Task SendPdfAsync(Class.Alarm.FullAlarmData alarm)
         {
             // Any failure while generating or sending is logged and swallowed, so the caller's
             // alarm flow goes on.
@@ -173,24 +173,24 @@ namespace Alarmmonitor.Form
         /// <summary>
         /// Matches on exact ISSI membership in the receiver list.
         /// </summary>
-        private static bool MatchesSubscriber(Alarmmonitor.Class.Tetra.Subscriber subscriber, Alarm.PreplannedSend preplannedSend)
+        private static bool MatchesSubscriber(Alarmmonitor.Class.Tetra.Subscriber subscriber, Class.Alarm.PreplannedSend preplannedSend)
             => preplannedSend.ReceiverIssis.Contains(subscriber._Issi);
 
         /// <summary>
         /// A GSSI matches when any receiver entry has the same GSSI and sub-address.
         /// </summary>
-        private static bool MatchesGssi(Alarmmonitor.Class.SendDataToWeb.Gssi gssi, Alarm.PreplannedSend preplannedSend)
+        private static bool MatchesGssi(Alarmmonitor.Class.SendDataToWeb.Gssi gssi, Class.Alarm.PreplannedSend preplannedSend)
             => preplannedSend.ReceiverGssis.Any(entry => MatchesEntry(entry, gssi));
 
         [SupportedOSPlatform("windows")]
-        private static async Task SendDiveraAsync(Alarm.PreplannedSend preplannedSend)
+        private static async Task SendDiveraAsync(Class.Alarm.PreplannedSend preplannedSend)
         {
             try
             {
                 // A new GUID is made on every call, so each post carries its own identifier.
                 bool result =
                     await DiveraDispatcher.PostNewsAsync(
-                        Alarm.DIVERAAlarm.GlobalAccessKey,
+                        Class.Alarm.DIVERAAlarm.GlobalAccessKey,
                         Guid.NewGuid().ToString(StringTable.GD()),
                         StringTable.GetCachedString100(),
                         preplannedSend.Text,
@@ -254,11 +254,11 @@ namespace Alarmmonitor.Form
         /// A null _SubAdresse is compared as the fixed table string, so entries stored without a
         /// sub-address can still match.
         /// </summary>
-        private static bool MatchesEntry(Alarm.PreplannedSend.GssiEntry entry, Alarmmonitor.Class.SendDataToWeb.Gssi gssi)
+        private static bool MatchesEntry(Class.Alarm.PreplannedSend.GssiEntry entry, Alarmmonitor.Class.SendDataToWeb.Gssi gssi)
             => entry.Gssi == gssi._GSSI && entry.Sub == (gssi._SubAdresse ?? StringTable.GetCachedString20());
 
         [SupportedOSPlatform("windows")]
-        private static async Task SendAccessKeyAsync(Alarm.DIVERAAlarm alarm, Alarm.PreplannedSend preplannedSend)
+        private static async Task SendAccessKeyAsync(Class.Alarm.DIVERAAlarm alarm, Class.Alarm.PreplannedSend preplannedSend)
         {
             bool result =
                 await DiveraDispatcher.SendMessageAsync(

@@ -2,7 +2,7 @@ using AlarmJobs;
 using AlarmNotifications;
 using Alarmmonitor.Class;
 using Alarmmonitor.Class.Alarm;
-using Alarmmonitor.Class.Alarm.CallOut;
+using static Alarmmonitor.Class.Alarm.CallOut;
 using Alarmmonitor.Class.SendDataToWeb;
 using Alarmmonitor.Class.Screens;
 using Alarmmonitor.Class.Tetra;
@@ -67,7 +67,7 @@ namespace Alarmmonitor.Form
                 if (!avoidMessage)
                 {
                     string statusMessage = statusMsg + " " + sendertext;
-                    Class.Log.AddLine(BuildLogLine(statusMessage, MessageType.Status, MessageDirection.Receive, tsi), Log.Mode.most, Settings.Log);
+                    Class.Log.AddLine(BuildLogLine(statusMessage, MessageType.Status, MessageDirection.Receive, tsi), Log.Mode.most, StyleConfig.Colors.logOthers);
                     // When no extra info arrives, the info column shows "-" for a normal response
                     // and the de-alarm response type for a withdrawal.
                     AddMainListBox(statusMessage, MessageType.Status, MessageDirection.Receive, tsi, false, "-", String.IsNullOrWhiteSpace(iInfo) ? (!cancel_alarm ? "-" : ResponseType.DeAlarm) : iInfo, StringTable.GetCachedString96(), "-");
@@ -194,10 +194,10 @@ namespace Alarmmonitor.Form
 
         private async void DoAlarm(FullAlarmData iCurrentAlarm)
         {
-            Log.AddLine(BuildLogLine(Settings.TranslationManager.Get("LogAlarmReceived"), MessageType.System, MessageDirection.Send, "Connection"), Log.Mode.most, Settings.Log);
+            Log.AddLine(BuildLogLine(TranslateHelper.Tr("LogAlarmReceived", "Alarm empfangen"), MessageType.System, MessageDirection.Send, "Connection"), Log.Mode.most, StyleConfig.Colors.logOthers);
             // The null-forgiving Source access throws here if iCurrentAlarm is null, before any
             // state is changed.
-            Log.AddLine($"Alarm ID: {iCurrentAlarm?.ToString()}, Quelle: {AlarmSequenceItem.GetSourceDisplay(iCurrentAlarm!.Source)}", Log.Mode.minimal, Settings.Log);
+            Log.AddLine($"Alarm ID: {iCurrentAlarm?.ToString()}, Quelle: {AlarmSequenceItem.GetSourceDisplay(iCurrentAlarm!.Source)}", Log.Mode.minimal, StyleConfig.Colors.logOthers);
 
             AlarmtextParser AlarmtextParser = new AlarmtextParser(iCurrentAlarm);
             foreach (SubGroups subGroups in SubGroups.SubGroupsList)
@@ -317,7 +317,7 @@ namespace Alarmmonitor.Form
                     await RunDeferredWorkAsync();
                     // The translated text holds the literal "{i+1}" placeholder, which is replaced
                     // with the 1-based attempt number.
-                    Log.AddLine(Settings.TranslationManager.Get("LogBrivoZaSync").Replace("{i+1}", (i + 1).ToString()), Log.Mode.most, StringTable.GetCachedString77());
+                    Log.AddLine(TranslateHelper.Tr("LogBrivoZaSync", "BrivoZa-Abgleich beim {i+1}. Versuch").Replace("{i+1}", (i + 1).ToString()), Log.Mode.most, StringTable.GetCachedString77());
                     break;
                 }
             }

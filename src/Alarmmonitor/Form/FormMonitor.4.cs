@@ -135,13 +135,13 @@ public partial class FormMonitor : UserControl
 
     private async Task RunDeferredWorkAsync2()
     {
-        await SendDataToWeb.BrivoZaSettingsSync.SyncNow(false);
-        await SendDataToWeb.BrivoZaContactSync.SyncNow(false);
+        await Class.SendDataToWeb.BrivoZaSettingsSync.SyncNow(false);
+        await Class.SendDataToWeb.BrivoZaContactSync.SyncNow(false);
         await LagekarteSync.SyncNow();
 
-        if (SendDataToWeb.BrivoZaMessageSync.Configured)
+        if (Class.SendDataToWeb.BrivoZaMessageSync.Configured)
         {
-            if (await SendDataToWeb.BrivoZaMessageSync.RefreshAsync())
+            if (await Class.SendDataToWeb.BrivoZaMessageSync.RefreshAsync())
             {
                 // Queued on the UI dispatcher because this can resume off the UI thread.
                 Application.Current?.Dispatcher.BeginInvoke((Action)(() => { InitScreenblackout(); }));
@@ -165,7 +165,15 @@ public partial class FormMonitor : UserControl
     public enum MessageDirection
     {
         Send = 0,
-        Receive = 1
+        Receive = 1,
+        NotSet = 2,
+        // Names the callers use for the same two directions.
+        Sent = Send,
+        Out = Send,
+        Outgoing = Send,
+        Received = Receive,
+        In = Receive,
+        Incoming = Receive
     }
 
     private async void Timer_Tick(object? sender, EventArgs e)

@@ -41,7 +41,7 @@ namespace Alarmmonitor.Form
         private async Task RunRefreshAsync()
         {
             var now = DateTime.Now;
-            infoControl?.SetTime(now.ToLongTimeString() + Language.Uhr);
+            infoControl?.SetTime(now.ToLongTimeString() + Alarmmonitor.Language.Uhr);
             BackgroundWork.Run(nameof(WetterWarnungen), () => WetterWarnungen.LoadWarnings(Webserver.ClientDomain), nameof(FormMonitor));
             if (now >= midnightTime)
             {
@@ -89,7 +89,7 @@ namespace Alarmmonitor.Form
                 TimeSpan AlarmTimer = incidentStopwatch.Elapsed + incidentOffset;
                 if (AlarmTimer.TotalSeconds >= Settings.ResetAlarmTimeInMinutes * 60)
                 {
-                    ResetAlert(Language.Reset_nach_x_Minuten_erfolgt);
+                    ResetAlert(Alarmmonitor.Language.Reset_nach_x_Minuten_erfolgt);
                 }
 
                 int pt = Settings.PrintTime;
@@ -110,7 +110,7 @@ namespace Alarmmonitor.Form
                     }
                     else
                     {
-                        Log.AddLine(Language.Der_Alarm_konnte_nicht_zugewiesen_werden, Log.Mode.full, nameof(FormMonitor));
+                        Log.AddLine(Alarmmonitor.Language.Der_Alarm_konnte_nicht_zugewiesen_werden, Log.Mode.full, nameof(FormMonitor));
                     }
 
                     // This is set even when no current alarm was found, so a missing alarm is
@@ -153,7 +153,7 @@ namespace Alarmmonitor.Form
 
                     if (DateTime.TryParse(exercise.TimeEvent, out DateTime time))
                     {
-                        string dt = $"{exercise.DateEvent.ToString(Language.dd_MM_yyyy)}{Language.um_str}{time.ToString(Language.HH_mm_ss)}";
+                        string dt = $"{exercise.DateEvent.ToString(Alarmmonitor.Language.dd_MM_yyyy)}{Alarmmonitor.Language.um_str}{time.ToString(Alarmmonitor.Language.HH_mm_ss)}";
 
                         double alarmDateInSec = (time - now).TotalSeconds;
                         // The reminder fires when the event is AudioDateTime minutes away, within
@@ -200,7 +200,7 @@ namespace Alarmmonitor.Form
                 {
                     foreach (var Issi in receiver)
                     {
-                        FrmSend?.Call(Issi._Name ?? Language.Unbekannt);
+                        FrmSend?.Call(Issi._Name ?? Alarmmonitor.Language.Unbekannt);
                     }
                 }
                 else if (preSend.Type == SendMessage.SendType.DIVERAAlarm)
@@ -255,10 +255,10 @@ namespace Alarmmonitor.Form
                         InternalALARM = true;
                         GenerateMonitorAlarm(new FullAlarmData()
                         {
-                            Sender = Language.SendungvonAlbeLor,
+                            Sender = Alarmmonitor.Language.SendungvonAlbeLor,
                             Stichwort = preSend.Text,
                             Severity = Severity.GetSeverity(preSend.Severity.ToString()),
-                            Einsatznummer = Language.Leer,
+                            Einsatznummer = Alarmmonitor.Language.Leer,
                             DateTimeAlarm = DateTime.Now,
                             Source = FullAlarmData.AlarmSource.Manual
                         });
@@ -271,7 +271,7 @@ namespace Alarmmonitor.Form
                         var al = AlarmAction.ActionList.FirstOrDefault(x => x._Name == item);
                         if (al != null)
                         {
-                            AlarmAction.Evaluate(Language.message, false, al._Name, -1, true, Language.Unbekannt);
+                            AlarmAction.Evaluate(Alarmmonitor.Language.message, false, al._Name, -1, true, Alarmmonitor.Language.Unbekannt);
                         }
                     }
                 }
@@ -287,23 +287,23 @@ namespace Alarmmonitor.Form
                     BackgroundWork.Run("SendBrivoZaMessage", async () =>
                     {
                         await PunktAlarmHelper.SendData(preSend.Text, preSend.Severity > 0, receiver.ToList(), gssiList.ToList());
-                    }, Language.UnrealValueNo);
+                    }, Alarmmonitor.Language.UnrealValueNo);
                 }
                 else if (preSend.Type == SendMessage.SendType.FireboardAlarm)
                 {
                     FireboardClient.HandleAlarm(preSend.Text);
-                    AddMainListBoxStatic("Simulierte Externe Anfrage " + preSend.Text, MessageType.System, MessageDirection.Send, Language.Unbekannt, false, Language.Unbekannt, new SolidColorBrush(Color.FromRgb(255, 255, 255)), new SolidColorBrush(Color.FromRgb(0, 120, 215)), Language.Unbekannt);
+                    AddMainListBoxStatic("Simulierte Externe Anfrage " + preSend.Text, MessageType.System, MessageDirection.Send, Alarmmonitor.Language.Unbekannt, false, Alarmmonitor.Language.Unbekannt, new SolidColorBrush(Color.FromRgb(255, 255, 255)), new SolidColorBrush(Color.FromRgb(0, 120, 215)), Alarmmonitor.Language.Unbekannt);
                 }
                 else if (preSend.Type == SendMessage.SendType.EmergencyEye || preSend.Type == SendMessage.SendType.RemoteControl)
                 {
                     string SendTypeName = preSend.Type switch
                     {
-                        SendMessage.SendType.EmergencyEye => Language.EmergencyEye,
-                        SendMessage.SendType.RemoteControl => Language.RemoteControl,
-                        _ => Language.Symbol,
+                        SendMessage.SendType.EmergencyEye => Alarmmonitor.Language.EmergencyEye,
+                        SendMessage.SendType.RemoteControl => Alarmmonitor.Language.RemoteControl,
+                        _ => Alarmmonitor.Language.Symbol,
                     };
                     Log.AddLine($"Simulierte Externe Anfrage {SendTypeName} ausgelöst.", Log.Mode.important, nameof(FormMonitor));
-                    AddMainListBoxStatic($"Simulierte Externe Anfrage {SendTypeName} ausgelöst.", MessageType.System, MessageDirection.Send, Language.Unbekannt, false, Language.Unbekannt, System.Windows.Media.Brushes.Black, System.Windows.Media.Brushes.Orange, Language.Unbekannt);
+                    AddMainListBoxStatic($"Simulierte Externe Anfrage {SendTypeName} ausgelöst.", MessageType.System, MessageDirection.Send, Alarmmonitor.Language.Unbekannt, false, Alarmmonitor.Language.Unbekannt, System.Windows.Media.Brushes.Black, System.Windows.Media.Brushes.Orange, Alarmmonitor.Language.Unbekannt);
                 }
                 else
                 {
@@ -345,20 +345,20 @@ namespace Alarmmonitor.Form
 
         private async Task GenerateMonitorAlarmAsync(FullAlarmData alarm)
         {
-            await SendMsgToTelegram.Send(SendMsgToTelegram.MsgType.Alarm, SendMsgToTelegram.TextPicture.Text, FullAlarmData.GetAlarmTextWithEmoji(alarm), Language.Unbekannt, false);
+            await SendMsgToTelegram.Send(SendMsgToTelegram.MsgType.Alarm, SendMsgToTelegram.TextPicture.Text, FullAlarmData.GetAlarmTextWithEmoji(alarm), Alarmmonitor.Language.Unbekannt, false);
             string? mapsLink = null;
 
             // Coordinates of 0 are treated as missing, and the link falls back to the address.
             if (alarm.Latitude != null && alarm.Longitude != null && alarm.Latitude != 0 && alarm.Longitude != 0)
             {
-                mapsLink = alarm.Latitude.Value.ToString(CultureInfo.InvariantCulture) + Language.Komma + alarm.Longitude.Value.ToString(CultureInfo.InvariantCulture);
+                mapsLink = alarm.Latitude.Value.ToString(CultureInfo.InvariantCulture) + Alarmmonitor.Language.Komma + alarm.Longitude.Value.ToString(CultureInfo.InvariantCulture);
             }
             else
             {
                 // Ortsteil takes precedence over Ort. Empty address parts are left out, so no
                 // double spaces appear.
                 string? town = !string.IsNullOrWhiteSpace(alarm.Ortsteil) ? alarm.Ortsteil : alarm.Ort;
-                string address = string.Join(Language.Space, new[] { alarm.Strasse, alarm.Hausnummer, town }.Where(x => !string.IsNullOrWhiteSpace(x)));
+                string address = string.Join(Alarmmonitor.Language.Space, new[] { alarm.Strasse, alarm.Hausnummer, town }.Where(x => !string.IsNullOrWhiteSpace(x)));
                 if (!string.IsNullOrWhiteSpace(address))
                 {
                     // The address is escaped because it is appended to the map URLs as query text.
@@ -370,11 +370,11 @@ namespace Alarmmonitor.Form
             if (!string.IsNullOrWhiteSpace(mapsLink))
             {
                 await SendMsgToTelegram.SendWithButtons(SendMsgToTelegram.MsgType.Alarm,
-                    Language.Navigationsoptionen_anzeigen,
+                    Alarmmonitor.Language.Navigationsoptionen_anzeigen,
                     new ButtonRow<(string, string)>(new[]
                     {
-                        (Language.Apple_Maps, Language.https_maps_apple_com_q + mapsLink),
-                        (Language.Google_Maps, Language.https_maps_google_com_api_1_dir + mapsLink)
+                        (Alarmmonitor.Language.Apple_Maps, Alarmmonitor.Language.https_maps_apple_com_q + mapsLink),
+                        (Alarmmonitor.Language.Google_Maps, Alarmmonitor.Language.https_maps_google_com_api_1_dir + mapsLink)
                     }));
             }
 
@@ -383,7 +383,7 @@ namespace Alarmmonitor.Form
             var bild = (await Task.Run(async () => await StaticMap.CreateMapLeaflet(alarm, 1000, 500, 15, -1, false)))!;
             if (!string.IsNullOrEmpty(bild))
             {
-                await SendMsgToTelegram.Send(SendMsgToTelegram.MsgType.Alarm, SendMsgToTelegram.TextPicture.Pdf, Language.Der_Alarm, bild, false);
+                await SendMsgToTelegram.Send(SendMsgToTelegram.MsgType.Alarm, SendMsgToTelegram.TextPicture.Pdf, Alarmmonitor.Language.Der_Alarm, bild, false);
             }
         }
     }

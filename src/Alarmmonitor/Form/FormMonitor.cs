@@ -214,7 +214,7 @@ public partial class FormMonitor
     /// <summary>
     /// Erzeugt einen einheitlichen Logtext aus Typ-Label, Richtung, Empfaenger und Text.
     /// </summary>
-    public static string BuildLogLine(string text, MessageType type, MessageDirection dir, string receiver)
+    public static string BuildLogLine(string text, MessageType type, MessageDirection dir, string receiver = "")
     {
         string label;
         switch (type)

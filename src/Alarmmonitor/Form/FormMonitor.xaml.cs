@@ -1,6 +1,6 @@
 using Alarmmonitor.Class;
 using Alarmmonitor.Class.Alarm;
-using Alarmmonitor.Class.Alarm.CallOut;
+using static Alarmmonitor.Class.Alarm.CallOut;
 using Alarmmonitor.Class.Calendars;
 using Alarmmonitor.Class.Dispo;
 using Alarmmonitor.Class.Screens;

@@ -30,6 +30,8 @@ public partial class FrmMonitor : Window
     {
         InitializeComponent();
         vm = formMonitor;
+        // The monitor view is the window's content as well as its DataContext.
+        Content = vm;
         
         if (!string.IsNullOrWhiteSpace(vm.WindowTitle))
         {

@@ -55,6 +55,22 @@ namespace Alarmmonitor.Form
             remove => MainTabs.SelectionChanged -= value;
         }
 
+        // The names under which the screens and the monitor reach the tab strip and its tabs.
+        public TabControl tcMain => MainTabs;
+        public TabItem ShowMap => SecondTab;
+        public TabItem Panel2 => ThirdTab;
+        public TabItem TabFourContent => FourthTab;
+        public TabItem Panel => FifthTab;
+        public TabItem TabThreeContent => StatusTableauTab;
+        public TabItem tpMaps => WaterLevelTab;
+        public TabItem b => EighthTab;
+        public TabItem D => NinthTab;
+        public TabItem CalendarTab => NinthTab;
+        public TabItem TabControl => TenthTab;
+        public TabItem TabWeather => WeatherTab;
+        public TabItem AvailabilityTab => TwelfthTab;
+        public TabItem NinaTab => ThirteenthTab;
+
         /// <summary>
         /// Null when nothing is selected or the selected item is not a TabItem.
         /// </summary>
