@@ -22,6 +22,9 @@ namespace Alarmmonitor.Class.Fuenfton
         /// non-ASCII Unicode digits. Null, empty or "1234" give false.
         /// </summary>
         public bool FolgeGueltig => Folge != null && Folge.Length == 5 && Folge.All(char.IsDigit);
+        /// <summary>Eintrag, der gespielt werden kann (gültige Folge); Teilnehmername ist der Name im Einsatz.</summary>
+        public bool Aktiv => FolgeGueltig;
+        public string Teilnehmername => Name;
         public string NameAnzeige => string.IsNullOrWhiteSpace(Name) ? "(ohne Name)" : Name;
         /// <summary>
         /// Any value not matching an S40v1.Konstanten member, including empty, shows as an empty

@@ -26,6 +26,11 @@ public static class PagerStatus
 	public static string FirmwareVersion { get; private set; } = GetCachedString20();
 	public static string Manufacturer { get; private set; } = GetCachedString20();
 
+	/// <summary>Timeslot, ISSI and current task the pager reported; null keeps the stored value.</summary>
+	public static string? Timeslot { get; private set; }
+	public static string? Issi { get; private set; }
+	public static string? Task { get; private set; }
+
 	/// <summary>Fires after the values above are updated.</summary>
 	public static event Action? Changed;
 
@@ -33,24 +38,15 @@ public static class PagerStatus
 	/// A blank or missing argument keeps the stored value, so a partial report never erases what is
 	/// known; Changed fires even when nothing changed.
 	/// </summary>
-	public static void SetDeviceInfo(string? serial = null, string? firmware = null, string? manufacturer = null)
-	{
-		if (!string.IsNullOrWhiteSpace(serial)) SerialNumber = serial.Trim();
-		if (!string.IsNullOrWhiteSpace(firmware)) FirmwareVersion = firmware.Trim();
-		if (!string.IsNullOrWhiteSpace(manufacturer)) Manufacturer = manufacturer.Trim();
-		Changed?.Invoke();
-	}
-
-	/// <summary>Timeslot, ISSI and current task the pager reported; null keeps the stored value.</summary>
-	public static string? Timeslot { get; private set; }
-	public static string? Issi { get; private set; }
-	public static string? Task { get; private set; }
-
-	public static void SetDeviceInfo(string? timeslot, string? issi, string? task)
+	public static void SetDeviceInfo(string? serial = null, string? firmware = null, string? manufacturer = null,
+		string? timeslot = null, string? issi = null, string? task = null)
 	{
 		if (timeslot != null) Timeslot = timeslot;
 		if (issi != null) Issi = issi;
 		if (task != null) Task = task;
+		if (!string.IsNullOrWhiteSpace(serial)) SerialNumber = serial.Trim();
+		if (!string.IsNullOrWhiteSpace(firmware)) FirmwareVersion = firmware.Trim();
+		if (!string.IsNullOrWhiteSpace(manufacturer)) Manufacturer = manufacturer.Trim();
 		Changed?.Invoke();
 	}
 

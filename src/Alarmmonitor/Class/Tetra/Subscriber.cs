@@ -190,6 +190,20 @@ namespace Alarmmonitor.Class.Tetra
         public string DisplayName => NameFormatter.Format(_FirstName, _LastName);
         // Anzeigename, sonst ISSI
         [JsonIgnore] public string DisplayNameOrIssi => DisplayName.Length > 0 ? DisplayName : _Issi.ToString();
+        // Kurzformen für Sendelisten
+        [JsonIgnore] public int Issi => _Issi;
+        [JsonIgnore] public string Name => _Name;
+        [JsonIgnore] public string Mail => email;
+        // Letzte LIP-Position (0/0 = keine), letzter Status; für die Fahrzeuge eines Einsatzes
+        [JsonIgnore] public bool HasValidGpsPosition => _LastLat != 0 || _LastLng != 0;
+        [JsonIgnore] public double? GpsLatitude => HasValidGpsPosition ? _LastLat : null;
+        [JsonIgnore] public double? GpsLongitude => HasValidGpsPosition ? _LastLng : null;
+        [JsonIgnore] public string LastStatus => _StatusValue.ToString();
+        // Im Einsatz: nachgezogenes Fahrzeug und Reihenfolge der Alarmierung
+        [JsonIgnore] public bool IsFollow;
+        [JsonIgnore] public int? AlarmSequence;
+        // Rückmeldung im laufenden Alarm ist eine Absage (SetDeAlarmIcon)
+        [JsonIgnore] public bool cancel_alarm;
         public string DisplayGroup => _group ?? string.Empty;
         [JsonIgnore] public Visibility ShowMonitorVisibility => _ShowOnMonitor ? Visibility.Visible : Visibility.Collapsed;
         [JsonIgnore] public Visibility CountVisibility => count_or_not ? Visibility.Visible : Visibility.Collapsed;
@@ -223,6 +237,7 @@ namespace Alarmmonitor.Class.Tetra
 
         public void SetDeAlarmIcon(bool show)
         {
+            cancel_alarm = show;
             foreach (var card in Cards) card.ShowDeAlarmIcon = show;
         }
 
@@ -613,6 +628,18 @@ namespace Alarmmonitor.Class.Tetra
             SubscriberList.Add(existing);
             WriteUser();
             return existing;
+        }
+
+        /// <summary>
+        /// Stand der Rückmeldungen für die Rückmeldeanzeige (Text, Anzahl); 0 am Alarmende setzt die
+        /// Absagen zurück.
+        /// </summary>
+        public static Task RAHttpInput(string text, int count)
+        {
+            if (count == 0)
+                foreach (var sub in SubscriberList) sub.cancel_alarm = false;
+            Log.AddLine("Rückmeldungen: " + text + " " + count, Log.Mode.all);
+            return Task.CompletedTask;
         }
 
         public static Task<Action> UnVisibleAllSubscriber() { return Task.Run(() =>

@@ -9,6 +9,9 @@ using Microsoft.Win32;
 
 namespace Alarmmonitor.Form.SettingsUI
 {
+    /// <summary>Was mit einem Import-Eintrag geschieht, der mit einem vorhandenen Kontakt kollidiert.</summary>
+    public enum ConflictDecision { Skip, Overwrite, AddNew, Cancel }
+
     /// <summary>
     /// Entscheidungsdialog bei Konflikten: gleiche ISSI, aber unterschiedlicher Name
     /// (oder andere Richtung). User waehlt pro Zeile.
