@@ -60,7 +60,7 @@ namespace Alarmmonitor.Class.SendDataToWeb
         /// </summary>
         public static async System.Threading.Tasks.Task<bool> StartEmergencyEyeSession(string sub)
         {
-            string apiToken   = Alarmmonitor.Settings.EmergencyEyeApiToken;
+            string apiToken   = Alarmmonitor.Class.Settings.EmergencyEyeApiToken;
             string phone      = null;
 
             // Input matching the pattern is treated as a phone number and resolved back to a
@@ -99,8 +99,8 @@ namespace Alarmmonitor.Class.SendDataToWeb
                 Alarmmonitor.Form.FormMonitor.AddMainListBoxStatic(Localization.StringTable.BLs(), Alarmmonitor.Form.FormMonitor.MessageType.Anruf, Alarmmonitor.Form.FormMonitor.MessageDirection.Send, sub, true, Localization.StringTable.GetCachedString20(), Localization.StringTable.us(), Localization.StringTable.BLr(), Localization.StringTable.GetCachedString20()); return false;
             }
 
-            string user = Alarmmonitor.Settings.EmergencyEyeApiUser;
-            string url  = $"{Alarmmonitor.Settings.EmergencyEyeBase()}{Localization.StringTable.BLT()}{phone}{Localization.StringTable.BLt()}{user}";
+            string user = Alarmmonitor.Class.Settings.EmergencyEyeApiUser;
+            string url  = $"{Alarmmonitor.Class.Settings.EmergencyEyeBase()}{Localization.StringTable.BLT()}{phone}{Localization.StringTable.BLt()}{user}";
 
             try
             {
@@ -136,7 +136,7 @@ namespace Alarmmonitor.Class.SendDataToWeb
                         _mainListEntryId = System.Guid.NewGuid().ToString(Localization.StringTable.GD());
                         Alarmmonitor.Form.FormMonitor.AddMainListBoxStatic($"{Localization.StringTable.BLW()}{LastSession?.logSessionId}", Alarmmonitor.Form.FormMonitor.MessageType.Anruf, Alarmmonitor.Form.FormMonitor.MessageDirection.Send, sub, true, _mainListEntryId, Localization.StringTable.us(), Localization.StringTable.GetCachedString154(), Localization.StringTable.GetCachedString20());
 
-                        var psi = new System.Diagnostics.ProcessStartInfo { FileName = $"{Alarmmonitor.Settings.EmergencyEyeBase()}{Localization.StringTable.GetCachedString160()}", UseShellExecute = true };
+                        var psi = new System.Diagnostics.ProcessStartInfo { FileName = $"{Alarmmonitor.Class.Settings.EmergencyEyeBase()}{Localization.StringTable.GetCachedString160()}", UseShellExecute = true };
                         System.Diagnostics.Process.Start(psi);
 
                         // Polling starts only when the service returned a log session id. Without
@@ -193,7 +193,7 @@ namespace Alarmmonitor.Class.SendDataToWeb
                 {
                     try
                     {
-                        string url = $"{Alarmmonitor.Settings.EmergencyEyeBase()}{Localization.StringTable.BLH()}{sub}{Localization.StringTable.BLh()}{logSessionId}";
+                        string url = $"{Alarmmonitor.Class.Settings.EmergencyEyeBase()}{Localization.StringTable.BLH()}{sub}{Localization.StringTable.BLh()}{logSessionId}";
 
                         using (System.Net.Http.HttpResponseMessage resp = await hclient.GetAsync(url, cancellationToken))
                         {
