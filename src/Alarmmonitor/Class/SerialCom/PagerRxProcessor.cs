@@ -242,11 +242,11 @@ namespace Alarmmonitor.Class.SerialCom
                             string msgMsg = $"Alarmanzahl ist {alarmCount} von 25. Wenn noch Alarme nicht angekommen sind, bitte den Alarmstack leeren.. https://wiki.example/wiki/Alarmstack_leeren";
                             Log.AddLine(FormMonitor.BuildLogLine(msgMsg,FormMonitor.MessageType.System,FormMonitor.MessageDirection.Send, Schluesselwort.EmptyString),Log.Mode.minimal);
                             FormMonitor.GetThis()?.AddMainListBox(msgMsg, FormMonitor.MessageType.System, FormMonitor.MessageDirection.Send,
-                                Schluesselwort.EmptyString, noise: false);
+                                Schluesselwort.EmptyString, WriteAll: false);
                             // Make Telegram Call...
                             SendMsgToTelegram.Send(SendMsgToTelegram.MsgType.Request,
                                                                     SendMsgToTelegram.TextPicture.Text, msg, Schluesselwort.EmptyString,
-                                                                    noise: false);
+                                                                    manual: false);
                             lastAlarmCountLevel = alarmCount;
                             lastAlarmCountPost = now;
                         }
@@ -389,8 +389,8 @@ namespace Alarmmonitor.Class.SerialCom
                             FormMonitor.MessageType.SdsMessage,
                             FormMonitor.MessageDirection.Receive,
                             logsender, //Sender
-                            noise: false,
-                            secondItem: GetDeviceName()
+                            WriteAll: false,
+                            source: GetDeviceName()
                         );
                     }
                     // Handle 8-digit hex messages starting with "81820" and matching 4-digit messages as status messages
@@ -408,7 +408,7 @@ namespace Alarmmonitor.Class.SerialCom
                             FormMonitor.MessageDirection.Receive,
                             logsender, //Sender
                             false,
-                            secondItem: GetDeviceName()
+                            source: GetDeviceName()
                             );
                     }
                     else if (rxData.Length == 4 && rxData.Contains(Schluesselwort.ISSIZINE))
@@ -423,7 +423,7 @@ namespace Alarmmonitor.Class.SerialCom
                             FormMonitor.MessageDirection.Receive,
                             logsender, //Sender
                             false,
-                            secondItem: GetDeviceName());
+                            source: GetDeviceName());
                     }
                     else
                     {
@@ -459,8 +459,8 @@ namespace Alarmmonitor.Class.SerialCom
                                 FormMonitor.MessageType.SdsMessage,
                                 FormMonitor.MessageDirection.Receive,
                                 logsender, //Sender
-                                noise: false,
-                                secondItem: GetDeviceName()
+                                WriteAll: false,
+                                source: GetDeviceName()
                             );
                         }
                         else if (rxData.Contains(StringTable.amR()))
@@ -475,8 +475,8 @@ namespace Alarmmonitor.Class.SerialCom
                                 FormMonitor.MessageType.SdsMessage,
                                 FormMonitor.MessageDirection.Receive,
                                 logsender, //Sender
-                                noise: false,
-                                secondItem: GetDeviceName()
+                                WriteAll: false,
+                                source: GetDeviceName()
                             );
                         }
                         else if (rxData.Contains(Schluesselwort.SIMPLEMSG2))
@@ -511,8 +511,8 @@ namespace Alarmmonitor.Class.SerialCom
                 {
                     HandleMotorola.PlayEmergencySound();
                     FormMonitor.AddMainListBoxStatic($"Statusmeldung {senderRef}", FormMonitor.MessageType.Funk,
-                        FormMonitor.MessageDirection.Receive, senderRef, noise: true,
-                        secondItem: deviceLabel);
+                        FormMonitor.MessageDirection.Receive, senderRef, WriteAll: true,
+                        source: deviceLabel);
                 }
                 // mirror the LIP position straight into the emergency state
                 if (started && lip.HasFix)
@@ -625,7 +625,7 @@ namespace Alarmmonitor.Class.SerialCom
                     Log.AddLine(FormMonitor.BuildLogLine(conv_status,FormMonitor.MessageType.Status,FormMonitor.MessageDirection.Receive,senderName),Log.Mode.most);
 
                     FormMonitor.GetThis()?.AddMainListBox(conv_status, FormMonitor.MessageType.Status,
-                        FormMonitor.MessageDirection.Receive, senderName, noise: false, secondItem: GetDeviceName());
+                        FormMonitor.MessageDirection.Receive, senderName, WriteAll: false, source: GetDeviceName());
                     SendMsgToTelegram.Send(isFiremanAlarm ? SendMsgToTelegram.MsgType.Alarm : SendMsgToTelegram.MsgType.Information, SendMsgToTelegram.TextPicture.Text, msgForSend, Schluesselwort.EmptyString,
                         false);
                     // Only the first matching status entry is shown.

@@ -230,15 +230,15 @@ namespace Alarmmonitor.Class.Tetra
             foreach (var label in FeedbackSScreen) label.BackColor = color;
         }
 
-        public void SetCardVisible(bool visible)
+        public void SetCardVisible(bool visible = true)
         {
             foreach (var card in Cards) card.IsVisible = visible;
         }
 
-        public void SetDeAlarmIcon(bool show)
+        public void SetDeAlarmIcon(bool isDeAlarm)
         {
-            cancel_alarm = show;
-            foreach (var card in Cards) card.ShowDeAlarmIcon = show;
+            cancel_alarm = isDeAlarm;
+            foreach (var card in Cards) card.ShowDeAlarmIcon = isDeAlarm;
         }
 
         public static void ClearCards(bool mainScreen)

@@ -1,3 +1,4 @@
+using App.Common.I18n;
 using static Alarmmonitor.Form.SettingsUI.FormQualification;
 using Localization;
 using System.Globalization;
