@@ -1,13 +1,12 @@
-using System.Text.Json;
 using System.Windows;
 using Alarmmonitor.Form;
 
 namespace Alarmmonitor.Class.Alarm
 {
     /// <summary>
-    /// Alarm data import (UseWebServerAlarmData): every alarm file (FullAlarmData as JSON) that
-    /// a web server, or the server station (SessionManager), puts into WebServerAlarmDataPath is
-    /// shown as an alarm of source Web.
+    /// Alarm data import (UseWebServerAlarmData): every alarm file (web alarm JSON, read by
+    /// CallOut.ReadAlarmFromJson) that a web server, the server station (SessionManager) or the
+    /// pager debug window puts into WebServerAlarmDataPath is shown as an alarm of source Web.
     /// </summary>
     [System.Runtime.Versioning.SupportedOSPlatform("windows")]
     public static class AlarmDataWebServer
@@ -30,9 +29,7 @@ namespace Alarmmonitor.Class.Alarm
             {
                 // The writer may still hold the file right after it appears.
                 await Task.Delay(500);
-                FullAlarmData? alarm = JsonSerializer.Deserialize<FullAlarmData>(await File.ReadAllTextAsync(path));
-                if (alarm == null) return;
-                alarm.Source = FullAlarmData.AlarmSource.Web;
+                FullAlarmData alarm = CallOut.ReadAlarmFromJson(await File.ReadAllTextAsync(path));
                 Application.Current?.Dispatcher.BeginInvoke(() => FormMonitor.GetThis()?.GenerateMonitorAlarm(alarm));
             }
             catch (Exception ex)
