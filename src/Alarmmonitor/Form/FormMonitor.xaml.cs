@@ -271,7 +271,7 @@ public partial class FormMonitor
         }
     }
 
-    public static Task? WeatherInitTask { get; private set; }
+    public static Task? WeatherInitTask { get; private set; } = Task.CompletedTask;
     public static FormCalendar? FrmCalendar
     {
         get

@@ -21,6 +21,7 @@ namespace Alarmmonitor.Class.UI
         {
             Orientation = Orientation.Horizontal;
             VerticalAlignment = VerticalAlignment.Center;
+            System.Windows.Documents.TextElement.SetForeground(this, Brushes.LightGray);
             Children.Add(new TextBlock { Text = "Pager", VerticalAlignment = VerticalAlignment.Center });
             Children.Add(_pagerLamp);
             Children.Add(new TextBlock { Text = "Server", VerticalAlignment = VerticalAlignment.Center });
