@@ -3,7 +3,7 @@ namespace Alarmmonitor.Properties
     /// <summary>
     /// Texte der Fenster (Einsatzverlauf, Lagemeldung, Adresse kürzen, Senden).
     /// </summary>
-    internal static class Resources
+    internal static partial class Resources
     {
         public const string Leer = "";
         public const string KeinWert = "(kein Wert)";

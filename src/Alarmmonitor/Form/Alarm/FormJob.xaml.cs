@@ -56,8 +56,8 @@ namespace Alarmmonitor.Form.Alarm
         public Subscriber SelectedSubscriber => SelectedTarget?.Subscriber;
         public bool IsSelfTargetSelected => SelectedTarget?.Kind == JobTargetKind.Selbst;
 
-        public int? SelectedSeverityId => (SeverityCombo.SelectedItem as Severity)?.ID;
-        public string SelectedSeverityName => (SeverityCombo.SelectedItem as Severity)?.Name;
+        public int? SelectedSeverityId => (SeverityCombo.SelectedItem as SeverityInfo)?.ID;
+        public string SelectedSeverityName => (SeverityCombo.SelectedItem as SeverityInfo)?.Name;
         public bool? SelectedUserAnswer => UserAnswerCheck.IsChecked;
         public bool SupportsSendDevice => IsCalloutSelected || IsSDSSelected || IsMSDSSelected;
         public string SelectedDeviceKey => (DeviceCombo.SelectedItem as RadioDeviceOption)?.Key ?? RadioDeviceResolver.DefaultKey;

@@ -12,7 +12,7 @@ namespace Alarmmonitor.Form.Call
         public const string Zugeteilt  = "zugeteilt";
         public const string Alarmiert  = "alarmiert";
         public const string Beendet    = "beendet";
-        public const string Verfuegbar = "verfügbar";
+        public const string Verfuegbar = IncidentResource.ZustandRueckmeldung;
 
         /// <summary>
         /// Anything other than "zurückgezogen" counts as open, including null, empty and unknown

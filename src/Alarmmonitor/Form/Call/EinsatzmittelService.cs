@@ -1,7 +1,6 @@
 using Alarmmonitor.Class;
 using Alarmmonitor.Class.Alarm;
 using Alarmmonitor.Class.CallNet;
-using Alarmmonitor.Class.System;
 using Alarmmonitor.Class.Tetra;
 
 namespace Alarmmonitor.Form.Call;

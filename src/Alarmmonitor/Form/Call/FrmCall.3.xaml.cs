@@ -13,7 +13,7 @@ namespace Alarmmonitor.Form.Call
 {
     public partial class FrmCall : Window
     {
-		private async Task<Boolean> ExecuteJobAsync(
+		private async Task<Boolean> RunJobCheckAsync(
 			AlarmJobData job,
 			CallJobContext callContext
 		)
@@ -21,58 +21,58 @@ namespace Alarmmonitor.Form.Call
 			String jobType = job.Type;
 			if (jobType == StringTable.Pz())
 			{
-				return await this.A(callContext);
+				return await this.ExecuteMonitorAlarmAsync(callContext);
 			}
 			if (jobType == StringTable.GetCachedString73())
 			{
-				return await this.B(job, callContext);
+				return await this.ExecuteTetraFlashAsync(job, callContext);
 			}
 			if (jobType == StringTable.sW())
 			{
-				return await this.b(job, callContext);
+				return await this.ExecuteTetraAlarmAsync(job, callContext);
 			}
 			if (jobType == StringTable.pd())
 			{
-				// The & is not short-circuiting, so c still runs after C fails, and the result is
+				// The & is not short-circuiting, so the app alarm still runs after the callout fails, and the result is
 				// true only if both succeed.
-				bool result = await this.C(job, callContext);
+				bool result = await this.SendCalloutMessageAsync(job, callContext);
 				if (job.BrivoZaToo)
 				{
-					result = await this.c(job, callContext) & result;
+					result = await this.SendBrivoZaAsync(job, callContext) & result;
 				}
 				return result;
 			}
 			if (jobType == StringTable.TextAt1168())
 			{
-				return await this.d(job, callContext);
+				return await this.ExecuteEmailJobAsync(job, callContext);
 			}
 			if (jobType == StringTable.pA())
 			{
-				return await this.B(callContext);
+				return await this.ExecutePushOverAlarmAsync(callContext);
 			}
 			if (jobType == StringTable.GetCachedString241())
 			{
-				return await this.c(job);
+				return await this.ExecuteActionJobAsync(job);
 			}
 			if (jobType == StringTable.PZ())
 			{
-				return await this.D(job, callContext);
+				return await this.AnnounceBySubscriberCallAsync(job, callContext);
 			}
 			if (jobType == StringTable.pa())
 			{
-				return await this.c(job, callContext);
+				return await this.SendBrivoZaAsync(job, callContext);
 			}
 			if (jobType == StringTable.GetCachedString330())
 			{
-				return await this.b(callContext);
+				return await FrmCall.ExecuteWhatsAppAlarmAsync(callContext);
 			}
 			if (jobType == StringTable.Go())
 			{
-				return await this.C(callContext);
+				return await this.ExecuteLocalAlarmAsync(callContext);
 			}
 			if (jobType == StringTable.hH())
 			{
-				return await FrmCall.b(job);
+				return await FrmCall.ExecuteFuenftonAsync(job);
 			}
 			// An unknown type counts as failure, so the caller records the failure status.
 			return false;
@@ -110,9 +110,9 @@ namespace Alarmmonitor.Form.Call
 				AlarmService.SaveAlarmData(callAlarm);
 				Alarmmonitor.Class.CallNet.CallNetwork.BroadcastIncident(callAlarm);
 				if (this.IsLoaded && string.Equals(callId, this.currentEmergencyNumber, StringComparison.Ordinal))
-					this.B(callAlarm);
+					this.LoadAlarm(callAlarm);
 
-				bool isSuccess = await this.ExecuteJobAsync(job, CallJobContext.FromAlarm(callAlarm));
+				bool isSuccess = await this.RunJobCheckAsync(job, CallJobContext.FromAlarm(callAlarm));
 				job.Status = isSuccess ? StringTable.PN() : StringTable.GetCachedString26();
 				// Time and operator are recorded only on success.
 				if (isSuccess)
@@ -131,8 +131,8 @@ namespace Alarmmonitor.Form.Call
 
 				if (this.IsLoaded && string.Equals(callId, this.currentEmergencyNumber, StringComparison.Ordinal))
 				{
-					this.B(callAlarm);
-					this.u();
+					this.LoadAlarm(callAlarm);
+					this.ShowCallAppointmentJobState();
 				}
 				callAlarm = null;
 				job = null;
@@ -147,22 +147,22 @@ namespace Alarmmonitor.Form.Call
 
 		private async Task StartJobAsync(AlarmJobData job)
 		{
-			this.A(job, StringTable.Pn());
+			this.SetJobStatus(job, StringTable.Pn());
 			CallJobContext callContext = this.BuildCallJobContext();
 			// With server suggestions on, the job is handed to the network instead of run here,
-			// and u() is skipped.
+			// and ShowCallAppointmentJobState() is skipped.
 			if (CallNetwork.UseServerSuggestions)
 			{
-				this.T();
+				this.RefreshJobsView();
 				this.SaveAlarm();
 				CallNetwork.RequestJob(callContext.Einsatznummer, job);
 				return;
 			}
 
-			await this.A(job, callContext);
-			this.T();
+			await this.ExecuteJobAsync(job, callContext);
+			this.RefreshJobsView();
 			this.SaveAlarm();
-			this.u();
+			this.ShowCallAppointmentJobState();
 		}
 
 		private async void JobsDataGrid_MouseDoubleClick(
@@ -181,12 +181,12 @@ namespace Alarmmonitor.Form.Call
 			if (selectedJob.Status == StringTable.Pn())
 				return;
 
-			// For a job already at PN, a(selectedJob) runs and then the first entry of
-			// iqy.AlarmJobs is started, not the clicked job.
+			// For a job already at PN, ReopenJob(selectedJob) puts an open copy first and then
+			// that first entry of AlarmJobs is started, not the clicked job.
 			if (selectedJob.Status == StringTable.PN())
 			{
-				this.a(selectedJob);
-				await this.StartJobAsync(this.iqy.AlarmJobs[0]);
+				this.ReopenJob(selectedJob);
+				await this.StartJobAsync(this._aktuellerEinsatz.AlarmJobs[0]);
 			}
 			else
 				await this.StartJobAsync(selectedJob);
@@ -197,7 +197,7 @@ namespace Alarmmonitor.Form.Call
 			RoutedEventArgs e
 			)
 		{
-			await this.a(false);
+			await this.OpenCallAlarmReportAsync(false);
 		}
 
 		private async void ReloadFilteredCalls_Click(
@@ -205,7 +205,7 @@ namespace Alarmmonitor.Form.Call
 			RoutedEventArgs e
 			)
 		{
-			await this.a(true);
+			await this.OpenCallAlarmReportAsync(true);
 		}
 
 		private async void ViewModeOn_Click(
@@ -232,7 +232,7 @@ namespace Alarmmonitor.Form.Call
 			if (this.CheckBusy(true))
 				return;
 
-			await this.o();
+			await this.DispatchJobsAsync();
 		}
 	}
 }

@@ -20,6 +20,7 @@ using Alarmmonitor.Form.Incident;
 using Alarmmonitor.Form.Styles;
 using AlarmJobs;
 using Localization;
+using License = Alarmmonitor.Class.Security.License;
 
 namespace Alarmmonitor.Form.Call
 {
@@ -149,7 +150,7 @@ namespace Alarmmonitor.Form.Call
         }
 
         // Übernimmt eine Nachricht in den aktuellen Einsatz.
-        private void SendMessage(object sender, RoutedEventArgs e)
+        private void OnSendMessageClick(object sender, RoutedEventArgs e)
         {
             if (string.IsNullOrWhiteSpace(MessageInputBox.Text))
                 return;

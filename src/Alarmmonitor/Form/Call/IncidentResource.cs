@@ -15,7 +15,7 @@ namespace Alarmmonitor.Form.Call
     public class IncidentResource : INotifyPropertyChanged
     {
         /// <summary>Zustand eines entbundenen Einsatzmittels; es zählt nicht mehr zu den aktiven.</summary>
-        public const string ZustandRueckmeldung = EinsatzZustand.Verfuegbar;
+        public const string ZustandRueckmeldung = "rueckgemeldet";
         public string Id { get; set; } = System.Guid.NewGuid().ToString();
         /// <summary>GUID eines alarmierten Einsatzmittels.</summary>
         public string Guid { get; set; }

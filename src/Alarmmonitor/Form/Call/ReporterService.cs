@@ -17,6 +17,10 @@ namespace Alarmmonitor.Form.Call
         public string? Stichwort { get; set; } = null;
         public string? Meldebild { get; set; } = null;
         public List<string> Synonyme { get; set; } = new();
+        /// <summary>Suchtext: das Stichwort.</summary>
+        public string Text => Stichwort ?? "";
+        /// <summary>Vorschlag für das Meldebild.</summary>
+        public string Auswahl => Meldebild ?? "";
     }
     public static class KeywordService
     {
