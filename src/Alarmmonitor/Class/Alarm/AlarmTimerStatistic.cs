@@ -190,5 +190,8 @@ namespace Alarmmonitor.Class.Alarm
         }
 
         public static List<AlarmTimerStatistic> ResourcesIn3 = new List<AlarmTimerStatistic>();
+
+        /// <summary>Bezugszeit des laufenden Alarmtimers: der Beginn des aktuellen Alarms.</summary>
+        public static DateTime? RefrashTime => AlarmManager.GetCurrentAlarm()?.DateTimeAlarm;
     }
 }

@@ -26,6 +26,7 @@ namespace Alarmmonitor.Class.Alarm
         #region CallOut CSV read and write
 
         public static List<string> CallOutTexteList = new List<string>();
+        public static string CallOutTextePath => Functions.GetAlarmDatafile();
 
         /// <summary>
         /// Entries in the data file are split on "||"; a single "|" inside an entry becomes a line

@@ -13,14 +13,16 @@ namespace Alarmmonitor.Class.Alarm
     /// </summary>
     public class FullAlarmData
     {
-        public enum AlarmSource { Web, DE_ALARM, Tetra, Manual, BrivoZa }
+        /// <summary>Manual steht vorn: ein Alarm, den das Programm selbst baut (Simulation, API), ist ohne Angabe manuell.</summary>
+        public enum AlarmSource { Manual, Web, DE_ALARM, Tetra, BrivoZa }
 
         public enum AlarmShowOption { KEIN_TIMER }
 
         public Guid AlarmId { get; set; } = Guid.NewGuid();
+        [JsonIgnore] public Guid Id => AlarmId;
         public AlarmSource Source { get; set; }
         public string Sender { get; set; } = string.Empty;
-        public int SenderISSI { get; set; }
+        public int? SenderISSI { get; set; }
         public SeverityInfo? Severity { get; set; }
         public bool SoSi { get; set; }
 

@@ -8,6 +8,8 @@ namespace Alarmmonitor.Class.Alarm
         public int Gssi { get; set; }
         public string? Sub { get; set; }
         public bool IsSubscriber => string.IsNullOrWhiteSpace(Sub);
+        /// <summary>Die Adresse ruft eine Untergruppe (Fahrzeuge) an, nicht einen einzelnen Teilnehmer.</summary>
+        [System.Text.Json.Serialization.JsonIgnore] public bool Request => !IsSubscriber;
 
         public SubAddress()
         {

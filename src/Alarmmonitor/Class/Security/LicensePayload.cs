@@ -29,3 +29,12 @@ public sealed class LicensePayload
 
     public int? MaxClients { get; set; }
 }
+
+/// <summary>Die Ausprägung der Lizenz, wie sie in den unteren zwei Bits des Kopfbytes steht.</summary>
+public enum LicenseMode { Core, Prime, Apex }
+
+/// <summary>
+/// Woran die Lizenz gebunden ist: an die Hardware-ID oder nicht an ein Gerät (portabel); eine
+/// portable Lizenz ist an die lizenzierten ISSIs im Funkverkehr gebunden.
+/// </summary>
+public enum LicenseBinding { Portable, Hardware, Issi = Portable }

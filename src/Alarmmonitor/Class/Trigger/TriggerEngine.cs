@@ -9,7 +9,10 @@ namespace Alarmmonitor.Class.Trigger
 {
     public static class TriggerEngine
     {
-        public static async Task Process(TriggerEventType type, TriggerContext ctx)
+        /// <summary>Statuswert eines Ereignisses, das keine Statusmeldung ist (z. B. eine Position).</summary>
+        public const string SystemStatusValue = "System";
+
+        public static async Task Process(TriggerEventType type, TriggerContext ctx = null)
         {
             // Snapshot the list so triggers added or removed while awaiting actions do not break
             // the loop.
