@@ -100,5 +100,5 @@ public sealed class CallRecord
     }
 
     /// <summary>File name of a call's recording inside its per-call folder.</summary>
-    internal const string ArchiveFile = "recording.wave";
+    internal const string ArchiveFile = "recording.wav";
 }

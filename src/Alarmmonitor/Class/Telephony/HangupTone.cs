@@ -89,6 +89,8 @@ public static class HangupTone
 
         public WaveFormat WaveFormat => _waveFormat;
 
+        public int Read(Span<float> buffer) => NAudioExtensions.ReadInto(buffer, Read);
+
         public int Read(float[] buffer, int offset, int count)
         {
             double phaseIncrement = 2.0 * Math.PI * ToneFrequency / SampleRate;

@@ -35,6 +35,7 @@ namespace Alarmmonitor.Class.Telephony
         sealed class Tone : ISampleProvider
         {
             public WaveFormat WaveFormat { get; } = WaveFormat.CreateIeeeFloatWaveFormat(SampleRate, 1);
+            public int Read(Span<float> buffer) => NAudioExtensions.ReadInto(buffer, Read);
             readonly int CycleSamples = (int)(SampleRate * (OnSeconds + OffSeconds));
             readonly int OnSamples = (int)(SampleRate * OnSeconds);
             //5 ms soft ramp on each edge of the burst to avoid clicks.

@@ -675,6 +675,7 @@ namespace Alarmmonitor.Form.Call
         {
             private readonly ISampleProvider _source = provider;
             public WaveFormat WaveFormat => _source.WaveFormat;
+            public int Read(Span<float> buffer) => NAudioExtensions.ReadInto(buffer, Read);
 
             /// <inheritdoc/>
             public int Read(float[] buffer, int offset, int count)

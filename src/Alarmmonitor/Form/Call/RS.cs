@@ -1,0 +1,9 @@
+namespace Alarmmonitor.Form.Call
+{
+    /// <summary>Texts of the recording views.</summary>
+    internal static class RS
+    {
+        /// <summary>Log line when a click on a waveform could not seek.</summary>
+        public const string q = "Wellenform: Springen fehlgeschlagen: ";
+    }
+}
