@@ -642,7 +642,7 @@ namespace Alarmmonitor.Class.Tetra
             return Task.CompletedTask;
         }
 
-        public static Task<Action> UnVisibleAllSubscriber() { return Task.Run(() =>
+        public static Task<Action> UnVisibleAllSubscriber() { return Task.Run<Action>(() =>
         {
             return () =>
             {
@@ -652,7 +652,7 @@ namespace Alarmmonitor.Class.Tetra
         }
         ); }
 
-        public static Task<Action> VisibleAllSubscriber() { return Task.Run(() =>
+        public static Task<Action> VisibleAllSubscriber() { return Task.Run<Action>(() =>
         {
             return () =>
             {
@@ -667,7 +667,7 @@ namespace Alarmmonitor.Class.Tetra
         }
         ); }
 
-        public static Task<Action> SimulateResponse() { return Task.Run(() =>
+        public static Task<Action> SimulateResponse() { return Task.Run<Action>(() =>
         {
             return () =>
             {
