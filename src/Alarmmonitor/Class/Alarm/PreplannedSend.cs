@@ -24,6 +24,10 @@ public class PreplannedSend
     public List<AlarmAction.ActionRef> ActionRefs { get; set; } = new();
     public SendMsgToTelegram.MsgType msgtype { get; set; }
 
+    // The names the monitor tick reads them under.
+    [System.Text.Json.Serialization.JsonIgnore] public DateTime _SendTime => ScheduledTime;
+    [System.Text.Json.Serialization.JsonIgnore] public List<int> Issis => ReceiverIssis;
+
     public class GssiEntry
     {
         public int Gssi { get; set; }

@@ -346,6 +346,10 @@ namespace Alarmmonitor.Class.SendDataToWeb
         public static Task<bool> SendMessageToDIVERA(string text)
             => DiveraDispatcher.PostNewsAsync(Alarm.DIVERAAlarm.GlobalAccessKey, Guid.NewGuid().ToString(StringTable.GD()), StringTable.GetCachedString100(), text);
 
+        /// <summary>Alarms the DIVERA unit of this access key with the text as the alarm title.</summary>
+        public static Task<bool> SendDutyToDIVERA(Alarm.DIVERAAlarm alarm, AlarmActions.SendDutyMessage message, string text = "")
+            => DiveraDispatcher.SendMessageAsync(message.AccessKey, text);
+
         /// <summary>
         /// Returns the current callout sequence and persists the next one.
         /// </summary>
