@@ -10,6 +10,8 @@ using Alarmmonitor.Class;
 using Alarmmonitor.Class.Security;
 using Localization;
 using Microsoft.Data.Sqlite;
+using Call = Alarmmonitor.Class.Call;
+using CallNet = Alarmmonitor.Class.CallNet;
 
 namespace AlarmNotifications;
 
