@@ -271,7 +271,7 @@ namespace Alarmmonitor.Form
                 // Only subgroups alarmed within the last minute and not yet shown more than once
                 // trigger the list entry; the break adds at most one entry per alarm.
                 if (subgroup._TimeStampAlarm < DateTime.Now.AddMinutes(-1)) continue;
-                if (!iCurrentAlarm.SubAdressList.Any(s => s.SubAddress?.TrimStart('&') == subgroupname)) continue;
+                if (!iCurrentAlarm.SubAdressList.Any(s => s.Sub?.TrimStart('&') == subgroupname)) continue;
                 if (Settings.ShowOnlyAuthorisedSenders && subscriber == null) continue;
                 AddMainListBox(AlarmtextParser.Parse(), MessageType.Callout, MessageDirection.Receive, iCurrentAlarm.Sender);
                 break;

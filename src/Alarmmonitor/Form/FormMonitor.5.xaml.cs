@@ -184,12 +184,12 @@ namespace Alarmmonitor.Form
             // Due entries are collected into a list first, so they can be removed from
             // PreplannedSend.All inside the loop. Each entry is removed before sending and is not
             // retried if sending fails.
-            var sendDatas = PreplannedSend.All.Where(x => x._SendTime <= DateTime.Now).ToList();
+            var sendDatas = PreplannedSend.All.Where(x => x.ScheduledTime <= DateTime.Now).ToList();
             foreach (var preSend in sendDatas)
             {
                 PreplannedSend.All.Remove(preSend);
-                var receiver = Subscriber.SubscriberList.Where(x => preSend.Issis.Contains(x.Issi.TryTrimStart())).ToList();
-                var gssiList = preSend.ReceiverGssis == null || preSend.ReceiverGssis.Count == 0 ? new List<Gssi>() : Gssi.GssiList.Where(x => preSend.ReceiverGssis.Contains(x.GssiNumber.ToString())).ToList();
+                var receiver = Subscriber.SubscriberList.Where(x => MatchesSubscriber(x, preSend)).ToList();
+                var gssiList = preSend.ReceiverGssis == null || preSend.ReceiverGssis.Count == 0 ? new List<Gssi>() : Gssi.GssiList.Where(x => MatchesGssi(x, preSend)).ToList();
                 // These four types do not need ISSI or GSSI receivers. All other types are
                 // silently dropped when no receiver matches.
                 if (receiver.Count == 0 && gssiList.Count == 0 && preSend.Type != SendMessage.SendType.Action && preSend.Type != SendMessage.SendType.TelegramMessage && preSend.Type != SendMessage.SendType.DIVERAMessage && preSend.Type != SendMessage.SendType.DIVERAAlarm)
@@ -219,7 +219,7 @@ namespace Alarmmonitor.Form
 
                     BackgroundWork.Run("SendTelegram", async () =>
                     {
-                        var result = await SendMessage.SendDutyToDIVERA(currAlarm, new SendDutyMessage(currAlarm._acceskey));
+                        var result = await AlarmJobs.RcX.A(currAlarm, preSend.Text);
                         // If DIVERA reports failure, the text is sent to Telegram instead,
                         // followed by a system notice.
                         if (!result)

@@ -58,6 +58,16 @@ public partial class FormMonitor
     private Task ConnectDeAlarmAsync() => delegates.ConnectDeAlarmAsync();
     private static void InitializeScreens() => delegates.InitializeScreens();
 
+    // ==================== Kopfzeile (x:Static in FormMonitor.xaml, read once when the view loads) ====================
+
+    private static readonly FileVersionInfo ProgramFile = FileVersionInfo.GetVersionInfo(Environment.ProcessPath ?? typeof(FormMonitor).Assembly.Location);
+    public static string TextCopyright => ProgramFile.LegalCopyright ?? "";
+    public static string TextVersion => "Version " + string.Join(".", (ProgramFile.FileVersion ?? "").Split('.').Take(3));
+    public static string TextLicense => "Lizenz: " + Class.Security.License.GetModeName();
+    public static string TextLaunchTraditional { get; } = "Gestartet " + DateTime.Now.ToString("dd.MM.yyyy HH:mm", CultureInfo.CurrentCulture);
+    public static string textDatabaseName => Settings.DbFileName;
+    public static string textStatus => "Bereit";
+
     // ==================== Vollbild, Start und Ende ====================
 
     /// <summary>Raised with true to enter and false to leave full screen; FrmMonitor resizes the window.</summary>
@@ -75,6 +85,8 @@ public partial class FormMonitor
     }
 
     private DispatcherTimer? statusPollTimer;
+    /// <summary>The message window; closing only hides it, so one instance serves.</summary>
+    private static Messaging.FormMessage? messageWindow;
     private CancellationTokenSource? tabRotation;
     private bool closing;
 
@@ -244,6 +256,10 @@ public partial class FormMonitor
         return result;
     }
 
+    /// <summary>A list line that is also printed (API notices); the flag is the WriteAll of the full form.</summary>
+    public static string AddMainListBoxStatic(string text, MessageType t, MessageDirection d, string r, bool toPrinter)
+        => AddMainListBoxStatic(text, t, d, r, WriteAll: toPrinter);
+
     /// <summary>Hands the alarm text on to the server and the clients.</summary>
     private static void ForwardAlarmText(string text, string sender)
         => _ = SendTextToServerAndClientAsync(text, MessageType.Callout, MessageDirection.Send, sender);
@@ -408,14 +424,17 @@ public partial class FormMonitor
     }
 
     /// <summary>
-    /// The options menu: the settings editor (its own process beside the monitor, Program --print-params)
-    /// and the windows for simulation, groups, interfaces and radios.
+    /// The options menu: the settings editor (its own process beside the monitor, Program --print-params),
+    /// sending, emergency call, messages, and the windows for simulation, groups, interfaces and radios.
     /// </summary>
     private void OptionButton_Click(object sender, RoutedEventArgs e)
     {
         var menu = Styles.ContextMenus.Erzeuge();
         void Add(string header, Action open) => menu.Items.Add(Styles.ContextMenus.MenuEntry(header, "", (_, _) => open()));
         Add("Einstellungen", () => Process.Start(new ProcessStartInfo(Environment.ProcessPath!, "--print-params") { UseShellExecute = false }));
+        Add("Senden", () => ShowWindow(FrmSend));
+        Add("Notruf", () => ShowWindow(FormCall));
+        Add("Nachrichten", () => ShowWindow(messageWindow ??= new Messaging.FormMessage()));
         Add("Simulation", () => ShowWindow(FrmSimulation));
         Add("Gruppen", () => ShowWindow(FrmGroups));
         Add("Schnittstellen", () => ShowWindow(new FormSerialSettings()));
@@ -529,4 +548,15 @@ public partial class FormMonitor
 
     /// <summary>F24: clears the vehicle responses and cards of the alarm.</summary>
     public ICommand KeyClearVehicleAlarm => new KeyCommand(Vehicles.ShowVehicleToUI);
+}
+
+internal static class ResourcesIn3Lookup
+{
+    /// <summary>Departure (status 3) time of the unit in ResourcesIn3, FormMonitor's lookup by alarm point.</summary>
+    public static bool TryGetValue(this List<AlarmTimerStatistic> resources, int issi, out DateTime departed)
+    {
+        AlarmTimerStatistic? entry = resources.FirstOrDefault(r => r.ISSI == issi);
+        departed = entry?.DateTimeValue ?? default;
+        return entry != null;
+    }
 }

@@ -674,5 +674,6 @@ public partial class FormMonitor
         AlarmTimerStatistic.ReadCSV();
         BrivoZaAlarm.ReadCsv();
         AlarmRepository.Load();
+        PreplannedSend.LoadAll();
     }
 }
