@@ -156,7 +156,6 @@ namespace Alarmmonitor.Form.Call
             }
             else
                 LockEditing();
-            UpdateAnsicht();
         }
 
         private void BtnBestaetigen_Click(object sender, RoutedEventArgs e)
@@ -222,7 +221,7 @@ namespace Alarmmonitor.Form.Call
 
         private void UpdateAnsicht()
         {
-            bool gesperrt = CheckBusy(false) || istAbgeschlossen;
+            bool gesperrt = CheckBusy(false);
             foreach (TextBox box in GetFormTextBoxes())
                 box.IsReadOnly = gesperrt;
         }
