@@ -1,33 +1,27 @@
 using System.Text.Json;
+using AlarmNotifications;
 
 namespace Alarmmonitor.Form.Call
 {
     /// <summary>
-    /// Die Einsaetze der Notrufabfrage, gespeichert in data/CallAlarms.json. Jede Aenderung
-    /// meldet <see cref="Changed"/>.
+    /// Die Einsaetze der Notrufabfrage. Sie liegen als JSON in der lokalen Einsatzdatenbank
+    /// (<see cref="LocalDatabase"/>, mit Aenderungsverlauf; FrmCall loescht dort ueber
+    /// RemoveEntry). Jede Speicherung meldet <see cref="Changed"/>.
     /// </summary>
     public static class AlarmService
     {
-        private static readonly object _lock = new();
-        private static readonly string FilePath = Path.Combine("data", "CallAlarms.json");
-
         public static event Action? Changed;
 
         public static List<CallAlarmData> LoadAllAlarms()
         {
-            lock (_lock)
+            try
             {
-                try
-                {
-                    return File.Exists(FilePath)
-                        ? JsonSerializer.Deserialize<List<CallAlarmData>>(File.ReadAllText(FilePath)) ?? new()
-                        : new();
-                }
-                catch (Exception ex)
-                {
-                    Alarmmonitor.Class.Log.AddLine("AlarmService: " + ex.Message, Alarmmonitor.Class.Log.Mode.most);
-                    return new();
-                }
+                return LocalDatabase.ListKeys().Select(Read).OfType<CallAlarmData>().ToList();
+            }
+            catch (Exception ex)
+            {
+                Alarmmonitor.Class.Log.AddLine("AlarmService: " + ex.Message, Alarmmonitor.Class.Log.Mode.most);
+                return new();
             }
         }
 
@@ -38,22 +32,32 @@ namespace Alarmmonitor.Form.Call
                 .OrderByDescending(a => a.Datum)
                 .ToList();
 
-        public static CallAlarmData? LoadCallAlarmData(string? einsatznummer) =>
-            string.IsNullOrWhiteSpace(einsatznummer)
-                ? null
-                : LoadAllAlarms().FirstOrDefault(a => string.Equals(a.Einsatznummer, einsatznummer, StringComparison.OrdinalIgnoreCase));
+        public static CallAlarmData? LoadCallAlarmData(string? einsatznummer)
+        {
+            if (string.IsNullOrWhiteSpace(einsatznummer)) return null;
+            try
+            {
+                return Read(LocalDatabase.GetStoredHash(einsatznummer));
+            }
+            catch (Exception ex)
+            {
+                Alarmmonitor.Class.Log.AddLine("AlarmService: " + ex.Message, Alarmmonitor.Class.Log.Mode.most);
+                return null;
+            }
+        }
 
-        /// <summary>Ersetzt den Einsatz mit derselben Nummer oder fuegt ihn an.</summary>
+        /// <summary>Legt den Einsatz mit seiner Nummer an oder ersetzt ihn.</summary>
         public static void SaveAlarmData(CallAlarmData data)
         {
             if (data == null || string.IsNullOrWhiteSpace(data.Einsatznummer)) return;
-            lock (_lock)
+            try
             {
-                List<CallAlarmData> all = LoadAllAlarms();
-                int i = all.FindIndex(a => string.Equals(a.Einsatznummer, data.Einsatznummer, StringComparison.OrdinalIgnoreCase));
-                if (i >= 0) all[i] = data; else all.Add(data);
-                Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
-                File.WriteAllText(FilePath, JsonSerializer.Serialize(all, new JsonSerializerOptions { WriteIndented = true }));
+                LocalDatabase.CommitUpdate(JsonSerializer.Serialize(data));
+            }
+            catch (Exception ex)
+            {
+                Alarmmonitor.Class.Log.AddLine("AlarmService: Einsatz " + data.Einsatznummer + " nicht gespeichert: " + ex.Message, Alarmmonitor.Class.Log.Mode.minimal);
+                return;
             }
             Changed?.Invoke();
         }
@@ -71,5 +75,8 @@ namespace Alarmmonitor.Form.Call
             do { number = prefix + (++n).ToString("0000"); } while (used.Contains(number));
             return number;
         }
+
+        private static CallAlarmData? Read(string? json) =>
+            string.IsNullOrWhiteSpace(json) ? null : JsonSerializer.Deserialize<CallAlarmData>(json);
     }
 }
