@@ -66,5 +66,6 @@ namespace AlarmJobs
         }
 
         public List<Calibration> Entries = new List<Calibration>();
+        public List<Calibration> Points => Entries;
     }
 }

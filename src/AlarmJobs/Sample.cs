@@ -28,6 +28,7 @@ namespace AlarmJobs
         // Das Lock serialisiert alle Listenoperationen, da Lese- und Schreibzugriffe aus verschiedenen Threads kommen.
         /// <summary>Messdatenliste.</summary>
         public List<Sample> Samples = new List<Sample>();
+        public List<Sample> Messwerte => Samples;
         private readonly object samplesLock = new object();
 
         /// <summary>Thread-sicherer Snapshot der Messdatenliste zurückgeben.</summary>

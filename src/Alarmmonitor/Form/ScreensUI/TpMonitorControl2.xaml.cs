@@ -1,8 +1,10 @@
 using Alarmmonitor.Class;
+using Alarmmonitor.Class.AlarmActions;
 using Alarmmonitor.Form.Controls;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.Linq;
 using System.Runtime.Versioning;
 using System.Windows;
@@ -229,6 +231,55 @@ namespace Alarmmonitor.Form.ScreensUI
             // px or less are ignored, so a layout still in progress does not shrink the map.
             double h = gridBottom.Value - mapTop.Value;
             if (h > 50) staticMap.Height = h;
+        }
+
+        // ── Wege2-Route ───────────────────────────────────────────────────────
+
+        private Wege2RouteProvider _wege2Provider;
+        private string _wege2ApiKey = string.Empty;
+        private DateTime? _wege2Start;
+
+        /// <summary>True while a route of the current alarm is drawn.</summary>
+        public bool HasWege2Route { get; private set; }
+
+        public void ConfigureWege2Routing(Wege2RouteProvider provider, string apiKey)
+        {
+            _wege2Provider = provider;
+            _wege2ApiKey = apiKey;
+        }
+
+        /// <summary>Start of the total time of the route (departure), now when not given.</summary>
+        public void ResetWege2TotalTimer(DateTime? start = null) => _wege2Start = start ?? DateTime.Now;
+
+        public void ClearWege2Route()
+        {
+            HasWege2Route = false;
+            _wege2Start = null;
+            Dispatcher.BeginInvoke(() => staticMap.ClearRoute());
+        }
+
+        /// <summary>Draws the route through origin, stops and destination ("lat;lon" each; other entries are skipped).</summary>
+        public void SetWege2Route(Wege2Request request)
+        {
+            var points = new[] { request.Origin }.Concat(request.Intermediates).Append(request.Destination)
+                .Select(ParseWege2Point).OfType<(double Lat, double Lon)>().ToList();
+            if (points.Count < 2) return;
+            HasWege2Route = true;
+            _wege2Start ??= request.RefrashTime ?? DateTime.Now;
+            Dispatcher.BeginInvoke(() =>
+            {
+                staticMap.SetRoute(points);
+                staticMap.FitBounds(points);
+            });
+        }
+
+        private static (double Lat, double Lon)? ParseWege2Point(string? text)
+        {
+            string[] p = (text ?? string.Empty).Split(';');
+            return p.Length == 2
+                && double.TryParse(p[0], NumberStyles.Float, CultureInfo.InvariantCulture, out double lat)
+                && double.TryParse(p[1], NumberStyles.Float, CultureInfo.InvariantCulture, out double lon)
+                ? (lat, lon) : null;
         }
 
         /// <summary>
