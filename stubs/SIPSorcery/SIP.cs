@@ -51,9 +51,8 @@ public sealed class SIPURI
     /// <summary>Parses "scheme:user@host"; throws FormatException when the scheme or host is missing.</summary>
     public static SIPURI ParseSIPURI(string uri)
     {
+        if (!HasScheme(uri)) throw new FormatException($"No SIP scheme in \"{uri}\".");
         int colon = uri.IndexOf(':');
-        if (colon <= 0 || !uri[..colon].StartsWith("sip", StringComparison.OrdinalIgnoreCase))
-            throw new FormatException($"No SIP scheme in \"{uri}\".");
         string rest = uri[(colon + 1)..];
         int at = rest.LastIndexOf('@');
         string host = at < 0 ? rest : rest[(at + 1)..];
@@ -62,8 +61,10 @@ public sealed class SIPURI
     }
 
     /// <summary>Like <see cref="ParseSIPURI"/>, but takes "user@host" without a scheme as sip.</summary>
-    public static SIPURI ParseSIPURIRelaxed(string uri) =>
-        ParseSIPURI(uri.Contains(':') && uri.StartsWith("sip", StringComparison.OrdinalIgnoreCase) ? uri : "sip:" + uri);
+    public static SIPURI ParseSIPURIRelaxed(string uri) => ParseSIPURI(HasScheme(uri) ? uri : "sip:" + uri);
+
+    private static bool HasScheme(string uri) =>
+        uri.StartsWith("sip:", StringComparison.OrdinalIgnoreCase) || uri.StartsWith("sips:", StringComparison.OrdinalIgnoreCase);
 
     public override string ToString() => User.Length > 0 ? $"{Scheme}:{User}@{Host}" : $"{Scheme}:{Host}";
 }

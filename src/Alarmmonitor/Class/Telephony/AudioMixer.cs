@@ -67,13 +67,18 @@ public static class AudioMixer
     public static void CloseLeg(Leg? leg)
     {
         if (leg == null) return;
+        WaveIn? input;
+        IWavePlayer? output;
         lock (Gate)
         {
             if (!Legs.Remove(leg)) return;
             leg.IsOpen = false;
             if (Legs.Count > 0) return;
-            StopDevices();
+            (input, output) = (_input, _output);
+            (_input, _output, _speaker) = (null, null, null);
         }
+        // Stopped outside the lock: the capture thread may be waiting for it in OnMicData.
+        StopDevices(input, output);
     }
 
     /// <summary>A player on the output device chosen in the settings (SipAudioOut), else the default one.</summary>
@@ -110,26 +115,24 @@ public static class AudioMixer
         catch (Exception ex)
         {
             Log.AddLine("AudioMixer: " + ex.Message, Log.Mode.minimal, nameof(AudioMixer));
-            StopDevices();
+            StopDevices(_input, _output);
+            (_input, _output, _speaker) = (null, null, null);
         }
     }
 
-    private static void StopDevices()
+    private static void StopDevices(WaveIn? input, IWavePlayer? output)
     {
         try
         {
-            _input?.StopRecording();
-            _input?.Dispose();
-            _output?.Stop();
-            _output?.Dispose();
+            input?.StopRecording();
+            input?.Dispose();
+            output?.Stop();
+            output?.Dispose();
         }
         catch (Exception ex)
         {
             Log.AddLine("AudioMixer: " + ex.Message, Log.Mode.most, nameof(AudioMixer));
         }
-        _input = null;
-        _output = null;
-        _speaker = null;
     }
 
     /// <summary>One microphone block: every leg takes its next block, the speaker gets the active group, then the endpoints their mix.</summary>

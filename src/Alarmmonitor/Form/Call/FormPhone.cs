@@ -126,7 +126,8 @@ namespace Alarmmonitor.Form.Call
             _calls.Children.Clear();
             foreach (var call in SipPhone.Incoming)
                 _calls.Children.Add(Row($"{call.Party} {PhoneOrigin.Describe(call.Number)} — {Lp.T("klingelt")}",
-                    Button(Lp.T("Annehmen"), () => _ = SipPhone.AnswerAsync(call.Id)), Button(Lp.T("Ablehnen"), () => SipPhone.Reject(call.Id))));
+                    Button(Lp.T("Annehmen"), () => _ = SipPhone.AnswerAsync(call.Id)), Button(Lp.T("Ablehnen"), () => SipPhone.Reject(call.Id)),
+                    Button(Lp.T("Notruf anlegen"), () => StartIncident(call.Number, call.Party))));
             foreach (var call in Intercom.Incoming)
                 _calls.Children.Add(Row($"{call.Name} — {Lp.T("klingelt")}",
                     Button(Lp.T("Annehmen"), () => Intercom.Answer(call.Endpoint)), Button(Lp.T("Ablehnen"), () => Intercom.Reject(call.Endpoint))));
@@ -136,9 +137,14 @@ namespace Alarmmonitor.Form.Call
             foreach (var call in Intercom.Outgoing)
                 _calls.Children.Add(Row($"{call.Name} — {Lp.T("ruft")}", Button(Lp.T("Auflegen"), () => Intercom.Hangup(call.Endpoint))));
             foreach (var participant in Conference.Participants)
-                _calls.Children.Add(Row($"{participant.Name} {Duration(participant.Duration)}{(participant.Held ? " — " + Lp.T("gehalten") : string.Empty)}",
+            {
+                var row = Row($"{participant.Name} {Duration(participant.Duration)}{(participant.Held ? " — " + Lp.T("gehalten") : string.Empty)}",
                     Button(participant.Held ? Lp.T("Fortsetzen") : Lp.T("Halten"), () => Conference.ToggleHeld(participant.Id)),
-                    Button(Lp.T("Auflegen"), () => Conference.Kick(participant.Id))));
+                    Button(Lp.T("Auflegen"), () => Conference.Kick(participant.Id)));
+                if (participant.Kind == ParticipantKind.Sip)
+                    AddButton(row, Button(Lp.T("Notruf anlegen"), () => StartIncident(participant.Number, participant.Name)));
+                _calls.Children.Add(row);
+            }
             foreach (var remote in Conference.RemoteParticipants)
                 _calls.Children.Add(Row($"{remote.Name} ({remote.Via}) {Duration(remote.Duration)}"));
             foreach (var round in Conference.Rounds.Where(r => !r.Active))
@@ -169,9 +175,18 @@ namespace Alarmmonitor.Form.Call
                     Button(Lp.T("Entfernen"), () => CallHistory.Remove(entry)));
                 string info = entry.HasRecording ? RecordingInfo.PathFor(entry.Recording) : string.Empty;
                 if (info.Length > 0 && FormRecordingPlayer.CanPlay(info))
-                    ((Panel)row.Child).Children.Add(Button(Lp.T("Abspielen"), () => new FormRecordingPlayer(info) { Owner = this }.Show()));
+                    AddButton(row, Button(Lp.T("Abspielen"), () => new FormRecordingPlayer(info) { Owner = this }.Show()));
                 _history.Children.Add(row);
             }
+        }
+
+        /// <summary>Opens the call window with the caller's number and name for a new incident.</summary>
+        private static void StartIncident(string number, string name)
+        {
+            var call = FormMonitor.FormCall!;
+            call.Show();
+            call.Activate();
+            call.StartAlarmWithNumber(number, name);
         }
 
         private static string Duration(TimeSpan duration) => duration.ToString(duration.TotalHours >= 1 ? @"h\:mm\:ss" : @"m\:ss");
@@ -208,12 +223,7 @@ namespace Alarmmonitor.Form.Call
         {
             var panel = new WrapPanel();
             panel.Children.Add(Text(text, 13, TextBrush));
-            foreach (var button in buttons)
-            {
-                button.Margin = new Thickness(8, 0, 0, 0);
-                panel.Children.Add(button);
-            }
-            return new Border
+            var row = new Border
             {
                 Background = new SolidColorBrush(Color.FromRgb(58, 58, 58)),
                 CornerRadius = new CornerRadius(6),
@@ -221,6 +231,14 @@ namespace Alarmmonitor.Form.Call
                 Margin = new Thickness(0, 0, 0, 4),
                 Child = panel
             };
+            foreach (var button in buttons) AddButton(row, button);
+            return row;
+        }
+
+        private static void AddButton(Border row, Button button)
+        {
+            button.Margin = new Thickness(8, 0, 0, 0);
+            ((Panel)row.Child).Children.Add(button);
         }
     }
 }
