@@ -219,7 +219,7 @@ namespace Alarmmonitor.Form
 
                     BackgroundWork.Run("SendTelegram", async () =>
                     {
-                        var result = await AlarmJobs.RcX.A(currAlarm, preSend.Text);
+                        var result = await SendMessage.SendDutyToDIVERA(currAlarm, new SendDutyMessage(currAlarm._acceskey), preSend.Text);
                         // If DIVERA reports failure, the text is sent to Telegram instead,
                         // followed by a system notice.
                         if (!result)

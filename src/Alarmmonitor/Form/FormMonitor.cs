@@ -675,5 +675,6 @@ public partial class FormMonitor
         BrivoZaAlarm.ReadCsv();
         AlarmRepository.Load();
         PreplannedSend.LoadAll();
+        AlarmRecord.LoadRecords();
     }
 }
