@@ -16,7 +16,7 @@ namespace Alarmmonitor.Class.Screens
 
         private Color _BackColor = Color.Transparent;
         private string _Text = string.Empty;
-        private int _Width = 0;
+        private double _Width = 0;
 
         public Color BackColor
         {
@@ -43,7 +43,7 @@ namespace Alarmmonitor.Class.Screens
             }
         }
 
-        public int Width
+        public double Width
         {
             get => _Width;
             set

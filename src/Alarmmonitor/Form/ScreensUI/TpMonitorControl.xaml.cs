@@ -1,6 +1,5 @@
 using Alarmmonitor.Form.Controls;
 using Alarmmonitor.Class;
-using Alarmmonitor.Class.AlarmActions;
 using Alarmmonitor.Class.Alarm;
 using System;
 using System.Collections.Generic;
@@ -160,19 +159,27 @@ namespace Alarmmonitor.Form.ScreensUI
             Dispatcher.BeginInvoke(() => mapControl.ClearRoute());
         }
 
-        /// <summary>Draws the route through origin, stops and destination ("lat;lon" each; other entries are skipped).</summary>
-        public void SetWege2Route(Wege2Request request)
+        /// <summary>
+        /// Draws the route through origin, stops and destination ("lat;lon" each; other entries
+        /// are skipped) from the configured route service, or as straight lines when it fails.
+        /// </summary>
+        public async void SetWege2Route(Wege2Request request)
         {
             var points = new[] { request.Origin }.Concat(request.Intermediates).Append(request.Destination)
                 .Select(ParseWege2Point).OfType<(double Lat, double Lon)>().ToList();
             if (points.Count < 2) return;
             HasWege2Route = true;
             _wege2Start ??= request.RefrashTime ?? DateTime.Now;
-            Dispatcher.BeginInvoke(() =>
+            try
             {
+                mapControl.SetRoute(await Class.Maps.StaticMapRenderer.LoadRoute(points, _wege2Provider, _wege2ApiKey));
+            }
+            catch (Exception ex)
+            {
+                Log.AddLine("Wege2: " + ex.Message, Log.Mode.most);
                 mapControl.SetRoute(points);
-                mapControl.FitBounds(points);
-            });
+            }
+            mapControl.FitBounds(points);
         }
 
         private static (double Lat, double Lon)? ParseWege2Point(string? text)
