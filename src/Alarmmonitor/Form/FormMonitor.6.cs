@@ -435,6 +435,8 @@ public partial class FormMonitor
         Add("Senden", () => ShowWindow(FrmSend));
         Add("Notruf", () => ShowWindow(FormCall));
         Add("Nachrichten", () => ShowWindow(messageWindow ??= new Messaging.FormMessage()));
+        Add("Haussteuerung", () => _ = Aktionen.AlarmEingang.HouseControlManager.RequestAutostartAsync());
+        Add("Statustableau", () => ShowWindow(FrmVehicleTableau));
         Add("Simulation", () => ShowWindow(FrmSimulation));
         Add("Gruppen", () => ShowWindow(FrmGroups));
         Add("Schnittstellen", () => ShowWindow(new FormSerialSettings()));
