@@ -57,8 +57,8 @@ namespace AlarmJobs
 
         // ── Loading ─────────────────────────────────────────────────────────
 
-        /// <summary>First load at start-up; starts the minute refresh.</summary>
-        public static Task A() => Task.Run(() => { Load(); Start(); });
+        /// <summary>First load at start-up: fills the weather tab and starts the minute refresh.</summary>
+        public static Task A() => Task.Run(() => { Load(); _ = ScreenWeatherData.ScreenWeatherDataInit(); Start(); });
 
         /// <summary>(Re)starts the minute refresh of the readings and the screens.</summary>
         public static void Start()
