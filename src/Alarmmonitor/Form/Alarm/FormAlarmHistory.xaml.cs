@@ -5,7 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using Alarmmonitor.Class.Alarm;
-using Alarmmonitor.Class.Settings;
+using static Alarmmonitor.Class.Settings;
 using Alarmmonitor.Form.Styles;
 using AlarmNotifications;
 

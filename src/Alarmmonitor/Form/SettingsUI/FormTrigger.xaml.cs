@@ -213,9 +213,9 @@ namespace Alarmmonitor.Form.SettingsUI
                     Name = FormTriggerResources.TriggerComboAllRadio
                 }
             };
-            // Only enabled devices are offered. A stored key for a disabled device finds no match
-            // and falls back to the first entry.
-            radioDeviceOptions.AddRange(RadioDeviceResolver.GetOptions(includeDisabled: false));
+            // The resolver's standard entry is left out: the all-radios entry above stands for it. A
+            // stored key of a device that is gone finds no match and falls back to the first entry.
+            radioDeviceOptions.AddRange(RadioDeviceResolver.GetOptions(includeDefault: false));
 
             sourceDeviceCombo.ItemsSource = radioDeviceOptions;
             // A null StatusSourceDevice is compared as the not-set text. A key that is not found
@@ -319,6 +319,25 @@ namespace Alarmmonitor.Form.SettingsUI
             }
 
             actionList.Items.Add(actionName);
+        }
+
+        // Fahrzeuge des Auslösers wählen (zählen, wenn "Alle Fahrzeuge" nicht gesetzt ist)
+        private void BtnTriggerVehicles_Click(object sender, RoutedEventArgs e)
+        {
+            if (selected is null)
+            {
+                return;
+            }
+
+            FormSelectVehicles form = new()
+            {
+                Owner = this,
+                SelectedVehicles = new List<string>(selected.Vehicles ?? new List<string>())
+            };
+            if (form.ShowDialog() == true)
+            {
+                selected.Vehicles = form.SelectedVehicles;
+            }
         }
 
         // Öffnet das Form für die Aktionen
