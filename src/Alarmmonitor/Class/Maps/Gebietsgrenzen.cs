@@ -19,7 +19,7 @@ namespace Alarmmonitor.Class.Maps
         private static HttpClient Bereit()
         {
             HttpClient c = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
-            c.DefaultRequestHeaders.UserAgent.ParseAdd(AlarmJobs.UserAgentProvider.UserAgent());
+            c.DefaultRequestHeaders.UserAgent.ParseAdd(AlarmJobs.UserAgentProvider.UserAgent);
             return c;
         }
 
@@ -310,7 +310,9 @@ namespace Alarmmonitor.Class.Maps
         public enum Stufe
         {
             Gemeinde,
-            Ortsteil
+            Ortsteil,
+            /// <summary>Name, unter dem KartenZeichnung den Ortsteil blau zeichnet.</summary>
+            StatusA = Ortsteil
         }
     }
 }
