@@ -18,6 +18,8 @@ namespace Alarmmonitor.Form.SettingsUI
     public class FormSettings : Window
     {
         private readonly WrapPanel _entries = new() { Margin = new Thickness(8) };
+        /// <summary>The about window only hides on closing, so one instance is shown again.</summary>
+        private FormAbout? _about;
 
         public FormSettings(string configArg)
         {
@@ -31,19 +33,20 @@ namespace Alarmmonitor.Form.SettingsUI
             Add("Protokollierung", () => new FormLoggingSettings());
             Add("Auslöser", () => new FormTrigger());
             Add("AAO", () => new FormSettingsAAO());
-            Add("Fahrzeugtableau", () => new Alarm.FormVehicleTableau());
+            Add("Fahrzeugtableau", () => FormMonitor.FrmVehicleTableau);
+            Add("Kontakte", () => FormMonitor.ShowSubscriberWindow());
             Add("Qualifikationen", () => new FormQualification());
-            Add("Gruppen", () => new FormGroups());
+            Add("Gruppen", () => FormMonitor.FrmGroups);
             Add("TETRA-Gruppen", () => new FormTetraGroups());
             Add("GSSI-Verwaltung", () => new FormGSSIAdministration());
-            Add("Zugangsschlüssel", () => new FormAccessKeys());
+            Add("Zugangsschlüssel", () => FormMonitor.FrmAccessKeys);
             Add("Schnittstellen", () => new FormSerialSettings());
             Add("Fünfton", () => new FormFuenfton());
-            Add("Haussteuerung", () => new FormSettingsHouseControl());
+            Add("Haussteuerung", () => FormMonitor.FrmSettingsHouseControl);
             Add("Bildschirme", () => new FormScreens());
             Add("Textvorlagen", () => new FormTextTemplates());
             Add("Kalender (ICS-Adresse)", () => new FormIcsUrl());
-            Add("Wetterstation", () => new Weather.FrmWeatherSettings());
+            Add("Wetterstation", () => FormMonitor.FrmWeatherSettings);
             Add("Alarmportal", () => new FormBrivoZaSettings());
             Add("Florix", () => new FormFlorixSettings());
             Add("Telegram", () => new FormTelegramSettings());
@@ -56,7 +59,7 @@ namespace Alarmmonitor.Form.SettingsUI
             Add("VPN", () => new FormVpnSettings());
             Add("Import / Export", () => new FormSettingsImportExport());
             Add("Lizenz", () => new FormLicense());
-            Add("Info", () => new FormAbout());
+            Add("Info", () => _about ??= new FormAbout());
 
             var panel = new DockPanel();
             if (!string.IsNullOrEmpty(configArg))
