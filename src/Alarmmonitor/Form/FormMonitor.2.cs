@@ -62,6 +62,7 @@ namespace Alarmmonitor.Form
             UpdateWindowTitle();
             ScreenStatistic.RenewStatisticsScreen();
             SetupInfoScreen();
+            StatusScreen.CreateScreen();
             ScreenAlarmmonitor.Init();
             ScreenAvailability.Init();
             Subscriber.ChangeAvailability();

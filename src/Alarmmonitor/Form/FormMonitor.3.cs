@@ -190,6 +190,7 @@ public partial class FormMonitor : UserControl
                 ScreenAlarmmonitor.Init();
                 ScreenAvailability.Init();
                 Subscriber.ChangeAvailability();
+                StatusScreen.CreateScreen();
                 StatusScreen.ChangeStatus(false);
                 ScreenAlarmmonitor.ChangeStatus();
             }

@@ -436,9 +436,13 @@ public partial class FormMonitor
         Add("Notruf", () => ShowWindow(FormCall));
         Add("Nachrichten", () => ShowWindow(messageWindow ??= new Messaging.FormMessage()));
         Add("Haussteuerung", () => _ = Aktionen.AlarmEingang.HouseControlManager.RequestAutostartAsync());
-        Add("Statustableau", () => ShowWindow(FrmVehicleTableau));
+        Add("Statustableau", Aktionen.AlarmEingang.WindowStatusTableau.StartTimer);
+        Add("Fahrzeugtableau", () => ShowWindow(FrmVehicleTableau));
+        Add("Pegel", Aktionen.AlarmEingang.PegelManager.RequestAutostart);
+        Add("Wetter", Aktionen.AlarmEingang.WeatherMangager.RequestAutostart);
         Add("Simulation", () => ShowWindow(FrmSimulation));
         Add("Gruppen", () => ShowWindow(FrmGroups));
+        Add("Haussteuerung einrichten", () => ShowWindow(FrmSettingsHouseControl));
         Add("Schnittstellen", () => ShowWindow(new FormSerialSettings()));
         Add("TETRA-Gruppen", () => ShowWindow(new FormTetraGroups()));
         Add("GSSI-Verwaltung", () => ShowWindow(new FormGSSIAdministration()));

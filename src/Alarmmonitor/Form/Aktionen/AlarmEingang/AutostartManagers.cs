@@ -76,10 +76,16 @@ namespace Alarmmonitor.Form.Aktionen.AlarmEingang
         public static void RequestAutostart() => AutostartWindow.Open(FormMonitor.FormCall);
     }
 
-    /// <summary>AutostartStatusTableau: the vehicle status tableau.</summary>
+    /// <summary>AutostartStatusTableau: the live status tableau (tiles of the status screen).</summary>
     public static class WindowStatusTableau
     {
-        public static void StartTimer() => AutostartWindow.Open(FormMonitor.FrmVehicleTableau);
+        private static Window? _window;
+
+        public static void StartTimer()
+        {
+            if (_window == null || !_window.IsLoaded) _window = new ScreensUI.FormStatusTableau();
+            AutostartWindow.Open(_window);
+        }
     }
 
     /// <summary>AutostartMap: the map window.</summary>
