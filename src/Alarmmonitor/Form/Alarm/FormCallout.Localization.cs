@@ -8,7 +8,7 @@ namespace Alarmmonitor.Form.Alarm
         /// </summary>
         private static class Localization
         {
-            public static string txt(string key) => Alarmmonitor.Class.AlarmActions.L.Get(key);
+            public static string txt(string key) => Alarmmonitor.Class.Maps.LanguageManager.T(key);
         }
     }
 }
