@@ -309,6 +309,17 @@ public partial class FormMonitor
             data.VarAlarmActive = EmergencyState.AnyActive;
     }
 
+    /// <summary>The BrivoZa alarm points ("Punkt") as the refresh tick uses them.</summary>
+    private static class PunktAlarmHelper
+    {
+        /// <summary>Day change: the alarm points are read again, so points edited meanwhile apply.</summary>
+        public static void CheckAlarmState() => BrivoZaAlarm.ReadCsv();
+
+        /// <summary>A pre-planned BrivoZa alarm of the point to the subscribers and groups.</summary>
+        public static Task SendData(string punktId, bool includeUnmatched, List<Subscriber> subscribers, List<Gssi> gssis)
+            => SendBrivoZaAsync(punktId, subscribers, gssis, includeUnmatched);
+    }
+
     // ==================== Tabs ====================
 
     private void SelectTab(TabItem tab) => ActivateTab(tab);
