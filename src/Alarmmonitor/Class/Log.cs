@@ -138,7 +138,7 @@ namespace Alarmmonitor.Class
 
             string fileName = Path.GetFileNameWithoutExtension(file ?? string.Empty);
             // A file name ending in the vD() tag loses its last five characters.
-            if (fileName.EndsWith(Localization.StringTable.vD(), StringComparison.OrdinalIgnoreCase))
+            if (fileName.Length >= 5 && fileName.EndsWith(Localization.StringTable.vD(), StringComparison.OrdinalIgnoreCase))
                 fileName = fileName[..^5];
 
             if (memberName.Length == 0) return Shorten(StripAffixes(fileName), MemberWidth);
