@@ -161,6 +161,8 @@ public sealed class EchoCanceller
 
             float inputSum = 0, echoSum = 0, residualSum = 0;
             float refSum = 0, refPeak = 0, micPeak = 0;
+            // The delay search needs the reference as played, not at the delay already found.
+            float playedSum = 0;
 
             for (int i = 0; i < frame.Length; i++)
             {
@@ -191,6 +193,8 @@ public sealed class EchoCanceller
                 if (!(p < RefRingSize)) p -= RefRingSize;
                 float rm = _ref[p];
                 refSum += rm * rm;
+                float played = _ref[(p + _delay) % RefRingSize];
+                playedSum += played * played;
                 float ar = Math.Abs(rm);
                 if (ar > refPeak) refPeak = ar;
 
@@ -208,13 +212,13 @@ public sealed class EchoCanceller
                 {
                     Log.AddLine(Localization.StringTable.aeL(), Log.Mode.most, Localization.StringTable.GetCachedString45(), null, null, default, null, Localization.StringTable.ael(), Localization.StringTable.aek());
                 }
-                UpdateEnvelopes(inputSum, refSum, frame.Length);
+                UpdateEnvelopes(inputSum, playedSum, frame.Length);
                 // The gate still runs on a frame that diverged, so howl detection keeps counting.
                 ApplyHandsFreeGate(frame, micPeak, (float)Math.Sqrt(inputSum / frame.Length), refPeak);
                 return;
             }
 
-            UpdateEnvelopes(inputSum, refSum, frame.Length);
+            UpdateEnvelopes(inputSum, playedSum, frame.Length);
             _refPeak = Math.Max(refPeak, _refPeak * 0.9f);
             bool refPresent = refSum > 1e-05f;
             // A mic peak above half the decaying reference peak counts as near-end speech.

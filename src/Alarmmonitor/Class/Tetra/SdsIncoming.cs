@@ -32,7 +32,7 @@ namespace Alarmmonitor.Class.Tetra
             {
                 PidHomeModeDisplayAlternate or PidHomeModeDisplayDefault => SdsPduKind.HomeModeDisplay,
                 PidCallout => SdsPduKind.Callout,
-                130 or 137 or 138 or 140 => SdsPduKind.Text,
+                130 or 136 or 137 or 138 or 140 => SdsPduKind.Text,
                 _ => SdsPduKind.Unknown
             };
         }
