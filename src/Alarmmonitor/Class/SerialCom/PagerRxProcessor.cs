@@ -74,7 +74,7 @@ namespace Alarmmonitor.Class.SerialCom
                 return;
 
             // Filter out unwanted characters and strings
-            if (rxData.Contains('*') || rxData.Contains(';') || rxData.Contains('>') ||
+            if ((!rxData.Contains('*') && !rxData.Contains(';') && !rxData.Contains('>')) ||
                  rxData.Contains("Msg ACK"))
                 return;
 
