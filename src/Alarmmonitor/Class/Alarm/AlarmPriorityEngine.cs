@@ -152,9 +152,9 @@ namespace Alarmmonitor.Class.Alarm
             // wins; break stops after one trigger because the incident is then finished.
             foreach (AlarmCandidate cand in _incident.GetCandidates().OrderBy(c => c.ReceivedTime).ToList())
             {
-                // Timeout is compared against the caller's clock, while ReceivedTime uses
-                // DateTime.Now, so both must be local time.
-                if (now < cand.Timeout)
+                // A candidate retired by the source it waited for never fires. Timeout is compared
+                // against the caller's clock, while ReceivedTime uses DateTime.Now, so both must be local time.
+                if (cand.Finished || now < cand.Timeout)
                     continue;
 
                 events.Add(new AlarmEvent

@@ -1,0 +1,290 @@
+using System.Reflection;
+using System.Xml.Linq;
+using AlarmNotifications;
+using Alarmmonitor.Class;
+using Alarmmonitor.Class.Alarm;
+using Alarmmonitor.Class.AlarmActions;
+using Alarmmonitor.Class.Tetra;
+using Alarmmonitor.Class.Trigger;
+using Xunit;
+using static Alarmmonitor.Class.Alarm.FullAlarmData;
+
+namespace Alarmmonitor.Tests;
+
+public class AlarmTests
+{
+    private static AlarmSequenceItem Rule(int order, AlarmSource source, AlarmSource? waitFor = null, bool active = true) =>
+        new() { Order = order, Source = source, Active = active, WaitFor = waitFor, WaitSeconds = waitFor == null ? 0 : 5 };
+
+    /// <summary>Web fires at once, TETRA waits 5 s for Web, BrivoZa 5 s for TETRA; DE-Alarm is switched off.</summary>
+    private static AlarmPriorityEngine Engine() => new(new[]
+    {
+        Rule(3, AlarmSource.BrivoZa, AlarmSource.Tetra), Rule(1, AlarmSource.Web), Rule(2, AlarmSource.Tetra, AlarmSource.Web),
+        Rule(4, AlarmSource.DE_ALARM, active: false),
+    });
+
+    private static string TempDir() => Directory.CreateTempSubdirectory("amalarm").FullName;
+
+    // AlarmManager drives the engine from a DispatcherTimer (WPF): the tests call the engine as it does, AddAlarm and Tick.
+    [Fact]
+    public void CompetingAlarmsAreRankedAndMerged()
+    {
+        var engine = Engine();
+        var tetra = new FullAlarmData { Source = AlarmSource.Tetra, Stichwort = "F1", Strasse = "Hauptstr.", TetraCallOutIds = { "77" } };
+        var web = new FullAlarmData { Source = AlarmSource.Web, Stichwort = "B3 Wohnhaus", Einsatznummer = "E-12" };
+
+        Assert.Equal(new[] { AlarmEventType.Received, AlarmEventType.Waiting }, engine.AddAlarm(tetra).Select(e => e.Type));
+        Assert.Empty(engine.Tick(DateTime.Now.AddSeconds(4)));   // still waiting for Web
+
+        var events = engine.AddAlarm(web).ToList();
+        Assert.Same(web, Assert.Single(events, e => e.Type == AlarmEventType.Triggered).AlarmData);
+        Assert.All(events.Where(e => e.Type == AlarmEventType.Discarded), e => Assert.Same(tetra, e.AlarmData));
+        Assert.Same(web, engine.Winner);
+        // Web keeps its own fields; TETRA fills only the empty ones
+        Assert.Equal(("B3 Wohnhaus", "E-12", "Hauptstr."), (web.Stichwort, web.Einsatznummer, web.Strasse));
+        Assert.Equal(new[] { "77" }, web.TetraCallOutIds);
+
+        // once decided, later alarms of the incident give nothing until Reset
+        Assert.Empty(engine.AddAlarm(new FullAlarmData { Source = AlarmSource.BrivoZa }));
+        Assert.Empty(engine.Tick(DateTime.Now.AddMinutes(1)));
+    }
+
+    [Fact]
+    public void PriorityRulesWaitTimeOutAndIgnore()
+    {
+        var engine = Engine();
+        // switched-off and unlisted sources are ignored
+        Assert.Empty(engine.AddAlarm(new FullAlarmData { Source = AlarmSource.DE_ALARM }));
+        Assert.Empty(engine.AddAlarm(new FullAlarmData { Source = AlarmSource.Manual }));
+
+        // BrivoZa waits for TETRA; TETRA comes and retires it, then waits for Web itself
+        var brivo = new FullAlarmData { Source = AlarmSource.BrivoZa, Ort = "Nordstadt" };
+        var tetra = new FullAlarmData { Source = AlarmSource.Tetra, Stichwort = "F1" };
+        engine.AddAlarm(brivo);
+        Assert.Contains(engine.AddAlarm(tetra), e => e.Type == AlarmEventType.Discarded && e.AlarmData == brivo);
+        // a second TETRA alarm is merged into the first, it doesn't start a wait of its own
+        var events = engine.AddAlarm(new FullAlarmData { Source = AlarmSource.Tetra, Meldebild = "Feuer" }).ToList();
+        Assert.Equal(AlarmEventType.Received, Assert.Single(events).Type);
+        Assert.False(engine.Finished);
+
+        // no Web alarm: at the end of the wait TETRA fires, not the retired BrivoZa candidate
+        events = engine.Tick(DateTime.Now.AddSeconds(6)).ToList();
+        Assert.Equal(AlarmEventType.Timeout, events[0].Type);
+        Assert.Same(tetra, Assert.Single(events, e => e.Type == AlarmEventType.Triggered).AlarmData);
+        Assert.Equal(("F1", "Feuer", "Nordstadt"), (tetra.Stichwort, tetra.Meldebild, tetra.Ort));
+
+        // Reset opens the next incident: a Web alarm fires at once
+        engine.Reset();
+        var web = new FullAlarmData { Source = AlarmSource.Web };
+        Assert.Equal(new[] { AlarmEventType.Received, AlarmEventType.Triggered }, engine.AddAlarm(web).Select(e => e.Type));
+        Assert.Same(web, engine.Winner);
+    }
+
+    [Fact]
+    public void RepositoryKeepsFindsAndListsAlarms()
+    {
+        // The file name comes from the hidden table (empty): the store's path is the working folder itself,
+        // so writing the file fails and the alarms are kept in memory only.
+        var before = AlarmRepository.GetAll();
+        try
+        {
+            var older = new FullAlarmData { Einsatznummer = "E-12", DateTimeAlarm = DateTime.Now.AddHours(-1), TetraCallOutIds = { "3", "9" } };
+            var newer = new FullAlarmData { Stichwort = "H1", DeAlarmIds = { "de-1" } };
+            Assert.Throws<UnauthorizedAccessException>(() => AlarmRepository.Add(older));
+            Assert.Throws<UnauthorizedAccessException>(() => AlarmRepository.Add(newer));
+            Assert.Same(newer, AlarmRepository.GetAll()[0]);   // the newest on top
+            Assert.Same(older, AlarmRepository.Get(older.AlarmId));
+
+            // the incident number (trimmed, any case) wins over the ids, then a shared TETRA id, then a DE-Alarm id
+            Assert.Same(older, AlarmRepository.FindMatchingAlarm(new FullAlarmData { Einsatznummer = " e-12 ", DeAlarmIds = { "de-1" } }));
+            Assert.Same(older, AlarmRepository.FindMatchingAlarm(new FullAlarmData { TetraCallOutIds = { "7", "9" } }));
+            Assert.Same(newer, AlarmRepository.FindMatchingAlarm(new FullAlarmData { Einsatznummer = "E-99", DeAlarmIds = { "de-1" } }));
+            Assert.Null(AlarmRepository.FindMatchingAlarm(new FullAlarmData { Einsatznummer = "E-99" }));
+
+            Assert.Same(newer, AlarmRepository.GetMostRecentOpen());
+            var ended = newer.Clone();
+            ended.DateTimeEnd = DateTime.Now;
+            Assert.Throws<UnauthorizedAccessException>(() => AlarmRepository.Update(ended));
+            Assert.Same(ended, AlarmRepository.GetAll()[0]);   // replaced in place
+            Assert.Same(older, AlarmRepository.GetMostRecentOpen());
+
+            // with no file at the path, loading leaves an empty list
+            AlarmRepository.Load();
+            Assert.Empty(AlarmRepository.GetAll());
+        }
+        finally
+        {
+            AlarmRepository.Alarms.Clear();
+            foreach (var alarm in before) AlarmRepository.Alarms.Add(alarm);
+        }
+    }
+
+    [Fact]
+    public void StateEvaluatorRanksTheAlarmedSubAddresses()
+    {
+        var saved = SubGroups.SubGroupsList;
+        try
+        {
+            SubGroups always = new() { _GSSI = 100, _SubGroup = "&01", _ShowAlarm = 1 }, log = new() { _GSSI = 100, _SubGroup = "&02", _ShowAlarm = 0 },
+                never = new() { _GSSI = 100, _SubGroup = "&03", _ShowAlarm = 2, _IsAlarmed = true }, other = new() { _GSSI = 200, _SubGroup = "&01", _ShowAlarm = 1 };
+            SubGroups.SubGroupsList = new() { always, log, never, other };
+            AlarmStateEvaluator.AlarmOutcome Evaluate(params string[] subs) =>
+                AlarmStateEvaluator.EvaluateAlarm(new FullAlarmData { SubAdressList = subs.Select(s => new SubAddress(int.Parse(s[..3]), s[4..])).ToList() });
+
+            Assert.Equal(AlarmStateEvaluator.AlarmOutcome.Pending, Evaluate("100_02"));
+            Assert.True(log._IsAlarmed);
+            // Alarm wins over Pending in either order
+            Assert.Equal(AlarmStateEvaluator.AlarmOutcome.Alarm, Evaluate("100_01", "100_02"));
+            Assert.Equal(AlarmStateEvaluator.AlarmOutcome.Alarm, Evaluate("100_02", "100_01"));
+            Assert.False(other._IsAlarmed);   // same sub, other GSSI
+            // "never" is cleared and counts for nothing; unknown subs and an empty list give None
+            Assert.Equal(AlarmStateEvaluator.AlarmOutcome.None, Evaluate("100_03", "100_09"));
+            Assert.False(never._IsAlarmed);
+            Assert.Equal(AlarmStateEvaluator.AlarmOutcome.None, Evaluate());
+        }
+        finally
+        {
+            SubGroups.SubGroupsList = saved;
+        }
+    }
+
+    // AlarmAction.Evaluate names FormMonitor (WPF), so the action itself can't run here: the test stores and loads
+    // the rules as the monitor does and matches them to events as TriggerEngine.Process does.
+    [Fact]
+    public void TriggerRulesAreStoredAndMatchedToTheirEvents()
+    {
+        string cwd = Environment.CurrentDirectory, dir = TempDir();
+        var (triggers, actions) = (TriggerManager.TriggerList, AlarmAction.ActionList);
+        try
+        {
+            Environment.CurrentDirectory = dir;
+            Directory.CreateDirectory("data");
+            var siren = new AlarmAction { _Name = "Sirene" };
+            AlarmAction.ActionList = new() { siren };
+            TriggerManager.TriggerList = new()
+            {
+                new TriggerItem { Name = "Brand", Enabled = true, UseAlarm = true, UseAlarmContains = true, AlarmContains = "brand",
+                                  UseAlarmNotContains = true, AlarmNotContains = "Übung", Actions = { "Sirene" } },
+                new TriggerItem { Name = "Tor", Enabled = true, UseUsbInput = true, UsbInput = "IN3", Actions = { "Sirene" } },
+                new TriggerItem { Name = "Start", Enabled = false, RunOnMonitorStart = true, Actions = { "Sirene" } },
+            };
+            TriggerManager.Save();
+            siren._Name = "Sirene Dach";   // renamed after the rules were saved: they follow it by its id
+            TriggerManager.Load();
+            var rules = TriggerManager.TriggerList;
+            Assert.Equal(new[] { "Brand", "Tor", "Start" }, rules.Select(t => t.Name));
+            Assert.All(rules, t => Assert.Equal(new[] { "Sirene Dach" }, t.Actions));
+
+            bool Match(int rule, TriggerEventType type, TriggerContext ctx) => TriggerMatcher.Match(rules[rule], type, ctx);
+            Assert.True(Match(0, TriggerEventType.Alarm, new TriggerContext { AlarmText = "B3 Brand Wohnhaus" }));
+            Assert.False(Match(0, TriggerEventType.Alarm, new TriggerContext { AlarmText = "B3 Brand Übung" }));
+            Assert.False(Match(0, TriggerEventType.Alarm, new TriggerContext { AlarmText = "H1 Türöffnung" }));
+            Assert.False(Match(0, TriggerEventType.Sds, new TriggerContext { SdsText = "Brand" }));
+            Assert.True(Match(1, TriggerEventType.UsbInput, new TriggerContext { UsbInput = " in3" }));
+            Assert.False(Match(1, TriggerEventType.UsbInput, new TriggerContext { UsbInput = "IN4" }));
+            Assert.False(Match(2, TriggerEventType.MonitorStart, new TriggerContext()));   // switched off
+
+            // a broken rules file leaves no rules
+            File.WriteAllText(Path.Combine("data", "Trigger.json"), "[{ kaputt");
+            TriggerManager.Load();
+            Assert.Empty(TriggerManager.TriggerList);
+
+            // The placeholder tokens come from the hidden table (empty): a text without a brace goes out as written,
+            // one with a brace can't be filled (replacing an empty token throws).
+            var context = new TriggerContext { Vehicle = "HLF 1" };
+            Assert.Equal("Sirene an", Placeholders.Apply("Sirene an", "", "Leitstelle", "Sirene", context));
+            Assert.Throws<ArgumentException>(() => Placeholders.Apply("{FAHRZEUG} an", "", "Leitstelle", "Sirene", context, new FullAlarmData()));
+        }
+        finally
+        {
+            Environment.CurrentDirectory = cwd;
+            (TriggerManager.TriggerList, AlarmAction.ActionList) = (triggers, actions);
+            Directory.Delete(dir, true);
+        }
+    }
+
+    // Apply writes to FormMonitor (WPF) and Subscriber's type initializer reaches FormMonitor (no subscriber is known here):
+    // the test takes the filters that the pager, radio and portal paths call before Apply.
+    [Fact]
+    public void StatusChangesAreFilteredPerSender()
+    {
+        var (statuses, onlyAuthorised) = (Status.StatusList, Settings.ShowOnlyAuthorisedSenders);
+        try
+        {
+            Status.StatusList = new() { new Status { _status = "2", _statusName = "Frei Wache" }, new Status { _status = "7", _Show = false } };
+            int issi = Random.Shared.Next(1_000_000, 9_000_000);   // the filter is static: a sender new to this run
+            Assert.True(StatusChangeProcessor.ShouldProcess(issi, 2));    // first report
+            Assert.False(StatusChangeProcessor.ShouldProcess(issi, 2));   // unchanged value
+            Assert.True(StatusChangeProcessor.ShouldProcess(issi, 3));
+            Assert.True(StatusChangeProcessor.ShouldProcess(issi, 7));    // a hidden status always passes
+            Assert.True(StatusChangeProcessor.ShouldProcess(issi, 7));
+
+            Settings.ShowOnlyAuthorisedSenders = true;
+            Assert.False(StatusChangeProcessor.IsSenderAllowed(issi));
+            Settings.ShowOnlyAuthorisedSenders = false;
+            Assert.True(StatusChangeProcessor.IsSenderAllowed(issi));
+
+            // status codes are decimal, else hex; blank is 0
+            Assert.Equal((12, 10, 0), (StatusChangeProcessor.ValueFromCode("12"), StatusChangeProcessor.ValueFromCode("A"), StatusChangeProcessor.ValueFromCode(" ")));
+        }
+        finally
+        {
+            (Status.StatusList, Settings.ShowOnlyAuthorisedSenders) = (statuses, onlyAuthorised);
+        }
+    }
+
+    // AlarmTimerStatistic (timer statistics) keeps a DispatcherTimer in a static field: its type can't be initialised here.
+
+    [Fact]
+    public void SettingsFileIsSavedAndLoadedBack()
+    {
+        // LoadXML sets every setting: all are restored afterwards
+        FieldInfo[] fields = typeof(Settings).GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)
+            .Where(f => !f.IsInitOnly && !f.IsLiteral).ToArray();
+        object?[] values = fields.Select(f => f.GetValue(null)).ToArray();
+        var sequence = Settings.AlarmSequence.ToList();
+        string cwd = Environment.CurrentDirectory, dir = TempDir(), file = Path.Combine("data", "Settings.xml");
+        try
+        {
+            Environment.CurrentDirectory = dir;
+            Directory.CreateDirectory("data");
+            (Settings.ComPortPager, Settings.ComPortsMotorola, Settings.MotorolaNames) = ("/dev/ttyUSB0", new() { "COM3", "COM4", "COM5" }, new() { "MRT 1", "", "MRT 3" });
+            (Settings.MotorolaDataOnly, Settings.WeatherReportMinutes, Settings.FontSizeFactor) = (new() { true, false, true }, 15, 1.25m);
+            (Settings.UseWebServerAlarmData, Settings.UseDeAlarm, Settings.UseBrivoZa, Settings.PagerViaServer) = (true, false, false, true);
+            Settings.AlarmSequence = new() { Rule(1, AlarmSource.Tetra, AlarmSource.Tetra), Rule(2, AlarmSource.Web), Rule(3, AlarmSource.Tetra) };
+            Settings.SaveXML();
+
+            (Settings.ComPortPager, Settings.ComPortsMotorola, Settings.MotorolaNames) = ("", new(), new());
+            (Settings.MotorolaDataOnly, Settings.WeatherReportMinutes, Settings.FontSizeFactor) = (new(), 60, 1m);
+            Settings.LoadXML();
+            Assert.Equal("/dev/ttyUSB0", Settings.ComPortPager);
+            Assert.Equal(new[] { "COM3", "COM4", "COM5" }, Settings.ComPortsMotorola);
+            Assert.Equal(new[] { "MRT 1", "", "MRT 3" }, Settings.MotorolaNames);   // names keep their port's place
+            Assert.Equal(new[] { true, false, true }, Settings.MotorolaDataOnly);
+            Assert.Equal((15, 1.25m), (Settings.WeatherReportMinutes, Settings.FontSizeFactor));
+            // the alarm sequence comes back normalised: one rule per source, renumbered, no wait for itself, unused sources off
+            Assert.Equal(new[] { "1 Tetra True  0", "2 Web True  0", "3 DE_ALARM False Web 5", "4 BrivoZa False Web 5" },
+                Settings.AlarmSequence.Select(r => $"{r.Order} {r.Source} {r.Active} {r.WaitFor} {r.WaitSeconds}"));
+
+            // a value that doesn't parse stops only the rest of its section; the file is written again with the values in force
+            File.WriteAllText(file, File.ReadAllText(file).Replace("<PagerViaServer>true<", "<PagerViaServer>ja<"));
+            (Settings.ComPortPager, Settings.ComPortUsbRelais, Settings.WeatherReportMinutes) = ("", "geändert", 99);
+            Settings.LoadXML();
+            Assert.Equal(("/dev/ttyUSB0", "geändert", 15), (Settings.ComPortPager, Settings.ComPortUsbRelais, Settings.WeatherReportMinutes));
+            Assert.Equal("geändert", XDocument.Load(file).Root!.Element("Pager")!.Element("ComPortUsbRelais")!.Value);
+
+            // a file that isn't XML is replaced by the settings in force
+            File.WriteAllText(file, "<Config><Pager>");
+            Settings.LoadXML();
+            Assert.Equal(("/dev/ttyUSB0", 15), (Settings.ComPortPager, Settings.WeatherReportMinutes));
+            Assert.Equal("15", XDocument.Load(file).Root!.Element("WeatherData")!.Element("WeatherReportMinutes")!.Value);
+        }
+        finally
+        {
+            Environment.CurrentDirectory = cwd;
+            for (int i = 0; i < fields.Length; i++) fields[i].SetValue(null, values[i]);
+            Settings.AlarmSequence = sequence;
+            Directory.Delete(dir, true);
+        }
+    }
+}
