@@ -17,6 +17,7 @@ namespace Alarmmonitor.Form.CalendarMyUI { }
 namespace Alarmmonitor.Form.Map { }
 namespace Alarmmonitor.Form.Aktionen.Einstellung { }
 namespace Alarmmonitor.Form.Anzeige { }
+namespace Alarmmonitor.Form.Assistents { }
 namespace Alarmmonitor.Form.Aussendung { }
 namespace Alarmmonitor.Form.Uberwachung { }
 namespace Alarmmonitor.Models.Email { }

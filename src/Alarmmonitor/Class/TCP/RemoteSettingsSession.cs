@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using AlarmJobs;
+using Alarmmonitor.Form.Assistents;
 using Alarmmonitor.Form.Styles;
 
 namespace Alarmmonitor.Class.TCP
