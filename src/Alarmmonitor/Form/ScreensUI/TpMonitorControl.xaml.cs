@@ -136,60 +136,16 @@ namespace Alarmmonitor.Form.ScreensUI
 
         // ── Wege2-Route ───────────────────────────────────────────────────────
 
-        private Wege2RouteProvider _wege2Provider;
-        private string _wege2ApiKey = string.Empty;
-        private DateTime? _wege2Start;
-
         /// <summary>True while a route of the current alarm is drawn.</summary>
-        public bool HasWege2Route { get; private set; }
+        public bool HasWege2Route => mapControl.HasWege2Route;
 
-        public void ConfigureWege2Routing(Wege2RouteProvider provider, string apiKey)
-        {
-            _wege2Provider = provider;
-            _wege2ApiKey = apiKey;
-        }
+        public void ConfigureWege2Routing(Wege2RouteProvider provider, string apiKey) => mapControl.ConfigureWege2Routing(provider, apiKey);
 
-        /// <summary>Start of the total time of the route (departure), now when not given.</summary>
-        public void ResetWege2TotalTimer(DateTime? start = null) => _wege2Start = start ?? DateTime.Now;
+        public void ResetWege2TotalTimer(DateTime? start = null) => mapControl.ResetWege2TotalTimer(start);
 
-        public void ClearWege2Route()
-        {
-            HasWege2Route = false;
-            _wege2Start = null;
-            Dispatcher.BeginInvoke(() => mapControl.ClearRoute());
-        }
+        public void ClearWege2Route() => mapControl.ClearWege2Route();
 
-        /// <summary>
-        /// Draws the route through origin, stops and destination ("lat;lon" each; other entries
-        /// are skipped) from the configured route service, or as straight lines when it fails.
-        /// </summary>
-        public async void SetWege2Route(Wege2Request request)
-        {
-            var points = new[] { request.Origin }.Concat(request.Intermediates).Append(request.Destination)
-                .Select(ParseWege2Point).OfType<(double Lat, double Lon)>().ToList();
-            if (points.Count < 2) return;
-            HasWege2Route = true;
-            _wege2Start ??= request.RefrashTime ?? DateTime.Now;
-            try
-            {
-                mapControl.SetRoute(await Class.Maps.StaticMapRenderer.LoadRoute(points, _wege2Provider, _wege2ApiKey));
-            }
-            catch (Exception ex)
-            {
-                Log.AddLine("Wege2: " + ex.Message, Log.Mode.most);
-                mapControl.SetRoute(points);
-            }
-            mapControl.FitBounds(points);
-        }
-
-        private static (double Lat, double Lon)? ParseWege2Point(string? text)
-        {
-            string[] p = (text ?? string.Empty).Split(';');
-            return p.Length == 2
-                && double.TryParse(p[0], NumberStyles.Float, CultureInfo.InvariantCulture, out double lat)
-                && double.TryParse(p[1], NumberStyles.Float, CultureInfo.InvariantCulture, out double lon)
-                ? (lat, lon) : null;
-        }
+        public void SetWege2Route(Wege2Request request) => mapControl.SetWege2Route(request);
 
         // ── Blaulicht ─────────────────────────────────────────────────────────
 
