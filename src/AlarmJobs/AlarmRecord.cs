@@ -44,6 +44,8 @@ namespace AlarmJobs
 
         public static void SaveRecords()
         {
+            // Without its (hidden) file name the list stays in memory: no write, no reload.
+            if (Localization.StringTable.WE().Length == 0) return;
             var lines = new System.Collections.Generic.List<string>();
             lines.Add(Localization.StringTable.Wf());
             foreach (AlarmRecord newEinsatzstelle in Records)

@@ -74,7 +74,7 @@ namespace AlarmJobs
                 Timeout = TimeSpan.FromSeconds(15),
             };
             
-            httpClient.DefaultRequestHeaders.UserAgent.ParseAdd(StringTable.Vw());
+            httpClient.DefaultRequestHeaders.UserAgent.TryParseAdd(StringTable.Vw());
         }
 
 

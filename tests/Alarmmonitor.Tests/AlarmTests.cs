@@ -287,4 +287,28 @@ public class AlarmTests
             Directory.Delete(dir, true);
         }
     }
+
+    // The steps of the monitor's start (FormMonitor constructor) that have no WPF type, as a new user's folder meets them:
+    // no data/, the hidden file names empty.
+    [Fact]
+    public async Task StartStepsRunInAFreshFolder()
+    {
+        string cwd = Environment.CurrentDirectory, dir = TempDir();
+        try
+        {
+            Environment.CurrentDirectory = dir;
+            // no settings file: the settings in force are written, the data folder made for them
+            Settings.LoadXML();
+            Assert.Equal("0", XDocument.Load(Path.Combine("data", "Settings.xml")).Root!.Element("Allgemein")!.Element("LogMode")!.Value);
+            Assert.Equal(0, Convert.ToInt32(Settings.LogMode));   // InitializeApplication's log level
+            DIVERAAlarm.ReadCsv();
+            AlarmJobs.AlarmRecord.LoadRecords();
+            await AlarmJobs.IcsSync.StartMonitoring();
+        }
+        finally
+        {
+            Environment.CurrentDirectory = cwd;
+            Directory.Delete(dir, true);
+        }
+    }
 }

@@ -59,6 +59,15 @@ public class ApiTests
     }
 
     [Fact]
+    public async Task HelpPageComesFromBesideTheProgram()
+    {
+        // the working folder holds only data/API.json; the help page is shipped to the output folder
+        HttpResponseMessage response = await Http.GetAsync($"http://127.0.0.1:{await Started.Value}/");
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Equal(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data", "API.html")), await response.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
     public async Task AlarmSendRequestIsRoutedToTheAlarmHandover()
     {
         // API_AlarmSend hands the alarm over the WPF dispatcher to FormMonitor.GenerateMonitorAlarm, so here it stops at its route: 500.

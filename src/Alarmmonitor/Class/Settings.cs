@@ -75,7 +75,7 @@ namespace Alarmmonitor.Class
         public static bool UseAlarmEmail;
         public static bool UseBrivoZa;
         public static bool BrivoZaLiveAlarm = true;
-        public static string LogMode = string.Empty;
+        public static string LogMode = Strings.Settings_val_Zero;
         public static bool UseNetworkForPegel;
         public static bool UseNetworkForAlarm;
         public static bool RemoveReceiverAfterSend;
@@ -1239,6 +1239,8 @@ namespace Alarmmonitor.Class
             {
                 try
                 {
+                    // A fresh working folder has no data folder yet.
+                    Directory.CreateDirectory(dataDir);
                     config.Save(tempPath);
                     // File.Replace swaps the finished temporary file in place of the target, so a
                     // reader never sees a half-written settings file. It throws when the target

@@ -266,8 +266,8 @@ public partial class FormMonitor
 
         BackgroundWork.Run(StringTable.GetCachedString81(), ScheduledJobs.Run, StringTable.GetCachedString82(), StringTable.GetCachedString83(), StringTable.GetCachedString57());
 
-        ScreenAlarmmonitor.Control?.InitBlaulicht(new Uri(StringTable.GetCachedString84()));
-        ScreenAlarmmonitor.Control2?.InitBlaulicht(new Uri(StringTable.GetCachedString84()));
+        ScreenAlarmmonitor.Control?.InitBlaulicht(new Uri(StringTable.GetCachedString84(), UriKind.RelativeOrAbsolute));
+        ScreenAlarmmonitor.Control2?.InitBlaulicht(new Uri(StringTable.GetCachedString84(), UriKind.RelativeOrAbsolute));
 
         UpdateSoSiState(default(bool?));
 

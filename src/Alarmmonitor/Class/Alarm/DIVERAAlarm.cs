@@ -41,7 +41,7 @@ namespace Alarmmonitor.Class.Alarm
 
             if (!File.Exists(Localization.StringTable.GetString5165()))
             {
-                Log.AddLine(Localization.StringTable.GetString5166() + Path.GetFullPath(Localization.StringTable.GetString5165()), Log.Mode.most, Localization.StringTable.GetCachedString65(), null, null, default, null, Localization.StringTable.aBI(), Localization.StringTable.GetString5167());
+                Log.AddLine(Localization.StringTable.GetString5166() + Localization.StringTable.GetString5165(), Log.Mode.most, Localization.StringTable.GetCachedString65(), null, null, default, null, Localization.StringTable.aBI(), Localization.StringTable.GetString5167());
                 return;
             }
 

@@ -291,9 +291,8 @@ namespace Alarmmonitor.Class.Screens
         private static void LoadLocationMapping()
         {
             var mapping = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            // The relative path resolves against the working directory. A missing file throws out
-            // of CreateTimer.
-            using var reader = new StreamReader(@"Weather\Weather_List.csv");
+            // The list ships beside the program (Weather/Weather_List.csv in the output folder).
+            using var reader = new StreamReader(Paths.Resolve(@"Weather\Weather_List.csv"));
             reader.ReadLine(); // Kopfzeile überspringen
             string? linie;
             while ((linie = reader.ReadLine()) != null)

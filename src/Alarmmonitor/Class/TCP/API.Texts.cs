@@ -5,7 +5,7 @@ namespace Alarmmonitor.Class.TCP
     {
         /// <summary>The access keys and their permitted actions.</summary>
         public const string API_JSON = "data/API.json";
-        /// <summary>The help page served at "/" (shipped beside the program).</summary>
+        /// <summary>The help page served at "/", shipped beside the program (Paths.Resolve).</summary>
         public const string HTML_helpfile = "data/API.html";
 
         private const string Json_Result = "Result";

@@ -366,7 +366,7 @@ namespace Alarmmonitor.Class.TCP
                         // sendet die Hilfedatei
                         SendFile(
                             response,
-                            API.HTML_helpfile,
+                            Paths.Resolve(API.HTML_helpfile),
                             "text/html; charset=utf-8");
                     }
                     else if (isGet && path == Definitions.API_Path_CallSend)
