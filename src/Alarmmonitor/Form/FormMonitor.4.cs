@@ -62,7 +62,7 @@ public partial class FormMonitor : UserControl
                 Screens.SetActivateScreenList();
                 if (Screens.ActivateScreens.Count > 0)
                 {
-                    TabItem? tabPage = Screens.GetTabPageFromName(Screens.ActivateScreens[0]._ScreenName);
+                    TabItem? tabPage = Screens.ActivateScreens[0].TabPage;
                     if (tabPage != null)
                         TabShell.tcMain.SelectedItem = tabPage;
                 }

@@ -58,7 +58,7 @@ public partial class FormMonitor
     private Task ConnectDeAlarmAsync() => delegates.ConnectDeAlarmAsync();
     private static void InitializeScreens() => delegates.InitializeScreens();
 
-    // ==================== Kopfzeile (x:Static in FormMonitor.xaml, read once when the view loads) ====================
+    // ==================== Kopfzeile (x:Static in FormMonitor.xaml, read once when the view loads; the licence after its check) ====================
 
     private static readonly FileVersionInfo ProgramFile = FileVersionInfo.GetVersionInfo(Environment.ProcessPath ?? typeof(FormMonitor).Assembly.Location);
     public static string TextCopyright => ProgramFile.LegalCopyright ?? "";
@@ -67,6 +67,28 @@ public partial class FormMonitor
     public static string TextLaunchTraditional { get; } = "Gestartet " + DateTime.Now.ToString("dd.MM.yyyy HH:mm", CultureInfo.CurrentCulture);
     public static string textDatabaseName => Settings.DbFileName;
     public static string textStatus => "Bereit";
+
+    // The inactive receivers in the status row and the spacer columns that FormMonitor.xaml binds.
+    public TextBlock tbInactiveFWZ02 { get; } = new();
+    public TextBlock tbInactiveFWZ03 { get; } = new();
+    public TextBlock tbInactiveFWZ04 { get; } = new();
+    public TextBlock tbInactiveGM0001 { get; } = new();
+    public FrameworkElement SpanVorBef { get; } = new();
+    public FrameworkElement SpanNachBef { get; } = new();
+
+    /// <summary>
+    /// Receivers whose status doesn't count as available (Subscriber.ChangeAvailability): the
+    /// vehicles in the three FWZ boxes (the last takes the rest), the other receivers in the GM box.
+    /// </summary>
+    public void ShowInactiveReceivers()
+    {
+        var inactive = Subscriber.SubscriberList.Where(s => Status.FindByValue(s._StatusValue) is { _CountsAsAvailable: false }).ToList();
+        var vehicles = inactive.Where(s => s.IstFahrzeug).Select(s => s.DisplayNameOrIssi).ToList();
+        tbInactiveFWZ02.Text = vehicles.ElementAtOrDefault(0) ?? "";
+        tbInactiveFWZ03.Text = vehicles.ElementAtOrDefault(1) ?? "";
+        tbInactiveFWZ04.Text = string.Join(", ", vehicles.Skip(2));
+        tbInactiveGM0001.Text = string.Join(", ", inactive.Where(s => !s.IstFahrzeug).Select(s => s.DisplayNameOrIssi));
+    }
 
     // ==================== Vollbild, Start und Ende ====================
 
@@ -339,12 +361,13 @@ public partial class FormMonitor
         tabRotation?.Cancel();
         if (!Settings.AutomaticControlChange || AlarmIsActive) return;
         Screens.SetActivateScreenList();
-        var names = Screens.ActivateScreens.Select(s => s._ScreenName).ToList();
-        if (names.Count < 2) return;
-        int current = names.FindIndex(n => Screens.GetTabPageFromName(n) == TabShell.SelectedTab);
-        TabItem? next = Screens.GetTabPageFromName(names[(current + 1) % names.Count]);
+        // By tab, not by name: hidden screen names are all alike.
+        var tabs = Screens.ActivateScreens.Select(s => s.TabPage).ToList();
+        if (tabs.Count < 2) return;
+        int current = tabs.IndexOf(TabShell.SelectedTab);
+        TabItem? next = tabs[(current + 1) % tabs.Count];
         if (next == null) return;
-        var bar = current >= 0 && Screens.WpfBars.TryGetValue(names[current], out var b) ? b as ScreenProgressBar : null;
+        var bar = current >= 0 && Screens.WpfBars.TryGetValue(Screens.ActivateScreens[current]._ScreenName, out var b) ? b as ScreenProgressBar : null;
         tabRotation = new CancellationTokenSource();
         try { await RunTabChangeProgressAsync(bar, next, tabRotation.Token); }
         catch (OperationCanceledException) { }

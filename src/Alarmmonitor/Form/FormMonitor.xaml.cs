@@ -549,6 +549,8 @@ public partial class FormMonitor
                 : string.Concat(Class.Security.License.GetModeName(), StringTable.GetCachedString52(), customer);
             HostFactory.Current()?.SetBrand(text);
         }
+        // The header shows the licence as the check found it.
+        lblLicense.ToolTip = lblLicense.Text = TextLicense;
         #endregion
 
         Class.Trigger.TriggerManager.Load();

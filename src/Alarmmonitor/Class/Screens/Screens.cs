@@ -15,9 +15,13 @@ namespace Alarmmonitor.Class.Screens
     {
         public string _ScreenName = string.Empty;
         public bool _activate = true;
+        /// <summary>The tab of a known screen, whose name may be hidden (empty); other screens find theirs by name.</summary>
+        public Func<MainTabShell, TabItem>? Tab;
 
         /// <summary>The name of the screen's tab (the first word of its header).</summary>
-        public string Key => MainTabShell.GetTabName(GetTabPageFromName(_ScreenName)) ?? _ScreenName;
+        public string Key => MainTabShell.GetTabName(TabPage) ?? _ScreenName;
+
+        public TabItem? TabPage => Tab != null && FormMonitor.GetThis()?.TabShell is { } shell ? Tab(shell) : GetTabPageFromName(_ScreenName);
 
         public static List<Screens> ScreenList = new();
         public static List<Screens> ActivateScreens = new();
@@ -59,7 +63,7 @@ namespace Alarmmonitor.Class.Screens
                         list.Add(new Screens { _ScreenName = f[0].Trim(), _activate = bool.TryParse(f[1], out bool a) && a });
                     }
                 }
-                else list.AddRange(Known().Select(k => new Screens { _ScreenName = k.Name }));
+                else list.AddRange(Known().Select(k => new Screens { _ScreenName = k.Name, Tab = k.Tab }));
             }
             catch (Exception ex)
             {
@@ -90,7 +94,7 @@ namespace Alarmmonitor.Class.Screens
         {
             ActivateScreens = ScreenList.Where(s =>
             {
-                TabItem? tab = GetTabPageFromName(s._ScreenName);
+                TabItem? tab = s.TabPage;
                 return s._activate && tab != null && tab.Parent is TabControl && tab.IsEnabled && (!Settings.SkipScreen || tab.Content != null);
             }).ToList();
             foreach (ScreenProgressBar bar in WpfBars.Values) bar.SetActive(Settings.UseProgressBar);

@@ -732,6 +732,7 @@ namespace Alarmmonitor.Class.Tetra
             // Gesamtzähler nur außerhalb eines Alarms aktualisieren
             if (!FormMonitor.AlarmIsActive && frm != null)
                 frm.ResponseCounterText = FormMonitor.FormatResponseCounter(activeResponses, MonitorGroup.CountTotal);
+            frm?.ShowInactiveReceivers();
         }
 
         // Speichert einen neuen Status für die ISSI, verteilt ihn im Netz und meldet ihn an DIVERA/BrivoZa.
