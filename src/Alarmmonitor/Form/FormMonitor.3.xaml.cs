@@ -230,7 +230,7 @@ namespace Alarmmonitor.Form
 
             if (!Alarmmonitor.Form.SettingsUI.FormSimulation.TestALARM && !FormMonitor.InternalALARM)
             {
-                BuildStateMessage(AlarmtextParser.Parse(), iCurrentAlarm.Sender);
+                ForwardAlarmText(AlarmtextParser.Parse(), iCurrentAlarm.Sender);
             }
 
             ShowVehicleToUI();

@@ -178,7 +178,8 @@ public partial class FormMonitor
                 Settings.LocationMonitor = (int)window.Left + "," + (int)window.Top;
                 Settings.SizeMonitor = (int)window.Width + "," + (int)window.Height;
             }
-            if (tickerForm != null)
+            // A ticker that was never shown has no bounds to keep.
+            if (tickerForm?.IsLoaded == true)
             {
                 Settings.LocationTicker = (int)tickerForm.Left + "," + (int)tickerForm.Top;
                 Settings.SizeTicker = (int)tickerForm.Width + "," + (int)tickerForm.Height;

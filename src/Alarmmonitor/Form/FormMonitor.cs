@@ -602,9 +602,9 @@ public partial class FormMonitor
             subGroupsList2._IsAlarmed = false;
         }
 
-        // TestALARM is cleared after its checks, so the next alarm starts as a real one unless it
-        // is set again.
-        FormSimulation.TestALARM = false;
+        // TestALARM and InternalALARM are cleared after their checks, so the next alarm starts as
+        // a real one unless it is set again.
+        FormSimulation.TestALARM = InternalALARM = false;
         Subscriber.ChangeAvailability();
         foreach (Subscriber subscriberList in Subscriber.SubscriberList)
         {

@@ -391,6 +391,8 @@ public partial class FormMonitor
             if (clientsWindow == null)
             {
                 clientsWindow = new FormClientsWindow();
+                // Closing only hides it, so the one window serves every opening.
+                clientsWindow.Closing += (_, e) => { e.Cancel = true; clientsWindow.Hide(); };
             }
 
             return clientsWindow;
