@@ -83,15 +83,15 @@ public class AlarmTests
     [Fact]
     public void RepositoryKeepsFindsAndListsAlarms()
     {
-        // The file name comes from the hidden table (empty): the store's path is the working folder itself,
-        // so writing the file fails and the alarms are kept in memory only.
+        // The file name comes from the hidden table (empty): nothing is written, the alarms are kept in memory
+        // and the callers (alarm intake, alarm list) go on.
         var before = AlarmRepository.GetAll();
         try
         {
             var older = new FullAlarmData { Einsatznummer = "E-12", DateTimeAlarm = DateTime.Now.AddHours(-1), TetraCallOutIds = { "3", "9" } };
             var newer = new FullAlarmData { Stichwort = "H1", DeAlarmIds = { "de-1" } };
-            Assert.Throws<UnauthorizedAccessException>(() => AlarmRepository.Add(older));
-            Assert.Throws<UnauthorizedAccessException>(() => AlarmRepository.Add(newer));
+            AlarmRepository.Add(older);
+            AlarmRepository.AddOrUpdate(newer);
             Assert.Same(newer, AlarmRepository.GetAll()[0]);   // the newest on top
             Assert.Same(older, AlarmRepository.Get(older.AlarmId));
 
@@ -104,9 +104,12 @@ public class AlarmTests
             Assert.Same(newer, AlarmRepository.GetMostRecentOpen());
             var ended = newer.Clone();
             ended.DateTimeEnd = DateTime.Now;
-            Assert.Throws<UnauthorizedAccessException>(() => AlarmRepository.Update(ended));
+            AlarmRepository.Update(ended);
             Assert.Same(ended, AlarmRepository.GetAll()[0]);   // replaced in place
             Assert.Same(older, AlarmRepository.GetMostRecentOpen());
+            // the alarm list's delete: true once, then "no entries found"
+            Assert.True(AlarmRepository.Delete(older.AlarmId));
+            Assert.False(AlarmRepository.Delete(older.AlarmId));
 
             // with no file at the path, loading leaves an empty list
             AlarmRepository.Load();

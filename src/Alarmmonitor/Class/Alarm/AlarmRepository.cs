@@ -79,6 +79,9 @@ namespace Alarmmonitor.Class.Alarm
         {
             lock (_lock)
             {
+                // With the hidden file name empty the path is the working folder: the alarms stay
+                // in memory and their callers go on.
+                if (StringTable.GetString5120().Length == 0) return;
                 // Creates the parent folder on first save; the null-forgiving operator assumes the
                 // path always has a directory part.
                 Directory.CreateDirectory(Path.GetDirectoryName(_filePath)!);
