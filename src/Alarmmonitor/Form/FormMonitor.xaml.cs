@@ -247,9 +247,11 @@ public partial class FormMonitor
     {
         get
         {
-            if (calloutWindow == null || !calloutWindow.IsLoaded)
+            // One window, hidden or shown, made again only after it was closed.
+            if (calloutWindow == null)
             {
                 calloutWindow = new FormCallout();
+                calloutWindow.Closed += (_, _) => calloutWindow = null;
             }
 
             return calloutWindow;
