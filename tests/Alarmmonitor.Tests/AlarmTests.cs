@@ -192,11 +192,10 @@ public class AlarmTests
             TriggerManager.Load();
             Assert.Empty(TriggerManager.TriggerList);
 
-            // The placeholder tokens come from the hidden table (empty): a text without a brace goes out as written,
-            // one with a brace can't be filled (replacing an empty token throws).
+            // The placeholder tokens come from the hidden table (empty): a text goes out as written, with or without a brace.
             var context = new TriggerContext { Vehicle = "HLF 1" };
             Assert.Equal("Sirene an", Placeholders.Apply("Sirene an", "", "Leitstelle", "Sirene", context));
-            Assert.Throws<ArgumentException>(() => Placeholders.Apply("{FAHRZEUG} an", "", "Leitstelle", "Sirene", context, new FullAlarmData()));
+            Assert.Equal("{FAHRZEUG} an", Placeholders.Apply("{FAHRZEUG} an", "", "Leitstelle", "Sirene", context, new FullAlarmData()));
         }
         finally
         {

@@ -115,9 +115,10 @@ namespace Alarmmonitor.Class.AlarmActions
             var dict = BuildDictionary(alarmText, senderName, actionName, ctx, alarm, optionalText);
             // Replacement runs in dictionary order, one pass per token. A token that is a prefix
             // of a longer one would break the longer one if replaced first, so tokens should not
-            // overlap.
+            // overlap. A hidden token that is empty at run time is skipped, so the text stays as
+            // written.
             foreach (var (token, value) in dict)
-                text = text.Replace(token, value);
+                if (token.Length > 0) text = text.Replace(token, value);
             return text;
         }
 
