@@ -185,6 +185,11 @@ public class Program
                 Settings.LoadXML();
 
                 Alarmmonitor.Class.TCP.RemoteSettingsReload.ReloadAll();
+                // ReloadAll finds its loaders by hidden names (empty at run time), so the stores that
+                // the settings windows edit are loaded here as the monitor loads them.
+                FormMonitor.LoadAllData();
+                Trigger.TriggerManager.Load();
+                TCP.API.LoadApis();
                 var startApp = new Application();
                 Alarmmonitor.Form.Styles.Theme.Apply(startApp);
                 startApp.DispatcherUnhandledException += (s, e) => {
