@@ -435,14 +435,14 @@ public partial class FormMonitor
     }
 
     /// <summary>
-    /// The options menu: the settings editor (its own process beside the monitor, Program --print-params),
+    /// The options menu: the settings editor (inside the monitor, sharing its state),
     /// sending, emergency call, messages, and the windows for simulation, groups, interfaces and radios.
     /// </summary>
     private void OptionButton_Click(object sender, RoutedEventArgs e)
     {
         var menu = Styles.ContextMenus.Erzeuge();
         void Add(string header, Action open) => menu.Items.Add(Styles.ContextMenus.MenuEntry(header, "", (_, _) => open()));
-        Add("Einstellungen", () => Process.Start(new ProcessStartInfo(Environment.ProcessPath!, "--print-params") { UseShellExecute = false }));
+        Add("Einstellungen", () => ShowWindow(new FormSettings("")));
         Add("Senden", () => ShowWindow(FrmSend));
         Add("Notruf", () => ShowWindow(FormCall));
         Add("Nachrichten", () => ShowWindow(messageWindow ??= new Messaging.FormMessage()));
