@@ -350,7 +350,9 @@ StringTable.apF(),
         public static void WriteCsv()
         {
             // Writes all events sorted by date in the same field order ReadCsv expects, then
-            // reloads so triggers and display match the file.
+            // reloads so triggers and display match the file. With the hidden file name empty at
+            // run time nothing is written and the events stay in memory.
+            if (StringTable.GetCachedString91().Length == 0) return;
             var lines = new List<string>
             {
                 // Header

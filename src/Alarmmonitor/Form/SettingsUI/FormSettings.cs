@@ -10,7 +10,8 @@ using Alarmmonitor.Form.Actions;
 namespace Alarmmonitor.Form.SettingsUI
 {
     /// <summary>
-    /// The settings editor (Program --print-params): one button per settings window, each opening it.
+    /// The settings editor (Program --print-params, or inside the monitor from its options menu): one button
+    /// per settings window, each opening it.
     /// With --config=NAME it edits the settings of the remote monitor NAME (RemoteEditContext):
     /// "Änderungen übertragen" hands them over (exit code 10), closing without it discards them (11).
     /// </summary>
@@ -45,7 +46,7 @@ namespace Alarmmonitor.Form.SettingsUI
             Add("Haussteuerung", () => FormMonitor.FrmSettingsHouseControl);
             Add("Bildschirme", () => new FormScreens());
             Add("Textvorlagen", () => new FormTextTemplates());
-            Add("Kalender (ICS-Adresse)", () => new FormIcsUrl());
+            Add("Kalender (ICS-Adresse)", () => Dialog(new FormIcsUrl()));
             Add("Wetterstation", () => FormMonitor.FrmWeatherSettings);
             Add("Alarmportal", () => new FormBrivoZaSettings());
             Add("Florix", () => new FormFlorixSettings());
@@ -96,7 +97,15 @@ namespace Alarmmonitor.Form.SettingsUI
         private Window? ActionPermissions(PermissionType type)
         {
             var select = new FormSelectAction { Owner = this };
-            return select.ShowDialog() == true && select.SelectedAction != null ? new FormActionPermissions(select.SelectedAction, type) : null;
+            return select.ShowDialog() == true && select.SelectedAction != null ? Dialog(new FormActionPermissions(select.SelectedAction, type)) : null;
+        }
+
+        /// <summary>A window that closes itself with a DialogResult opens as a dialog; nothing is left to show.</summary>
+        private Window? Dialog(Window window)
+        {
+            window.Owner = this;
+            window.ShowDialog();
+            return null;
         }
 
         /// <summary>The shapes and markers of the situation map: a double click edits one, "Neuer Marker" adds one.</summary>
