@@ -83,8 +83,9 @@ public class RadioTests
         // the hidden second frame prefix is empty, so any frame with the start command at offset 6 counts
         Assert.True(PagerRxProcessor.IsCalloutFrame("8A0000100ABCDEF01"));
 
-        // header: sender ISSI (9 digits), GSSI, length of the frame in hex digits (63: cut to 24 bytes)
-        var data = new CallOut.AlarmData(frame, "RXCTSDSR;1;262012345;0004711;63");
+        // the modem's header as ProcessRxLine keeps it (6 fields: AI service, sender ISSI, type, GSSI, type, length
+        // of the frame in hex digits; 63: cut to 24 bytes)
+        var data = new CallOut.AlarmData(frame, "+CTSDSR: 12,262012345,0,0004711,0,63");
         Assert.Equal(262012345, data.SenderISSI);
         Assert.Equal(4711, data.ReceiverGSSI);
         Assert.Equal("42", data.AlarmId);
@@ -97,7 +98,7 @@ public class RadioTests
         var engine = new AlarmPriorityEngine([new AlarmSequenceItem { Source = FullAlarmData.AlarmSource.Tetra, Active = true }]);
         Assert.Contains(engine.AddAlarm(alarm), e => e.Type == AlarmEventType.Triggered && e.AlarmData == alarm);
 
-        var broken = new CallOut.AlarmData(frame, "1,262012345,0,4711,0,63");   // no such header: nothing is read
+        var broken = new CallOut.AlarmData(frame, "RXCTSDSR;1;262012345;0004711;63");   // no such header: nothing is read
         Assert.Equal((0, ""), (broken.SenderISSI, broken.Alarmtext));
         Assert.Null(new CallOut.AlarmData("C300001002", "").AlarmId);
     }

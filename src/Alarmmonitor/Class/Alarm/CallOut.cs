@@ -145,7 +145,7 @@ namespace Alarmmonitor.Class.Alarm
             /// </summary>
             public AlarmData(string RowAlarmData, string CallOutFirstData)
             {
-                var m = Regex.Match(CallOutFirstData ?? string.Empty, @"^[^;]*;[^;]*;(?:\d+;)?(?<s>\d{9});0*(?<r>\d+);+(?<l>\d+);?(?:;.*)?$", RegexOptions.IgnoreCase);   //zwingend 9-stellige ISSI im 3. Feld
+                var m = Regex.Match(CallOutFirstData ?? string.Empty, @"^[^,]*,(?<s>\d{9}),\d*,0*(?<r>\d+),\d*,(?<l>\d+)(?:,.*)?$", RegexOptions.IgnoreCase);   //+CTSDSR: AI-Dienst,Sender,Typ,Empfänger,Typ,Länge; zwingend 9-stellige ISSI im 2. Feld
 
                 if (!m.Success) Log.AddLine("[CallOut-Data] Error: ListEntry =>" + CallOutFirstData + "<=", Log.Mode.minimal, SubSys.dsk);
 

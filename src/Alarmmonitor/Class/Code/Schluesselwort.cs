@@ -9,17 +9,19 @@ namespace Alarmmonitor.Class.Code
     {
         public const string EmptyString = "";
 
-        // Kopfzeilen einer empfangenen SDS; die Nutzdaten folgen in der nächsten Zeile
+        // Kopfzeilen einer empfangenen SDS (+CTSDSR: AI-Dienst,Sender,Typ,Empfänger/GSSI,Typ,Länge); die Nutzdaten
+        // folgen in der nächsten Zeile (Hex)
         public const string CTSDSR = "+CTSDSR:";
         public const string CTSDSRWRITE = "RXCTSDSR:";
 
-        // Meldungen des Geräts
+        // Meldungen des Geräts; sie beginnen wie die PEI-Antworten mit '+' (bereit: eine Zeile mit P8GR, z. B. +GMM: P8GR)
         public const string TIMESLOT = "TIMESLOT";
         public const string FUNKSPRECHGERAETP8GR = "P8GR";
         public const string DISPLAY = "+DISPLAY:";
         public const string DMRCALLOUT = "+DMRCALLOUT:";
         public const string ANZAHLALARME = "+ALARMS:";
         public const string BATTERIE = "+BATTERY:";
+        public const string FELDSTAERKE = "+CSQ:";
         public const string SETDEVICE2 = "+ISSI:";
         public const string SETDEVICE3 = "+TS:";
         public const string SIMPLEMSG2 = "+CTOM:";

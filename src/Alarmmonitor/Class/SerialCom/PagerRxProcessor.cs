@@ -73,8 +73,9 @@ namespace Alarmmonitor.Class.SerialCom
             if (string.IsNullOrWhiteSpace(rxData))
                 return;
 
-            // Filter out unwanted characters and strings
-            if ((!rxData.Contains('*') && !rxData.Contains(';') && !rxData.Contains('>')) ||
+            // Filter out unwanted characters and strings; the modem's reports ('+') and the hex
+            // payload lines pass
+            if ((!rxData.Contains('*') && !rxData.Contains(';') && !rxData.Contains('>') && !rxData.StartsWith('+') && !rxData.All(Uri.IsHexDigit)) ||
                  rxData.Contains("Msg ACK"))
                 return;
 
@@ -139,6 +140,7 @@ namespace Alarmmonitor.Class.SerialCom
                     Init = false;
                 }
                 FlagConnectionLost = true;
+                PagerStatus.SetConnected(true);
                 FormMonitor.FrmOverview?.SetPagerConnectionState(true);
 
             }
@@ -302,8 +304,15 @@ namespace Alarmmonitor.Class.SerialCom
                         {
                             noSignalArmed = true;
                         }
+                        PagerStatus.SetBattery(batteryLevel);
                         FormMonitor.FrmOverview?.SetProgressbars(-1, batteryLevel);
                     }
+                }
+                // Field strength (+CSQ: rssi,ber) for the device-status window
+                else if (rxData.StartsWith(Schluesselwort.FELDSTAERKE, StringComparison.OrdinalIgnoreCase))
+                {
+                    if (int.TryParse(rxData.Split(':', ',')[1].Trim(), out var fieldStrength))
+                        PagerStatus.SetFieldStrength(fieldStrength);
                 }
                 // Handle SETDEVICE messages (ISSI)
                 else if (rxData.StartsWith(Schluesselwort.SETDEVICE2, StringComparison.OrdinalIgnoreCase))
@@ -329,8 +338,9 @@ namespace Alarmmonitor.Class.SerialCom
                     // Unlike the ISSI branch, this forwards a null or empty timeslot as it is.
                     Alarmmonitor.Class.SerialCom.PagerStatus.SetDeviceInfo(timeslot: timeslotSetting, issi: null, task: null);
                 }
-                // The remaining types are the payload lines of SDS messages
-                else
+                // The remaining types are the payload lines of SDS messages; a report of the modem ('+')
+                // that no branch above took is none
+                else if (!rxData.StartsWith('+'))
                 {
                     // The header and ISSI are snapshotted together under the lock, so a header
                     // arriving concurrently cannot mix fields from two messages.
@@ -395,7 +405,7 @@ namespace Alarmmonitor.Class.SerialCom
                     }
                     // Handle 8-digit hex messages starting with "81820" and matching 4-digit messages as status messages
                     else if ((rxData.Length == 8 && (rxData.StartsWith(Schluesselwort.INVALID81820Mono) || rxData.StartsWith(Schluesselwort.INVALID81820))) ||
-                             (rxData.Length == 4 && rxData.Contains(StringTable.aml())))
+                             (rxData.Length == 4 && StringTable.aml().Length > 0 && rxData.Contains(StringTable.aml())))
                     {
                         string logsender = Subscriber.GetNameFromIssi(lastssi) ?? ""; // extract sender name from issi
                         string statusLabel = "Invalid 13614 Message from Subscriber --- Please check console logs";
