@@ -104,6 +104,26 @@ public class RadioTests
     }
 
     [Fact]
+    public async Task TetraControlReaderReadsItsSource()
+    {
+        string saved = Settings.TetraControlURL, file = Path.GetTempFileName();
+        try
+        {
+            File.WriteAllText(file, "{\"issi\":\"2012345\",\"status\":3}");
+            Settings.TetraControlURL = file;
+            var read = await ReadDataFromTetraControlServer.Read();
+            Assert.Equal(("2012345", 3), (read!.Values!["issi"].GetString(), read.Values["status"].GetInt32()));
+            File.WriteAllText(file, "no json");
+            Assert.Null(await ReadDataFromTetraControlServer.Read());
+        }
+        finally
+        {
+            Settings.TetraControlURL = saved;
+            File.Delete(file);
+        }
+    }
+
+    [Fact]
     public void MotorolaRadioTakesTheServersLines()
     {
         // the hidden device prefixes are empty, so every port name is read as a radio on the server: its sends go

@@ -43,6 +43,7 @@ namespace Alarmmonitor.Form
             var now = DateTime.Now;
             infoControl?.SetTime(now.ToLongTimeString() + Alarmmonitor.Language.Uhr);
             BackgroundWork.Run(nameof(WetterWarnungen), () => WetterWarnungen.LoadWarnings(Webserver.ClientDomain), nameof(FormMonitor));
+            ReadDataFromTetraControlServer.ReadInBackground();
             if (now >= midnightTime)
             {
                 // The next midnight comes from DateTime.Today rather than the old value. After

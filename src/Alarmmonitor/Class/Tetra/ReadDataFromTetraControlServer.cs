@@ -14,6 +14,21 @@ namespace Alarmmonitor.Class.Tetra
     public class ReadDataFromTetraControlServer
     {
         private static HttpClient httpClient;
+        private static Task reading = Task.CompletedTask;
+
+        /// <summary>
+        /// Refresh tick: starts a read when the setting names a source and the last read has ended;
+        /// what it reads goes to the log (the same values at most every 5 minutes).
+        /// </summary>
+        public static void ReadInBackground()
+        {
+            if (string.IsNullOrWhiteSpace(Settings.TetraControlURL) || !reading.IsCompleted) return;
+            reading = BackgroundWork.Run(nameof(ReadDataFromTetraControlServer), async () =>
+            {
+                if (await Read() is { Values: { } values })
+                    Log.AddLine(string.Join(", ", values.Select(v => v.Key + "=" + v.Value)), Log.Mode.most, nameof(ReadDataFromTetraControlServer), repeatEvery: TimeSpan.FromMinutes(5));
+            });
+        }
 
         public static async Task<ISSI> Read()
         {
