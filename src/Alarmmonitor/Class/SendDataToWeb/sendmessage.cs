@@ -230,7 +230,7 @@ namespace Alarmmonitor.Class.SendDataToWeb
         /// recipient does not stop the others; it only makes the overall result false. On failure
         /// the whole call can be repeated once on a fallback device.
         /// </summary>
-        public static async Task<bool> Send(string msg, SendType st, List<Subscriber> subRecipients, List<Gssi> gssiRecipients = null, bool confirmation = false, bool userResponse = false, int severity = 0, IRadioDevice device = null, bool isFallbackAttempt = false)
+        public static async Task<bool> Send(string msg, SendType st, List<Subscriber> subRecipients, List<Gssi> gssiRecipients = null, bool confirmation = false, bool userResponse = false, int severity = 0, IRadioDevice device = null, bool isFallbackAttempt = false, Alarm.FullAlarmData alarm = null)
         {
             // Without an explicit device the default is used, and the P8GR device is used when no
             // default resolves.
@@ -262,6 +262,8 @@ namespace Alarmmonitor.Class.SendDataToWeb
             // One callout sequence is drawn per Send and shared by all recipients. A fallback
             // attempt draws a new one.
             FrmSend.CalloutSeq seq = st != SendType.CallOut ? default(FrmSend.CalloutSeq) : NextCalloutSeq();
+            // The callout's id (Co) is the AlarmId its receivers read, so the alarm it belongs to is found by it
+            if (st == SendType.CallOut) alarm?.TetraCallOutIds.Add(seq.Co.ToString());
             bool success = true;
 
             if (gssiRecipients != null && gssiRecipients.Count > 0)
@@ -327,20 +329,16 @@ namespace Alarmmonitor.Class.SendDataToWeb
                     Log.AddLine($"{StringTable.GetCachedString6726()}{device?.DisplayName ?? StringTable.GetCachedString6727()}{StringTable.GetCachedString6728()}{fallback.DisplayName}{StringTable.GetCachedString108()}",
                         Log.Mode.minimal, StringTable.GetCachedString77(), null, null, default(TimeSpan), null, StringTable.GetCachedString3265(), StringTable.GetCachedString4232());
                     FormMonitor.AddMainListBoxStatic(string.Concat(StringTable.GetCachedString6729(), fallback.DisplayName), MessageType.System, MessageDirection.Send, StringTable.GetCachedString20(), false, StringTable.GetCachedString20(), StringTable.GetCachedString20(), StringTable.GetCachedString20(), StringTable.GetCachedString20());
-                    return await Send(msg, st, subRecipients, gssiRecipients, confirmation, userResponse, severity, fallback, true);
+                    return await Send(msg, st, subRecipients, gssiRecipients, confirmation, userResponse, severity, fallback, true, alarm);
                 }
             }
 
             return success;
         }
 
-        /// <summary>The same send, called with the alarm it belongs to.</summary>
-        public static Task<bool> Send(string msg, SendType st, List<Subscriber> subRecipients, List<Gssi> gssiRecipients, bool confirmation, bool userResponse, int severity, Alarm.FullAlarmData alarm)
-            => Send(msg, st, subRecipients, gssiRecipients, confirmation, userResponse, severity);
-
-        /// <summary>The same send to single subscribers on a chosen device; notidy asks for the user response.</summary>
+        /// <summary>The same send to single subscribers on a chosen device; notidy asks for the user response, timeOut stands where the severity does.</summary>
         public static Task<bool> Send(string msg, SendType st, List<Subscriber> subRecipients, bool confirmation, bool notidy, int timeOut, IRadioDevice deviceKey)
-            => Send(msg, st, subRecipients, null, confirmation, notidy, 0, deviceKey);
+            => Send(msg, st, subRecipients, null, confirmation, notidy, timeOut, deviceKey);
 
         /// <summary>Posts the text as a DIVERA news message under the global access key.</summary>
         public static Task<bool> SendMessageToDIVERA(string text)
