@@ -233,6 +233,15 @@ public class AlarmTests
         }
     }
 
+    [Fact]
+    public void CallJobIsSignedWithTheMachineWhileNoOperatorIsSignedIn()
+    {
+        // The call window's jobs carry Operator.ForProtocol; the markers it removes are hidden (empty at run time).
+        Alarmmonitor.Class.Call.Operator.FromSettings();
+        var job = AlarmJobs.AlarmJobUtilities.Create(status: App.Common.I18n.OperationalValue.Open);
+        Assert.Equal(Environment.MachineName.Trim(), job.Bearbeiter);
+    }
+
     // AlarmTimerStatistic (timer statistics) keeps a DispatcherTimer in a static field: its type can't be initialised here.
 
     [Fact]

@@ -57,10 +57,11 @@ namespace Alarmmonitor.Class.Call
         }
 
         /// <summary>
-        /// Removes the marker strings from the tag and trims it. Null gives an empty tag.
+        /// Removes the marker strings from the tag and trims it. Null gives an empty tag. Split
+        /// (unlike Replace) takes an empty marker and leaves the tag as it is.
         /// </summary>
-        private static string Reinigen(string? s) => (s ?? Localization.StringTable.GetCachedString20())
-            .Replace(Localization.StringTable.TF(), Localization.StringTable.GetCachedString20()).Replace(Localization.StringTable.gb(), Localization.StringTable.GetCachedString20()).Trim();
+        private static string Reinigen(string? s) => string.Concat((s ?? Localization.StringTable.GetCachedString20())
+            .Split(new[] { Localization.StringTable.TF(), Localization.StringTable.gb() }, StringSplitOptions.None)).Trim();
 
         /// <summary>Zuletzt gewaehltes Operatorkuerzel (Settings.CallBearbeiter). Beim
         /// Programmstart nur vormerken, nicht automatisch anmelden.</summary>
