@@ -119,17 +119,16 @@ namespace AlarmJobs
             FullAlarmData fullAlarmData = new FullAlarmData();
             List<string> VarsList = new List<string>();
 
-            // Alarmzeile bereinigen und trennen
-            string[] words = alarmLine
-                .Replace(Localization.StringTable.GetCachedString95(), Localization.StringTable.GetCachedString20())
-                .Replace(Localization.StringTable.GetCachedString93(), Localization.StringTable.GetCachedString20())
+            // Alarmzeile bereinigen und trennen (Split, unlike Replace, takes an empty hidden line
+            // break and leaves the line as it is)
+            string[] words = string.Concat(alarmLine
+                .Split(new[] { Localization.StringTable.GetCachedString95(), Localization.StringTable.GetCachedString93() }, StringSplitOptions.None))
                 .Split(',');
 
             VarsList.Clear();
             foreach (string word in words)
             {
-                VarsList.Add(word.Replace(Localization.StringTable.GetCachedString95(),
-                                          Localization.StringTable.GetCachedString20()) ?? Localization.StringTable.GetCachedString20());
+                VarsList.Add(string.Concat(word.Split(Localization.StringTable.GetCachedString95())) ?? Localization.StringTable.GetCachedString20());
             }
 
             // With fewer than five fields, indexing throws after the earlier fields are already

@@ -434,7 +434,8 @@ namespace Alarmmonitor.Form
             string date = DateTime.Now.ToString(StringTable.GetCachedString92());
             // Text holds the cleaned single-line form for the list, while FullText keeps the
             // original text, trimmed only.
-            string cleanText = newText.Replace(StringTable.GetCachedString93(), StringTable.GetCachedString94()).Replace(StringTable.GetCachedString95(), StringTable.GetCachedString94());
+            // Split (unlike Replace) takes an empty hidden line break and leaves the text as it is.
+            string cleanText = string.Join(StringTable.GetCachedString94(), newText.Split(new[] { StringTable.GetCachedString93(), StringTable.GetCachedString95() }, StringSplitOptions.None));
             cleanText = WhitespaceRegex().Replace(cleanText, StringTable.GetCachedString94()).Trim();
             (Brush typeBackground, Brush typeForeground) = Functions.GetItemBrushes(msgType.ToString());
             (Brush textBackground, Brush textForeground) = Functions.GetItemBrushes(cleanText);
@@ -455,14 +456,16 @@ namespace Alarmmonitor.Form
             // Every field except the text goes through SanitizeText, so the separator cannot
             // appear inside those fields. The text is the last field and is not cleaned of the
             // separator, so a reader must take the rest of the line as text.
-            string cleanText = text.Replace(StringTable.GetCachedString93(), StringTable.GetCachedString94()).Replace(StringTable.GetCachedString95(), StringTable.GetCachedString94()).Trim();
+            string cleanText = string.Join(StringTable.GetCachedString94(), text.Split(new[] { StringTable.GetCachedString93(), StringTable.GetCachedString95() }, StringSplitOptions.None)).Trim();
             string separator = StringTable.GetCachedString159();
             return StringTable.GetCachedString158() + msgType + separator + msgDirection + separator + SanitizeText(receiver)
                 + separator + SanitizeText(id) + separator + SanitizeText(source) + separator + SanitizeText(state)
                 + separator + SanitizeText(customer) + separator + cleanText;
         }
 
-        private static string SanitizeText(string value) => (value ?? StringTable.GetCachedString20()).Replace(StringTable.GetCachedString159(), StringTable.GetCachedString160()).Replace(StringTable.GetCachedString93(), StringTable.GetCachedString94()).Replace(StringTable.GetCachedString95(), StringTable.GetCachedString94()).Trim();
+        // Split (unlike Replace) takes an empty hidden separator or line break and leaves the text as it is.
+        private static string SanitizeText(string value) => string.Join(StringTable.GetCachedString94(), string.Join(StringTable.GetCachedString160(), (value ?? StringTable.GetCachedString20()).Split(StringTable.GetCachedString159()))
+            .Split(new[] { StringTable.GetCachedString93(), StringTable.GetCachedString95() }, StringSplitOptions.None)).Trim();
 
         private static string BuildStateMessage(string id, string state) => StringTable.GetCachedString161() + SanitizeText(id) + StringTable.GetCachedString159() + SanitizeText(state);
 

@@ -375,7 +375,8 @@ public partial class FormMonitor
         }
 
         string text2 = DateTime.Now.ToString(StringTable.GetCachedString92());
-        string sendLogTextWithGps = (text ?? StringTable.GetCachedString20()).Replace(StringTable.GetCachedString93(), StringTable.GetCachedString94()).Replace(StringTable.GetCachedString95(), StringTable.GetCachedString94());
+        // Line breaks become spaces; Split (unlike Replace) takes an empty hidden line break and leaves the text as it is.
+        string sendLogTextWithGps = string.Join(StringTable.GetCachedString94(), (text ?? StringTable.GetCachedString20()).Split(new[] { StringTable.GetCachedString93(), StringTable.GetCachedString95() }, StringSplitOptions.None));
         sendLogTextWithGps = WhitespaceRegex().Replace(sendLogTextWithGps, StringTable.GetCachedString94()).Trim();
         FormMonitor? formMonitor = GetThis();
         if (formMonitor == null)

@@ -535,9 +535,10 @@ public partial class FrmSend
         string preset = ListPresets.SelectedItem?.ToString() ?? StringTable.GetCachedString20();
         // Every occurrence of one table string is removed and every occurrence of another becomes
         // a line break, so the inserted length is known only after these replacements and before
-        // the remaining-space check below.
-        preset = preset.Replace(StringTable.GetCachedString93(), StringTable.GetCachedString20())
-                       .Replace(StringTable.GetCachedString95(), Environment.NewLine);
+        // the remaining-space check below. Split (unlike Replace) takes an empty table string and
+        // leaves the preset as it is.
+        preset = string.Join(Environment.NewLine, string.Concat(preset.Split(StringTable.GetCachedString93()))
+                       .Split(StringTable.GetCachedString95()));
 
         // SDSLength is the limit set for the current send mode. Call-out mode sets it together
         // with TextMessage.MaxLength, so a preset can never push the text past what the mode
