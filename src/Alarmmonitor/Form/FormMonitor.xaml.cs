@@ -137,17 +137,18 @@ public partial class FormMonitor
     private bool tabsInitialized;
 
     /// <summary>
-    /// The window is recreated whenever the cached one has been unloaded, because a closed WPF
-    /// window cannot be shown again. Getters below that check only for null keep the same instance
-    /// even after it has been closed.
+    /// The one call window, shown or not (it takes the call network's jobs); it is made again only
+    /// after it was closed, because a closed WPF window cannot be shown again. Getters below that
+    /// check only for null keep the same instance even after it has been closed.
     /// </summary>
     public static Call.FrmCall? FormCall
     {
         get
         {
-            if (callWindow == null || !callWindow.IsLoaded)
+            if (callWindow == null)
             {
                 callWindow = new Call.FrmCall();
+                callWindow.Closed += (_, _) => callWindow = null;
             }
 
             return callWindow;
