@@ -39,7 +39,7 @@ public partial class FrmSend
     // Other names the code uses for controls of the view.
     private ComboBox CmbSeverity => CmbCallOutCycle;
     private ComboBox ComboMessage => CmbCallOutCycle;
-    private ComboBox listboxFilter => CmbCallOutCycle;
+    private ComboBox listboxFilter => CmbBrivoZaPriority;
     private ComboBox dji => CmbCallOutCycle;
     private ComboBox djz => CmbStatus;
     private CheckBox djg => ChkSendBrivoZa;

@@ -347,6 +347,8 @@ public partial class FrmSend : Window
         Visibility brivoZaHidden = isBrivoZa ? Visibility.Collapsed : Visibility.Visible;
         PanelSendOptions.Visibility = brivoZaHidden;
         PanelSendExtras.Visibility = brivoZaHidden;
+        // The portal's priority is read for a BrivoZa alarm and for the one that follows a callout.
+        CmbBrivoZaPriority.Visibility = isBrivoZa || isCallOut ? Visibility.Visible : Visibility.Collapsed;
 
         bool telegram = type == SendMessage.SendType.TelegramMessage && Settings.UseTelegram;
         ComboMsgType.Visibility = telegram
