@@ -291,11 +291,12 @@ namespace Alarmmonitor.Form
                 GetAlarmSubGroups(iCurrentAlarm);
             }
 
-            // Divera and BrivoZa are awaited in turn, so BrivoZa is only reached after the
-            // Divera send completes without throwing.
+            // Divera and BrivoZa are awaited in turn; a failed Divera send (its client can't be
+            // built while its hidden base address is empty) is logged and BrivoZa still runs.
             if (!Alarmmonitor.Form.SettingsUI.FormSimulation.TestALARM && !FormMonitor.InternalALARM)
             {
-                await DiveraDispatcher.SendAlarmAsync(iCurrentAlarm);
+                try { await DiveraDispatcher.SendAlarmAsync(iCurrentAlarm); }
+                catch (Exception ex) { Log.AddLine("DIVERA: " + ex.Message, Log.Mode.most); }
                 await BrivoZaClient.SendAlarmToGroupsAsync(iCurrentAlarm, false, null);
             }
 
