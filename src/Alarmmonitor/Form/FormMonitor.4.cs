@@ -69,7 +69,7 @@ public partial class FormMonitor : UserControl
             }
         }
 
-        // Uses the first ticket type set on any alarm, falling back to a default string.
+        // Uses the access key of the first alarm point that has one, falling back to a default string.
         string ticketType = BrivoZaAlarm.alarm_list.Select(x => x.TicketType).FirstOrDefault(x => x != null) ?? StringTable.GetCachedString20();
 
         pingClient = new AlarmmonitorPingClient(

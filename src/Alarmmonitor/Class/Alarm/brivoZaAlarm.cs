@@ -19,9 +19,10 @@ namespace Alarmmonitor.Class.Alarm
         public string _acceskey = null;
         public int _gssi = 0;
         public List<String> subadress = null;
-        /// <summary>Vehicle and ticket type of the point; no CSV column fills them, so they stay null.</summary>
+        /// <summary>Vehicle of the point; no CSV column fills it, so it stays null.</summary>
         public string Vehicle;
-        public string TicketType;
+        /// <summary>The point's access key, which the ping client logs in with.</summary>
+        public string TicketType => _acceskey;
         public string Bezeichnung => _name;
         public int ID => _gssi;
         /// <summary>The CSV that ReadCsv loads and the settings window writes.</summary>
