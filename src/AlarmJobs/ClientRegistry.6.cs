@@ -28,7 +28,7 @@ namespace AlarmJobs
 
         private const string AllMarker = "*";
 
-        /// <summary>False when there is no server, the text is empty or the remote is not connected.</summary>
+        /// <summary>False when there is no server or the remote is not connected.</summary>
         internal static async Task<bool> TrySendToRemoteAsync(string remote, string message)
         {
             ResilientTcpServer? server = Server;
@@ -186,6 +186,8 @@ namespace AlarmJobs
                 .Where(CallbackCache.HasMachineIdFilter ??= CallbackCache.Instance.HasMachineId)
                 .Select(CallbackCache.BuildRosterEntrySelector ??= CallbackCache.Instance.BuildRosterEntry)
                 .ToList();
+            // The server keeps the roster of its licensed clients too: the clients window follows it, the status report counts it.
+            ClientRoster.ApplyFromServer(JsonSerializer.Serialize(entries));
             Version? version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
             entries.Add(new ClientRoster.Entry { MachineId = ClientRoster.ServerMachineId, CustomerName = NetworkLicenseHelper.GetCustomerName(), Host = Environment.MachineName, Version = version?.ToString(3) ?? string.Empty });
             foreach (KeyValuePair<string, string> client in MachineIdByRemote)

@@ -68,33 +68,38 @@ public class NetworkTests
 
         // one frame keeps its line breaks and multi-byte characters; a burst arrives whole and in order
         await link.Client.SendAsync("Hällo Wache\nzweite Zeile €");
-        await link.Client.SendAsync("");   // not sent: an empty frame would end the session
+        await link.Client.SendAsync("");   // not sent: the client's send drops an empty text
         for (int i = 0; i < 50; i++) await link.Client.SendAsync("Zeile " + i);
         Assert.Equal("Hällo Wache\nzweite Zeile €", await Next(link.AtServer));
         for (int i = 0; i < 50; i++) Assert.Equal("Zeile " + i, await Next(link.AtServer));
 
         Assert.True(await link.Server.SendToAsync(remote, "Grüße vom Server"));
         Assert.Equal("Grüße vom Server", await Next(link.AtClient));
-        Assert.False(await link.Server.SendToAsync(remote, ""));
         Assert.False(await link.Server.SendToAsync("127.0.0.1:1", "an niemanden"));
         Assert.Equal(1, link.Server.ConnectedClients);
     }
 
     [Fact]
-    public async Task ClientReconnectsAfterTheServerDropsIt()
+    public async Task EmptyKeepAlivesKeepTheSessionAndADroppedClientReconnects()
     {
         await using Link link = new();
         Channel<string> events = Channel.CreateUnbounded<string>();
         link.Client.Connected += (_, _) => events.Writer.TryWrite("up");
         link.Client.Disconnected += (_, _) => events.Writer.TryWrite("down");
-        await link.ConnectAsync();
+        string remote = await link.ConnectAsync();
         Assert.Equal("up", await Next(events));
-        DateTime connectedAt = DateTime.UtcNow;
 
-        // The keep-alive text is a hidden string, empty at run time: the client's first keep-alive (after 10 s)
-        // is a zero-length frame, which the server takes as broken framing and drops the client for.
+        // The keep-alive texts are hidden strings, empty at run time: the client's (after 10 s) and the
+        // server's go out as empty frames, and the session stays.
+        Assert.Equal("", await Next(link.AtServer));
+        Assert.True(await link.Server.SendToAsync(remote, ""));
+        Assert.True(await link.Server.SendToAsync(remote, "noch da"));
+        Assert.Equal("noch da", await Next(link.AtClient));
+        Assert.False(events.Reader.TryRead(out _));
+
+        // a client the server drops connects again
+        link.Server.DisconnectClient(remote);
         Assert.Equal("down", await Next(events));
-        Assert.True(DateTime.UtcNow - connectedAt > TimeSpan.FromSeconds(9));
         Assert.Equal("up", await Next(events));
         await Next(link.Remotes);
         await link.Client.SendAsync("wieder da");
@@ -137,6 +142,14 @@ public class NetworkTests
             await link.Client.SendAsync("anfrage1|M2");
             Assert.True(await Handle("RelayAsync", remote, await Next(link.AtServer)));
             Assert.Equal("anfrage1", await Next(link.AtClient));
+
+            // a client leaving changes the server's roster, which the clients window follows
+            int rosterChanges = 0;
+            Action changed = () => rosterChanges++;
+            ClientRoster.Changed += changed;
+            Registry.GetMethod("OnClientDisconnected", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, new object?[] { null, remote });
+            ClientRoster.Changed -= changed;
+            Assert.Equal(1, rosterChanges);
         }
         finally
         {

@@ -289,9 +289,9 @@ namespace Alarmmonitor.Class.TCP
 
                     await ReadExactAsync(stream, header, 0, 4, ct).ConfigureAwait(false);
                     int length = BinaryPrimitives.ReadInt32LittleEndian(header);
-                    // Zero, negative and oversized lengths are rejected before the buffer is
-                    // allocated.
-                    if (length <= 0 || length > MaxFrameBytes) throw new InvalidOperationException(StringTable.GetString6306());
+                    // Negative and oversized lengths are rejected before the buffer is allocated;
+                    // an empty frame is a keep-alive whose hidden text is empty.
+                    if (length < 0 || length > MaxFrameBytes) throw new InvalidOperationException(StringTable.GetString6306());
 
                     byte[] body = new byte[length];
                     await ReadExactAsync(stream, body, 0, length, ct).ConfigureAwait(false);

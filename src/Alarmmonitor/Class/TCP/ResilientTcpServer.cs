@@ -81,7 +81,8 @@ namespace Alarmmonitor.Class.TCP
                 {
                     await ReadExactAsync(connection.Stream, header, ct).ConfigureAwait(false);
                     int length = BinaryPrimitives.ReadInt32LittleEndian(header);
-                    if (length <= 0 || length > 10_000_000) break;
+                    // An empty frame is a keep-alive whose hidden text is empty: it keeps the session.
+                    if (length < 0 || length > 10_000_000) break;
                     byte[] body = new byte[length];
                     await ReadExactAsync(connection.Stream, body, ct).ConfigureAwait(false);
                     MessageReceived?.Invoke(this, (remote, Encoding.UTF8.GetString(body)));
@@ -110,10 +111,10 @@ namespace Alarmmonitor.Class.TCP
             }
         }
 
-        /// <summary>Sends one frame to the client; false when it is unknown, the text is empty or the write fails.</summary>
+        /// <summary>Sends one frame to the client (an empty text as an empty frame); false when it is unknown or the write fails.</summary>
         public async Task<bool> SendToAsync(string remote, string message, CancellationToken ct = default)
         {
-            if (string.IsNullOrEmpty(message) || remote == null || !_connections.TryGetValue(remote, out Connection? connection)) return false;
+            if (message == null || remote == null || !_connections.TryGetValue(remote, out Connection? connection)) return false;
             byte[] body = Encoding.UTF8.GetBytes(message);
             byte[] prefix = new byte[4];
             BinaryPrimitives.WriteInt32LittleEndian(prefix, body.Length);

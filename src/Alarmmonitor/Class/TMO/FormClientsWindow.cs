@@ -30,10 +30,11 @@ namespace Alarmmonitor.Class.TMO
             panel.Children.Add(_list);
             Content = panel;
             ClientRoster.Changed += () => Dispatcher.BeginInvoke(Refresh);
+            IsVisibleChanged += (s, e) => Refresh();
             Refresh();
         }
 
-        /// <summary>Follows the connects and disconnects of the server's clients.</summary>
+        /// <summary>Follows the connects and disconnects of the server's clients; a licensed client joins the list with the roster.</summary>
         public void BindToServer(ResilientTcpServer server)
         {
             if (_server != null) _server.ClientCountChanged -= OnClientCountChanged;
