@@ -32,6 +32,9 @@ namespace Alarmmonitor.Form.Call
         private readonly StackPanel _stations = new();
         private readonly StackPanel _history = new();
         private readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromSeconds(1) };
+        /// <summary>The texts of the call rows that show a running time, refreshed on the timer.</summary>
+        private readonly List<(TextBlock Block, Func<string> Text)> _durations = new();
+        private string _shownIncident = string.Empty;
 
         public FormPhone()
         {
@@ -77,7 +80,7 @@ namespace Alarmmonitor.Form.Call
             Conference.Changed += OnChanged;
             CallHistory.Changed += OnChanged;
             PhoneOrigin.Resolved += OnOriginResolved;
-            _timer.Tick += (_, _) => RefreshCalls();
+            _timer.Tick += (_, _) => RefreshStatus();
             _timer.Start();
             Closing += (_, _) =>
             {
@@ -115,15 +118,25 @@ namespace Alarmmonitor.Form.Call
             RefreshHistory();
         }
 
-        /// <summary>State line, ringing and dialled calls, the conference, the rounds set aside and the calls just ended.</summary>
-        private void RefreshCalls()
+        /// <summary>
+        /// State line, the active round's incident when it changes (a number typed in before dialling stays)
+        /// and the running times of the call rows.
+        /// </summary>
+        private void RefreshStatus()
         {
             string error = SipPhone.State == SipState.Fehler ? " — " + SipPhone.LastError : string.Empty;
             _status.Text = $"SIP: {SipPhone.State}{error}   {Lp.T("Gegensprechen")}: {Intercom.State}"
                            + (Conference.IsRecording ? "   ● " + Lp.T("Aufnahme") : string.Empty);
-            if (!_incident.IsKeyboardFocused) _incident.Text = Conference.Einsatz;
+            string incident = Conference.Einsatz;
+            if (incident != _shownIncident && !_incident.IsKeyboardFocused) _incident.Text = _shownIncident = incident;
+            foreach (var (block, text) in _durations) block.Text = text();
+        }
 
+        /// <summary>Ringing and dialled calls, the conference, the rounds set aside and the calls just ended: rebuilt when they change.</summary>
+        private void RefreshCalls()
+        {
             _calls.Children.Clear();
+            _durations.Clear();
             foreach (var call in SipPhone.Incoming)
                 _calls.Children.Add(Row($"{call.Party} {PhoneOrigin.Describe(call.Number)} — {Lp.T("klingelt")}",
                     Button(Lp.T("Annehmen"), () => _ = SipPhone.AnswerAsync(call.Id)), Button(Lp.T("Ablehnen"), () => SipPhone.Reject(call.Id)),
@@ -138,7 +151,7 @@ namespace Alarmmonitor.Form.Call
                 _calls.Children.Add(Row($"{call.Name} — {Lp.T("ruft")}", Button(Lp.T("Auflegen"), () => Intercom.Hangup(call.Endpoint))));
             foreach (var participant in Conference.Participants)
             {
-                var row = Row($"{participant.Name} {Duration(participant.Duration)}{(participant.Held ? " — " + Lp.T("gehalten") : string.Empty)}",
+                var row = TimedRow(() => $"{participant.Name} {Duration(participant.Duration)}{(participant.Held ? " — " + Lp.T("gehalten") : string.Empty)}",
                     Button(participant.Held ? Lp.T("Fortsetzen") : Lp.T("Halten"), () => Conference.ToggleHeld(participant.Id)),
                     Button(Lp.T("Auflegen"), () => Conference.Kick(participant.Id)));
                 if (participant.Kind == ParticipantKind.Sip)
@@ -146,12 +159,13 @@ namespace Alarmmonitor.Form.Call
                 _calls.Children.Add(row);
             }
             foreach (var remote in Conference.RemoteParticipants)
-                _calls.Children.Add(Row($"{remote.Name} ({remote.Via}) {Duration(remote.Duration)}"));
+                _calls.Children.Add(TimedRow(() => $"{remote.Name} ({remote.Via}) {Duration(remote.Duration)}"));
             foreach (var round in Conference.Rounds.Where(r => !r.Active))
-                _calls.Children.Add(Row($"{round.Names} ({round.Count}) {Duration(round.Duration)}",
+                _calls.Children.Add(TimedRow(() => $"{round.Names} ({round.Count}) {Duration(round.Duration)}",
                     Button(Lp.T("Holen"), () => Conference.Switch(round.Group)), Button(Lp.T("Zusammenführen"), () => Conference.Merge(round.Group))));
             foreach (var ended in Conference.RecentlyEnded)
                 _calls.Children.Add(Row($"{ended.Name} — {Lp.T("beendet")} {Duration(ended.Duration)}"));
+            RefreshStatus();
         }
 
         /// <summary>The monitor stations reachable over the intercom.</summary>
@@ -232,6 +246,14 @@ namespace Alarmmonitor.Form.Call
                 Child = panel
             };
             foreach (var button in buttons) AddButton(row, button);
+            return row;
+        }
+
+        /// <summary>A call row whose text shows a running time.</summary>
+        private Border TimedRow(Func<string> text, params Button[] buttons)
+        {
+            var row = Row(text(), buttons);
+            _durations.Add(((TextBlock)((Panel)row.Child).Children[0], text));
             return row;
         }
 
