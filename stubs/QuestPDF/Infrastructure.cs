@@ -24,7 +24,7 @@ public readonly struct Color
 {
     internal readonly uint Argb;
 
-    public Color(uint argb) => Argb = argb;
+    private Color(uint argb) => Argb = argb;
 
     public static implicit operator Color(string hex)
     {

@@ -53,13 +53,11 @@ public sealed class SIPRegistrationUserAgent(
 }
 
 /// <summary>An incoming call that rings here. None ever comes in to this stand-in.</summary>
-public sealed class SIPServerUserAgent(SIPRequest request)
+public sealed class SIPServerUserAgent
 {
 #pragma warning disable CS0067 // no caller ever cancels
     public event Action<SIPServerUserAgent, SIPRequest>? CallCancelled;
 #pragma warning restore CS0067
-
-    public SIPRequest Request { get; } = request;
 
     /// <summary>Declines the call; with no transport behind an incoming call the response goes nowhere.</summary>
     public void Reject(SIPResponseStatusCodesEnum status, string? reasonPhrase, string[]? customHeaders) { }
@@ -113,7 +111,7 @@ public sealed class SIPUserAgent(SIPTransport transport, SIPEndPoint? outboundPr
 
     public void Close() => _pending?.Cancel();
 
-    public SIPServerUserAgent AcceptCall(SIPRequest request) => new(request);
+    public SIPServerUserAgent AcceptCall(SIPRequest request) => new();
 
     /// <summary>Answers a ringing call; there is none, so nothing is answered.</summary>
     public Task<bool> Answer(SIPServerUserAgent serverAgent, VoIPMediaSession mediaSession, IPAddress? publicAddress) => Task.FromResult(false);

@@ -77,8 +77,7 @@ public sealed class SIPFromHeader(SIPURI fromURI)
 
 public sealed class SIPToHeader(SIPURI toURI)
 {
-    public SIPURI ToURI { get; } = toURI;
-    public override string ToString() => $"<{ToURI}>";
+    public override string ToString() => $"<{toURI}>";
 }
 
 public sealed class SIPHeader
@@ -115,7 +114,6 @@ public sealed class SIPCallDescriptor(
 {
     public string Uri { get; } = uri;
     public string From { get; } = from;
-    public string To { get; } = to;
     public string? Content { get; } = content;
 }
 
