@@ -3,6 +3,7 @@ using AlarmJobs;
 using Alarmmonitor.Class;
 using Alarmmonitor.Class.Alarm;
 using Alarmmonitor.Class.AlarmActions;
+using Alarmmonitor.Class.Maps;
 using SkiaSharp;
 using Xunit;
 
@@ -67,6 +68,22 @@ public class ScreensMapsTests
             File.Delete(history);
             File.Delete(calibration);
         }
+    }
+
+    [Fact]
+    public void RouteInfoBoxOfAWege2RouteShowsTheTotalTimeSinceDeparture()
+    {
+        // The alarm screens' map hands the departure on; the box grows by that line (22 px, below the 76 px of two).
+        SKColor BelowTwoLines(DateTime? since)
+        {
+            using var picture = new SKBitmap(400, 200);
+            picture.Erase(SKColors.Black);
+            using (var canvas = new SKCanvas(picture))
+                StaticMapRenderer.DrawInfoBox(canvas, new StaticMapRenderer.RouteInfo { DistanceMeters = 4200, DurationSeconds = 420 }, 1f, 0f, since);
+            return picture.GetPixel(300, 90);
+        }
+        Assert.Equal(SKColors.Black, BelowTwoLines(null));
+        Assert.NotEqual(SKColors.Black, BelowTwoLines(DateTime.Now.AddMinutes(-12)));
     }
 
     [Fact]

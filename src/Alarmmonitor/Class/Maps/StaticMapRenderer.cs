@@ -221,14 +221,15 @@ namespace Alarmmonitor.Class.Maps
             canvas.DrawPath(pfad, linie);
         }
 
-        /// <summary>Infokasten oben rechts: Entfernung, Fahrzeit und die Straßen der Route.</summary>
-        public static void DrawInfoBox(SKCanvas canvas, RouteInfo info, float scale, float topOffset)
+        /// <summary>Infokasten oben rechts: Entfernung, Fahrzeit, mit <paramref name="since"/> (Abfahrt) die Gesamtzeit seitdem, und die Straßen der Route.</summary>
+        public static void DrawInfoBox(SKCanvas canvas, RouteInfo info, float scale, float topOffset, DateTime? since = null)
         {
             var zeilen = new List<string>
             {
                 "Entfernung: " + Kartengeometrie.EntfernungText(info.DistanceMeters),
                 "Fahrzeit: " + Math.Max(1, (int)Math.Round(info.DurationSeconds / 60)) + " min"
             };
+            if (since != null) zeilen.Add("Gesamtzeit: " + (int)(DateTime.Now - since.Value).TotalMinutes + " min");
             if (info.Strassen.Count > 0) zeilen.Add("Über:");
             zeilen.AddRange(info.Strassen.Take(8).Select(s => "  " + s));
 

@@ -742,6 +742,7 @@ namespace Alarmmonitor.Form.Controls
         private Wege2RouteProvider _wege2Provider;
         private string _wege2ApiKey = string.Empty;
         private DateTime? _wege2Start;
+        private DispatcherTimer? _wege2Clock;
 
         /// <summary>True while a route of the current alarm is drawn.</summary>
         public bool HasWege2Route { get; private set; }
@@ -759,12 +760,14 @@ namespace Alarmmonitor.Form.Controls
         {
             HasWege2Route = false;
             _wege2Start = null;
+            _wege2Clock?.Stop();
             Dispatcher.BeginInvoke(() => ClearRoute());
         }
 
         /// <summary>
         /// Draws on this map the route through origin, stops and destination ("lat;lon" each; other entries
-        /// are skipped) from the configured route service, or as straight lines when it fails.
+        /// are skipped) from the configured route service, or as straight lines when it fails. The info box
+        /// of a service route shows the total time since the departure, redrawn every 30 seconds.
         /// </summary>
         public async void SetWege2Route(Wege2Request request)
         {
@@ -773,6 +776,13 @@ namespace Alarmmonitor.Form.Controls
             if (points.Count < 2) return;
             HasWege2Route = true;
             _wege2Start ??= request.RefrashTime ?? DateTime.Now;
+            _showRouteInfoBox = true;
+            if (_wege2Clock == null)
+            {
+                _wege2Clock = new DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };
+                _wege2Clock.Tick += (_, _) => Render();
+            }
+            _wege2Clock.Start();
             try
             {
                 SetRoute(await Class.Maps.StaticMapRenderer.LoadRoute(points, _wege2Provider, _wege2ApiKey));
@@ -780,6 +790,8 @@ namespace Alarmmonitor.Form.Controls
             catch (Exception ex)
             {
                 Log.AddLine("Wege2: " + ex.Message, Log.Mode.most);
+                // The points-only overload leaves the line's visibility as it is.
+                _routeLineVisible = true;
                 SetRoute(points);
             }
             FitBounds(points);
@@ -1181,7 +1193,7 @@ namespace Alarmmonitor.Form.Controls
 
                 if (_routeInfo != null && _showRouteInfoBox)
                 {
-                    StaticMapRenderer.DrawInfoBox(canvas, _routeInfo, 1f, _infoBoxTopOffset);
+                    StaticMapRenderer.DrawInfoBox(canvas, _routeInfo, 1f, _infoBoxTopOffset, _wege2Start);
                 }
 
                 foreach (Kartenform form in _formen)
