@@ -24,7 +24,7 @@ internal partial class ClientRegistry
 				Alarmmonitor.Class.Log.AddLine(loggedLine ?? input, Alarmmonitor.Class.Log.Mode.most, StringTable.TextAt955(), StringTable.GetCachedString79(), StringTable.GetCachedString208(), default(TimeSpan), null, StringTable.BHA(), StringTable.aHv());
 			}
 		}
-		string[] lines = input.Replace(StringTable.FL(), StringTable.GetCachedString95()).Replace('\r', '\n').Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+		string[] lines = string.Join(StringTable.GetCachedString95(), input.Split(StringTable.FL())).Replace('\r', '\n').Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 		foreach (string line in lines)
 		{
 			if (line.Trim().Equals(StringTable.Bgz(), StringComparison.OrdinalIgnoreCase))

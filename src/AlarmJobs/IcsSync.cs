@@ -220,7 +220,7 @@ namespace AlarmJobs
 
 
         private static string UnescapeText(string text) =>
-            text.Trim().Replace(StringTable.va(), StringTable.GetCachedString94()).Replace(StringTable.OE(), StringTable.GetCachedString20());
+            string.Concat(string.Join(StringTable.GetCachedString94(), text.Trim().Split(StringTable.va())).Split(StringTable.OE()));
 
 
         /// <summary>

@@ -223,8 +223,7 @@ namespace AlarmJobs
 		{
 			try
 			{
-				foreach (String line in raw
-					.Replace(StringTable.LineSeparatorToken(), StringTable.GetCachedString95())
+				foreach (String line in string.Join(StringTable.GetCachedString95(), raw.Split(StringTable.LineSeparatorToken()))
 					.Replace('\r', '\n')
 					.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
 				{
@@ -414,8 +413,7 @@ namespace AlarmJobs
 				return;
 			}
 
-			string[] lines = text
-				.Replace(StringTable.LineSeparatorToken(), StringTable.GetCachedString95())
+			string[] lines = string.Join(StringTable.GetCachedString95(), text.Split(StringTable.LineSeparatorToken()))
 				.Replace('\r', '\n')
 				.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 
@@ -1303,7 +1301,7 @@ namespace AlarmJobs
 					List<string> lines = new List<string>();
 					// Parts matching this token are removed before splitting on '\n'; blank lines
 					// are dropped.
-					foreach (string blockLine in block.Replace(StringTable.GetCachedString93(), StringTable.GetCachedString20()).Split('\n'))
+					foreach (string blockLine in string.Concat(block.Split(StringTable.GetCachedString93())).Split('\n'))
 					{
 						string trimmed = blockLine.Trim();
 						if (trimmed.Length > 0) lines.Add(trimmed);

@@ -273,7 +273,7 @@ namespace Alarmmonitor.Class.SendDataToWeb
                 {
                     if (st == SendType.CallOut)
                     {
-                        string addresses = subAddresses.Trim().Replace(StringTable.GetCachedString94(), StringTable.GetCachedString20());
+                        string addresses = string.Concat(subAddresses.Trim().Split(StringTable.GetCachedString94()));
                         // The extra separator and newline are inserted only when the addresses
                         // contain that marker.
                         string calloutText = addresses.Contains(StringTable.GetCachedString6725())

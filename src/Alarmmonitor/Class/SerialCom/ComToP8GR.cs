@@ -120,7 +120,7 @@ namespace Alarmmonitor.Class.SerialCom
             {
                 string text = Encoding.UTF8.GetString(Convert.FromBase64String(base64));
                 // Line endings are normalized before splitting on LF; empty entries are dropped.
-                List<string> lines = text.Replace(StringTable.GetCachedString542(), StringTable.GetCachedString95())
+                List<string> lines = string.Join(StringTable.GetCachedString95(), text.Split(StringTable.GetCachedString542()))
                     .Split('\n', StringSplitOptions.RemoveEmptyEntries)
                     .ToList();
                 tcs.TrySetResult(lines);
@@ -154,7 +154,7 @@ namespace Alarmmonitor.Class.SerialCom
                 string text = string.IsNullOrEmpty(base64)
                     ? StringTable.GetCachedString20()
                     : Encoding.UTF8.GetString(Convert.FromBase64String(base64));
-                lines = text.Replace(StringTable.GetCachedString542(), StringTable.GetCachedString95())
+                lines = string.Join(StringTable.GetCachedString95(), text.Split(StringTable.GetCachedString542()))
                     .Split('\n', StringSplitOptions.RemoveEmptyEntries)
                     .ToList();
             }

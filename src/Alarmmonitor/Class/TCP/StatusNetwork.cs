@@ -70,7 +70,7 @@ namespace Alarmmonitor.Class.TCP
         /// A null name becomes the cached default. Separator strings in the name are replaced, so a
         /// name cannot add fields to the packed message.
         /// </summary>
-        private static string ID(string text) => (text ?? StringTable.GetCachedString20()).Replace(StringTable.GetCachedString159(), StringTable.GetCachedString94()).Replace(StringTable.GetCachedString19(), StringTable.GetCachedString94());
+        private static string ID(string text) => string.Join(StringTable.GetCachedString94(), (text ?? StringTable.GetCachedString20()).Split(new[] { StringTable.GetCachedString159(), StringTable.GetCachedString19() }, StringSplitOptions.None));
 
         public static void Distribute(Subscriber sub, int statusValue, DateTime stamp)
         {

@@ -1028,7 +1028,7 @@ namespace Alarmmonitor.Class.Tetra
             if (string.IsNullOrEmpty(value))
                 return StringTable.GetCachedString20();
             return value.Contains(';') || value.Contains('"')
-                ? StringTable.GetCachedString205() + value.Replace(StringTable.GetCachedString205(), StringTable.TextAt1090()) + StringTable.GetCachedString205()
+                ? StringTable.GetCachedString205() + string.Join(StringTable.TextAt1090(), value.Split(StringTable.GetCachedString205())) + StringTable.GetCachedString205()
                 : value;
         }
         #endregion

@@ -181,7 +181,7 @@ namespace Alarmmonitor.Form.Call
                 IsChecked = true,
                 Margin = new Thickness(10, 0, 10, 0),
                 VerticalAlignment = VerticalAlignment.Center,
-                Style = (Style)FindResource(StringTable.GetCachedString270())
+                Style = (Style)TryFindResource(StringTable.GetCachedString270())
             };
             ((ToggleButton)_mixRadio).Checked += Mix_Checked;
             Grid.SetColumn((UIElement)_mixRadio, 1);
@@ -212,14 +212,14 @@ namespace Alarmmonitor.Form.Call
                 GroupName = StringTable.Su(),
                 Margin = new Thickness(10, 0, 10, 0),
                 VerticalAlignment = VerticalAlignment.Center,
-                Style = (Style)FindResource(StringTable.GetCachedString270())
+                Style = (Style)TryFindResource(StringTable.GetCachedString270())
             };
             CheckBox mute = new CheckBox
             {
                 Content = StringTable.SX(),
                 Margin = new Thickness(10, 0, 16, 0),
                 VerticalAlignment = VerticalAlignment.Center,
-                Style = (Style)FindResource(StringTable.TextAt1013())
+                Style = (Style)TryFindResource(StringTable.TextAt1013())
             };
             Slider level = new Slider
             {
@@ -228,7 +228,7 @@ namespace Alarmmonitor.Form.Call
                 Value = 1,
                 Width = 90,
                 VerticalAlignment = VerticalAlignment.Center,
-                Style = (Style)FindResource(StringTable.Sx()),
+                Style = (Style)TryFindResource(StringTable.Sx()),
                 IsSnapToTickEnabled = false,
                 SmallChange = 0.05,
                 LargeChange = 0.2

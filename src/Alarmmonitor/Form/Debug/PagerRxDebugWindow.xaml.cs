@@ -82,7 +82,7 @@ namespace Alarmmonitor.Form.Debug
                 Button btn = new Button
                 {
                     Content = template.Stichwort,
-                    Style = (Style)FindResource(StringTable.ButtonStyleKey()),
+                    Style = (Style)TryFindResource(StringTable.ButtonStyleKey()),
                     Width = 120,
                     Height = 32,
                     Margin = new Thickness(0, 0, 8, 8)

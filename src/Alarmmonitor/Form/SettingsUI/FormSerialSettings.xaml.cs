@@ -218,7 +218,7 @@ namespace Alarmmonitor.Form.SettingsUI
 			deviceRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 			// The port text is kept only for a serial source, so a network reference never appears
 			// as a local port name.
-			ui.PortCombo = new ComboBox { IsEditable = true, Style = (Style)FindResource(StringTable.TextAt999()), Text = isSerial ? port : StringTable.GetCachedString20(), IsEnabled = isSerial };
+			ui.PortCombo = new ComboBox { IsEditable = true, Style = (Style)TryFindResource(StringTable.TextAt999()), Text = isSerial ? port : StringTable.GetCachedString20(), IsEnabled = isSerial };
 			Grid.SetColumn(ui.PortCombo, 0);
 			deviceRow.Children.Add(ui.PortCombo);
 			// Refresh lists the ports into this card's own combo only.
@@ -267,7 +267,7 @@ namespace Alarmmonitor.Form.SettingsUI
 				ui.PortIndex = portIndex;
 				ui.ServerNameCombo = new ComboBox
 				{
-					Style = (Style)FindResource(StringTable.TextAt1009()),
+					Style = (Style)TryFindResource(StringTable.TextAt1009()),
 					Width = 260,
 					Height = 36,
 					Margin = new Thickness(0, 0, 20, 0),

@@ -146,7 +146,7 @@ namespace Alarmmonitor.Form.SettingsUI
             // Only values containing ';' or '"' are quoted, which keeps plain values byte-for-byte
             // as typed.
             if (input.Contains(';') || input.Contains('"'))
-                input = Localization.StringTable.GetCachedString205() + input.Replace(Localization.StringTable.GetCachedString205(), Localization.StringTable.TextAt1090()) + Localization.StringTable.GetCachedString205();
+                input = Localization.StringTable.GetCachedString205() + string.Join(Localization.StringTable.TextAt1090(), input.Split(Localization.StringTable.GetCachedString205())) + Localization.StringTable.GetCachedString205();
             return input;
         }
 

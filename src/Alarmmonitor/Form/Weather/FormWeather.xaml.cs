@@ -137,7 +137,7 @@ namespace Alarmmonitor.Form.Weather
                 return;
             List<ServiceStarter> entries = ServiceStarter.kpz;
             ServiceStarter last = entries[entries.Count - 1];
-            string pdfPath = Path.Combine(StringTable.GetCachedString195(), $"{StringTable.zO()}{Settings.NameWeatherData}-{last.kou}-{(last.kov ?? StringTable.GetCachedString20()).Replace(StringTable.GetCachedString90(), StringTable.GetCachedString108())}{StringTable.zP()}");
+            string pdfPath = Path.Combine(StringTable.GetCachedString195(), $"{StringTable.zO()}{Settings.NameWeatherData}-{last.kou}-{string.Join(StringTable.GetCachedString108(), (last.kov ?? StringTable.GetCachedString20()).Split(StringTable.GetCachedString90()))}{StringTable.zP()}");
             string attachmentPath = await ServiceStarter.H(pdfPath);
 
             // If the template file is missing, the body falls back to the cached string.
