@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Threading.Channels;
 using Alarmmonitor.Class;
+using Alarmmonitor.Class.SerialCom;
 using Alarmmonitor.Class.TCP;
 using Xunit;
 
@@ -87,11 +88,18 @@ public class NetworkTests
         link.Client.Connected += (_, _) => events.Writer.TryWrite("up");
         link.Client.Disconnected += (_, _) => events.Writer.TryWrite("down");
         string remote = await link.ConnectAsync();
+        DateTime connected = DateTime.UtcNow;
         Assert.Equal("up", await Next(events));
 
         // The keep-alive texts are hidden strings, empty at run time: the client's (after 10 s) and the
-        // server's go out as empty frames, and the session stays.
+        // server's go out as empty frames, and the session stays. The server answers the client's with the
+        // heartbeat reply, which the client counts as activity without passing it on.
         Assert.Equal("", await Next(link.AtServer));
+        DateTime keptAlive = connected.AddSeconds(5);
+        FieldInfo lastActivity = typeof(ResilientTcpClient).GetField("_lastActivityUtc", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        for (int i = 0; i < 40 && (DateTime)lastActivity.GetValue(link.Client)! < keptAlive; i++) await Task.Delay(50);
+        Assert.True((DateTime)lastActivity.GetValue(link.Client)! >= keptAlive);
+        Assert.False(link.AtClient.Reader.TryRead(out _));
         Assert.True(await link.Server.SendToAsync(remote, ""));
         Assert.True(await link.Server.SendToAsync(remote, "noch da"));
         Assert.Equal("noch da", await Next(link.AtClient));
@@ -104,6 +112,16 @@ public class NetworkTests
         await Next(link.Remotes);
         await link.Client.SendAsync("wieder da");
         Assert.Equal("wieder da", await Next(link.AtServer));
+    }
+
+    [Fact]
+    public void PagerStateLineOfANewClientsResyncIsBuiltWithTheHiddenTextsEmpty()
+    {
+        // the first line ClientRegistry's resync sends a new client; its separator and prefixes are hidden, empty texts
+        PagerStatus.SetDeviceInfo("SN 1", "FW 2", "Hersteller");
+        PagerStatus.SetBattery(80);
+        PagerStatus.SetFieldStrength(21);
+        Assert.Equal("8021HerstellerSN 1FW 2", PagerStatus.BuildStateMessage());
     }
 
     private static readonly Type Registry = typeof(Settings).Assembly.GetType("AlarmJobs.ClientRegistry")!;

@@ -676,8 +676,8 @@ namespace Alarmmonitor.Class.SerialCom
 
                 // Response to a sent status request
                 if (hex != null && hex.Length >= 16 &&
-                    (hex.EndsWith(StringTable.acB(), StringComparison.OrdinalIgnoreCase) ||
-                     hex.EndsWith(StringTable.amu(), StringComparison.OrdinalIgnoreCase)))
+                    ((StringTable.acB().Length > 0 && hex.EndsWith(StringTable.acB(), StringComparison.OrdinalIgnoreCase)) ||
+                     (StringTable.amu().Length > 0 && hex.EndsWith(StringTable.amu(), StringComparison.OrdinalIgnoreCase))))
                 {
                     // Offsets in the frame: 2 hex characters of response at 9 and 4 characters of
                     // status value at 12. This needs the length of 16 checked above.

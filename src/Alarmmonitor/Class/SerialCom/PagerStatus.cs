@@ -69,9 +69,9 @@ public static class PagerStatus
 		=> string.Join(GetCachedString159(), GetCachedString4054() + (Connected ? GetCachedString310() : GetCachedString14()),
 			Battery.ToString(System.Globalization.CultureInfo.InvariantCulture),
 			FieldStrength.ToString(System.Globalization.CultureInfo.InvariantCulture),
-			Manufacturer.Replace(GetCachedString159(), GetCachedString94()),
-			SerialNumber.Replace(GetCachedString159(), GetCachedString94()),
-			FirmwareVersion.Replace(GetCachedString159(), GetCachedString94()));
+			string.Join(GetCachedString94(), Manufacturer.Split(GetCachedString159())),
+			string.Join(GetCachedString94(), SerialNumber.Split(GetCachedString159())),
+			string.Join(GetCachedString94(), FirmwareVersion.Split(GetCachedString159())));
 
 	public static void ApplyStateMessage(string? payload)
 	{

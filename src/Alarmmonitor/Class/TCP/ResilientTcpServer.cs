@@ -9,6 +9,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using AlarmJobs;
+using Localization;
 
 namespace Alarmmonitor.Class.TCP
 {
@@ -85,7 +86,10 @@ namespace Alarmmonitor.Class.TCP
                     if (length < 0 || length > 10_000_000) break;
                     byte[] body = new byte[length];
                     await ReadExactAsync(connection.Stream, body, ct).ConfigureAwait(false);
-                    MessageReceived?.Invoke(this, (remote, Encoding.UTF8.GetString(body)));
+                    string message = Encoding.UTF8.GetString(body);
+                    // The client's keep-alive gets the heartbeat reply it counts as activity.
+                    if (message == StringTable.GetString6135()) await SendToAsync(remote, StringTable.GetString6307(), ct).ConfigureAwait(false);
+                    MessageReceived?.Invoke(this, (remote, message));
                 }
             }
             catch { /* the connection is closed below */ }

@@ -188,11 +188,12 @@ namespace Alarmmonitor.Class.Tetra
                 return;
             }
 
+            // Callout frames first, then the common SDS handling, as on the pager
+            if (PagerRxProcessor.TryHandleCallout(hex, header.Line, header.Issi, name))
+                return;
             var device = new MotorolaRadioDevice(dev, name);
             if (SdsIncoming.TryHandleCommon(device, dev.Id, name, header.Issi, hex,
                     (text, issi) => Application.Current?.Dispatcher.BeginInvoke(() => RadioControlManager.AddLineRemote(dev.Id, text, issi))))
-                return;
-            if (PagerRxProcessor.TryHandleCallout(hex, header.Line, header.Issi, name))
                 return;
             PagerRxProcessor.HandleCalloutSds(hex, header.Issi, name);
         }
