@@ -272,7 +272,7 @@ namespace Alarmmonitor.Form
             infoControl = new TpInfosControl();
             TabShell.Panel.Content = infoControl;
 
-            Alarmmonitor.Class.Screens.Screens.WpfBars[StringTable.GetCachedString124()] = infoControl.TimerBarOuterBorder;
+            Alarmmonitor.Class.Screens.Screens.WpfBars[TabShell.Panel] = infoControl.TimerBarOuterBorder;
             RenewInfoScreen();
         }
 

@@ -69,8 +69,8 @@ public partial class FormMonitor : UserControl
             }
         }
 
-        // Uses the access key of the first alarm point that has one, falling back to a default string.
-        string ticketType = BrivoZaAlarm.alarm_list.Select(x => x.TicketType).FirstOrDefault(x => x != null) ?? StringTable.GetCachedString20();
+        // Uses the first ticket type set on any alarm, falling back to a default string.
+        string ticketType = BrivoZaAlarm.alarm_list.Select(x => x.TicketType).FirstOrDefault(x => !string.IsNullOrWhiteSpace(x)) ?? StringTable.GetCachedString20();
 
         pingClient = new AlarmmonitorPingClient(
             StringTable.GetServerName(),

@@ -368,7 +368,7 @@ public partial class FormMonitor
         int current = tabs.IndexOf(TabShell.SelectedTab);
         TabItem? next = tabs[(current + 1) % tabs.Count];
         if (next == null) return;
-        var bar = current >= 0 && Screens.WpfBars.TryGetValue(Screens.ActivateScreens[current]._ScreenName, out var b) ? b as ScreenProgressBar : null;
+        var bar = current >= 0 && Screens.WpfBars.TryGetValue(TabShell.SelectedTab, out var b) ? b as ScreenProgressBar : null;
         tabRotation = new CancellationTokenSource();
         try { await RunTabChangeProgressAsync(bar, next, tabRotation.Token); }
         catch (OperationCanceledException) { }

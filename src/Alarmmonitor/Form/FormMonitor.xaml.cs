@@ -335,7 +335,7 @@ public partial class FormMonitor
     {
         get
         {
-            if (accessKeysWindow == null)
+            if (accessKeysWindow == null || !accessKeysWindow.IsLoaded)
             {
                 accessKeysWindow = new FormAccessKeys();
             }

@@ -121,6 +121,7 @@ public partial class FrmSend : Window
         InitSendOptions();
 
         CmbCallOutCycle.SelectedIndex = 0;
+        CmbBrivoZaPriority.SelectedIndex = 0;
         D_BtnStandardSDS.IsChecked = true;
         RefreshList(searchText);
         FrmSend_Activated();

@@ -19,7 +19,7 @@ namespace Alarmmonitor.Class.Screens
             {
                 _control = new ScreenAvailabilityControl();
                 frm.TabShell.AvailabilityTab.Content = _control;
-                Screens.WpfBars["screenAvailability"] = _control.ProgressBar;
+                Screens.WpfBars[frm.TabShell.AvailabilityTab] = _control.ProgressBar;
             }
 
             Subscriber.ClearCards(false);

@@ -525,7 +525,7 @@ StringTable.apF(),
             _CalendarControl = new();
 
             fm.TabShell.D.Content = _CalendarControl;
-            Screens.WpfBars[StringTable.GetCachedString187()] = _CalendarControl.gtx;
+            Screens.WpfBars[fm.TabShell.D] = _CalendarControl.gtx;
         }
 
         private static System.Windows.Media.Brush ToBrush(System.Drawing.Color color)

@@ -39,7 +39,7 @@ public class ScreenMessage
 
             MainForm.TabShell.b.Content = _Control;
 
-            Screens.WpfBars[StringTable.GetCachedString189()] = _Control.guq;
+            Screens.WpfBars[MainForm.TabShell.b] = _Control.guq;
         }
     }
 }

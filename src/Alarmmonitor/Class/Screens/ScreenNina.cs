@@ -33,7 +33,7 @@ namespace Alarmmonitor.Class.Screens
             {
                 _control = new ScreenNinaControl();
                 frm.TabShell.NinaTab.Content = _control;
-                Screens.WpfBars["screenNina"] = _control.ProgressBar;
+                Screens.WpfBars[frm.TabShell.NinaTab] = _control.ProgressBar;
             }
             _ = UpdateAsync();
         }

@@ -151,7 +151,7 @@ namespace Alarmmonitor.Class.Screens
             if (frm == null) return;
 
             frm.TabShell.TabWeather.Content = s_weatherUi;
-            Screens.WpfBars["screenWeatherData"] = s_weatherUi.progressIndicator;
+            Screens.WpfBars[frm.TabShell.TabWeather] = s_weatherUi.progressIndicator;
             _bShown = true;
         }
 

@@ -239,7 +239,7 @@ namespace Alarmmonitor.Class.Screens
             if (_tabPegel != null)
             {
                 _tabPegel.TabShell.TabFourContent.Content = _screenWeatherWarningsControl;
-                Screens.WpfBars[StringTable.GetCachedString191()] = _screenWeatherWarningsControl.progressBar;
+                Screens.WpfBars[_tabPegel.TabShell.TabFourContent] = _screenWeatherWarningsControl.progressBar;
             }
         }
 

@@ -26,8 +26,8 @@ namespace Alarmmonitor.Class.Screens
         public static List<Screens> ScreenList = new();
         public static List<Screens> ActivateScreens = new();
 
-        /// <summary>The progress bar of each screen, by screen name, that shows the time to the next screen.</summary>
-        public static Dictionary<string, ScreenProgressBar> WpfBars = new();
+        /// <summary>The progress bar of each screen, by its tab, that shows the time to the next screen.</summary>
+        public static Dictionary<TabItem, ScreenProgressBar> WpfBars = new();
 
         /// <summary>Screen names and their tabs, in the default order.</summary>
         private static IEnumerable<(string Name, Func<MainTabShell, TabItem> Tab)> Known() => new (string, Func<MainTabShell, TabItem>)[]

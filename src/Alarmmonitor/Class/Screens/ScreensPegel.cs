@@ -15,7 +15,7 @@ namespace Alarmmonitor.Class.Screens
             if (frm == null || _control != null) return;
             _control = new ScreenPegelControl();
             frm.TabShell.tpMaps.Content = _control;
-            Screens.WpfBars["screenPegel"] = _control.ProgressIndicator;
+            Screens.WpfBars[frm.TabShell.tpMaps] = _control.ProgressIndicator;
             _control.Renew();
         }
 

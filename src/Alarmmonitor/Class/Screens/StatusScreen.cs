@@ -33,7 +33,7 @@ namespace Alarmmonitor.Class.Screens
             if (tabMonitor == null) return;
 
             tabMonitor.TabShell.TabThreeContent.Content = _statusScreenControl;
-            Screens.WpfBars[StringTable.GetCachedString183()] = _statusScreenControl.BarResourceStatus;
+            Screens.WpfBars[tabMonitor.TabShell.TabThreeContent] = _statusScreenControl.BarResourceStatus;
 
             var list = new List<StatusTileViewModel>();
 

@@ -96,6 +96,7 @@ public partial class FormActionPermissions : Window
 
     private void AddApiRights()
     {
+        API.LoadApis();
         foreach (API api in API.API_List.OrderBy(entry => entry.Ac_Name))
         {
             bool allowed = api.ActionPermissions.Contains(_action.Id);

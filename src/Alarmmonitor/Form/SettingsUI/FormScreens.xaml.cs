@@ -36,7 +36,8 @@ public partial class FormScreens : Window
         foreach (Screens screen in Screens.ScreenList) _screens.Add(new ScreenItem
         {
             Name = screen._ScreenName,
-            Active = screen._activate
+            Active = screen._activate,
+            Tab = screen.Tab
         });
 
         if (_screens.Count > 0) ScreenListBox.SelectedIndex = 0;
@@ -87,7 +88,8 @@ public partial class FormScreens : Window
             Screens.ScreenList.Add(new Screens
             {
                 _ScreenName = screen.Name,
-                _activate = screen.Active
+                _activate = screen.Active,
+                Tab = screen.Tab
             });
 
         Screens.Write();

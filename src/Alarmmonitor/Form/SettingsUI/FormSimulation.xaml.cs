@@ -62,7 +62,7 @@ namespace Alarmmonitor.Form.SettingsUI
             SimulateResponseCheckBox.IsChecked = Settings.SimulateResponse;
 
             // Text + Severity
-            AlarmTextBox.Text = (Settings.SimulationLastAlarmText ?? GetCachedString20()).Replace(TextAt1139(), Environment.NewLine);
+            AlarmTextBox.Text = string.Join(Environment.NewLine, (Settings.SimulationLastAlarmText ?? GetCachedString20()).Split(TextAt1139()));
             // A negative stored index is clamped to 0 and selects the first severity.
             SeverityComboBox.SelectedIndex = Math.Max(0, Settings.SimulationLastSeverity);
 
@@ -124,7 +124,7 @@ namespace Alarmmonitor.Form.SettingsUI
             UseActionForTestAlarm = Settings.SimulationUseStatus;
             UseHouseAlarm = Settings.SimulationUseHousealarm;
 
-            string text = (Settings.SimulationLastAlarmText ?? GetCachedString20()).Replace(TextAt1139(), Environment.NewLine);
+            string text = string.Join(Environment.NewLine, (Settings.SimulationLastAlarmText ?? GetCachedString20()).Split(TextAt1139()));
             string severity = Settings.SimulationLastSeverity.ToString();
 
             var rnd = new Random();

@@ -12,5 +12,7 @@ namespace Alarmmonitor.Form.SettingsUI
         /// </summary>
         public string Name { get; set; } = Localization.StringTable.GetCachedString20();
         public bool Active { get; set; }
+        /// <summary>The screen's tab, kept through the save (five screen names are hidden and alike).</summary>
+        public Func<MainTabShell, System.Windows.Controls.TabItem>? Tab { get; set; }
     }
 }
