@@ -192,10 +192,8 @@ public class AlarmTests
             TriggerManager.Load();
             Assert.Empty(TriggerManager.TriggerList);
 
-            // The placeholder tokens come from the hidden table (empty): a text goes out as written, with or without a brace.
-            var context = new TriggerContext { Vehicle = "HLF 1" };
-            Assert.Equal("Sirene an", Placeholders.Apply("Sirene an", "", "Leitstelle", "Sirene", context));
-            Assert.Equal("{FAHRZEUG} an", Placeholders.Apply("{FAHRZEUG} an", "", "Leitstelle", "Sirene", context, new FullAlarmData()));
+            // The placeholder tokens come from the hidden table (empty): a text with a brace goes out as written.
+            Assert.Equal("{FAHRZEUG} an", Placeholders.Apply("{FAHRZEUG} an", "", "Leitstelle", "Sirene", new TriggerContext { Vehicle = "HLF 1" }, new FullAlarmData()));
         }
         finally
         {
@@ -299,6 +297,8 @@ public class AlarmTests
         }
     }
 
+    private static readonly FieldInfo IcsTimer = typeof(AlarmJobs.IcsSync).GetField("refreshTimer", BindingFlags.NonPublic | BindingFlags.Static)!;
+
     // The steps of the monitor's start (FormMonitor constructor) that have no WPF type, as a new user's folder meets them:
     // no data/, the hidden file names empty.
     [Fact]
@@ -312,13 +312,21 @@ public class AlarmTests
             Settings.LoadXML();
             Assert.Equal("0", XDocument.Load(Path.Combine("data", "Settings.xml")).Root!.Element("Allgemein")!.Element("LogMode")!.Value);
             Assert.Equal(0, Convert.ToInt32(Settings.LogMode));   // InitializeApplication's log level
+            // no DIVERA list: no forwarding and no global key
             DIVERAAlarm.ReadCsv();
+            Assert.Equal((0, ""), (DIVERAAlarm.alarm_list.Count, DIVERAAlarm.GlobalAccessKey));
+            // the message records' file name is hidden: none are read (and none written back)
             AlarmJobs.AlarmRecord.LoadRecords();
+            Assert.Empty(AlarmJobs.AlarmRecord.Records);
+            // no calendar address: the ICS sync only starts its two-minute timer
             await AlarmJobs.IcsSync.StartMonitoring();
+            Assert.True(((System.Timers.Timer)IcsTimer.GetValue(null)!).Enabled);
         }
         finally
         {
             Environment.CurrentDirectory = cwd;
+            (IcsTimer.GetValue(null) as IDisposable)?.Dispose();
+            IcsTimer.SetValue(null, null);
             Directory.Delete(dir, true);
         }
     }

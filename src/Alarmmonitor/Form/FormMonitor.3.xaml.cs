@@ -296,7 +296,7 @@ namespace Alarmmonitor.Form
             if (!Alarmmonitor.Form.SettingsUI.FormSimulation.TestALARM && !FormMonitor.InternalALARM)
             {
                 try { await DiveraDispatcher.SendAlarmAsync(iCurrentAlarm); }
-                catch (Exception ex) { Log.AddLine("DIVERA: " + ex.Message, Log.Mode.most); }
+                catch (Exception ex) { Log.AddLine(BuildLogLine(ex.Message, MessageType.System, MessageDirection.Send, "DIVERA"), Log.Mode.most, StyleConfig.Colors.logOthers); }
                 await BrivoZaClient.SendAlarmToGroupsAsync(iCurrentAlarm, false, null);
             }
 

@@ -291,7 +291,8 @@ namespace Alarmmonitor.Class.Screens
         private static void LoadLocationMapping()
         {
             var mapping = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            // The list ships beside the program (Weather/Weather_List.csv in the output folder).
+            // The relative path resolves against the program folder. A missing file throws out
+            // of CreateTimer.
             using var reader = new StreamReader(Paths.Resolve(@"Weather\Weather_List.csv"));
             reader.ReadLine(); // Kopfzeile überspringen
             string? linie;

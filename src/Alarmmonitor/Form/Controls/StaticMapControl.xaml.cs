@@ -736,7 +736,6 @@ namespace Alarmmonitor.Form.Controls
             Render();
         }
 
-        /// <summary>Entfernt die gesetzte Route + Infokästchen.</summary>
         // ── Wege2-Route (the alarm screens TpMonitorControl and TpMonitorControl2) ──
 
         private Wege2RouteProvider _wege2Provider;
@@ -744,7 +743,7 @@ namespace Alarmmonitor.Form.Controls
         private DateTime? _wege2Start;
         private DispatcherTimer? _wege2Clock;
 
-        /// <summary>True while a route of the current alarm is drawn.</summary>
+        /// <summary>Wahr, solange eine Route des laufenden Alarms gezeichnet ist.</summary>
         public bool HasWege2Route { get; private set; }
 
         public void ConfigureWege2Routing(Wege2RouteProvider provider, string apiKey)
@@ -753,7 +752,7 @@ namespace Alarmmonitor.Form.Controls
             _wege2ApiKey = apiKey;
         }
 
-        /// <summary>Start of the total time of the route (departure), now when not given.</summary>
+        /// <summary>Beginn der Gesamtzeit der Route (Abfahrt), ohne Angabe jetzt.</summary>
         public void ResetWege2TotalTimer(DateTime? start = null) => _wege2Start = start ?? DateTime.Now;
 
         public void ClearWege2Route()
@@ -765,9 +764,9 @@ namespace Alarmmonitor.Form.Controls
         }
 
         /// <summary>
-        /// Draws on this map the route through origin, stops and destination ("lat;lon" each; other entries
-        /// are skipped) from the configured route service, or as straight lines when it fails. The info box
-        /// of a service route shows the total time since the departure, redrawn every 30 seconds.
+        /// Zeichnet auf dieser Karte die Route über Start, Zwischenhalte und Ziel (je "lat;lon", andere Einträge
+        /// werden übersprungen) vom eingestellten Routendienst, oder als gerade Linien, wenn er scheitert. Das
+        /// Infokästchen einer Dienst-Route zeigt die Gesamtzeit seit der Abfahrt, alle 30 Sekunden neu gezeichnet.
         /// </summary>
         public async void SetWege2Route(Wege2Request request)
         {
@@ -806,6 +805,7 @@ namespace Alarmmonitor.Form.Controls
                 ? (lat, lon) : null;
         }
 
+        /// <summary>Entfernt die gesetzte Route + Infokästchen.</summary>
         public void ClearRoute()
         {
             _route = [];
