@@ -38,7 +38,7 @@ namespace AlarmJobs
             {
                 Alarmmonitor.Class.Log.AddLine(ex.ToString(), Alarmmonitor.Class.Log.Mode.most, Localization.StringTable.GetCachedString78(), null,
                                                                                     null, default, null, Localization.StringTable.We(), Localization.StringTable.WF());
-                SaveRecords();
+                if (!System.IO.File.Exists(Localization.StringTable.WE())) SaveRecords();
             }
         }
 
