@@ -115,9 +115,10 @@ namespace AlarmJobs
                             }
                             catch (Exception ApplyError)
                             {
-                                // A failed local apply is only logged; the privileged client
-                                // receives no result message for it.
+                                // A failed local apply is logged and answered with a failure
+                                // result so the privileged client's wait ends.
                                 Log.AddLine(Localization.StringTable.GetCachedString6190() + ApplyError.Message, Log.Mode.minimal, Localization.StringTable.TextAt955());
+                                await TrySendToRemoteAsync(Endpoint, Localization.StringTable.GetCachedString6189() + Convert.ToBase64String(Encoding.UTF8.GetBytes(Json.Write(RemoteSettingsReload.Fehlschlag(Localization.StringTable.GetCachedString6194())))));
                             }
                         }
                     }
@@ -194,12 +195,16 @@ namespace AlarmJobs
                             try
                             {
                                 // Package bytes travel Base64-encoded; a bad encoding throws into
-                                // the catch below and is only logged.
+                                // the catch below and is logged and answered with a failure result.
                                 RemoteSettingsApplyResult PackageResult = SettingsTemplatePackage.ApplyPackageBytes(Convert.FromBase64String(ResultParts[1]));
                                 string PackageReply = Convert.ToBase64String(Encoding.UTF8.GetBytes(Json.Write(PackageResult)));
                                 await TrySendToRemoteAsync(Endpoint, Localization.StringTable.GetCachedString6189() + PackageReply);
                             }
-                            catch (Exception PackageError) { Log.AddLine(Localization.StringTable.GetCachedString6198() + PackageError.Message, Log.Mode.minimal, Localization.StringTable.TextAt955()); }
+                            catch (Exception PackageError)
+                            {
+                                Log.AddLine(Localization.StringTable.GetCachedString6198() + PackageError.Message, Log.Mode.minimal, Localization.StringTable.TextAt955());
+                                await TrySendToRemoteAsync(Endpoint, Localization.StringTable.GetCachedString6189() + Convert.ToBase64String(Encoding.UTF8.GetBytes(Json.Write(RemoteSettingsReload.Fehlschlag(Localization.StringTable.GetCachedString6194())))));
+                            }
                         }
                     }
                     else if (IsAuthorized(SubjectKey, Subject))
