@@ -582,10 +582,9 @@ internal class DiveraDispatcher
                 return true;
             }
 
-            // The query names are swapped against the arguments: the "accesskey" parameter gets
-            // name and "foreign_id" gets accessKey. MaskUrl therefore masks the name in the log,
-            // and the key itself stays readable in the logged URI.
-            string path = $"{"/api/v2/statusbanner/dismiss?accesskey="}{Uri.EscapeDataString(name)}{"&foreign_id="}{Uri.EscapeDataString(accessKey)}";
+            // The "accesskey" parameter gets accessKey and "foreign_id" gets name, so MaskUrl
+            // masks the key in the logged URI.
+            string path = $"{"/api/v2/statusbanner/dismiss?accesskey="}{Uri.EscapeDataString(accessKey)}{"&foreign_id="}{Uri.EscapeDataString(name)}";
 
             var uri = new Uri(diveraClient.BaseAddress, path);
             var success = await SendGetRequestAsync(diveraClient, path, cancellationToken);
