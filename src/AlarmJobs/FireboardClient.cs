@@ -72,8 +72,8 @@ namespace AlarmJobs
                             Localization.StringTable.AlarmJsonBeforeOrtsteil() + JsonText(alarmData.Ortsteil) +
                             Localization.StringTable.GetCachedString59() + JsonText(alarmData.Strasse) +
                             Localization.StringTable.GetCachedString94() + JsonText(alarmData.Hausnummer) +
-                            Localization.StringTable.JsonBeforeLatitude() + JsonText(alarmData.Latitude.ToString()) +
-                            Localization.StringTable.JsonBeforeLongitude() + JsonText(alarmData.Longitude.ToString()) +
+                            Localization.StringTable.JsonBeforeLatitude() + JsonText(Convert.ToString(alarmData.Latitude, CultureInfo.InvariantCulture)) +
+                            Localization.StringTable.JsonBeforeLongitude() + JsonText(Convert.ToString(alarmData.Longitude, CultureInfo.InvariantCulture)) +
                             Localization.StringTable.JsonBeforeTimestamp() + unixTime.ToString() +
                             Localization.StringTable.JsonBeforeOrtshinweis() + JsonText(alarmData.Ortshinweiss) +
                             Localization.StringTable.JsonBeforeBemerkung() + JsonText(alarmData.Bemerkung) +
