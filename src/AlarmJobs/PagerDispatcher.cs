@@ -24,11 +24,11 @@ namespace AlarmJobs
         }
 
         /// <summary>
-        /// Up to 256 jobs are held. When the channel is full, DropOldest discards the oldest job,
-        /// and its caller's task is never completed or removed from _res.
+        /// Up to 256 jobs are held. When the channel is full, a new job is rejected and its
+        /// caller gets a failed result.
         /// </summary>
         static readonly Channel<PagerRequest> _ch = Channel.CreateBounded<PagerRequest>(
-            new BoundedChannelOptions(256) { SingleReader = true, SingleWriter = false, FullMode = BoundedChannelFullMode.DropOldest });
+            new BoundedChannelOptions(256) { SingleReader = true, SingleWriter = false, FullMode = BoundedChannelFullMode.Wait });
 
         static readonly ConcurrentDictionary<string, TaskCompletionSource<PagerResult>> _res = new();
 
@@ -42,7 +42,7 @@ namespace AlarmJobs
             if (!_ch.Writer.TryWrite(r))
             {
                 _res.TryRemove(r.Id, out _);
-                throw new InvalidOperationException(StringTable.aMv());
+                return Task.FromResult(new PagerResult(r.Id, false, new[] { StringTable.aMv() }));
             }
             // Cancellation only fails the caller's task. A job already queued still runs on the
             // modem, and its result is dropped because the slot is gone.
