@@ -88,8 +88,8 @@ namespace AlarmJobs
 
                 try
                 {
-                    // Any exception while reading the existing file is swallowed and the file is
-                    // then treated as empty, so the rewrite keeps only this batch's samples.
+                    // Any exception while reading the existing file skips this file, so the stored
+                    // history is not rewritten from a partial read.
                     foreach (var line in File.ReadLines(file).Skip(1))
                     {
                         var p = line.Split(';');
@@ -99,7 +99,7 @@ namespace AlarmJobs
                         // the current culture. Invariant is tried first, so "1.5" parses the same
                         // under any culture.
                         if (!double.TryParse(p[1],
-                                NumberStyles.Any,
+                                NumberStyles.Float,
                                 CultureInfo.InvariantCulture,
                                 out var v) &&
                             !double.TryParse(p[1],
@@ -112,7 +112,7 @@ namespace AlarmJobs
                         if (ts >= cutoff) existing.Add((ts, v));
                     }
                 }
-                catch { }
+                catch { continue; }
 
                 // New samples are appended after the file's rows, so GroupBy/Last lets a queued
                 // value replace a stored one with the same timestamp.
