@@ -87,10 +87,10 @@ namespace AlarmNotifications
             List<string> changes = new();
 
             if (!string.Equals(newAlarm.Stichwort, existing.Stichwort, StringComparison.OrdinalIgnoreCase))
-                changes.Add($"Stichwort: {newAlarm.Stichwort} ➜ {existing.Stichwort}");
+                changes.Add($"Stichwort: {existing.Stichwort} ➜ {newAlarm.Stichwort}");
 
             if (!string.Equals(newAlarm.Meldebild, existing.Meldebild, StringComparison.OrdinalIgnoreCase))
-                changes.Add($"Meldebild: {newAlarm.Meldebild} ➜ {existing.Meldebild}");
+                changes.Add($"Meldebild: {existing.Meldebild} ➜ {newAlarm.Meldebild}");
 
             // Any address or object field change is reported as one combined line.
             if (!string.Equals(newAlarm.Ort, existing.Ort, StringComparison.OrdinalIgnoreCase) ||
