@@ -42,7 +42,7 @@ namespace AlarmNotifications
 
             // This is a fast path without the lock. The second check inside the lock is still
             // needed, because another caller may be writing the same path right now.
-            if (File.Exists(fullPath))
+            if (!View && File.Exists(fullPath) && !FileLocks.ContainsKey(fullPath))
                 return fullPath;
 
             var logoBytes = Functions.LoadLogo();
