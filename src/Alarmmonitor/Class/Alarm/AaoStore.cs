@@ -41,7 +41,7 @@ public static class AaoStore
         catch (Exception ex)
         {
             // Read or parse failures are logged and swallowed; every sync method then sees zero
-            // entries and saves nothing or an empty file.
+            // entries and saves nothing.
             Log.AddLine(ex.ToString(), Log.Mode.most);
             return [];
         }
@@ -116,6 +116,7 @@ public static class AaoStore
     public static void RemoveVehicle(string vehicleName)
     {
         var entries = Load();
+        if (entries.Count == 0) return;
         foreach (var entry in entries)
         {
             var toRemove = entry.Vehicles
@@ -124,7 +125,7 @@ public static class AaoStore
             foreach (var v in toRemove)
                 entry.Vehicles.Remove(v);
         }
-        // Saves unconditionally, even when nothing matched.
+        // Saves whenever entries exist, even when nothing matched.
         Save(entries);
     }
 
@@ -132,6 +133,7 @@ public static class AaoStore
     public static void RenameVehicle(string oldName, string newName)
     {
         var entries = Load();
+        if (entries.Count == 0) return;
         foreach (var entry in entries)
         {
             foreach (var v in entry.Vehicles)

@@ -96,6 +96,7 @@ public static class CallHistory
     private const int MaxEntries = 200;
     private static readonly object _lock = new();
     private static List<CallHistoryEntry>? _entries;
+    private static bool _loadFailed;
 
     /// <summary>Raised whenever the history changes.</summary>
     public static event Action? Changed;
@@ -126,8 +127,9 @@ public static class CallHistory
         }
         catch (Exception ex)
         {
-            // An unreadable file is logged and the history starts empty. The next Save overwrites
-            // that file.
+            // An unreadable file is logged and the history starts empty; Save then leaves that
+            // file as it is.
+            _loadFailed = true;
             Log.AddLine($"CallHistory: {ex.Message}", Log.Mode.most, Lp.T("Telefon"));
         }
     }
@@ -369,6 +371,7 @@ public static class CallHistory
 
     private static void Save()
     {
+        if (_loadFailed) return;
         try
         {
             // Env.Root may not exist yet on a first run.
