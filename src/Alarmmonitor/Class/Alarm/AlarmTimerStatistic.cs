@@ -40,10 +40,8 @@ namespace Alarmmonitor.Class.Alarm
                 if (!File.Exists(Path))
                 {
                     SaveCSV();
-                    return;
                 }
-
-                using (var sr = new StreamReader(Path))
+                else using (var sr = new StreamReader(Path))
                 {
                     // Skips the header row that SaveCSV writes.
                     sr.ReadLine();
