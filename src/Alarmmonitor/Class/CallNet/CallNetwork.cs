@@ -743,23 +743,32 @@ public static class CallNetwork
 
     private static void ApplyPatch(CallAlarmPatch patch)
     {
-        // Dedup runs before the lock is taken; the Id is marked processed even if loading or
-        // saving below throws, so a failed patch is not retried by a resend.
+        // Dedup runs before the lock is taken; if loading or saving below throws, the Id is
+        // released again so a resend of the failed patch is applied.
         if (!StartPatchProcessing(patch.Id)) return;
         lock (patchLock)
         {
-            var alarm = AlarmService.LoadCallAlarmData(patch.Einsatznummer);
-            // A patch for an unknown number creates the incident, so a client can create incidents
-            // by patching a reserved number.
-            alarm ??= new CallAlarmData
+            CallAlarmData? alarm;
+            try
             {
-                Einsatznummer = patch.Einsatznummer,
-                Datum = DateTime.Now,
-                Zustand = "Eingehend",
-                Adresse = new AddressData()
-            };
-            patch.ApplyTo(alarm);
-            AlarmService.SaveAlarmData(alarm);
+                alarm = AlarmService.LoadCallAlarmData(patch.Einsatznummer);
+                // A patch for an unknown number creates the incident, so a client can create incidents
+                // by patching a reserved number.
+                alarm ??= new CallAlarmData
+                {
+                    Einsatznummer = patch.Einsatznummer,
+                    Datum = DateTime.Now,
+                    Zustand = "Eingehend",
+                    Adresse = new AddressData()
+                };
+                patch.ApplyTo(alarm);
+                AlarmService.SaveAlarmData(alarm);
+            }
+            catch
+            {
+                if (!string.IsNullOrWhiteSpace(patch.Id)) processedPatches.Remove(patch.Id);
+                throw;
+            }
 
             // Once an incident exists under the number, the reservation is released;
             // GenerateIncidentNumber receives the set so it can avoid numbers still held.
