@@ -128,8 +128,10 @@ namespace Alarmmonitor.Class.Maps
         private static async Task<Gebiet?> AbrufenAsync(double lat, double lon, Stufe stufe)
         {
             string link = "https://osgis.bkg.bund.de/geoproc/geoprocessing/api/collections/vg250_hg.vg250_gem/items?f=json&limit=10&bbox="
+                + lon.ToString(CultureInfo.InvariantCulture) + ","
                 + lat.ToString(CultureInfo.InvariantCulture) + ","
-                + lon.ToString(CultureInfo.InvariantCulture) + "&error-threshold="
+                + lon.ToString(CultureInfo.InvariantCulture) + ","
+                + lat.ToString(CultureInfo.InvariantCulture) + "&error-threshold="
                 + EckenJe(stufe).ToString() + "&error-metric=MAD";
 
             string text = await Http.GetStringAsync(link);
@@ -138,11 +140,24 @@ namespace Alarmmonitor.Class.Maps
             if (wurzel.ValueKind != JsonValueKind.Object || !wurzel.TryGetProperty("features", out JsonElement merkmale))
                 return null;
 
-            List<List<Kartenpunkt>> ringe = Geometrie(merkmale);
+            List<List<Kartenpunkt>> ringe = new List<List<Kartenpunkt>>();
+            JsonElement treffer = default;
+            if (merkmale.ValueKind == JsonValueKind.Array)
+            {
+                foreach (JsonElement merkmal in merkmale.EnumerateArray())
+                {
+                    if (merkmal.ValueKind != JsonValueKind.Object || !merkmal.TryGetProperty("geometry", out JsonElement geo)) continue;
+                    List<List<Kartenpunkt>> r = Geometrie(geo);
+                    if (r.Count == 0 || !new Gebiet { Ringe = r, MinLat = double.MinValue, MaxLat = double.MaxValue, MinLon = double.MinValue, MaxLon = double.MaxValue }.Enthaelt(lat, lon)) continue;
+                    ringe = r;
+                    treffer = merkmal;
+                    break;
+                }
+            }
             if (ringe.Count == 0) return null;
 
-            string name = Zeichenkette(wurzel, "bezeichnung");
-            JsonElement eigenschaften = wurzel.TryGetProperty("properties", out JsonElement gefunden) ? gefunden : default;
+            string name = Zeichenkette(treffer, "bezeichnung");
+            JsonElement eigenschaften = treffer.TryGetProperty("properties", out JsonElement gefunden) ? gefunden : default;
             if (name.Length == 0 && eigenschaften.ValueKind == JsonValueKind.Object)
             {
                 name = stufe == Stufe.Gemeinde
@@ -166,7 +181,7 @@ namespace Alarmmonitor.Class.Maps
             List<Kartenpunkt> alle = ringe.SelectMany(r => r).ToList();
             return new Gebiet
             {
-                Schluessel = Zeichenkette(wurzel, "ars") + "/" + Zeichenkette(wurzel, "gid"),
+                Schluessel = Zeichenkette(treffer, "ars") + "/" + Zeichenkette(treffer, "gid"),
                 Name = name,
                 Uebergeordnet = über,
                 Stufe = stufe,
