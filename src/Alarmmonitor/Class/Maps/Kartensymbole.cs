@@ -84,10 +84,11 @@ namespace Alarmmonitor.Class.Maps
 
         public static Symbol Finde(string schluessel)
         {
-            // Null or blank keys fall back to the first entry, "gefahr", not to Vorgabe.
-            if (string.IsNullOrWhiteSpace(schluessel)) return Vorgegeben[0];
+            Symbol standard = Vorgegeben.FirstOrDefault(d => d.Schluessel == Vorgabe) ?? Vorgegeben[0];
+            // Null or blank keys fall back to Vorgabe.
+            if (string.IsNullOrWhiteSpace(schluessel)) return standard;
             // Comparison here is case-sensitive, unlike the custom-image prefix check.
-            return Vorgegeben.FirstOrDefault(d => d.Schluessel == schluessel) ?? Vorgegeben[0];
+            return Vorgegeben.FirstOrDefault(d => d.Schluessel == schluessel) ?? standard;
         }
 
         public static bool IstEigenes(string schluessel)

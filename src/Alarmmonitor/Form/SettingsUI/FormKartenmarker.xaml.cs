@@ -110,10 +110,10 @@ namespace Alarmmonitor.Form.SettingsUI
 
             SymbolBox.ItemsSource = symbole;
             SymbolBox.DisplayMemberPath = StringTable.Is();
-            // Falls back to the first entry when the stored key is not in the list; this needs at
-            // least one entry, otherwise indexing throws. The fallback does not change
-            // marker.Symbol until the user picks something.
-            SymbolBox.SelectedItem = symbole.FirstOrDefault(s => s.Key == marker.Symbol) ?? symbole[0];
+            // Falls back to the Vorgabe entry when the stored key is not in the list, as the map
+            // draws it. The fallback does not change marker.Symbol until the user picks something.
+            SymbolBox.SelectedItem = symbole.FirstOrDefault(s => s.Key == marker.Symbol)
+                ?? symbole.FirstOrDefault(s => s.Key == Kartensymbole.Vorgabe) ?? symbole[0];
             // LoadSymbols runs again after a custom symbol is added, and each run attaches one
             // more handler; the handlers do the same work, so the effect repeats without changing
             // the outcome.
