@@ -37,7 +37,10 @@ namespace Alarmmonitor.Class.NINA
                 {
                     if (message == null) continue;
                     string url2 = api1 + warnings + message.id + ".json";
-                    string content = await httpClient.GetStringAsync(url2);
+                    using var response = await httpClient.GetAsync(url2);
+                    if (response.StatusCode == System.Net.HttpStatusCode.NotFound) continue;
+                    response.EnsureSuccessStatusCode();
+                    string content = await response.Content.ReadAsStringAsync();
                     // A missing detail skips only that warning; the rest are still collected.
                     if (content.Equals("404 page not found")) continue;
                     Warnings? warning = JsonSerializer.Deserialize<Warnings>(content);
