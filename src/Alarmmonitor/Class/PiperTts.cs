@@ -109,19 +109,23 @@ namespace Alarmmonitor.Class
                 var stderrTask = proc.StandardError.ReadToEndAsync(); // parallel leeren
 
                 byte[] buf = new byte[8192];
+                int rest = 0; // übrig gebliebenes Byte aus dem vorigen Lesen
                 bool irgendwas = false;
                 using (var stream = proc.StandardOutput.BaseStream) {
                     int n;
-                    while ((n = stream.Read(buf, 0, buf.Length)) > 0) {
+                    while ((n = stream.Read(buf, rest, buf.Length - rest)) > 0) {
                         // Cancellation is only seen after the next block arrives; a Piper that
                         // produces nothing is not interrupted here.
                         if (abbruch.IsCancellationRequested) { try { proc.Kill(); } catch { } break; }
-                        // An odd trailing byte in a read is dropped, e.g. n = 8191 gives 4095
-                        // samples, so a sample split across reads loses its byte pair alignment.
+                        // An odd trailing byte is kept at the buffer start and completed by the
+                        // next read, so a sample split across reads keeps its byte pair alignment.
+                        n += rest;
                         int samples = n / 2;
+                        rest = n % 2;
                         if (samples == 0) continue;
                         var block = new short[samples];
                         Buffer.BlockCopy(buf, 0, block, 0, samples * 2);
+                        if (rest == 1) buf[0] = buf[n - 1];
                         irgendwas = true;
                         onBlock(block);
                     }
