@@ -365,9 +365,9 @@ StringTable.apF(),
                 lines.Add(
                     ev.DateEvent.ToString(StringTable.TextAt950()) + StringTable.GetCachedString19() +
                     $"{ev.TimeEvent}" + StringTable.GetCachedString19() +
-                    $"{ev.TopicEvent}" + StringTable.GetCachedString19() +
-                    $"{ev.Descripton}" + StringTable.GetCachedString19() +
-                    $"{ev.Place}" + StringTable.GetCachedString19() +
+                    $"{ev.TopicEvent?.Replace(';', ',')}" + StringTable.GetCachedString19() +
+                    $"{ev.Descripton?.Replace(';', ',')}" + StringTable.GetCachedString19() +
+                    $"{ev.Place?.Replace(';', ',')}" + StringTable.GetCachedString19() +
                     $"{ev.UUID}"
                 );
             }
