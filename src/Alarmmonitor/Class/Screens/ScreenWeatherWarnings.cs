@@ -162,7 +162,7 @@ namespace Alarmmonitor.Class.Screens
                     // The location text becomes an XPath step, so it has to form a valid element
                     // name. If it does not, SelectNodes throws and the general catch returns an
                     // empty list.
-                    var warningNodes = xmlDoc.SelectNodes(@"//" + location + "//ns:title", nsMgr);
+                    var warningNodes = xmlDoc.SelectNodes(@"//ns:" + location + "//ns:title", nsMgr);
                     if (warningNodes == null) return result;
 
                     foreach (XmlNode warningNode in warningNodes)
@@ -349,7 +349,7 @@ namespace Alarmmonitor.Class.Screens
                 case "Unknown":
                     return System.Drawing.Color.White;
                 default:
-                    return MonitorColors.WarningRed;
+                    return System.Drawing.Color.White;
             }
         }
 
