@@ -90,6 +90,7 @@ namespace Alarmmonitor.Class.SendDataToWeb
                     using var req = new HttpRequestMessage(HttpMethod.Get, topic);
                     req.Headers.Accept.ParseAdd(Localization.StringTable.BKX());
                     using var cts = new CancellationTokenSource();
+                    cts.CancelAfter(TimeSpan.FromMinutes(5.0));
                     using HttpResponseMessage res = await Http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, cts.Token);
                     res.EnsureSuccessStatusCode();
                     if (lastState != Localization.StringTable.Gk())
@@ -100,9 +101,9 @@ namespace Alarmmonitor.Class.SendDataToWeb
                     using var stream = await res.Content.ReadAsStreamAsync(cts.Token);
                     using var reader = new StreamReader(stream, System.Text.Encoding.UTF8);
                     var data = new System.Text.StringBuilder();
-                    // The 5-minute window starts only after headers and the success check; a
-                    // stream that sends nothing for 5 minutes is cancelled, the loop catches it
-                    // and reconnects.
+                    // The 5-minute window also covers the request and is renewed after headers and
+                    // the success check; a stream that sends nothing for 5 minutes is cancelled,
+                    // the loop catches it and reconnects.
                     cts.CancelAfter(TimeSpan.FromMinutes(5.0));
 
                     string? line;
