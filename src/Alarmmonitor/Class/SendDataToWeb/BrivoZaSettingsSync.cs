@@ -36,6 +36,7 @@ namespace Alarmmonitor.Class.SendDataToWeb
         /// 0 means idle. 1 means a delayed sync is already scheduled.
         /// </summary>
         private static int Wecken; // TriggerSoon-Entprellung
+        private static int Aenderungen; // Zähler der TriggerSoon-Aufrufe
 
         /// <summary>Task „BrivoZaSettingsSync“.</summary>
         public static bool Enabled => BrivoZaContactSync.Enabled;
@@ -152,6 +153,7 @@ namespace Alarmmonitor.Class.SendDataToWeb
         public static void TriggerSoon()
         {
             if (!Enabled) return;
+            Interlocked.Increment(ref Aenderungen);
             // The first caller swaps the flag from 0 to 1 and schedules a run. Further calls see 1
             // and return, so a burst of changes within 3 seconds leads to a single sync.
             if (Interlocked.Exchange(ref Wecken, 1) == 1) return;
@@ -182,6 +184,7 @@ namespace Alarmmonitor.Class.SendDataToWeb
             // once and never queues behind it. The finally block below only runs once the gate has
             // been taken, so Release always matches a successful wait.
             if (!await Gate.WaitAsync(0)) return manual ? "Synchronisation läuft bereits – bitte gleich erneut versuchen." : null;
+            int stand = Volatile.Read(ref Aenderungen);
             try
             {
                 // Vorgemerkte gelöschte GUIDs an diesen Sync anhängen.
@@ -233,6 +236,11 @@ namespace Alarmmonitor.Class.SendDataToWeb
                     // accepted deletions leave the queue even if applying the reply then throws.
                     QueueWrite(QueueRead().Where(e => !zuLoeschen.Any(z => z.Kind == e.Kind && z.Guid == e.Guid)).ToList());
                 }
+                if (Volatile.Read(ref Aenderungen) != stand)
+                {
+                    Log.AddLine("BrivoZaSettingsSync: lokale Änderung während der Synchronisation, Antwort nicht übernommen", Log.Mode.most);
+                    return manual ? "Lokale Änderung während der Synchronisation – es wird erneut synchronisiert." : null;
+                }
                 var zusammenfassung = await ApplyReply(reply);
                 Log.AddLine("BrivoZaSettingsSync: " + zusammenfassung, Log.Mode.most);
                 return zusammenfassung;
@@ -245,6 +253,7 @@ namespace Alarmmonitor.Class.SendDataToWeb
             finally
             {
                 Gate.Release();
+                if (Volatile.Read(ref Aenderungen) != stand) TriggerSoon();
             }
         }
 
