@@ -41,6 +41,7 @@ namespace Alarmmonitor.Class.SendDataToWeb
         private static TimeSpan _clockOffset = TimeSpan.Zero;
         private static bool _clockOffsetKnown;
         private static int _pollBusy;
+        private static int _connectPoll;
         private static bool _initialSnapshotApplied;
 
         public sealed class PortalStatus
@@ -123,12 +124,13 @@ namespace Alarmmonitor.Class.SendDataToWeb
                     if (_statusLogged == false) { _statusLogged = true; Log.AddLine("Dashboard-Status-Sync: verbunden (" + (_online ? "Mercure" : "Snapshot") + ")", Log.Mode.most, StringTable.GetCachedString77(), null, null, default, null, StringTable.BKV(), StringTable.aOa()); }
                     // Each new connection triggers an immediate snapshot, so changes made while
                     // disconnected are picked up without waiting for the 60 s loop.
+                    _connectPoll = 1;
                     _ = Poll();
                     string? line;
                     while ((line = await reader.ReadLineAsync(cts.Token)) is not null)
                     {
                         if (line.StartsWith("data:", StringComparison.Ordinal)) ApplyPortalJson(line[6..]);
-                        else if (line.StartsWith("authorization:", StringComparison.Ordinal)) _mercureAuth = line[4..].Trim();
+                        else if (line.StartsWith("authorization:", StringComparison.Ordinal)) _mercureAuth = line[14..].Trim();
                         else if (line.StartsWith("event:", StringComparison.Ordinal)) break;
                     }
                 }
@@ -191,6 +193,7 @@ namespace Alarmmonitor.Class.SendDataToWeb
         {
             // Only one snapshot request runs at a time. A Poll started by the stream connecting
             // while the periodic loop is mid-request simply returns instead of queuing.
+            bool afterConnect = Interlocked.Exchange(ref _connectPoll, 0) == 1;
             if (Interlocked.Exchange(ref _pollBusy, 1) == 1) return;
             try
             {
@@ -240,7 +243,7 @@ namespace Alarmmonitor.Class.SendDataToWeb
                 // A later snapshot that still changes statuses while the stream claims to be
                 // connected means the stream fell behind. Cancelling it makes Listen switch to the
                 // other mode.
-                if (!firstPoll && updated > 0 && _statusLogged)
+                if (!firstPoll && !afterConnect && updated > 0 && _statusLogged)
                 {
                     Log.AddLine("Dashboard-Status-Sync: synchronisiert via " + (_online ? "Mercure" : "Snapshot") + StringTable.BLD() + (_online ? "Snapshot" : "Mercure") + " als Fallback", Log.Mode.most, StringTable.GetCachedString77(), null, null, default, null, StringTable.BLd(), StringTable.aOa());
                     CancelStream();
