@@ -520,7 +520,7 @@ namespace Alarmmonitor.Class.SendDataToWeb
                         return true;
                     }
 
-                    if (sendType != SendType.mSDS)
+                    if (!IsSdsType(sendType))
                         return true;
 
                     TimeSpan timeout = TimeSpan.FromSeconds(30);
@@ -905,10 +905,20 @@ namespace Alarmmonitor.Class.SendDataToWeb
                     List<string> responses;
                     try
                     {
-                        // Exceptions from this send are not caught here and reach the caller of
-                        // Send; the finally still restores the mode.
+                        // Exceptions from this send are logged as a failure for this recipient;
+                        // the finally still restores the mode.
                         responses = await device.SendCmgsAsync(destination, status, false, TimeSpan.FromSeconds(20), 16);
                         await Task.Delay(InterRecipientDelay());
+                    }
+                    catch (TimeoutException)
+                    {
+                        LogFailure(nameReceiver, MessageType.Status, StringTable.GetCachedString516());
+                        return false;
+                    }
+                    catch
+                    {
+                        LogFailure(nameReceiver, MessageType.Status, StringTable.GetCachedString6720());
+                        return false;
                     }
                     finally
                     {
