@@ -767,6 +767,10 @@ namespace Alarmmonitor.Class.SerialCom
                     if (promptLines.Any(t => t.StartsWith(StringTable.GetCachedString2893(), StringComparison.OrdinalIgnoreCase)))
                         return promptLines;
 
+                    // Without the prompt the body must not be written.
+                    if (!promptLines.Contains(StringTable.GetCachedString3878()))
+                        throw new TimeoutException(StringTable.GetCachedString6340() + cmdText + StringTable.GetCachedString1520());
+
                     // A short pause after the prompt before the body is written.
                     await Task.Delay(50);
 
@@ -1308,11 +1312,22 @@ namespace Alarmmonitor.Class.SerialCom
                 }
 
                 // The send is not awaited, so queued lines are fed to the command queue every 190
-                // ms regardless of whether earlier ones have completed.
+                // ms regardless of whether earlier ones have completed. The send gate is held while
+                // queuing so a line cannot land between a message command and its body.
                 if (!string.IsNullOrWhiteSpace(next))
-                    _ = SendCmdAsync(next,
-                        t => t == StringTable.GetCachedString557() || t.StartsWith(StringTable.GetCachedString2893()),
-                        TimeSpan.FromSeconds(2));
+                {
+                    await _cmgsGate.WaitAsync(token);
+                    try
+                    {
+                        _ = SendCmdAsync(next,
+                            t => t == StringTable.GetCachedString557() || t.StartsWith(StringTable.GetCachedString2893()),
+                            TimeSpan.FromSeconds(2));
+                    }
+                    finally
+                    {
+                        _cmgsGate.Release();
+                    }
+                }
 
                 await Task.Delay(190, token);
             }
