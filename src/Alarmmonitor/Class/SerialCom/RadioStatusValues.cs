@@ -16,6 +16,7 @@ public static class RadioStatusValues
 {
 	private const string file = "data/RadioStatusValues.xml";
 	private static Dictionary<string, string>? values;
+	private static bool readFailed;
 
 	/// <summary>Key → value, as edited — the shipped words until something is changed.</summary>
 	public static Dictionary<string, string> Values { get { Load(); return values!; } }
@@ -37,12 +38,12 @@ public static class RadioStatusValues
 			// same defaults as any later run.
 			if (!File.Exists(file)) CreateDefault();
 			XDocument doc = XDocument.Load(file);
-			// Entries with a blank key are skipped; a missing value becomes the empty string. A
-			// duplicate key makes ToDictionary throw, and the catch then leaves the table empty.
+			// Entries with a blank key are skipped; a missing value becomes the empty string. For a
+			// duplicate key, the later entry wins.
 			values = (doc.Root?.Elements(GetCachedString182()) ?? Enumerable.Empty<XElement>())
 				.Select(e => (key: e.Attribute(GetCachedString4075())?.Value, value: e.Attribute(GetCachedString4076())?.Value ?? GetCachedString20()))
 				.Where(p => !string.IsNullOrWhiteSpace(p.key))
-				.ToDictionary(p => p.key!, p => p.value);
+				.GroupBy(p => p.key!).ToDictionary(g => g.Key, g => g.Last().value);
 		}
 		catch (Exception ex)
 		{
@@ -50,6 +51,8 @@ public static class RadioStatusValues
 			// After any read failure the table is empty rather than null, so Load does not retry
 			// and GetValue returns null for every key.
 			values = new Dictionary<string, string>();
+			// The unreadable file is kept as it is rather than written over from the empty table.
+			readFailed = true;
 		}
 	}
 
@@ -64,6 +67,7 @@ public static class RadioStatusValues
 
 	public static void Save()
 	{
+		if (readFailed) return;
 		try
 		{
 			Directory.CreateDirectory(GetCachedString232());
