@@ -860,8 +860,9 @@ namespace Alarmmonitor.Class
                 // Reached when the file is missing, is not well-formed XML, or has no root
                 // element. The current field values, meaning the initialisers or whatever an
                 // earlier load left, are then written as a fresh file. A malformed file is
-                // therefore replaced rather than kept.
-                SaveXML();
+                // therefore replaced rather than kept; one that exists but can't be read (held
+                // open by another process, no access) is kept.
+                if (e is not (IOException or UnauthorizedAccessException) || !File.Exists(Core.SettingsPath)) SaveXML();
             }
         }
 
