@@ -267,13 +267,12 @@ namespace Alarmmonitor.Class.TCP
             try
             {
                 string user = Environment.UserDomainName + @"\" + Environment.UserName;
-                // Both commands go into one argument string, joined by "&". A shell-executed netsh
-                // receives them as its arguments; the firewall rule is not run as a separate step
-                // by this code.
-                string arguments = "http add urlacl url=http://+:" + Port.ToString() + "/ user=" + user + " & netsh advfirewall firewall add rule name=BOStetraBC-API dir=in action=allow protocol=TCP localport=" + Port.ToString();
+                // Both commands go into one argument string, joined by "&". cmd runs them one
+                // after the other, so the firewall rule is added as a separate step.
+                string arguments = "/c netsh http add urlacl url=http://+:" + Port.ToString() + "/ user=" + user + " & netsh advfirewall firewall add rule name=BOStetraBC-API dir=in action=allow protocol=TCP localport=" + Port.ToString();
                 ProcessStartInfo startInfo = new()
                 {
-                    FileName = "netsh",
+                    FileName = "cmd.exe",
                     Arguments = arguments,
                     UseShellExecute = true,
                     Verb = "runas",
