@@ -129,6 +129,7 @@ public sealed class AlarmmonitorPingClient : IDisposable
     public void Stop()
     {
         try { _cts?.Cancel(); } catch { }
+        _loopTask = null;
     }
 
     public void Dispose()
