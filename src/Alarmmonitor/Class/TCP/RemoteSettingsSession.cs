@@ -290,10 +290,10 @@ namespace Alarmmonitor.Class.TCP
             if (result == null) return;
             string machineId = result.TargetMachineId;
             // A result without a usable machine id can still be matched when exactly one result is
-            // awaited; with none or several open, it is only logged.
+            // awaited; otherwise it is only logged.
             if (string.IsNullOrWhiteSpace(machineId) || !AwaitedResults.ContainsKey(machineId))
             {
-                if (AwaitedResults.Count == 1)
+                if (string.IsNullOrWhiteSpace(machineId) && AwaitedResults.Count == 1)
                 {
                     // The one awaited machine is taken as the sender, so the result is shown
                     // against the request that is actually open.
