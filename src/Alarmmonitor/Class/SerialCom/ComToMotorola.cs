@@ -937,9 +937,9 @@ namespace Alarmmonitor.Class.SerialCom
                     if (!LicenseBlocked && (tcp == null || !tcp.Connected))
                     {
                         try { tcp?.Close(); } catch { }
+                        var client = new TcpClient();
                         try
                         {
-                            var client = new TcpClient();
                             await client.ConnectAsync(tcpHost, tcpPort, cts.Token).ConfigureAwait(false);
                             var stream = client.GetStream();
                             lock (_comLock)
@@ -953,7 +953,7 @@ namespace Alarmmonitor.Class.SerialCom
                             // stream closes or read returns 0.
                             _ = Task.Run(() => ReadTcpLoopAsync(stream, cts.Token), cts.Token);
                         }
-                        catch { }
+                        catch { client.Close(); }
                     }
                     bool open = IsOpen;
                     if (open != lastOpen)

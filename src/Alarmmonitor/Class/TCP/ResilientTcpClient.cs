@@ -221,9 +221,17 @@ namespace Alarmmonitor.Class.TCP
             }
             catch { }
 
-            await _client.ConnectAsync(_ip, _port, ct).ConfigureAwait(false);
+            try
+            {
+                await _client.ConnectAsync(_ip, _port, ct).ConfigureAwait(false);
 
-            _stream = await TlsHelper.WrapClientStreamAsync(_client.GetStream(), _ip, ct).ConfigureAwait(false);
+                _stream = await TlsHelper.WrapClientStreamAsync(_client.GetStream(), _ip, ct).ConfigureAwait(false);
+            }
+            catch
+            {
+                await SafeCloseAsync().ConfigureAwait(false);
+                throw;
+            }
             _lastActivityUtc = DateTime.UtcNow;
         }
 
