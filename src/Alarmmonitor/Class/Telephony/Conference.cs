@@ -461,7 +461,14 @@ public static class Conference {
         Detach();
         // The mark goes on after the switch, so the survivor rule in Leave applies only to callers
         // set aside this way.
-        lock (Gate) AbandonedGroups.Add(group);
+        Participant? lone;
+        lock (Gate) {
+            AbandonedGroups.Add(group);
+            var rest = Roster.Where(p => p.Group == group).ToList();
+            lone = rest.Count == 1 ? rest[0] : null;
+        }
+        // A single caller set aside on the abandoned group is let go at once.
+        if (lone != null) Kick(lone.Id);
         Log.AddLine(StringTable.aeB(), Log.Mode.minimal, StringTable.GetCachedString45());
         RaiseChanged();
     }
