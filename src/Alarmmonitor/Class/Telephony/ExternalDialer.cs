@@ -38,7 +38,7 @@ public static class ExternalDialer
             Process.Start(new ProcessStartInfo
             {
                 FileName = Settings.PhonerLitePath,
-                Arguments = "call:" + phoneNumber,
+                Arguments = "\"call:" + phoneNumber + "\"",
                 UseShellExecute = false
             });
 
