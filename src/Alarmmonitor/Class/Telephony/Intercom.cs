@@ -824,7 +824,12 @@ namespace Alarmmonitor.Class.Telephony
                 Trigger(TriggerEventType.CallAborted, source, incoming.Name, false, 0);
             }
             var outgoing = Take(OutgoingCalls, source);
-            if (outgoing != null) ReturnFromWaiting(outgoing);
+            if (outgoing != null)
+            {
+                LiveEntry(source, outgoing.Name, true, StringTable.GetCachedString134(), true);
+                Trigger(TriggerEventType.CallEnded, source, outgoing.Name, true, 0);
+                ReturnFromWaiting(outgoing);
+            }
             if (IsPartner(source))
                 LeaveLeg(source, StringTable.GetCachedString3281(), false);
             else SetState(StateFromCalls());
