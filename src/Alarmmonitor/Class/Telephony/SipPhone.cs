@@ -523,7 +523,7 @@ namespace Alarmmonitor.Class.Telephony
                 extraHeaders = new List<string>
                 {
                     "Privacy: id",
-                    $"P-Asserted-Identity: <sip:anonymous@{Settings.SipUser}@{Settings.SipServer}>"
+                    $"P-Asserted-Identity: <sip:{Settings.SipUser}@{Settings.SipServer}>"
                 };
             }
 
@@ -650,6 +650,7 @@ namespace Alarmmonitor.Class.Telephony
             {
                 Log.AddLine(Strings.HungUp + FormatDuration(leg), Log.Mode.minimal, Strings.LogSip, Strings.Eingang, leg.Party2);
                 Gesprochen(leg, Strings.StatusEnded + FormatDuration(leg));
+                leg.Record.MarkEnded();
                 FireCallTrigger(TriggerEventType.CallEnded, leg);
                 RemoveLeg(leg, true);
             };
@@ -1185,7 +1186,7 @@ namespace Alarmmonitor.Class.Telephony
             else
             {
                 var wae = new WindowsAudioEndPoint(new AudioEncoder());
-                // The Windows device only offers these codecs; G728 only when HD audio is on.
+                // The Windows device only offers these codecs; G722 only when HD audio is on.
                 wae.RestrictFormats(IsSupportedAudioFormat);
                 session = new VoIPMediaSession(wae.ToMediaEndPoints());
             }
@@ -1198,9 +1199,9 @@ namespace Alarmmonitor.Class.Telephony
         }
 
         private static bool IsSupportedAudioFormat(AudioFormat format) =>
-            (Settings.SipHdAudio && format.Codec == AudioCodecsEnum.G728)
-            || format.Codec == AudioCodecsEnum.G722
-            || format.Codec == AudioCodecsEnum.GSM;
+            (Settings.SipHdAudio && format.Codec == AudioCodecsEnum.G722)
+            || format.Codec == AudioCodecsEnum.PCMU
+            || format.Codec == AudioCodecsEnum.PCMA;
 
         /// <summary>
         /// Uebernimmt das von der Gegenstelle im SDP genannte Audio-Ziel als RTP-Ziel der Session.
