@@ -220,8 +220,8 @@ namespace Alarmmonitor.Class.Tetra
         public static string VelocityText(int value)
         {
             var kmh = VelocityKmh(value);
-            // The value is rounded from the VelocityKmh result and shown with an "m/s" suffix.
-            return kmh.HasValue ? $"{kmh}m/s" : "Not known";
+            // The value is rounded from the VelocityKmh result and shown with a "km/h" suffix.
+            return kmh.HasValue ? $"{kmh} km/h" : "Not known";
         }
 
         // 0-28 as is, above that 16 * 1.038^(value - 13); 127 = not known
