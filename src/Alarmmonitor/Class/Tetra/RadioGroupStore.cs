@@ -56,12 +56,15 @@ namespace Alarmmonitor.Class.Tetra
         /// </summary>
         private static List<RadioGroupSection> sections;
 
+        // True when the groups file exists but could not be read on the last load
+        private static bool loadFailed;
+
         public static List<RadioGroupSection> Sections
         {
             get
             {
                 // A missing, unreadable or null-deserialising file gives an empty list. That list
-                // is then kept, and a later Save overwrites the file with it.
+                // is then kept; a later Save writes it only if the file was missing.
                 if (sections == null) sections = Load();
                 return sections;
             }
@@ -164,6 +167,7 @@ namespace Alarmmonitor.Class.Tetra
 
         private static List<RadioGroupSection> Load()
         {
+            loadFailed = false;
             try
             {
                 if (File.Exists(groupsFilePath))
@@ -171,14 +175,16 @@ namespace Alarmmonitor.Class.Tetra
                     var text = File.ReadAllText(groupsFilePath, Encoding.UTF8);
                     var sections = Json.Read<List<RadioGroupSection>>(text);
                     if (sections != null) return sections;
+                    loadFailed = true;
                 }
             }
-            catch (Exception ex) { Log.AddLine(ex.Message, Log.Mode.most, StringTable.GetCachedString74()); }
+            catch (Exception ex) { loadFailed = true; Log.AddLine(ex.Message, Log.Mode.most, StringTable.GetCachedString74()); }
             return new List<RadioGroupSection>();
         }
 
         public static void Save()
         {
+            if (loadFailed) return;
             try
             {
                 var directory = Path.GetDirectoryName(groupsFilePath);
