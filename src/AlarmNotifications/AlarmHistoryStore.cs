@@ -87,9 +87,10 @@ internal static class AlarmHistoryStore
         }
         catch (Exception ex)
         {
-            // A corrupt file is logged and treated as empty, so the next append overwrites it with
-            // only the new entry.
+            // A corrupt file is logged, copied aside and treated as empty, so the next append
+            // overwrites it with only the new entry.
             Log.AddLine($"Beim Einlesen der Aenderungshistorie {alarmId} ist ein Fehler aufgetreten: {ex}", Log.Mode.most);
+            try { File.Copy(path, path + "." + DateTime.Now.ToString("yyyyMMddHHmmss") + ".bak", false); } catch { }
             return new List<AlarmHistoryEntry>();
         }
     }

@@ -102,8 +102,8 @@ public static class JobTemplateStore
     }
 
     /// <summary>
-    /// A missing, unreadable or "null" file all give an empty list; the error is only logged, and a
-    /// following Save then overwrites the file.
+    /// A missing, unreadable or "null" file all give an empty list; the error is logged and an
+    /// unreadable file is copied aside before a following Save overwrites it.
     /// </summary>
     private static List<JobTemplate> Laden()
     {
@@ -116,6 +116,7 @@ public static class JobTemplateStore
         {
             Log.AddLine("Fehler beim Laden der Jobvorlagen (" + _pfad + "): " + ex.Message,
                 Log.Mode.minimal);
+            try { File.Copy(_pfad, _pfad + "." + DateTime.Now.ToString("yyyyMMddHHmmss") + ".bak", false); } catch { }
             return new();
         }
     }

@@ -55,6 +55,8 @@ namespace Alarmmonitor.Class.AlarmActions
             catch (Exception ex)
             {
                 Log.AddLine("AlarmAction.ReadJson: " + ex.Message, Log.Mode.minimal);
+                // Unlesbare Datei sichern, bevor sie beim naechsten Speichern ersetzt wird
+                try { File.Copy(FilePath, FilePath + "." + DateTime.Now.ToString("yyyyMMddHHmmss") + ".bak", false); } catch { }
                 ActionList = new();
             }
         }

@@ -27,6 +27,8 @@ namespace Alarmmonitor.Class.Fuenfton
             catch (Exception ex)
             {
                 Log.AddLine("FuenftonStore.Load: " + ex.Message, Log.Mode.most);
+                // Unlesbare Datei sichern, bevor sie beim nächsten Speichern ersetzt wird
+                try { File.Copy(FILE, FILE + "." + DateTime.Now.ToString("yyyyMMddHHmmss") + ".bak", false); } catch { }
             }
             return new();
         }

@@ -49,6 +49,8 @@ namespace Alarmmonitor.Class.Maps
             catch (Exception ex)
             {
                 Log.AddLine("Lagekarte: " + ex.Message, Log.Mode.minimal);
+                // Unlesbare Datei sichern, bevor sie beim nächsten Speichern ersetzt wird
+                try { File.Copy(Datei, Datei + "." + DateTime.Now.ToString("yyyyMMddHHmmss") + ".bak", false); } catch { }
             }
             return new LagekarteInhalt();
         }

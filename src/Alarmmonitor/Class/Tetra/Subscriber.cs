@@ -307,6 +307,7 @@ namespace Alarmmonitor.Class.Tetra
         {
             if (string.IsNullOrWhiteSpace(payload)) return;
             bool changedPosition = false;
+            var changedSubscribers = new List<Subscriber>();
             foreach (var line in payload.Split('|'))
             {
                 var p = line.Split(';');
@@ -320,6 +321,7 @@ namespace Alarmmonitor.Class.Tetra
                     DateTime.TryParse(p[5], System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind, out var at))
                 {
                     sub._LastLat = lat; sub._LastLng = lng; sub._LastPositionTimestamp = at; changedPosition = true;
+                    if (!changedSubscribers.Contains(sub)) changedSubscribers.Add(sub);
                     if (p.Length > 6 && int.TryParse(p[6], System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out int speed)) sub._LastSpeedKmh = speed;
                     if (p.Length > 7 && double.TryParse(p[7], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double dir)) sub._LastDirection = dir;
                     if (p.Length > 8 && double.TryParse(p[8], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double acc)) sub._LastPositionAccuracy = acc;
@@ -330,7 +332,7 @@ namespace Alarmmonitor.Class.Tetra
             {
                 StatusChangeProcessor.RefreshAllDisplays();
                 WriteUser();
-                if (changedPosition) foreach (var s in SubscriberList.Where(s2 => s2._LastLat != 0 || s2._LastLng != 0)) RaisePositionChanged(s);
+                if (changedPosition) foreach (var s in changedSubscribers) RaisePositionChanged(s);
             }));
         }
 
@@ -783,6 +785,15 @@ namespace Alarmmonitor.Class.Tetra
             catch (Exception ex)
             {
                 Log.AddLine(ex.ToString(), Log.Mode.most, Log.type.none, null, null, default(TimeSpan), null, "LOG_SUBSCRIBER_LOAD_FAILED");
+                try
+                {
+                    // Unlesbare Datei sichern, bevor sie beim nächsten Speichern ersetzt wird
+                    if (File.Exists(UserDataFile)) File.Copy(UserDataFile, UserDataFile + "." + DateTime.Now.ToString("yyyyMMddHHmmss") + ".bak", false);
+                }
+                catch (Exception copyEx)
+                {
+                    Log.AddLine(copyEx.ToString(), Log.Mode.most, Log.type.none, null, null, default(TimeSpan), null, "LOG_SUBSCRIBER_LOAD_FAILED");
+                }
                 SubscriberList = new List<Subscriber>();
             }
         }
