@@ -22,7 +22,7 @@ namespace Alarmmonitor.Class.AlarmActions
                         || now.TimeOfDay < time || now.TimeOfDay >= time + TimeSpan.FromMinutes(1)
                         || trigger.LastWeekScheduleRun.Date == now.Date) continue;
                     trigger.LastWeekScheduleRun = now;
-                    TriggerManager.Save();
+                    try { TriggerManager.Save(); } catch (Exception ex) { Log.AddLine("ScheduledJobs: " + ex.Message, Log.Mode.most); }
                     await TriggerEngine.Execute(trigger, new TriggerContext());
                 }
                 await Task.Delay(TimeSpan.FromSeconds(30));

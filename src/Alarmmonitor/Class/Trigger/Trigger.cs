@@ -181,10 +181,13 @@ namespace Alarmmonitor.Class.Trigger
         /// </summary>
         private static readonly string fileName = SetPath.SettingsAlarmTrigger;
 
+        private static bool loadFailed;
+
         public static void Load()
         {
             try
             {
+                loadFailed = false;
                 if (!File.Exists(fileName))
                 {
                     // With no settings file there are simply no rules. Nothing is written here;
@@ -214,31 +217,29 @@ namespace Alarmmonitor.Class.Trigger
             catch
             {
                 // Any read or parse failure leaves an empty rule list instead of throwing. The
-                // broken file stays on disk until the next Save overwrites it.
+                // broken file stays on disk and is copied aside by the next Save before it is overwritten.
                 TriggerList = new List<TriggerItem>();
+                loadFailed = true;
             }
         }
 
         public static void Save()
         {
-            try
+            // Ensure refs are present for whatever names are currently stored
+            foreach (var t in TriggerList)
             {
-                // Ensure refs are present for whatever names are currently stored
-                foreach (var t in TriggerList)
-                {
-                    // Names may have been edited through Actions, RenameAction or RemoveAction
-                    // since the last load. Rebuilding the references from the names just before
-                    // writing keeps the saved references in step with the names shown.
-                    t.ActionRefs = AlarmAction.RefsFromNames(t.Actions, t.ActionRefs);
-                }
-                string json = Json.WriteIndented(TriggerList);
-                // Writes the whole file in one call and replaces its previous content. A failure
-                // is swallowed below, so the caller cannot tell whether the rules were stored.
-                File.WriteAllText(fileName, json);
+                // Names may have been edited through Actions, RenameAction or RemoveAction
+                // since the last load. Rebuilding the references from the names just before
+                // writing keeps the saved references in step with the names shown.
+                t.ActionRefs = AlarmAction.RefsFromNames(t.Actions, t.ActionRefs);
             }
-            catch
-            {
-            }
+            string json = Json.WriteIndented(TriggerList);
+            if (loadFailed && File.Exists(fileName))
+                File.Copy(fileName, fileName + ".bak", true);
+            // Writes the whole file in one call and replaces its previous content. A failure
+            // is passed on, so the caller can tell whether the rules were stored.
+            File.WriteAllText(fileName, json);
+            loadFailed = false;
         }
 
         public static void RenameAction(string oldName, string newName)
