@@ -46,8 +46,8 @@ namespace Alarmmonitor.Form.Alarm
             HouseNumberBlock.Text = _data.Hausnummer;
             ObjectBlock.Text = _data.Objekt;
             LocationHintBlock.Text = _data.Ortshinweiss;
-            TimeBlock.Text = _data.DateTimeAlarm.ToString(LanguageManager.T("AlarmView.DateFormat"));
-            DateBlock.Text = _data.DateTimeAlarm.ToString(LanguageManager.T("AlarmView.TimeFormat"));
+            TimeBlock.Text = _data.DateTimeAlarm.ToString(LanguageManager.T("AlarmView.TimeFormat"));
+            DateBlock.Text = _data.DateTimeAlarm.ToString(LanguageManager.T("AlarmView.DateFormat"));
             OperationNumberBlock.Text = _data.Einsatznummer;
 
             foreach (var resource in _data.Resource)
