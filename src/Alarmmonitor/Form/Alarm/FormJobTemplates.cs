@@ -47,7 +47,18 @@ namespace Alarmmonitor.Form.Alarm
             // Deferred because CellEditEnding fires before the edited value is written back to the
             // template; saving right away would store the old state, for example the old Aktiv
             // flag.
-            JobsGrid.CellEditEnding += (_, _) => Dispatcher.BeginInvoke(new Action(_SpeichereKontakt));
+            JobsGrid.CellEditEnding += (_, e) =>
+            {
+                var kontakt = _KontaktAusgewaehlt();
+                var liste = _vorlagen.ToList();
+                // An edit ended by a reload of the list no longer belongs to the shown contact.
+                if (e.Row.Item is not JobTemplate bearbeitet || !liste.Contains(bearbeitet)) return;
+                Dispatcher.BeginInvoke(new Action(() =>
+                {
+                    if (kontakt != null)
+                        JobTemplateStore.ReplaceForKontakt(kontakt.Guid, liste);
+                }));
+            };
             // Closing with the list still showing writes the current contact's list once more, so
             // edits that raised no save event still reach the store.
             Closed += (_, _) => _SpeichereKontakt();
