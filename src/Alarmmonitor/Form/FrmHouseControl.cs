@@ -209,11 +209,17 @@ public partial class FrmHouseControl
             Stretch = Stretch.Uniform
         };
 
-        // A missing icon file leaves the image empty instead of throwing.
+        // A missing or unreadable icon file leaves the image empty instead of throwing.
         if (File.Exists(iconPath))
         {
-            image.Source =
-                new BitmapImage(new Uri(Path.GetFullPath(iconPath)));
+            try
+            {
+                image.Source =
+                    new BitmapImage(new Uri(Path.GetFullPath(iconPath)));
+            }
+            catch (Exception)
+            {
+            }
         }
 
         var textBlock = new TextBlock

@@ -372,16 +372,23 @@ namespace Alarmmonitor.Form.Alarm
 				return;
 			}
 
-			var bitmap = new System.Windows.Media.Imaging.BitmapImage();
-			bitmap.BeginInit();
-			// OnLoad reads the file fully and releases it, so the image file is not kept locked
-			// while the editor is open.
-			bitmap.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
-			bitmap.UriSource = new Uri(Path.GetFullPath(full));
-			bitmap.EndInit();
-			bitmap.Freeze();
+			try
+			{
+				var bitmap = new System.Windows.Media.Imaging.BitmapImage();
+				bitmap.BeginInit();
+				// OnLoad reads the file fully and releases it, so the image file is not kept locked
+				// while the editor is open.
+				bitmap.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
+				bitmap.UriSource = new Uri(Path.GetFullPath(full));
+				bitmap.EndInit();
+				bitmap.Freeze();
 
-			this.VehicleImage.Source = bitmap;
+				this.VehicleImage.Source = bitmap;
+			}
+			catch (Exception)
+			{
+				this.VehicleImage.Source = null;
+			}
 		}
 
 		private void PositionXTextBox_TextChanged(object sender, TextChangedEventArgs e)
