@@ -606,7 +606,7 @@ namespace Alarmmonitor.Form.Call
         /// <summary>
         /// True once the playback has run down to its end.
         /// </summary>
-        private bool Ended() => _tracks.Count > 0 && _tracks[0].reader.CurrentTime >= _total - TimeSpan.FromMilliseconds(50);
+        private bool Ended() => _tracks.Count > 0 && _tracks.Max(player => player.reader.CurrentTime) >= _total - TimeSpan.FromMilliseconds(50);
 
         /// <summary>
         /// Shows the position and makes the playback stop itself when it comes to
@@ -617,7 +617,7 @@ namespace Alarmmonitor.Form.Call
             if (_tracks.Count == 0)
                 return;
 
-            TimeSpan point = _tracks[0].reader.CurrentTime;
+            TimeSpan point = _tracks.Max(player => player.reader.CurrentTime);
             // ReadFully and the silence padding keep the output running past the end of the files,
             // so playback is paused here rather than stopping by itself.
             if (_output?.PlaybackState == PlaybackState.Playing && Ended())
