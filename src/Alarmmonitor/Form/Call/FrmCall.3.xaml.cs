@@ -112,7 +112,18 @@ namespace Alarmmonitor.Form.Call
 				if (this.IsLoaded && string.Equals(callId, this.currentEmergencyNumber, StringComparison.Ordinal))
 					this.LoadAlarm(callAlarm);
 
-				bool isSuccess = await this.RunJobCheckAsync(job, CallJobContext.FromAlarm(callAlarm));
+				bool isSuccess = false;
+				try
+				{
+					isSuccess = await this.RunJobCheckAsync(job, CallJobContext.FromAlarm(callAlarm));
+				}
+				catch (Exception ex)
+				{
+					// An exception counts as a failed run, so a status is always written.
+					Log.AddLine(
+						StringTable.BeC() + ex.Message,
+						Log.Mode.minimal, StringTable.TextAt955());
+				}
 				job.Status = isSuccess ? StringTable.PN() : StringTable.GetCachedString26();
 				// Time and operator are recorded only on success.
 				if (isSuccess)
