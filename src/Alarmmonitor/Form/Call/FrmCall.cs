@@ -795,7 +795,7 @@ namespace Alarmmonitor.Form.Call
             if (text.Length == 0)
                 return null;
 
-            if (TimeSpan.TryParse(text, CultureInfo.InvariantCulture, out TimeSpan time))
+            if (!text.All(char.IsDigit) && TimeSpan.TryParse(text, CultureInfo.InvariantCulture, out TimeSpan time))
                 return time;
 
             if (int.TryParse(text, out int value))
