@@ -150,6 +150,13 @@ namespace Alarmmonitor.Form
             return shortVersion;
         }
 
+        private static async Task ReconnectPagerAsync()
+        {
+            await ComToP8GR.InitAsync();
+            ComToP8GR.Open();
+            ComToP8GR.SendInitPeiAsync();
+        }
+
         private static void ReopenRelais()
         {
             CommunicationToRelais.Close();
@@ -187,11 +194,9 @@ namespace Alarmmonitor.Form
                 // Init is set before the port is reinitialised, so the receive side treats the
                 // data that follows as a fresh connection.
                 PagerRxProcessor.Init = true;
-                // These calls are not awaited. The init sequence and the open run in the order
-                // they are started here.
-                ComToP8GR.InitAsync();
-                ComToP8GR.Open();
-                ComToP8GR.SendInitPeiAsync();
+                // The reconnect is not awaited here. The init sequence finishes before the port
+                // is opened and the PEI init is sent.
+                _ = ReconnectPagerAsync();
             }
 
             //Relais
