@@ -47,8 +47,7 @@ namespace Alarmmonitor.Form
                 // A withdrawn response shows "(Zurückgezogen)" instead of the sender type, so list
                 // and log entries tell withdrawals apart from answers.
                 string sendertext = !cancel_alarm ? "(Sender: " + iResponseType + ")" : "(Zurückgezogen)";
-                Alarmmonitor.Class.Alarm.StatusChangeProcessor.IsRepeatedResponse(iIssi, iStatus);
-                bool avoidMessage = false;
+                bool avoidMessage = Alarmmonitor.Class.Alarm.StatusChangeProcessor.IsRepeatedResponse(iIssi, iStatus);
 
 
                 // The subscriber != null clause always holds after the early return above, so this
