@@ -191,9 +191,9 @@ namespace Alarmmonitor.Form
                 PreplannedSend.All.Remove(preSend);
                 var receiver = Subscriber.SubscriberList.Where(x => MatchesSubscriber(x, preSend)).ToList();
                 var gssiList = preSend.ReceiverGssis == null || preSend.ReceiverGssis.Count == 0 ? new List<Gssi>() : Gssi.GssiList.Where(x => MatchesGssi(x, preSend)).ToList();
-                // These four types do not need ISSI or GSSI receivers. All other types are
+                // These five types do not need ISSI or GSSI receivers. All other types are
                 // silently dropped when no receiver matches.
-                if (receiver.Count == 0 && gssiList.Count == 0 && preSend.Type != SendMessage.SendType.Action && preSend.Type != SendMessage.SendType.TelegramMessage && preSend.Type != SendMessage.SendType.DIVERAMessage && preSend.Type != SendMessage.SendType.DIVERAAlarm)
+                if (receiver.Count == 0 && gssiList.Count == 0 && preSend.Type != SendMessage.SendType.Action && preSend.Type != SendMessage.SendType.TelegramMessage && preSend.Type != SendMessage.SendType.DIVERAMessage && preSend.Type != SendMessage.SendType.DIVERAAlarm && preSend.Type != SendMessage.SendType.FireboardAlarm)
                 {
                     continue;
                 }
