@@ -511,13 +511,21 @@ public partial class FrmHouseControl
         {
             if (border.Tag is AlarmAction action)
             {
-                // Matched by StatusName only; tiles with no entry in the file are not added.
+                // Matched by StatusName only; tiles with no entry in the file are added as shown.
                 var current =
                     existing.FirstOrDefault(
                         x => x.StatusName == action._Name);
 
                 if (current != null)
                     current.Order = order;
+                else
+                    existing.Add(new HouseControlTilesConfig.Item
+                    {
+                        Show = true,
+                        StatusName = action._Name,
+                        Title = action._Name,
+                        Order = order
+                    });
             }
 
             // Counted for every child, so the order matches the grid position even when a tile has
