@@ -284,8 +284,8 @@ public partial class FrmSend
         CheckBoxSilent.IsEnabled = false;
         CheckBoxAck.IsEnabled = false;
 
-        RadioCallOut.IsChecked = true;
-        RadioAction.IsChecked = false;
+        RadioCallOut.IsChecked = false;
+        RadioAction.IsChecked = true;
         RadioStatusTelegram.IsChecked = false;
         rbRemoteControl.IsChecked = false;
 
