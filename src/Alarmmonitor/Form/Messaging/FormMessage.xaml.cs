@@ -255,9 +255,10 @@ namespace Alarmmonitor.Form.Messaging
         private void BtnDeleteMessage_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             if (NameComboBox.SelectedItem == null) return;
-            // Records are matched by topic. With duplicate topics, the first record carrying that
-            // topic is removed, which need not be the selected one.
-            var entryToRemove = AlarmRecord.Records.FirstOrDefault(Finden);
+            // The combo items are filled in the same order as AlarmRecord.Records, so the selected
+            // index identifies the record to remove.
+            int selIdx = NameComboBox.SelectedIndex;
+            var entryToRemove = selIdx >= 0 && selIdx < AlarmRecord.Records.Count ? AlarmRecord.Records[selIdx] : null;
             if (entryToRemove != null)
             {
                 AlarmRecord.Records.Remove(entryToRemove);
