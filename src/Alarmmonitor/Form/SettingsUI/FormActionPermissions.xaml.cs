@@ -140,9 +140,9 @@ public partial class FormActionPermissions : Window
     }
     private void SetAllVisibleRights(bool allowed)
     {
-        // Every loaded item is changed, including those hidden by the search or "allowed only"
-        // filter, despite the method name.
-        foreach (PermissionItem item in _items)
+        // Only the items shown by the search and "allowed only" filter are changed; the shown list
+        // is copied first because each change reruns the filter.
+        foreach (PermissionItem item in itemsListBox.ItemsSource.Cast<PermissionItem>().ToList())
             item.Allowed = allowed;
         UpdateRightsCount();
         // Items.Refresh is needed because ItemsSource holds a snapshot list; the "allowed only"
@@ -151,9 +151,9 @@ public partial class FormActionPermissions : Window
     }
     private void ToggleAllVisibleRights()
     {
-        // Like SetAllVisibleRights, this flips hidden items too; with "allowed only" checked, each
-        // flip to false reruns the filter, so the list shrinks while this loop runs.
-        foreach (PermissionItem item in _items)
+        // Like SetAllVisibleRights, this flips only shown items; with "allowed only" checked, each
+        // flip to false reruns the filter, so the shown list is copied before this loop runs.
+        foreach (PermissionItem item in itemsListBox.ItemsSource.Cast<PermissionItem>().ToList())
             item.Allowed = !item.Allowed;
         UpdateRightsCount();
         itemsListBox.Items.Refresh();
