@@ -79,7 +79,7 @@ public partial class FormFuenfton : Window
     {
         isLoading = true;
         selectedEntry = entry;
-        detailsPanel.IsEnabled = entry != null;
+        detailsPanel.IsEnabled = entry != null && !CallNetwork.UseServerSuggestions;
         nameTextBox.Text = entry?.Name ?? StringTable.GetCachedString20();
         followTextBox.Text = entry?.Folge ?? StringTable.GetCachedString20();
         string siren = entry?.Sirene ?? StringTable.GetCachedString20();
