@@ -194,7 +194,8 @@ namespace Alarmmonitor.Form.SettingsUI
 
         private void ListBox_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            _dragStartIndex = groupsList.SelectedIndex;
+            var container = groupsList.ContainerFromElement(e.OriginalSource as DependencyObject) as ListBoxItem;
+            _dragStartIndex = container == null ? -1 : groupsList.ItemContainerGenerator.IndexFromContainer(container);
             startPoint = e.GetPosition(null);
         }
 
