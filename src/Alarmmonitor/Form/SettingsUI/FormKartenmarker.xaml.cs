@@ -25,6 +25,8 @@ namespace Alarmmonitor.Form.SettingsUI
         private readonly ObservableCollection<Kartendokument> documents = new ObservableCollection<Kartendokument>();
         /// <summary>In diesem Dialog neu hinzugefügte Dokumente – bei Abbruch wieder entfernen.</summary>
         private readonly List<Kartendokument> addedDocuments = new List<Kartendokument>();
+        /// <summary>In diesem Dialog entfernte, bereits gespeicherte Dokumente – erst beim Speichern löschen.</summary>
+        private readonly List<Kartendokument> removedDocuments = new List<Kartendokument>();
         /// <summary>
         /// Stays false until the constructor has filled the fields and centred the map, so the
         /// TextChanged handlers and UpdateMarker do nothing while the initial values are being
@@ -288,9 +290,12 @@ namespace Alarmmonitor.Form.SettingsUI
                 DarkMessageBoxButtons.YesNo, DarkMessageBoxIcon.Question, this) != DarkMessageBoxResult.Yes) return;
 
             documents.Remove(dok);
-            // Removes the stored file at once, not just on save; cancelling the dialog afterwards
-            // does not bring it back.
-            LagekarteSpeicher.DokumentEntfernen(dok);
+            // Files added in this session are removed at once; files already attached are removed
+            // only on save, so cancelling the dialog keeps them.
+            if (addedDocuments.Remove(dok))
+                LagekarteSpeicher.DokumentEntfernen(dok);
+            else
+                removedDocuments.Add(dok);
         }
 
         private void Save_Click(object sender, RoutedEventArgs e)
@@ -322,6 +327,8 @@ namespace Alarmmonitor.Form.SettingsUI
             marker.Dokumente = documents.ToList();
 
             LagekarteSpeicher.MarkerSichern(marker);
+            foreach (var d in removedDocuments)
+                LagekarteSpeicher.DokumentEntfernen(d);
             Geaendert = true;
             DialogResult = true;
             Close();
