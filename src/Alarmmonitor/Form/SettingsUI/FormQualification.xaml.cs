@@ -139,6 +139,7 @@ namespace Alarmmonitor.Form.SettingsUI
 
         private readonly ObservableCollection<Qualification> _items = new ObservableCollection<Qualification>();
         private Qualification? _current = null;
+        private readonly List<string> _pendingDeletedGuids = new List<string>();
 
         public FormQualification()
         {
@@ -166,6 +167,10 @@ namespace Alarmmonitor.Form.SettingsUI
             foreach (var line in lines.Skip(1)) // Kopfzeile überspringen
             {
                 var parts = line.Split(';');
+                // Extra fields come from semicolons in the name; the last five columns stay fixed.
+                if (parts.Length > 6)
+                    parts = new[] { string.Join(";", parts.Take(parts.Length - 5)) }
+                        .Concat(parts.Skip(parts.Length - 5)).ToArray();
                 // Lines with fewer than four fields are skipped without any message.
                 if (parts.Length < 4) continue;
                 var q = new Qualification
@@ -215,6 +220,8 @@ namespace Alarmmonitor.Form.SettingsUI
             // object does not see the change.
             Qualification.Qualifications = _items.ToList();
             Save();
+            foreach (var guid in _pendingDeletedGuids) ApplyDeletedQualification(guid);
+            _pendingDeletedGuids.Clear();
         }
 
         private void listQualifications_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -275,13 +282,17 @@ namespace Alarmmonitor.Form.SettingsUI
         {
             if (_current == null) return;
             var deletedGuid = _current.Guid;
-            // The catalogue file is only updated on Speichern, but the sync record and the
-            // subscriber cleanup below happen right away.
+            // The catalogue file, the sync record and the subscriber cleanup are only updated on
+            // Speichern.
             _items.Remove(_current);
             _current = null;
             // Without a Guid there is nothing to record or remove from subscribers.
             if (string.IsNullOrWhiteSpace(deletedGuid)) return;
+            _pendingDeletedGuids.Add(deletedGuid);
+        }
 
+        private void ApplyDeletedQualification(string deletedGuid)
+        {
             BrivoZaSettingsSync.RecordDeletedQualification(deletedGuid);
 
             int strippedFrom = 0;
