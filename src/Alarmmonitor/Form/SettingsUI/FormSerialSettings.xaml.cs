@@ -523,7 +523,7 @@ namespace Alarmmonitor.Form.SettingsUI
 				string caption = device[StringTable.NameProperty()]?.ToString() ?? StringTable.GetCachedString20();
 				foreach (string portName in portNames)
 				{
-					if (!caption.Contains(portName))
+					if (!CaptionNamesPort(caption, portName))
 					{
 						continue;
 					}
@@ -540,6 +540,19 @@ namespace Alarmmonitor.Form.SettingsUI
 				// Selects the last entry; with no matched ports that is the empty entry.
 				combo.SelectedIndex = combo.Items.Count - 1;
 			}
+		}
+
+		/// <summary>True when the caption holds the port name not followed by another digit.</summary>
+		private static bool CaptionNamesPort(string caption, string portName)
+		{
+			int at = caption.IndexOf(portName, StringComparison.Ordinal);
+			while (at >= 0)
+			{
+				int end = at + portName.Length;
+				if (end >= caption.Length || !char.IsDigit(caption[end])) return true;
+				at = caption.IndexOf(portName, at + 1, StringComparison.Ordinal);
+			}
+			return false;
 		}
 
 		/// <summary>The port name is the first word of a list entry.</summary>
