@@ -142,7 +142,7 @@ namespace Alarmmonitor.Form.SettingsUI
             // the reload.
             if (!FilterTriggerList(groupMember))
             {
-                searchBox.Text = FormTriggerResources.TriggerNot_set;
+                searchBox.Text = string.Empty;
             }
             LoadTriggerList(groupMember);
 
