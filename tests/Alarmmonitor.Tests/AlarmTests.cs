@@ -242,6 +242,39 @@ public class AlarmTests
         Assert.Equal(Environment.MachineName.Trim(), job.Bearbeiter);
     }
 
+    // AlarmManager hands an update of the running alarm and the alarm it holds to CompareAlarms.
+    [Fact]
+    public void AnAlarmUpdateReportsItsChangesFromOldToNew()
+    {
+        var current = new FullAlarmData { Stichwort = "B2", Meldebild = "Rauch" };
+        var update = new FullAlarmData { Stichwort = "B3", Meldebild = "Feuer" };
+        Assert.Equal(new[] { "Stichwort: B2 ➜ B3", "Meldebild: Rauch ➜ Feuer" }, AlarmNotifier.CompareAlarms(update, current, true));
+    }
+
+    // The vehicle list renames and removes its vehicles in every AAO entry.
+    [Fact]
+    public void AaoVehicleChangesLeaveAnUnreadableFileAsItIs()
+    {
+        string cwd = Environment.CurrentDirectory, dir = TempDir(), file = Path.Combine("data", "aao.json");
+        try
+        {
+            Environment.CurrentDirectory = dir;
+            AaoStore.Save(new[] { new Alarmmonitor.Form.SettingsUI.AAOEntry { Begriff = "B3", Vehicles = { new() { Fahrzeugname = "HLF 1", IsEnabled = true } } } });
+            AaoStore.RenameVehicle("hlf 1", "HLF 10");
+            Assert.Equal("HLF 10", AaoStore.Load().Single().Vehicles.Single().Fahrzeugname);
+
+            File.WriteAllText(file, "[{ kaputt");
+            AaoStore.RenameVehicle("HLF 10", "HLF 2");
+            AaoStore.RemoveVehicle("HLF 10");
+            Assert.Equal("[{ kaputt", File.ReadAllText(file));
+        }
+        finally
+        {
+            Environment.CurrentDirectory = cwd;
+            Directory.Delete(dir, true);
+        }
+    }
+
     // AlarmTimerStatistic (timer statistics) keeps a DispatcherTimer in a static field: its type can't be initialised here.
 
     [Fact]
