@@ -71,6 +71,32 @@ public class ScreensMapsTests
     }
 
     [Fact]
+    public async Task AHistoryWrittenInTheLocalFormatKeepsItsValues()
+    {
+        string name = "T" + Guid.NewGuid().ToString("N")[..8];
+        string history = Path.Combine(ReadingIndex.TagHistoryDir(), name + ".csv");
+        var culture = CultureInfo.CurrentCulture;
+        try
+        {
+            // a line as an older version wrote it on a German system
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            var at = DateTime.Today.AddHours(DateTime.Now.Hour - 1);
+            File.WriteAllLines(history, ["Datum;Varde", at.ToString(CultureInfo.CurrentCulture) + ";1,5"]);
+            WriteBatcher.Enqueue(name, at.AddMinutes(15), 2.5, null);
+            for (int i = 0; i < 50 && File.ReadAllLines(history).Length < 3; i++) await Task.Delay(100);
+            string[] lines = File.ReadAllLines(history);
+            Assert.Equal(3, lines.Length);
+            Assert.EndsWith(";1.5", lines[1]);
+            Assert.EndsWith(";2.5", lines[2]);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+            File.Delete(history);
+        }
+    }
+
+    [Fact]
     public void RouteInfoBoxOfAWege2RouteShowsTheTotalTimeSinceDeparture()
     {
         // The alarm screens' map hands the departure on; the box grows by that line (22 px, below the 76 px of two).
