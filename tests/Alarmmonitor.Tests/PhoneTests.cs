@@ -106,6 +106,32 @@ public class PhoneTests
         }
     }
 
+    [Fact]
+    public void PiperVoiceKeepsAnOddByteForTheNextRead()
+    {
+        // A stand-in Piper that writes its 16-bit samples in two 3-byte pieces: the byte left over
+        // from the first read is the low byte of the second sample.
+        (string exe, string model) = (Settings.PiperPath, Settings.PiperModelPath);
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            Settings.PiperPath = Path.Combine(dir, "piper");
+            Settings.PiperModelPath = Path.Combine(dir, "voice.onnx");
+            File.WriteAllText(Settings.PiperPath, "#!/bin/sh\ncat >/dev/null\nprintf '\\001\\002\\003'\nsleep 0.3\nprintf '\\004\\005\\006'\n");
+            File.SetUnixFileMode(Settings.PiperPath, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            File.WriteAllText(Settings.PiperModelPath, "");
+
+            var samples = new List<short>();
+            Assert.True(PiperTts.SynthesizeStreaming("Einsatz", samples.AddRange));
+            Assert.Equal(new short[] { 0x0201, 0x0403, 0x0605 }, samples);
+        }
+        finally
+        {
+            (Settings.PiperPath, Settings.PiperModelPath) = (exe, model);
+            Directory.Delete(dir, true);
+        }
+    }
+
     private static double Energy(short[] frame) => frame.Sum(s => (double)s * s);
 
     private static ISampleProvider Tone(Type player, string name) =>
