@@ -320,6 +320,12 @@ public class AlarmTests
             Settings.LoadXML();
             Assert.Equal(("/dev/ttyUSB0", 15), (Settings.ComPortPager, Settings.WeatherReportMinutes));
             Assert.Equal("15", XDocument.Load(file).Root!.Element("WeatherData")!.Element("WeatherReportMinutes")!.Value);
+
+            // a file that another process holds open can't be read: it is kept, not written over with the settings in force
+            string stored = File.ReadAllText(file);
+            Settings.WeatherReportMinutes = 99;
+            using (new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.None)) Settings.LoadXML();
+            Assert.Equal(stored, File.ReadAllText(file));
         }
         finally
         {
