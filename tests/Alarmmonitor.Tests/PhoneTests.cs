@@ -132,6 +132,49 @@ public class PhoneTests
         }
     }
 
+    [Fact]
+    public void SoundCardCallsOfferTheNarrowbandCodecsAndWidebandOnlyWithHdAudio()
+    {
+        // A call outside the mixer goes through the Windows sound card (its stand-in names the formats it would take).
+        (bool mixer, bool hd) = (Settings.SipUseMixer, Settings.SipHdAudio);
+        try
+        {
+            Settings.SipUseMixer = false;
+            var leg = Activator.CreateInstance(typeof(SipPhone).GetNestedType("CallLeg", System.Reflection.BindingFlags.NonPublic)!, true);
+            var create = typeof(SipPhone).GetMethod("CreateMediaSession", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
+            // the offer's media line: payload types 0 PCMU, 8 PCMA, 9 G722
+            string Offer() => ((SIPSorcery.Media.VoIPMediaSession)create.Invoke(null, new[] { leg })!).CreateOffer(null).ToString().Split("\r\n").Single(l => l.StartsWith("m="));
+            Settings.SipHdAudio = false;
+            Assert.Equal("m=audio 0 RTP/AVP 0 8", Offer());
+            Settings.SipHdAudio = true;
+            Assert.Equal("m=audio 0 RTP/AVP 0 8 9", Offer());
+        }
+        finally { (Settings.SipUseMixer, Settings.SipHdAudio) = (mixer, hd); }
+    }
+
+    [Fact]
+    public void ExternalDialerGetsANumberWithSpacesAsOneArgument()
+    {
+        string path = Settings.PhonerLitePath, dir = Directory.CreateTempSubdirectory("amdial").FullName;
+        try
+        {
+            // A stand-in for PhonerLite that writes down the arguments it was started with.
+            string dialer = Path.Combine(dir, "PhonerLite"), args = Path.Combine(dir, "args");
+            File.WriteAllText(dialer, $"#!/bin/sh\nprintf '%s\\n' \"$@\" > '{args}.tmp' && mv '{args}.tmp' '{args}'\n");
+            File.SetUnixFileMode(dialer, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            Settings.PhonerLitePath = dialer;
+            // a subscriber's number as stored, with spaces
+            Assert.Equal(ExternalDialer.Result.Started, ExternalDialer.Dial("0171 234 5678", out _));
+            for (int i = 0; i < 100 && !File.Exists(args); i++) Thread.Sleep(50);
+            Assert.Equal(new[] { "call:0171 234 5678" }, File.ReadAllLines(args));
+        }
+        finally
+        {
+            Settings.PhonerLitePath = path;
+            Directory.Delete(dir, true);
+        }
+    }
+
     private static double Energy(short[] frame) => frame.Sum(s => (double)s * s);
 
     private static ISampleProvider Tone(Type player, string name) =>
