@@ -191,6 +191,12 @@ public class AlarmTests
             File.WriteAllText(Path.Combine("data", "Trigger.json"), "[{ kaputt");
             TriggerManager.Load();
             Assert.Empty(TriggerManager.TriggerList);
+            // ... and is kept beside the file that the next save writes; so is a broken actions file
+            TriggerManager.Save();
+            Assert.Equal("[{ kaputt", File.ReadAllText(Path.Combine("data", "Trigger.json.bak")));
+            File.WriteAllText(Path.Combine("data", "AlarmActions.json"), "[{ kaputt");
+            AlarmAction.ReadJson();
+            Assert.Equal("[{ kaputt", File.ReadAllText(Assert.Single(Directory.GetFiles("data", "AlarmActions.json.*.bak"))));
 
             // The placeholder tokens come from the hidden table (empty): a text with a brace goes out as written.
             Assert.Equal("{FAHRZEUG} an", Placeholders.Apply("{FAHRZEUG} an", "", "Leitstelle", "Sirene", new TriggerContext { Vehicle = "HLF 1" }, new FullAlarmData()));
