@@ -295,10 +295,9 @@ namespace AlarmJobs
                 if (!HasRequesters(RequestersByTargetKey, lookupKey))
                     return true;
 
-                // Requesters are removed on a rejection or on any accepted command other than the
-                // reply-broadcast one. For an accepted reply-broadcast command the list is only
-                // copied, so those requesters stay registered and also get later replies for the
-                // same key.
+                // Requesters are removed on a rejection or on an accepted reply-broadcast command.
+                // For any other accepted command the list is only copied, so those requesters stay
+                // registered and also get later replies for the same key.
                 List<string> requesters = !(isAccepted && actionKey != StringTable.ReplyBroadcastCommand())
                     ? TakeRequesters(RequestersByTargetKey, lookupKey)
                     : RequestersByTargetKey.TryGetValue(lookupKey, out var keyTimestamps)
