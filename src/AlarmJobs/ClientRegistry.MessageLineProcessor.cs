@@ -16,7 +16,7 @@ namespace AlarmJobs
 {
     internal partial class ClientRegistry
     {
-        // Second copy of ProcessIncomingAsync (ClientRegistry.2.cs) as a hand-written async state machine
+        // Second copy of ProcessIncomingAsync (ClientRegistry.IncomingLines.cs) as a hand-written async state machine
         // without MoveNext; it stays out of the build (see the README).
         private sealed partial class MessageLineProcessor : System.Runtime.CompilerServices.IAsyncStateMachine
         {

@@ -1,6 +1,6 @@
 namespace Alarmmonitor.Form.ScreensUI
 {
-    // The WPF controls under the names that FormMonitor.4.cs aliases (Menu, RichTextBox).
+    // The WPF controls under the names that FormMonitor.Init.cs aliases (Menu, RichTextBox).
     public class Menu : System.Windows.Controls.Menu
     {
     }
