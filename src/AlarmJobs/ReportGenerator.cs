@@ -18,7 +18,7 @@ namespace AlarmJobs
         {
             // ToList copies the current contents once, so every section below reads the same set
             // of records.
-            List<ServiceStarter> records = ServiceStarter.kpz.ToList();
+            List<ServiceStarter> records = ServiceStarter.Readings.ToList();
             // With no records there is no report and no file, and the caller gets null instead of
             // a path.
             if (records.Count == 0) return null;
@@ -113,23 +113,23 @@ namespace AlarmJobs
                             });
                             status.Item().Row(row =>
                             {
-                                row.RelativeItem().Text(StringTable.BFy() + FormatValue(latest.kox, StringTable.Hn()) + StringTable.BFZ()).FontSize(10f).Bold();
-                                row.RelativeItem().Text(StringTable.BFz() + FormatValue(latest.kpa, StringTable.GetCachedString14()) + StringTable.IT()).FontSize(10f);
-                                row.RelativeItem().AlignRight().Text(StringTable.aAO() + FormatValue(latest.kpk, StringTable.Hn()) + StringTable.BfA()).FontSize(10f);
+                                row.RelativeItem().Text(StringTable.BFy() + FormatValue(latest.Temperature, StringTable.Hn()) + StringTable.BFZ()).FontSize(10f).Bold();
+                                row.RelativeItem().Text(StringTable.BFz() + FormatValue(latest.Humidity, StringTable.GetCachedString14()) + StringTable.IT()).FontSize(10f);
+                                row.RelativeItem().AlignRight().Text(StringTable.aAO() + FormatValue(latest.DewPoint, StringTable.Hn()) + StringTable.BfA()).FontSize(10f);
                             });
                             status.Item().Row(row =>
                             {
-                                row.RelativeItem().Text(StringTable.aAi() + FormatValue(latest.kpc, StringTable.Hn()) + StringTable.aaG()).FontSize(10f);
-                                row.RelativeItem().Text(StringTable.aAJ() + FormatValue(latest.kpf, StringTable.Hn()) + StringTable.aaG()).FontSize(10f);
+                                row.RelativeItem().Text(StringTable.aAi() + FormatValue(latest.WindSpeed, StringTable.Hn()) + StringTable.aaG()).FontSize(10f);
+                                row.RelativeItem().Text(StringTable.aAJ() + FormatValue(latest.WindGust, StringTable.Hn()) + StringTable.aaG()).FontSize(10f);
                                 // A null value is replaced before the placeholder check, so the
                                 // placeholder appears only for empty or whitespace text.
-                                row.RelativeItem().AlignRight().Text(StringTable.aAK() + TextOrPlaceholder(latest.kpd ?? StringTable.GetCachedString20())).FontSize(10f);
+                                row.RelativeItem().AlignRight().Text(StringTable.aAK() + TextOrPlaceholder(latest.WindDirection ?? StringTable.GetCachedString20())).FontSize(10f);
                             });
                             status.Item().Row(row =>
                             {
-                                row.RelativeItem().Text(StringTable.aAL() + ServiceStarter.k()).FontSize(10f);
-                                row.RelativeItem().Text(StringTable.aAl() + ServiceStarter.L()).FontSize(10f);
-                                row.RelativeItem().AlignRight().Text(StringTable.aAm() + ServiceStarter.l()).FontSize(10f);
+                                row.RelativeItem().Text(StringTable.aAL() + ServiceStarter.GetWindSpeed()).FontSize(10f);
+                                row.RelativeItem().Text(StringTable.aAl() + ServiceStarter.GetWindDirection()).FontSize(10f);
+                                row.RelativeItem().AlignRight().Text(StringTable.aAm() + ServiceStarter.GetPressure()).FontSize(10f);
                             });
                         });
 
@@ -139,11 +139,11 @@ namespace AlarmJobs
                             summary.Item().Text(StringTable.BFx()).FontSize(14f).Bold();
                             // Summary values are fetched once per document, before the rows are
                             // built.
-                            string primaryCode = ServiceStarter.h(3);
-                            string secondaryCode = ServiceStarter.H(3);
-                            string location = ServiceStarter.G(3);
-                            string site = ServiceStarter.g(3);
-                            string remarks = ServiceStarter.A(2, 6);
+                            string primaryCode = ServiceStarter.GetTemperatureTrend(3);
+                            string secondaryCode = ServiceStarter.GetPressureTrend(3);
+                            string location = ServiceStarter.GetHumidityTrend(3);
+                            string site = ServiceStarter.GetWindTrend(3);
+                            string remarks = ServiceStarter.GetForecastTrend(2, 6);
                             summary.Item().Row(row =>
                             {
                                 row.RelativeItem().Text(StringTable.Bfb() + primaryCode).FontSize(10f);
@@ -166,32 +166,32 @@ namespace AlarmJobs
                             details.Item().Text(StringTable.BFY()).FontSize(14f).Bold();
                             // The statistics snapshot is taken once, so all four rows show figures
                             // from the same moment.
-                            ServiceStarter.StatsSnapshot figures = ServiceStarter.F(0);
+                            ServiceStarter.StatsSnapshot figures = ServiceStarter.GetDayStats(0);
                             details.Item().Row(row =>
                             {
-                                row.RelativeItem().Text(StringTable.Bfd() + FormatValue(figures.A, StringTable.Hn()) + StringTable.BfE() + FormatValue(figures.a, StringTable.Hn()) + StringTable.Bfe() + FormatValue(figures.B, StringTable.Hn()) + StringTable.BFZ()).FontSize(10f);
+                                row.RelativeItem().Text(StringTable.Bfd() + FormatValue(figures.TempMin, StringTable.Hn()) + StringTable.BfE() + FormatValue(figures.TempAvg, StringTable.Hn()) + StringTable.Bfe() + FormatValue(figures.TempMax, StringTable.Hn()) + StringTable.BFZ()).FontSize(10f);
                             });
                             details.Item().Row(row =>
                             {
-                                row.RelativeItem().Text(StringTable.BfF() + FormatValue(figures.b, StringTable.GetCachedString14()) + StringTable.Bfe() + FormatValue(figures.C, StringTable.GetCachedString14()) + StringTable.IT()).FontSize(10f);
+                                row.RelativeItem().Text(StringTable.BfF() + FormatValue(figures.HumMin, StringTable.GetCachedString14()) + StringTable.Bfe() + FormatValue(figures.HumAvg, StringTable.GetCachedString14()) + StringTable.IT()).FontSize(10f);
                             });
                             details.Item().Row(row =>
                             {
-                                row.RelativeItem().Text(StringTable.Bff() + FormatValue(figures.c, StringTable.Hn()) + StringTable.Bfe() + FormatValue(figures.D, StringTable.Hn()) + StringTable.aaG()).FontSize(10f);
+                                row.RelativeItem().Text(StringTable.Bff() + FormatValue(figures.WindAvg, StringTable.Hn()) + StringTable.Bfe() + FormatValue(figures.WindMax, StringTable.Hn()) + StringTable.aaG()).FontSize(10f);
                             });
                             details.Item().Row(row =>
                             {
-                                row.RelativeItem().Text(StringTable.BfG() + FormatValue(figures.d, StringTable.Hn()) + StringTable.aaf()).FontSize(10f);
+                                row.RelativeItem().Text(StringTable.BfG() + FormatValue(figures.RainTotal, StringTable.Hn()) + StringTable.aaf()).FontSize(10f);
                             });
                         });
 
                         // The trend box appears only when this check is true. The report is
                         // otherwise identical.
-                        if (ServiceStarter.A(false))
+                        if (ServiceStarter.HasFireWeather(false))
                         {
-                            int current = ServiceStarter.J(0);
-                            int previous = ServiceStarter.J(-1);
-                            int reference = ServiceStarter.J(-2);
+                            int current = ServiceStarter.GetFireWeatherScore(0);
+                            int previous = ServiceStarter.GetFireWeatherScore(-1);
+                            int reference = ServiceStarter.GetFireWeatherScore(-2);
                             content.Item().Background(Colors.Red.Lighten5).Padding(10f).Column(trend =>
                             {
                                 trend.Spacing(6f);
@@ -249,10 +249,10 @@ namespace AlarmJobs
                                     // that fell back to the clock shows the current time here.
                                     BodyCell(table, time.ToString(StringTable.GetCachedString30()));
                                     BodyCell(table, time.ToString(StringTable.GetCachedString31()));
-                                    BodyCell(table, FormatValue(entry.kox, StringTable.Hn()));
-                                    BodyCell(table, FormatValue(entry.kpa, StringTable.GetCachedString14()));
-                                    BodyCell(table, FormatValue(entry.kpc, StringTable.Hn()));
-                                    BodyCell(table, FormatValue(entry.kpl, StringTable.Hn()));
+                                    BodyCell(table, FormatValue(entry.Temperature, StringTable.Hn()));
+                                    BodyCell(table, FormatValue(entry.Humidity, StringTable.GetCachedString14()));
+                                    BodyCell(table, FormatValue(entry.WindSpeed, StringTable.Hn()));
+                                    BodyCell(table, FormatValue(entry.Pressure, StringTable.Hn()));
                                 }
                             });
                         });
@@ -290,7 +290,7 @@ namespace AlarmJobs
             // the current clock time. It then sorts as the newest record, always passes the
             // six-hour cutoff and can become the one shown as latest. Each call reads the clock
             // again, so two calls on the same such record can return different times.
-            if (!string.IsNullOrWhiteSpace(record.kou) && !string.IsNullOrWhiteSpace(record.kov) && DateTime.TryParseExact(record.kou + StringTable.GetCachedString94() + record.kov, StringTable.FG(), CultureInfo.InvariantCulture, DateTimeStyles.None, out parsed)) return parsed;
+            if (!string.IsNullOrWhiteSpace(record.ReadingDate) && !string.IsNullOrWhiteSpace(record.ReadingTime) && DateTime.TryParseExact(record.ReadingDate + StringTable.GetCachedString94() + record.ReadingTime, StringTable.FG(), CultureInfo.InvariantCulture, DateTimeStyles.None, out parsed)) return parsed;
             return DateTime.Now;
         }
 

@@ -26,24 +26,20 @@ namespace AlarmJobs
     internal sealed class ServiceStarter
     {
         /// <summary>Date (ddMMyyyy) and time (HH'h'mm) of the reading.</summary>
-        public string kou = "", kov = "";
+        public string ReadingDate = "", ReadingTime = "";
         /// <summary>Temperature, humidity, wind, gust, dew point, pressure.</summary>
-        public float kox, kpa, kpc, kpf, kpk, kpl;
+        public float Temperature, Humidity, WindSpeed, WindGust, DewPoint, Pressure;
         /// <summary>Wind direction.</summary>
-        public string kpd = "";
+        public string WindDirection = "";
         private BatchIndex.Record _record = new BatchIndex.Record();
 
-        public string ReadingDate => kou;
-        public string ReadingTime => kov;
-
         /// <summary>All readings, oldest first.</summary>
-        public static List<ServiceStarter> kpz = new List<ServiceStarter>();
-        public static List<ServiceStarter> Readings => kpz;
+        public static List<ServiceStarter> Readings = new List<ServiceStarter>();
 
         public sealed class StatsSnapshot
         {
             /// <summary>Temperature min/avg/max, humidity min/avg, wind avg/max, rain total.</summary>
-            public float A, a, B, b, C, c, D, d;
+            public float TempMin, TempAvg, TempMax, HumMin, HumAvg, WindAvg, WindMax, RainTotal;
         }
 
         private static Timer? _timer;
@@ -58,7 +54,7 @@ namespace AlarmJobs
         // ── Loading ─────────────────────────────────────────────────────────
 
         /// <summary>First load at start-up: fills the weather tab and starts the minute refresh.</summary>
-        public static Task A() => Task.Run(() => { Load(); _ = ScreenWeatherData.ScreenWeatherDataInit(); Start(); });
+        public static Task LoadAndStartAsync() => Task.Run(() => { Load(); _ = ScreenWeatherData.ScreenWeatherDataInit(); Start(); });
 
         /// <summary>(Re)starts the minute refresh of the readings and the screens.</summary>
         public static void Start()
@@ -91,12 +87,12 @@ namespace AlarmJobs
                 using var reader = new StreamReader(stream);
                 BatchIndex.ReplaceAll(reader.ReadToEnd().Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0).ToList());
             }
-            kpz = BatchIndex.GetArchiveRecords().Select(r => new ServiceStarter
+            Readings = BatchIndex.GetArchiveRecords().Select(r => new ServiceStarter
             {
                 _record = r,
-                kou = r.MeasurementTime.ToString("ddMMyyyy", CultureInfo.InvariantCulture),
-                kov = r.MeasurementTime.ToString("HH'h'mm", CultureInfo.InvariantCulture),
-                kox = r.OutTemp, kpa = r.Humidity, kpc = r.WindSpeed, kpf = r.WindGust, kpk = r.DewPoint, kpl = r.Pressure, kpd = r.WindDir
+                ReadingDate = r.MeasurementTime.ToString("ddMMyyyy", CultureInfo.InvariantCulture),
+                ReadingTime = r.MeasurementTime.ToString("HH'h'mm", CultureInfo.InvariantCulture),
+                Temperature = r.OutTemp, Humidity = r.Humidity, WindSpeed = r.WindSpeed, WindGust = r.WindGust, DewPoint = r.DewPoint, Pressure = r.Pressure, WindDirection = r.WindDir
             }).ToList();
         }
 
@@ -122,21 +118,21 @@ namespace AlarmJobs
         /// <summary>Sends the weather text to the water-level/weather group every WeatherReportMinutes and once a day when fire weather begins.</summary>
         private static void Report()
         {
-            if (kpz.Count == 0) return;
+            if (Readings.Count == 0) return;
             bool due = Settings.WeatherReportActive && DateTime.Now - _lastReport >= TimeSpan.FromMinutes(Math.Max(1, Settings.WeatherReportMinutes));
-            bool fire = !Settings.WeatherDataDayMarker && A(true);
+            bool fire = !Settings.WeatherDataDayMarker && HasFireWeather(true);
             if (!due && !fire) return;
             _lastReport = DateTime.Now;
             if (fire) Settings.WeatherDataDayMarker = true;
-            _ = SendMsgToTelegram.Send(SendMsgToTelegram.MsgType.PegelWeather, SendMsgToTelegram.TextPicture.Text, J());
+            _ = SendMsgToTelegram.Send(SendMsgToTelegram.MsgType.PegelWeather, SendMsgToTelegram.TextPicture.Text, GetSummaryText());
         }
 
         /// <summary>Writes the PDF report to path and returns the path of the file.</summary>
-        public static Task<string> H(string path) => Task.Run(() => ReportGenerator.CreateReport(path));
+        public static Task<string> WriteReportAsync(string path) => Task.Run(() => ReportGenerator.CreateReport(path));
 
         // ── Current values ───────────────────────────────────────────────────
 
-        private static ServiceStarter? Latest => kpz.Count > 0 ? kpz[kpz.Count - 1] : null;
+        private static ServiceStarter? Latest => Readings.Count > 0 ? Readings[Readings.Count - 1] : null;
         private static string Num(float value, string format = "0.0") => value.ToString(format, CultureInfo.CurrentCulture);
         private static float Parse(string text) => float.TryParse(text, NumberStyles.Float, CultureInfo.CurrentCulture, out float v) ? v : 0f;
 
@@ -144,24 +140,24 @@ namespace AlarmJobs
         private static float Before(int hours, Func<BatchIndex.Record, float> value)
         {
             DateTime at = DateTime.Now.AddHours(-hours);
-            return kpz.Count == 0 ? 0f : value(kpz.OrderBy(r => Math.Abs((r._record.MeasurementTime - at).Ticks)).First()._record);
+            return Readings.Count == 0 ? 0f : value(Readings.OrderBy(r => Math.Abs((r._record.MeasurementTime - at).Ticks)).First()._record);
         }
 
         private static string Trend(float change, string format = "+0.0;-0.0;0.0") => change.ToString(format, CultureInfo.CurrentCulture) + " " + (change > 0 ? "↑" : change < 0 ? "↓" : "→");
 
-        public static string GetTemperature() => Num(Latest?.kox ?? 0f);
-        public static string GetHumidity() => Num(Latest?.kpa ?? 0f, "0");
-        public static string GetWindSpeed() => Num(Latest?.kpc ?? 0f);
-        public static string GetWindDirection() => Latest?.kpd ?? "";
+        public static string GetTemperature() => Num(Latest?.Temperature ?? 0f);
+        public static string GetHumidity() => Num(Latest?.Humidity ?? 0f, "0");
+        public static string GetWindSpeed() => Num(Latest?.WindSpeed ?? 0f);
+        public static string GetWindDirection() => Latest?.WindDirection ?? "";
 
         /// <summary>Highest gust of the last hours.</summary>
         public static string GetGust(int hours)
         {
             DateTime since = DateTime.Now.AddHours(-hours);
-            return Num(kpz.Where(r => r._record.MeasurementTime >= since).Select(r => r.kpf).DefaultIfEmpty(Latest?.kpf ?? 0f).Max());
+            return Num(Readings.Where(r => r._record.MeasurementTime >= since).Select(r => r.WindGust).DefaultIfEmpty(Latest?.WindGust ?? 0f).Max());
         }
 
-        public static int GetBeaufortScore() => BeaufortLimits.Count(limit => (Latest?.kpc ?? 0f) >= limit);
+        public static int GetBeaufortScore() => BeaufortLimits.Count(limit => (Latest?.WindSpeed ?? 0f) >= limit);
         public static string GetBeaufortName() => GetBeaufortScore() + " Bft";
         public static string GetBeaufortStatus(int score) => BeaufortNames[Math.Clamp(score, 0, BeaufortNames.Length - 1)];
 
@@ -176,13 +172,13 @@ namespace AlarmJobs
             return rate <= 0 ? "kein Regen" : rate < 2.5f ? "leichter Regen" : rate < 10f ? "mäßiger Regen" : rate < 50f ? "starker Regen" : "sehr starker Regen";
         }
 
-        public static string GetTemperatureTrend(int hours) => Trend((Latest?.kox ?? 0f) - Before(hours, r => r.OutTemp));
-        public static string GetPressureTrend(int hours) => Trend((Latest?.kpl ?? 0f) - Before(hours, r => r.Pressure));
+        public static string GetTemperatureTrend(int hours) => Trend((Latest?.Temperature ?? 0f) - Before(hours, r => r.OutTemp));
+        public static string GetPressureTrend(int hours) => Trend((Latest?.Pressure ?? 0f) - Before(hours, r => r.Pressure));
 
         /// <summary>Pressure expected in ahead hours, continued from its change over the last window hours.</summary>
         public static string GetForecastTrend(int ahead, int window)
         {
-            float now = Latest?.kpl ?? 0f;
+            float now = Latest?.Pressure ?? 0f;
             float slope = window > 0 ? (now - Before(window, r => r.Pressure)) / window : 0f;
             return Num(now + slope * ahead) + " hPa " + (slope > 0.3f ? "↑" : slope < -0.3f ? "↓" : "→");
         }
@@ -194,7 +190,7 @@ namespace AlarmJobs
         public static string GetMedianWind(int offset)
         {
             DateTime day = DateTime.Today.AddDays(offset);
-            List<float> winds = kpz.Where(r => r._record.MeasurementTime.Date == day).Select(r => r.kpc).OrderBy(v => v).ToList();
+            List<float> winds = Readings.Where(r => r._record.MeasurementTime.Date == day).Select(r => r.WindSpeed).OrderBy(v => v).ToList();
             return Num(winds.Count == 0 ? 0f : winds[winds.Count / 2]);
         }
 
@@ -205,10 +201,10 @@ namespace AlarmJobs
         public static string GetMinHumidity(int offset) => Num(Day(offset).HumMin, "0");
         public static string GetAverageHumidity(int offset) => Num(Day(offset).HumAvg, "0");
 
-        public static StatsSnapshot F(int offset)
+        public static StatsSnapshot GetDayStats(int offset)
         {
             BatchIndex.DayStats s = Day(offset);
-            return new StatsSnapshot { A = s.TempMin, a = s.TempAvg, B = s.TempMax, b = s.HumMin, C = s.HumAvg, c = s.WindAvg, D = s.WindMax, d = s.RainTotal };
+            return new StatsSnapshot { TempMin = s.TempMin, TempAvg = s.TempAvg, TempMax = s.TempMax, HumMin = s.HumMin, HumAvg = s.HumAvg, WindAvg = s.WindAvg, WindMax = s.WindMax, RainTotal = s.RainTotal };
         }
 
         /// <summary>Fire-weather state (30-30-30 rule) now, or with today on today's extremes.</summary>
@@ -230,37 +226,23 @@ namespace AlarmJobs
 
         // ── Names of the weather window, the report and the send window ──────
 
-        public static string m() => Settings.NameWeatherData;
-        public static string N() => Settings.WeatherWarningsLocation;
-        public static string n() => GetTemperature();
         /// <summary>Felt temperature (THW index).</summary>
-        public static string B(int decimals) => (Latest?._record.ThwIndex ?? 0f).ToString("F" + decimals, CultureInfo.CurrentCulture);
-        public static string kqq() => GetRainIntensity();
-        public static string p() => Num(Latest?.kpl ?? 0f);
+        public static string GetFeltTemperature(int decimals) => (Latest?._record.ThwIndex ?? 0f).ToString("F" + decimals, CultureInfo.CurrentCulture);
+        public static string GetPressure() => Num(Latest?.Pressure ?? 0f);
         /// <summary>Direction of the pressure over the last three hours: -1, 0 or 1.</summary>
-        public static int Q() => Math.Sign(Math.Round((Latest?.kpl ?? 0f) - Before(3, r => r.Pressure), 1));
-        public static string i(int trend) => trend > 0 ? "↑" : trend < 0 ? "↓" : "→";
-        public static string k() => GetWindSpeed();
-        public static string L() => GetWindDirection();
-        public static string M() => GetHumidity();
-        public static string l() => p();
-        public static string P() => GetBeaufortName() + " (" + GetBeaufortStatus(GetBeaufortScore()) + ")";
-        public static string h(int hours) => GetTemperatureTrend(hours);
-        public static string H(int hours) => GetPressureTrend(hours);
-        public static string G(int hours) => Trend((Latest?.kpa ?? 0f) - Before(hours, r => r.Humidity), "+0;-0;0");
-        public static string g(int hours) => Trend((Latest?.kpc ?? 0f) - Before(hours, r => r.WindSpeed));
-        public static string f(int offset) => GetMedianWind(offset);
-        public static string A(int ahead, int window) => GetForecastTrend(ahead, window);
-        public static bool A(bool today) => HasFireWeather(today);
-        public static int J(int offset) => GetFireWeatherScore(offset);
+        public static int GetPressureDirection() => Math.Sign(Math.Round((Latest?.Pressure ?? 0f) - Before(3, r => r.Pressure), 1));
+        public static string GetTrendArrow(int trend) => trend > 0 ? "↑" : trend < 0 ? "↓" : "→";
+        public static string GetBeaufortDescription() => GetBeaufortName() + " (" + GetBeaufortStatus(GetBeaufortScore()) + ")";
+        public static string GetHumidityTrend(int hours) => Trend((Latest?.Humidity ?? 0f) - Before(hours, r => r.Humidity), "+0;-0;0");
+        public static string GetWindTrend(int hours) => Trend((Latest?.WindSpeed ?? 0f) - Before(hours, r => r.WindSpeed));
 
         /// <summary>The current values as one short text (SDS, Telegram).</summary>
-        public static string J()
+        public static string GetSummaryText()
         {
             ServiceStarter? last = Latest;
             if (last == null) return "";
-            return m() + " " + last._record.MeasurementTime.ToString("dd.MM. HH:mm", CultureInfo.CurrentCulture) + ": " + n() + " °C, " + M() + " %, Wind " + k() + " km/h "
-                + L() + ", Böen " + GetGust(1) + " km/h, " + p() + " hPa, Regen 24h " + GetRain24() + " mm" + (A(false) ? ", Waldbrandwetter" : "");
+            return Settings.NameWeatherData + " " + last._record.MeasurementTime.ToString("dd.MM. HH:mm", CultureInfo.CurrentCulture) + ": " + GetTemperature() + " °C, " + GetHumidity() + " %, Wind " + GetWindSpeed() + " km/h "
+                + GetWindDirection() + ", Böen " + GetGust(1) + " km/h, " + GetPressure() + " hPa, Regen 24h " + GetRain24() + " mm" + (HasFireWeather(false) ? ", Waldbrandwetter" : "");
         }
     }
 }

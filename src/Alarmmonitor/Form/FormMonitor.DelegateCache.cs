@@ -78,7 +78,7 @@ public partial class FormMonitor : UserControl
 
         internal async Task ProcessPendingAsync()
         {
-            await ServiceStarter.A();
+            await ServiceStarter.LoadAndStartAsync();
         }
 
         internal async Task InitPagerPortAsync()

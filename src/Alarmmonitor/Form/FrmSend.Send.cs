@@ -158,7 +158,7 @@ namespace Alarmmonitor.Form
             switch (requestedType)
             {
                 case SendMessage.SendType.WeatherData:
-                    flag = await SendMessage.Send(global::AlarmJobs.ServiceStarter.J(), SendMessage.SendType.mSDS, rList, list, this.CheckBoxAck.IsChecked == true, this.CheckBoxSilent.IsChecked == true, this.dji.SelectedIndex, radioDevice, isFallbackAttempt: false);
+                    flag = await SendMessage.Send(global::AlarmJobs.ServiceStarter.GetSummaryText(), SendMessage.SendType.mSDS, rList, list, this.CheckBoxAck.IsChecked == true, this.CheckBoxSilent.IsChecked == true, this.dji.SelectedIndex, radioDevice, isFallbackAttempt: false);
                     break;
                 case SendMessage.SendType.WeatherWarning:
                     flag = await SendMessage.Send(ScreenWeatherWarnings.GetSendText(), SendMessage.SendType.mSDS, rList, list, this.CheckBoxAck.IsChecked == true, this.CheckBoxSilent.IsChecked == true, this.dji.SelectedIndex, radioDevice, isFallbackAttempt: false);

@@ -53,15 +53,15 @@ namespace Alarmmonitor.Form.Weather
         /// </summary>
         private void UpdateWeatherDisplay(bool force = false)
         {
-            if (ServiceStarter.kpz.Count <= 0)
+            if (ServiceStarter.Readings.Count <= 0)
                 NoDataBorder.Visibility = Visibility.Visible;
             else
             {
                 NoDataBorder.Visibility = Visibility.Collapsed;
-                List<ServiceStarter> entries = ServiceStarter.kpz;
+                List<ServiceStarter> entries = ServiceStarter.Readings;
                 // Only the newest entry, at the end of the list, is displayed.
                 ServiceStarter last = entries[entries.Count - 1];
-                string key = last.kou + StringTable.GetCachedString159() + last.kov + StringTable.GetCachedString159() + ServiceStarter.m();
+                string key = last.ReadingDate + StringTable.GetCachedString159() + last.ReadingTime + StringTable.GetCachedString159() + Settings.NameWeatherData;
                 // The first load passes force=true, so it always renders even if the key already
                 // matches.
                 if (!force && key == _displayKey)
@@ -69,31 +69,31 @@ namespace Alarmmonitor.Form.Weather
                 _displayKey = key;
                 // Expects a date like "05032024" and a time like "14h30", which gives "05-03-2024
                 // 14:30"; if parsing fails, the raw joined text is shown.
-                if (DateTime.TryParseExact(last.kou + "_" + last.kov, "ddMMyyyy_HH\\hmm", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateTime result))
+                if (DateTime.TryParseExact(last.ReadingDate + "_" + last.ReadingTime, "ddMMyyyy_HH\\hmm", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateTime result))
                     DateText.Text = result.ToString("dd-MM-yyyy HH:mm");
                 else
-                    DateText.Text = last.kou + "_" + last.kov;
-                CityText.Text = ServiceStarter.m();
-                CountryText.Text = ServiceStarter.N();
-                TemperatureText.Text = ServiceStarter.n();
-                FeelsLikeText.Text = ServiceStarter.B(1);
-                ConditionText.Text = ServiceStarter.kqq();
-                int pressureIndex = ServiceStarter.Q();
-                ForecastText.Text = ServiceStarter.p() + " hPa (" + ServiceStarter.i(pressureIndex) + ")";
-                WindSpeedText.Text = ServiceStarter.k();
-                WindDirectionText.Text = ServiceStarter.L();
-                HumidityText.Text = ServiceStarter.M();
-                PressureText.Text = ServiceStarter.l();
-                UvIndexText.Text = ServiceStarter.P();
-                VisibilityText.Text = ServiceStarter.h(3);
-                DewPointText.Text = ServiceStarter.H(3);
-                CloudText.Text = ServiceStarter.f(0);
-                SunriseText.Text = ServiceStarter.A(2, 6);
+                    DateText.Text = last.ReadingDate + "_" + last.ReadingTime;
+                CityText.Text = Settings.NameWeatherData;
+                CountryText.Text = Settings.WeatherWarningsLocation;
+                TemperatureText.Text = ServiceStarter.GetTemperature();
+                FeelsLikeText.Text = ServiceStarter.GetFeltTemperature(1);
+                ConditionText.Text = ServiceStarter.GetRainIntensity();
+                int pressureIndex = ServiceStarter.GetPressureDirection();
+                ForecastText.Text = ServiceStarter.GetPressure() + " hPa (" + ServiceStarter.GetTrendArrow(pressureIndex) + ")";
+                WindSpeedText.Text = ServiceStarter.GetWindSpeed();
+                WindDirectionText.Text = ServiceStarter.GetWindDirection();
+                HumidityText.Text = ServiceStarter.GetHumidity();
+                PressureText.Text = ServiceStarter.GetPressure();
+                UvIndexText.Text = ServiceStarter.GetBeaufortDescription();
+                VisibilityText.Text = ServiceStarter.GetTemperatureTrend(3);
+                DewPointText.Text = ServiceStarter.GetPressureTrend(3);
+                CloudText.Text = ServiceStarter.GetMedianWind(0);
+                SunriseText.Text = ServiceStarter.GetForecastTrend(2, 6);
                 // The fire-risk flag decides the banner colour and whether the fire-day list is
                 // shown; without risk the banner is fixed green.
-                bool isFireRisk = ServiceStarter.A(false);
+                bool isFireRisk = ServiceStarter.HasFireWeather(false);
                 StatusText.Text = isFireRisk ? "FIRE RISK" : "FIRE RISK-FREE";
-                AlertBorder.Background = isFireRisk ? new SolidColorBrush((Color)ColorConverter.ConvertFromString(ScreenWeatherData.ScoreToColorHex(ServiceStarter.J(0)))) : new SolidColorBrush((Color)ColorConverter.ConvertFromString("#5cb85c"));
+                AlertBorder.Background = isFireRisk ? new SolidColorBrush((Color)ColorConverter.ConvertFromString(ScreenWeatherData.ScoreToColorHex(ServiceStarter.GetFireWeatherScore(0)))) : new SolidColorBrush((Color)ColorConverter.ConvertFromString("#5cb85c"));
                 if (isFireRisk)
                 {
                     FireDaysList.ItemsSource = ScreenWeatherData.FireDays;
@@ -110,11 +110,11 @@ namespace Alarmmonitor.Form.Weather
         /// </summary>
         private async void CreatePdfWeather_Click(object sender, RoutedEventArgs e)
         {
-            if (ServiceStarter.kpz.Count == 0)
+            if (ServiceStarter.Readings.Count == 0)
                 return;
-            List<ServiceStarter> entries = ServiceStarter.kpz;
+            List<ServiceStarter> entries = ServiceStarter.Readings;
             ServiceStarter last = entries[entries.Count - 1];
-            DateTime dt = DateTime.ParseExact(last.kou + "_" + last.kov, "ddMMyyyy_HH\\hmm", System.Globalization.CultureInfo.InvariantCulture);
+            DateTime dt = DateTime.ParseExact(last.ReadingDate + "_" + last.ReadingTime, "ddMMyyyy_HH\\hmm", System.Globalization.CultureInfo.InvariantCulture);
 
             var dlg = new SaveFileDialog
             {
@@ -124,7 +124,7 @@ namespace Alarmmonitor.Form.Weather
             };
 
             if (dlg.ShowDialog() == true)
-                await ServiceStarter.H(dlg.FileName);
+                await ServiceStarter.WriteReportAsync(dlg.FileName);
         }
 
         /// <summary>
@@ -133,12 +133,12 @@ namespace Alarmmonitor.Form.Weather
         /// </summary>
         private async void SendEmailWeather_Click(object sender, RoutedEventArgs e)
         {
-            if (ServiceStarter.kpz.Count == 0)
+            if (ServiceStarter.Readings.Count == 0)
                 return;
-            List<ServiceStarter> entries = ServiceStarter.kpz;
+            List<ServiceStarter> entries = ServiceStarter.Readings;
             ServiceStarter last = entries[entries.Count - 1];
-            string pdfPath = Path.Combine(StringTable.GetCachedString195(), $"{StringTable.zO()}{Settings.NameWeatherData}-{last.kou}-{string.Join(StringTable.GetCachedString108(), (last.kov ?? StringTable.GetCachedString20()).Split(StringTable.GetCachedString90()))}{StringTable.zP()}");
-            string attachmentPath = await ServiceStarter.H(pdfPath);
+            string pdfPath = Path.Combine(StringTable.GetCachedString195(), $"{StringTable.zO()}{Settings.NameWeatherData}-{last.ReadingDate}-{string.Join(StringTable.GetCachedString108(), (last.ReadingTime ?? StringTable.GetCachedString20()).Split(StringTable.GetCachedString90()))}{StringTable.zP()}");
+            string attachmentPath = await ServiceStarter.WriteReportAsync(pdfPath);
 
             // If the template file is missing, the body falls back to the cached string.
             string body = File.Exists(StringTable.Hs())
@@ -146,7 +146,7 @@ namespace Alarmmonitor.Form.Weather
                 : StringTable.GetCachedString20();
 
             // Throws on a malformed date or time, the same way the PDF export does.
-            DateTime dt = DateTime.ParseExact(last.kou + "_" + last.kov, "ddMMyyyy_HH\\hmm", System.Globalization.CultureInfo.InvariantCulture);
+            DateTime dt = DateTime.ParseExact(last.ReadingDate + "_" + last.ReadingTime, "ddMMyyyy_HH\\hmm", System.Globalization.CultureInfo.InvariantCulture);
             string subject = $"{StringTable.BCa()}{Settings.NameWeatherData}{StringTable.BCB()}{dt.ToString(StringTable.GetCachedString30())}{StringTable.BCb()}{dt.ToString(StringTable.GetCachedString31())}{StringTable.apq()}";
 
             var dialog = new EmailDialogWindow(subject, body, Settings.EmailDisplayName, attachmentPath);
