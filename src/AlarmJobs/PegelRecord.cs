@@ -35,18 +35,14 @@ namespace AlarmJobs
         public Calibration Correction = new Calibration();
         private int _level;
 
-        public string qny => Name;
         public string ImageName => Name;
-        public Sample qns => History;
         public Sample Messreihe => History;
-        public Calibration qnt => Correction;
         public Calibration PegelLevels => Correction;
 
         private static List<PegelRecord> _records = new List<PegelRecord>();
         public static System.Timers.Timer PollTimer = new System.Timers.Timer(TimeSpan.FromMinutes(15).TotalMilliseconds);
 
         public static List<PegelRecord> GetAll() => _records.ToList();
-        public static List<PegelRecord> a() => GetAll();
         public static List<PegelRecord> Get() => GetAll();
         public static List<PegelRecord> YieldPegelImages() => GetAll();
 

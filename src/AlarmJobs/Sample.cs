@@ -247,21 +247,21 @@ namespace AlarmJobs
         public static string BuildReport()
         {
             var sb = new System.Text.StringBuilder();
-            foreach (PegelRecord warn in PegelRecord.a())
+            foreach (PegelRecord warn in PegelRecord.GetAll())
             {
-                var list = warn.qns.GetSamples();
+                var list = warn.History.GetSamples();
                 if (list.Count == 0) continue;
                 var trend = BuildTrendText(list);
                 var last = list[list.Count - 1];
-                sb.AppendLine(warn.qny);
+                sb.AppendLine(warn.Name);
                 // Relies on the samples being sorted so the last entry is the newest reading.
                 sb.AppendLine($"{last.Value}{Localization.StringTable.aTT()}{last.Time.ToShortTimeString()}{Localization.StringTable.apq()}");
-                if (warn.qnt.Entries.Count > 0) sb.AppendLine(last.CorrectedText);
+                if (warn.Correction.Entries.Count > 0) sb.AppendLine(last.CorrectedText);
                 sb.AppendLine(trend);
                 sb.AppendLine();
                 // Gauges without a calibration table get an extra blank line in place of the
                 // corrected-value line.
-                if (warn.qnt.Entries.Count == 0) sb.AppendLine();
+                if (warn.Correction.Entries.Count == 0) sb.AppendLine();
             }
             // TrimEnd removes the trailing blank lines after the last gauge.
             return sb.ToString().TrimEnd();
