@@ -31,7 +31,7 @@ namespace Alarmmonitor.Class.Screens
         /// Pending alarm triggers for the loaded events, rebuilt on every ReadCsv; an entry is
         /// marked fired instead of removed.
         /// </summary>
-        private static readonly List<AlarmJobs.W> _Triggers = [];
+        private static readonly List<AlarmJobs.CalendarAlarmTrigger> _Triggers = [];
         private static DispatcherTimer? _Timer = null;
         /// <summary>
         /// Last refresh signature; the grid is redrawn only when GetCalendarRefreshState returns
@@ -232,12 +232,12 @@ StringTable.apF(),
                     if (_TriggeredAlarmRunningTotal.Contains(triggerKey))
                         continue;
 
-                    _Triggers.Add(new AlarmJobs.W
+                    _Triggers.Add(new AlarmJobs.CalendarAlarmTrigger
                     {
-                        qaj = alarmName,
-                        A = triggerTime,
-                        a = ev.UUID,
-                        qak = false
+                        ActionName = alarmName,
+                        Time = triggerTime,
+                        EventUid = ev.UUID,
+                        Fired = false
                     });
                 }
             }
@@ -297,25 +297,25 @@ StringTable.apF(),
             var now = DateTime.Now;
 
             foreach (var trigger in _Triggers
-                .Where(t => !t.qak && t.A <= now)
+                .Where(t => !t.Fired && t.Time <= now)
                 .ToList())
             {
                 // If no alarm action has this name the trigger is still recorded as fired, so it
                 // will not be tried again.
-                var alarm = AlarmAction.ActionList.Any(a => string.Equals(a._Name, trigger.qaj, StringComparison.OrdinalIgnoreCase));
+                var alarm = AlarmAction.ActionList.Any(a => string.Equals(a._Name, trigger.ActionName, StringComparison.OrdinalIgnoreCase));
 
                 if (alarm)
                 {
-                    AlarmAction.Evaluate(StringTable.sz(), false, trigger.qaj, -1, true, StringTable.apC(), false, false, null, null);
+                    AlarmAction.Evaluate(StringTable.sz(), false, trigger.ActionName, -1, true, StringTable.apC(), false, false, null, null);
                 }
 
-                string triggerKey = BuildTriggeredAlarmKey(trigger.a, trigger.qaj, trigger.A);
+                string triggerKey = BuildTriggeredAlarmKey(trigger.EventUid, trigger.ActionName, trigger.Time);
 
                 _TriggeredAlarmRunningTotal.Add(triggerKey);
                 // Appended right away so the fired state survives a crash or restart.
                 File.AppendAllText(_RunningTotalFilePath, triggerKey + Environment.NewLine);
 
-                trigger.qak = true;
+                trigger.Fired = true;
             }
 
             // ---- Calendar refresh ONLY when needed ----
