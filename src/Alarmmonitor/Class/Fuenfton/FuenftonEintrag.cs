@@ -27,16 +27,16 @@ namespace Alarmmonitor.Class.Fuenfton
         public string Teilnehmername => Name;
         public string NameAnzeige => string.IsNullOrWhiteSpace(Name) ? "(ohne Name)" : Name;
         /// <summary>
-        /// Any value not matching an S40v1.Konstanten member, including empty, shows as an empty
+        /// Any value not matching an SirenTones.Konstanten member, including empty, shows as an empty
         /// string.
         /// </summary>
         public string SireneAnzeige => Sirene switch
         {
-            S40v1.Konstanten.Alarm => "Dauerton",
-            S40v1.Konstanten.Heul => "Heulton",
-            S40v1.Konstanten.Wehr => "Wechselton",
-            S40v1.Konstanten.PolizeiBrand => "Polizei/Brand",
-            S40v1.Konstanten.Klar => "Entwarnung",
+            SirenTones.Konstanten.Alarm => "Dauerton",
+            SirenTones.Konstanten.Heul => "Heulton",
+            SirenTones.Konstanten.Wehr => "Wechselton",
+            SirenTones.Konstanten.PolizeiBrand => "Polizei/Brand",
+            SirenTones.Konstanten.Klar => "Entwarnung",
             _ => ""
         };
         public override string ToString() => NameAnzeige;

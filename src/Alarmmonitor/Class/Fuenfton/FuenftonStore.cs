@@ -75,7 +75,7 @@ namespace Alarmmonitor.Class.Fuenfton
     }
 
     /// <summary>Sirenen-Steuertöne, die nach der Folge gesendet werden.</summary>
-    public static class S40v1
+    public static class SirenTones
     {
         public static class Konstanten
         {
@@ -99,11 +99,11 @@ namespace Alarmmonitor.Class.Fuenfton
 
         private static (double, double)? Doppelton(string sirene) => sirene switch
         {
-            S40v1.Konstanten.Alarm => (675, 1240),
-            S40v1.Konstanten.Heul => (825, 2280),
-            S40v1.Konstanten.Wehr => (825, 1240),
-            S40v1.Konstanten.PolizeiBrand => (675, 2280),
-            S40v1.Konstanten.Klar => (1240, 2280),
+            SirenTones.Konstanten.Alarm => (675, 1240),
+            SirenTones.Konstanten.Heul => (825, 2280),
+            SirenTones.Konstanten.Wehr => (825, 1240),
+            SirenTones.Konstanten.PolizeiBrand => (675, 2280),
+            SirenTones.Konstanten.Klar => (1240, 2280),
             _ => null
         };
 
