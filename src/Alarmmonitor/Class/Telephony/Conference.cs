@@ -131,7 +131,7 @@ public static class Conference {
         // start among its participants, or null when none carries one.
         DateTime? started = Sessions.TryGetValue(group, out var session) ? session.StartedAt : null;
         foreach (var participant in Roster) {
-            if (participant.Group != group || participant.B() is not { } candidate)
+            if (participant.Group != group || participant.GetRemoteStarted() is not { } candidate)
                 continue;
             // The earliest start wins, so a remote round that began before this computer joined
             // pulls the reading back to the remote start.
@@ -148,7 +148,7 @@ public static class Conference {
     public static IReadOnlyList<RemoteParticipant> RemoteParticipants {
         get {
             var targetGroup = AudioMixer.ActiveGroup;
-            lock (Gate) return [.. Roster.Where(p => p.Group == targetGroup).SelectMany(p => p.b())];
+            lock (Gate) return [.. Roster.Where(p => p.Group == targetGroup).SelectMany(p => p.GetRemotes())];
         }
     }
 
@@ -165,8 +165,8 @@ public static class Conference {
         // The remote report gives elapsed time rather than a start instant, so the start is
         // rebuilt on this computer's clock; a round running 90 seconds seen at 10:00:00 starts at
         // 09:58:30.
-        participant.A(DateTime.Now - running);
-        participant.A([.. others]);
+        participant.SetRemoteStarted(DateTime.Now - running);
+        participant.SetRemotes([.. others]);
         RaiseChanged();
     }
 
@@ -194,7 +194,7 @@ public static class Conference {
             lock (Gate)
                 return [..Roster.GroupBy(p => p.Group).Where(g => !AbandonedGroups.Contains(g.Key)).Select(g => {
                     Sessions.TryGetValue(g.Key, out var session);
-                    var remote = g.SelectMany(p => p.b()).ToList();
+                    var remote = g.SelectMany(p => p.GetRemotes()).ToList();
                     return new RoundView {
                         Group = g.Key,
                         Active = g.Key == activeGroup,
@@ -242,7 +242,7 @@ public static class Conference {
         var group = targetGroup ?? AudioMixer.ActiveGroup;
         Participant participant;
         CallSession session;
-        participant = new() { Id = id, Name = name, Number = number, Kind = kind, Outgoing = outgoing, Group = group, f_ = hangup, a = hold };
+        participant = new() { Id = id, Name = name, Number = number, Kind = kind, Outgoing = outgoing, Group = group, Hangup = hangup, Hold = hold };
         lock (Gate) {
             // The round's record is built from the first leg's number, name and direction; later
             // legs only add names to its participant list.
@@ -404,7 +404,7 @@ public static class Conference {
         if (participant == null)
             return;
         Log.AddLine(StringTable.aEz(), Log.Mode.minimal, StringTable.GetCachedString45(), StringTable.GetCachedString80(), participant.Name);
-        try { participant.f_?.Invoke(); } catch (Exception ex) { Log.AddLine(StringTable.aea() + ex.Message, Log.Mode.most, StringTable.GetCachedString45(), null, participant.Name); }
+        try { participant.Hangup?.Invoke(); } catch (Exception ex) { Log.AddLine(StringTable.aea() + ex.Message, Log.Mode.most, StringTable.GetCachedString45(), null, participant.Name); }
         // Leave runs even when the hangup action throws, so the roster never keeps a caller whose
         // line was told to end.
         Leave(id, selfEnded: true);
@@ -513,7 +513,7 @@ public static class Conference {
         if (participant.Leg != null)
             participant.Leg.OnHold = held;
         if (held) StartHoldMusic(participant); else StopHoldMusic(participant);
-        try { participant.a?.Invoke(held); } catch (Exception ex) { Log.AddLine(StringTable.aeE() + ex.Message, Log.Mode.most, StringTable.GetCachedString45(), null, participant.Name); }
+        try { participant.Hold?.Invoke(held); } catch (Exception ex) { Log.AddLine(StringTable.aeE() + ex.Message, Log.Mode.most, StringTable.GetCachedString45(), null, participant.Name); }
     }
 
     /// <summary>

@@ -30,10 +30,10 @@ public sealed class Participant
     public int Group { get; set; }
 
     /// <summary>Ends the line.</summary>
-    public Action? f_ { get; init; }
+    public Action? Hangup { get; init; }
 
     /// <summary>Puts the line on hold (true) or takes it back.</summary>
-    public Action<bool>? a { get; init; }
+    public Action<bool>? Hold { get; init; }
 
     public AudioMixer.Leg? Leg { get; set; }
     public bool Held { get; set; }
@@ -43,14 +43,12 @@ public sealed class Participant
     public TimeSpan Duration => DateTime.Now - Joined;
 
     /// <summary>When the round this participant's station reports began, if it reported one.</summary>
-    public DateTime? B() => _remoteStarted;
+    public DateTime? GetRemoteStarted() => _remoteStarted;
 
-    public void A(DateTime started) => _remoteStarted = started;
+    public void SetRemoteStarted(DateTime started) => _remoteStarted = started;
 
     /// <summary>The people on other computers this participant carries into the round.</summary>
-    public IReadOnlyList<RemoteParticipant> b() => _remotes;
+    public IReadOnlyList<RemoteParticipant> GetRemotes() => _remotes;
 
-    public IReadOnlyList<RemoteParticipant> GetRemotes() => b();
-
-    public void A(IReadOnlyList<RemoteParticipant> remotes) => _remotes = remotes;
+    public void SetRemotes(IReadOnlyList<RemoteParticipant> remotes) => _remotes = remotes;
 }
