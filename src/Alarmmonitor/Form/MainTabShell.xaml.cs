@@ -63,8 +63,7 @@ namespace Alarmmonitor.Form
         public TabItem Panel => FifthTab;
         public TabItem TabThreeContent => StatusTableauTab;
         public TabItem tpMaps => WaterLevelTab;
-        public TabItem b => EighthTab;
-        public TabItem D => NinthTab;
+        public TabItem MessageTab => EighthTab;
         public TabItem CalendarTab => NinthTab;
         public TabItem TabControl => TenthTab;
         public TabItem TabWeather => WeatherTab;

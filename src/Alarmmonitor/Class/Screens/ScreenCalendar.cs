@@ -524,8 +524,8 @@ StringTable.apF(),
 
             _CalendarControl = new();
 
-            fm.TabShell.D.Content = _CalendarControl;
-            Screens.WpfBars[fm.TabShell.D] = _CalendarControl.gtx;
+            fm.TabShell.CalendarTab.Content = _CalendarControl;
+            Screens.WpfBars[fm.TabShell.CalendarTab] = _CalendarControl.gtx;
         }
 
         private static System.Windows.Media.Brush ToBrush(System.Drawing.Color color)

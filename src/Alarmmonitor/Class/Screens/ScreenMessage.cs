@@ -37,9 +37,9 @@ public class ScreenMessage
 
             _Control = new();
 
-            MainForm.TabShell.b.Content = _Control;
+            MainForm.TabShell.MessageTab.Content = _Control;
 
-            Screens.WpfBars[MainForm.TabShell.b] = _Control.guq;
+            Screens.WpfBars[MainForm.TabShell.MessageTab] = _Control.guq;
         }
     }
 }

@@ -38,7 +38,7 @@ namespace Alarmmonitor.Class.Screens
             (StringTable.GetCachedString124(), s => s.Panel),
             (StringTable.GetCachedString183(), s => s.TabThreeContent),
             ("screenPegel", s => s.tpMaps),
-            (StringTable.GetCachedString189(), s => s.b),
+            (StringTable.GetCachedString189(), s => s.MessageTab),
             (StringTable.GetCachedString187(), s => s.CalendarTab),
             ("screenStatistic", s => s.TabControl),
             ("screenWeatherData", s => s.TabWeather),
