@@ -13,13 +13,13 @@ namespace Alarmmonitor.Class.CoreServices
         private readonly StackPanel _messages = new();
 
         /// <summary>The progress bar of the rotation.</summary>
-        public ScreenProgressBar guq { get; } = new();
+        public ScreenProgressBar ProgressBar { get; } = new();
 
         public ScreenMessageControl()
         {
             var panel = new DockPanel { Background = Brushes.Black };
-            DockPanel.SetDock(guq, Dock.Bottom);
-            panel.Children.Add(guq);
+            DockPanel.SetDock(ProgressBar, Dock.Bottom);
+            panel.Children.Add(ProgressBar);
             panel.Children.Add(new ScrollViewer { Content = _messages, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
             Content = panel;
         }

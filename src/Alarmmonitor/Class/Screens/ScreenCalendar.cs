@@ -525,7 +525,7 @@ StringTable.apF(),
             _CalendarControl = new();
 
             fm.TabShell.CalendarTab.Content = _CalendarControl;
-            Screens.WpfBars[fm.TabShell.CalendarTab] = _CalendarControl.gtx;
+            Screens.WpfBars[fm.TabShell.CalendarTab] = _CalendarControl.ProgressBar;
         }
 
         private static System.Windows.Media.Brush ToBrush(System.Drawing.Color color)

@@ -39,7 +39,7 @@ public class ScreenMessage
 
             MainForm.TabShell.MessageTab.Content = _Control;
 
-            Screens.WpfBars[MainForm.TabShell.MessageTab] = _Control.guq;
+            Screens.WpfBars[MainForm.TabShell.MessageTab] = _Control.ProgressBar;
         }
     }
 }

@@ -168,7 +168,7 @@ namespace Alarmmonitor.Class.Screens
             if (MonitorForm == null) return;
             MonitorForm.TabShell.TabControl!.Content = statisticControl;
             // Registers the control's progress bar under this key so other screens can reach it.
-            Screens.WpfBars[MonitorForm.TabShell.TabControl] = statisticControl.gvs;
+            Screens.WpfBars[MonitorForm.TabShell.TabControl] = statisticControl.progressBar;
         }
     }
 }

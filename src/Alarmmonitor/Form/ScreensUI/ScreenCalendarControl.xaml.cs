@@ -13,9 +13,6 @@ public partial class ScreenCalendarControl : UserControl
         InitializeComponent();
     }
 
-    /// <summary>The progress bar under the name the calendar screen registers it with.</summary>
-    public ScreenProgressBar gtx => ProgressBar;
-
     /// <summary>
     /// Replaces all shown content, and todayEvents must not be null because its Count is read.
     /// </summary>

@@ -15,9 +15,6 @@ public partial class ScreenStatisticControl : UserControl
         InitializeComponent();
     }
 
-    /// <summary>The progress bar under the name the statistics screen registers it with.</summary>
-    public ScreenProgressBar gvs => progressBar;
-
     /// <summary>
     /// Call on the UI thread; header and cards are replaced together each time.
     /// </summary>
