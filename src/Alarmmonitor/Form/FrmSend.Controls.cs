@@ -76,7 +76,7 @@ public partial class FrmSend : Window
             // that are gone.
             ListSelectedReceivers.Items.Clear();
             _issiById.Clear();
-            _gssiByDisplay.Clear();
+            receiverSet.Clear();
         }
         if (Settings.RemoveTextAfterSend)
         {
@@ -158,7 +158,7 @@ public partial class FrmSend : Window
         contextMenu.Items.Add(menuDelete);
         var menuDeleteAll = ContextMenus.MenuEntry(SendText.menu_DeleteAllReceiver, SendText.menu_DeleteAllReceiver, null);
         // The ID lookups are cleared together with ReceiveItems, as in the send path.
-        menuDeleteAll.Click += (_, _) => { ReceiveItems.Clear(); _issiById.Clear(); _gssiByDisplay.Clear(); };
+        menuDeleteAll.Click += (_, _) => { ReceiveItems.Clear(); _issiById.Clear(); receiverSet.Clear(); };
         contextMenu.Items.Add(menuDeleteAll);
 
         var menuBlacklist = ContextMenus.MenuEntry(SendText.menu_Blacklist, SendText.menu_BlacklistRD, null);

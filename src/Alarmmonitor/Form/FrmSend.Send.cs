@@ -153,15 +153,15 @@ namespace Alarmmonitor.Form
             HashSet<(int, string)> gssiKeys = this.ListSelectedReceivers.Items.OfType<GssiItem>().Select((GssiItem x) => (x.Number, x.Name)).ToHashSet();
             List<Subscriber> rList = Subscriber.SubscriberList.Where((Subscriber x) => receiverIssis.Contains(x.Issi)).ToList();
             List<Gssi> list = Gssi.GssiList.Where((Gssi x) => gssiKeys.Contains((x.Number, x.Name))).ToList();
-            IRadioDevice radioDevice = this.c();
+            IRadioDevice radioDevice = this.GetSelectedRadioDevice();
             bool flag = false;
             switch (requestedType)
             {
                 case SendMessage.SendType.WeatherData:
-                    flag = await SendMessage.Send(global::AlarmJobs.ServiceStarter.GetSummaryText(), SendMessage.SendType.mSDS, rList, list, this.CheckBoxAck.IsChecked == true, this.CheckBoxSilent.IsChecked == true, this.dji.SelectedIndex, radioDevice, isFallbackAttempt: false);
+                    flag = await SendMessage.Send(global::AlarmJobs.ServiceStarter.GetSummaryText(), SendMessage.SendType.mSDS, rList, list, this.CheckBoxAck.IsChecked == true, this.CheckBoxSilent.IsChecked == true, this.CmbCallOutCycle.SelectedIndex, radioDevice, isFallbackAttempt: false);
                     break;
                 case SendMessage.SendType.WeatherWarning:
-                    flag = await SendMessage.Send(ScreenWeatherWarnings.GetSendText(), SendMessage.SendType.mSDS, rList, list, this.CheckBoxAck.IsChecked == true, this.CheckBoxSilent.IsChecked == true, this.dji.SelectedIndex, radioDevice, isFallbackAttempt: false);
+                    flag = await SendMessage.Send(ScreenWeatherWarnings.GetSendText(), SendMessage.SendType.mSDS, rList, list, this.CheckBoxAck.IsChecked == true, this.CheckBoxSilent.IsChecked == true, this.CmbCallOutCycle.SelectedIndex, radioDevice, isFallbackAttempt: false);
                     break;
                 case SendMessage.SendType.AGT:
                 {
@@ -173,24 +173,24 @@ namespace Alarmmonitor.Form
                     }
                     Subscriber firstDevice = rList.First();
                     string text = await Florix.GetSendText(firstDevice);
-                    flag = await SendMessage.Send(text, SendMessage.SendType.mSDS, rList, list, this.CheckBoxAck.IsChecked == true, this.CheckBoxSilent.IsChecked == true, this.dji.SelectedIndex, radioDevice, isFallbackAttempt: false);
+                    flag = await SendMessage.Send(text, SendMessage.SendType.mSDS, rList, list, this.CheckBoxAck.IsChecked == true, this.CheckBoxSilent.IsChecked == true, this.CmbCallOutCycle.SelectedIndex, radioDevice, isFallbackAttempt: false);
                     break;
                 }
                 case SendMessage.SendType.Status:
                     // With no status selected, the fallback string is converted instead. What that
                     // produces is up to GetHexStatusCodeFromName.
-                    flag = await SendMessage.Send(Status.GetHexStatusCodeFromName(this.djz.SelectedItem?.ToString() ?? StringTable.GetCachedString20()), SendMessage.SendType.Status, rList, list, this.CheckBoxAck.IsChecked == true, this.CheckBoxSilent.IsChecked == true, this.dji.SelectedIndex, radioDevice, isFallbackAttempt: false);
+                    flag = await SendMessage.Send(Status.GetHexStatusCodeFromName(this.CmbStatus.SelectedItem?.ToString() ?? StringTable.GetCachedString20()), SendMessage.SendType.Status, rList, list, this.CheckBoxAck.IsChecked == true, this.CheckBoxSilent.IsChecked == true, this.CmbCallOutCycle.SelectedIndex, radioDevice, isFallbackAttempt: false);
                     break;
                 case SendMessage.SendType.BrivoZaAlarm:
                     flag = await this.SendMessagesAsync(rList, list);
                     break;
                 case SendMessage.SendType.PegelData:
-                    flag = await SendMessage.Send(global::AlarmJobs.Sample.BuildReport(), SendMessage.SendType.mSDS, rList, list, this.CheckBoxAck.IsChecked == true, this.CheckBoxSilent.IsChecked == true, this.dji.SelectedIndex, radioDevice, isFallbackAttempt: false);
+                    flag = await SendMessage.Send(global::AlarmJobs.Sample.BuildReport(), SendMessage.SendType.mSDS, rList, list, this.CheckBoxAck.IsChecked == true, this.CheckBoxSilent.IsChecked == true, this.CmbCallOutCycle.SelectedIndex, radioDevice, isFallbackAttempt: false);
                     break;
                 // Every other mode sends the typed text with the mode itself as the SendType. The
                 // special report modes above all go out as mSDS.
                 default:
-                    flag = await SendMessage.Send(this.TextMessage.Text, requestedType, rList, list, this.CheckBoxAck.IsChecked == true, this.CheckBoxSilent.IsChecked == true, this.dji.SelectedIndex, radioDevice, isFallbackAttempt: false);
+                    flag = await SendMessage.Send(this.TextMessage.Text, requestedType, rList, list, this.CheckBoxAck.IsChecked == true, this.CheckBoxSilent.IsChecked == true, this.CmbCallOutCycle.SelectedIndex, radioDevice, isFallbackAttempt: false);
                     break;
             }
             // Nothing below runs unless the send itself succeeded, so a failed call-out never
@@ -198,7 +198,7 @@ namespace Alarmmonitor.Form
             if (flag)
             {
                 Log.AddLine(StringTable.Bbb(), Log.Mode.minimal, StringTable.GetCachedString45(), null, null, TimeSpan.Zero, null, StringTable.BbC(), StringTable.GetCachedString275());
-                if (requestedType == SendMessage.SendType.CallOut && this.djg.IsChecked == true)
+                if (requestedType == SendMessage.SendType.CallOut && this.ChkSendBrivoZa.IsChecked == true)
                 {
                     // The result of this follow-up send is discarded. A failure here does not stop
                     // the local alarm below.
@@ -218,7 +218,7 @@ namespace Alarmmonitor.Form
                     sa.DateTimeAlarm = DateTime.Now;
                     // The severity is taken from the priority index as its decimal string, the
                     // same index that was passed as the send priority.
-                    sa.Severity = Severity.GetSeverity(this.dji.SelectedIndex.ToString());
+                    sa.Severity = Severity.GetSeverity(this.CmbCallOutCycle.SelectedIndex.ToString());
                     FormMonitor.GetThis()?.GenerateMonitorAlarm(sa);
                 }
             }

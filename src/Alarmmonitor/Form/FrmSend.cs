@@ -22,13 +22,11 @@ public partial class FrmSend
     public System.Collections.ObjectModel.ObservableCollection<SendLogEntry> ReceiveItems { get; } = new();
 
     // Duplicate guards of the receiver list: ISSIs of subscribers, (GSSI, sub-address) of groups.
-    // The code reaches each set under several names.
+    // The code reaches the ISSI set under several names.
     private readonly HashSet<int> receiverIssiSet = new();
     private readonly HashSet<(int, string)> receiverSet = new();
     private HashSet<int> _issis => receiverIssiSet;
     private HashSet<int> _issiById => receiverIssiSet;
-    private HashSet<(int, string)> _tsi => receiverSet;
-    private HashSet<(int, string)> _gssiByDisplay => receiverSet;
 
     private bool isFiltering, _sendCheckboxHandlerAttached, _licenseCheked;
     private string? searchText, selectedGroupName, _ctxIdentifier, _ctxBody;
@@ -40,9 +38,6 @@ public partial class FrmSend
     private ComboBox CmbSeverity => CmbCallOutCycle;
     private ComboBox ComboMessage => CmbCallOutCycle;
     private ComboBox listboxFilter => CmbBrivoZaPriority;
-    private ComboBox dji => CmbCallOutCycle;
-    private ComboBox djz => CmbStatus;
-    private CheckBox djg => ChkSendBrivoZa;
     private RadioButton rbRemoteControl => RadioRemoteControl;
     private RadioButton RdbMonitor => D_BtnStandardSDS;
     private RadioButton RdbMonitorEmpf => RadioMsds;
@@ -101,7 +96,6 @@ public partial class FrmSend
     }
 
     private IRadioDevice? GetSelectedRadioDevice() => RadioDeviceResolver.Resolve((CmbRadioDevice.SelectedItem as RadioDeviceOption)?.Key);
-    private IRadioDevice? c() => GetSelectedRadioDevice();
 
     private ComToMotorola? GetSelectedMotorola() =>
         FormMonitor.ComToMotorolaList.FirstOrDefault(m => m.Id == (CmbRadioDevice.SelectedItem as RadioDeviceOption)?.Key);

@@ -370,14 +370,14 @@ public partial class FrmSend : Window
         if (isAction)
         {
             ListSelectedReceivers.Items.Clear();
-            _issis.Clear(); _tsi.Clear();
+            _issis.Clear(); receiverSet.Clear();
             ListSearchResults.SelectedIndex = -1;
             ListGssi.SelectedIndex = -1;
         }
         else if (_lastSdsSendType == SendMessage.SendType.Action)
         {
             ListSelectedReceivers.Items.Clear();
-            _issis.Clear(); _tsi.Clear();
+            _issis.Clear(); receiverSet.Clear();
             ListSearchResults.SelectedIndex = -1;
             ListGssi.SelectedIndex = -1;
         }
@@ -511,8 +511,8 @@ public partial class FrmSend : Window
         {
             ListSelectedReceivers.Items.Remove(gssiItem);
             // The removal key is the (GSSI, sub) tuple, with a null sub mapped to "", which must
-            // match how the entry was added to _tsi.
-            _tsi.Remove(ValueTuple.Create(gssiItem.Gssi, (gssiItem.Sub ?? "")));
+            // match how the entry was added to receiverSet.
+            receiverSet.Remove(ValueTuple.Create(gssiItem.Gssi, (gssiItem.Sub ?? "")));
         }
         // The notice is shown only when something was actually removed.
         if (petzung.Count > 0)
@@ -549,7 +549,7 @@ public partial class FrmSend : Window
         {
             ListSelectedReceivers.Items.Clear();
             _issis.Clear();
-            _tsi.Clear();
+            receiverSet.Clear();
         }
         if (Settings.RemoveTextAfterSend) TextMessage.Clear();
         UpdateSendState();
