@@ -187,9 +187,6 @@ namespace Alarmmonitor.Form
         {
             public int Sequence;
             public int FirstId, SecondId;
-            public int Co { get => Sequence; set => Sequence = value; }
-            public int Id1 { get => FirstId; set => FirstId = value; }
-            public int Id2 { get => SecondId; set => SecondId = value; }
         }
     }
 }

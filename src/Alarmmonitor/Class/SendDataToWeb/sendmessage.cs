@@ -262,8 +262,8 @@ namespace Alarmmonitor.Class.SendDataToWeb
             // One callout sequence is drawn per Send and shared by all recipients. A fallback
             // attempt draws a new one.
             FrmSend.CalloutSeq seq = st != SendType.CallOut ? default(FrmSend.CalloutSeq) : NextCalloutSeq();
-            // The callout's id (Co) is the AlarmId its receivers read, so the alarm it belongs to is found by it
-            if (st == SendType.CallOut) alarm?.TetraCallOutIds.Add(seq.Co.ToString());
+            // The callout's id (Sequence) is the AlarmId its receivers read, so the alarm it belongs to is found by it
+            if (st == SendType.CallOut) alarm?.TetraCallOutIds.Add(seq.Sequence.ToString());
             bool success = true;
 
             if (gssiRecipients != null && gssiRecipients.Count > 0)
@@ -359,16 +359,16 @@ namespace Alarmmonitor.Class.SendDataToWeb
                 // The sequence is loaded from settings once; later calls use the in-memory value.
                 if (!calloutSeqLoaded)
                 {
-                    calloutSeq = new FrmSend.CalloutSeq { Co = Settings.CalloutCo, Id1 = Settings.CalloutId1, Id2 = Settings.CalloutId2 };
+                    calloutSeq = new FrmSend.CalloutSeq { Sequence = Settings.CalloutCo, FirstId = Settings.CalloutId1, SecondId = Settings.CalloutId2 };
                     calloutSeqLoaded = true;
                 }
                 // Returns the current value and stores the incremented one, so the first callout
                 // uses the saved value as-is.
                 result = calloutSeq;
                 calloutSeq = IncrementCalloutSeq(calloutSeq);
-                Settings.CalloutCo = calloutSeq.Co;
-                Settings.CalloutId1 = calloutSeq.Id1;
-                Settings.CalloutId2 = calloutSeq.Id2;
+                Settings.CalloutCo = calloutSeq.Sequence;
+                Settings.CalloutId1 = calloutSeq.FirstId;
+                Settings.CalloutId2 = calloutSeq.SecondId;
                 // Saved inside the lock so the persisted value always matches the in-memory one.
                 Settings.SaveXML();
             }
@@ -376,14 +376,14 @@ namespace Alarmmonitor.Class.SendDataToWeb
         }
 
         /// <summary>
-        /// The increment rule: co wraps mod 256, id1/id2 mod 16.
+        /// The increment rule: Sequence wraps mod 256, FirstId/SecondId mod 16.
         /// </summary>
         private static FrmSend.CalloutSeq IncrementCalloutSeq(FrmSend.CalloutSeq s)
         {
-            // Example: Co 255 becomes 0, and Id1/Id2 15 become 0.
-            s.Co = (s.Co + 1) % 256;
-            s.Id1 = (s.Id1 + 1) % 16;
-            s.Id2 = (s.Id2 + 1) % 16;
+            // Example: Sequence 255 becomes 0, and FirstId/SecondId 15 become 0.
+            s.Sequence = (s.Sequence + 1) % 256;
+            s.FirstId = (s.FirstId + 1) % 16;
+            s.SecondId = (s.SecondId + 1) % 16;
             return s;
         }
 
@@ -696,7 +696,7 @@ namespace Alarmmonitor.Class.SendDataToWeb
                 await Alarmmonitor.Class.SerialCom.ModemGate.Gate.WaitAsync();
                 try
                 {
-                    string coHex = seq.Co.ToString(StringTable.GetCachedString538());
+                    string coHex = seq.Sequence.ToString(StringTable.GetCachedString538());
                     string ackFlag = StringTable.GetCachedString2945();
                     // The severity is written with its own format string, separate from the hex
                     // fields.
@@ -723,8 +723,8 @@ namespace Alarmmonitor.Class.SendDataToWeb
                     string logKey = Guid.NewGuid().ToString(StringTable.GetCachedString630());
                     TimeSpan timeout = TimeSpan.FromSeconds(10);
                     // The correlation key depends on the path: the single frame is tracked by the
-                    // callout counter, the segmented form by Id1.
-                    RegisterReceiver(bits <= 800 ? coHex : seq.Id1.ToString(StringTable.GetCachedString538()), nameReceiver, destination, logKey);
+                    // callout counter, the segmented form by FirstId.
+                    RegisterReceiver(bits <= 800 ? coHex : seq.FirstId.ToString(StringTable.GetCachedString538()), nameReceiver, destination, logKey);
                     // Callouts are always listed; there is no ShowInList filter here.
                     FormMonitor.AddMainListBoxStatic(displayText, MessageType.Callout, MessageDirection.Send, nameReceiver, false, logKey, device.DisplayName, StringTable.GetCachedString4195(), StringTable.GetCachedString20());
                     await FormMonitor.SendTextToServerAndClientAsync(displayText, MessageType.Callout, MessageDirection.Send, nameReceiver, logKey, device.DisplayName, StringTable.GetCachedString4195(), default(CancellationToken));
@@ -758,8 +758,8 @@ namespace Alarmmonitor.Class.SendDataToWeb
                     }
                     else
                     {
-                        string id1 = seq.Id1.ToString(StringTable.GetCachedString538());
-                        string id2 = (seq.Id2 % 16).ToString(StringTable.GetCachedString6734());
+                        string id1 = seq.FirstId.ToString(StringTable.GetCachedString538());
+                        string id2 = (seq.SecondId % 16).ToString(StringTable.GetCachedString6734());
 
                         int segments = 1;
                         // The header embeds the segment count, and its width can change with the
