@@ -172,35 +172,35 @@ public partial class FormBrivoZaSettings : Window
         // The CSV is read back so that BrivoZaAlarm.alarm_list matches what was just written.
         BrivoZaAlarm.ReadCsv();
     }
-    private static string FormatAlarmObject(string? name, string? acceskey, string? gssi, ComboBox su1, ComboBox su2, ComboBox su3, ComboBox su4, ComboBox su5)
+    private static string FormatAlarmObject(string? name, string? acceskey, string? gssi, ComboBox subaddress1, ComboBox subaddress2, ComboBox subaddress3, ComboBox subaddress4, ComboBox subaddress5)
     {
         return string.Join(FileSystem.separator, [
             name ?? string.Empty,
             acceskey ?? string.Empty,
             gssi ?? string.Empty,
-            SelectedComboValueToText(su1.SelectedItem),
-            SelectedComboValueToText(su2.SelectedItem),
-            SelectedComboValueToText(su3.SelectedItem),
-            SelectedComboValueToText(su4.SelectedItem),
-            SelectedComboValueToText(su5.SelectedItem),
+            SelectedComboValueToText(subaddress1.SelectedItem),
+            SelectedComboValueToText(subaddress2.SelectedItem),
+            SelectedComboValueToText(subaddress3.SelectedItem),
+            SelectedComboValueToText(subaddress4.SelectedItem),
+            SelectedComboValueToText(subaddress5.SelectedItem),
         ]);
     }
     internal static string SelectedComboValueToText(object? selectedItem)
     {
         return selectedItem?.ToString() ?? string.Empty;
     }
-    private static void SetAlarmObjectToField(BrivoZaAlarm? item, TextBox name, TextBox accessKey, TextBox gssi, ComboBox su1, ComboBox su2, ComboBox su3, ComboBox su4, ComboBox su5)
+    private static void SetAlarmObjectToField(BrivoZaAlarm? item, TextBox name, TextBox accessKey, TextBox gssi, ComboBox subaddress1, ComboBox subaddress2, ComboBox subaddress3, ComboBox subaddress4, ComboBox subaddress5)
     {
         if (item == null)
         {
             name.Text = string.Empty;
             accessKey.Text = string.Empty;
             gssi.Text = string.Empty;
-            su1.SelectedIndex = 0;
-            su2.SelectedIndex = 0;
-            su3.SelectedIndex = 0;
-            su4.SelectedIndex = 0;
-            su5.SelectedIndex = 0;
+            subaddress1.SelectedIndex = 0;
+            subaddress2.SelectedIndex = 0;
+            subaddress3.SelectedIndex = 0;
+            subaddress4.SelectedIndex = 0;
+            subaddress5.SelectedIndex = 0;
             return;
         }
 
@@ -211,11 +211,11 @@ public partial class FormBrivoZaSettings : Window
         // ElementAtOrDefault gives null when fewer than five subaddresses exist, which clears the
         // selection. A text not among the items also leaves nothing selected, and it is then saved
         // as an empty field.
-        su1.SelectedItem = subadresses.ElementAtOrDefault(0);
-        su2.SelectedItem = subadresses.ElementAtOrDefault(1);
-        su3.SelectedItem = subadresses.ElementAtOrDefault(2);
-        su4.SelectedItem = subadresses.ElementAtOrDefault(3);
-        su5.SelectedItem = subadresses.ElementAtOrDefault(4);
+        subaddress1.SelectedItem = subadresses.ElementAtOrDefault(0);
+        subaddress2.SelectedItem = subadresses.ElementAtOrDefault(1);
+        subaddress3.SelectedItem = subadresses.ElementAtOrDefault(2);
+        subaddress4.SelectedItem = subadresses.ElementAtOrDefault(3);
+        subaddress5.SelectedItem = subadresses.ElementAtOrDefault(4);
     }
     private void init_comboBoxes()
     {
