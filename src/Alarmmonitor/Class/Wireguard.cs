@@ -24,7 +24,7 @@ namespace Alarmmonitor.Class
         public static bool Installed =>
             File.Exists(WireGuardExe);
 
-        public static string DefaultConfPath => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, SettingsPatnerKeys.ServerConfig960);
+        public static string DefaultConfPath => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, SettingsPatnerKeys.ConfigFileName);
 
         public static string ConfPath
         {
@@ -44,10 +44,10 @@ namespace Alarmmonitor.Class
             Path.GetFileNameWithoutExtension((confPath ?? ConfPath).Trim());
 
         public static string ServiceName(string confPath = null) =>
-            SettingsPatnerKeys.WgTunnelServicePrefix528 + TunnelName(confPath);
+            SettingsPatnerKeys.WgTunnelServicePrefix + TunnelName(confPath);
 
         public static bool IsValidTunnelName(string confPath = null) =>
-            Regex.IsMatch(TunnelName(confPath), SettingsPatnerKeys.TunnelNamePattern834);
+            Regex.IsMatch(TunnelName(confPath), SettingsPatnerKeys.TunnelNamePattern);
 
         public static async Task Init()
         {
@@ -81,7 +81,7 @@ namespace Alarmmonitor.Class
                 SessionManager.Start();
             else
             {
-                string msg = SettingsPatnerKeys.WgNoServerResponse480;
+                string msg = SettingsPatnerKeys.WgNoServerResponse;
                 Log.AddLine(
                     FormMonitor.BuildLogLine(
                         msg,
@@ -92,8 +92,8 @@ namespace Alarmmonitor.Class
                     Log.Mode.minimal,
                     SettingsDirs.LogsServerStateDir473,
                     null, null, default, null,
-                    SettingsPatnerKeys.WgLogNoConnection481,
-                    SettingsPatnerKeys.WgLogExceptionSql454
+                    SettingsPatnerKeys.WgLogConnection,
+                    SettingsPatnerKeys.WgLogComponent
                 );
             }
         }
@@ -106,34 +106,34 @@ namespace Alarmmonitor.Class
             // before any other.
             if (!IsAdministrator())
             {
-                string msg = SettingsPatnerKeys.WgAdminRequired447;
+                string msg = SettingsPatnerKeys.WgAdminRequired;
                 Log.AddLine(
                     FormMonitor.BuildLogLine(msg, FormMonitor.MessageType.System, FormMonitor.MessageDirection.Send, SettingsPatnerKeys.NoValue),
-                    Log.Mode.minimal, SettingsDirs.LogsServerStateDir473, null, null, default, null, SettingsPatnerKeys.WgLogAdminRequired458, SettingsPatnerKeys.WgLogExceptionSql454
+                    Log.Mode.minimal, SettingsDirs.LogsServerStateDir473, null, null, default, null, SettingsPatnerKeys.WgLogStart, SettingsPatnerKeys.WgLogComponent
                 );
-                DarkMessageBox.Show(msg, SettingsPatnerKeys.WgTitleAdminRequired458, DarkMessageBoxButtons.OK, DarkMessageBoxIcon.Error);
+                DarkMessageBox.Show(msg, SettingsPatnerKeys.WgMessageTitle, DarkMessageBoxButtons.OK, DarkMessageBoxIcon.Error);
                 return false;
             }
 
             if (!File.Exists(confPath))
             {
-                string msg = SettingsPatnerKeys.WgConfigNotExist457 + confPath;
+                string msg = SettingsPatnerKeys.WgConfigNotFound + confPath;
                 Log.AddLine(
                     FormMonitor.BuildLogLine(msg, FormMonitor.MessageType.System, FormMonitor.MessageDirection.Send, SettingsPatnerKeys.NoValue),
-                    Log.Mode.minimal, SettingsDirs.LogsServerStateDir473, null, null, default, null, SettingsPatnerKeys.WgLogAdminRequired458, SettingsPatnerKeys.WgLogExceptionSql454
+                    Log.Mode.minimal, SettingsDirs.LogsServerStateDir473, null, null, default, null, SettingsPatnerKeys.WgLogStart, SettingsPatnerKeys.WgLogComponent
                 );
-                DarkMessageBox.Show(msg, SettingsPatnerKeys.WgTitleAdminRequired458, DarkMessageBoxButtons.OK, DarkMessageBoxIcon.Error);
+                DarkMessageBox.Show(msg, SettingsPatnerKeys.WgMessageTitle, DarkMessageBoxButtons.OK, DarkMessageBoxIcon.Error);
                 return false;
             }
 
             if (!Installed)
             {
-                string msg = SettingsPatnerKeys.WgNotInstalled301;
+                string msg = SettingsPatnerKeys.WgNotInstalled;
                 Log.AddLine(
                     FormMonitor.BuildLogLine(msg, FormMonitor.MessageType.System, FormMonitor.MessageDirection.Send, SettingsPatnerKeys.NoValue),
-                    Log.Mode.minimal, SettingsDirs.LogsServerStateDir473, null, null, default, null, SettingsPatnerKeys.WgLogAdminRequired458, SettingsPatnerKeys.WgLogExceptionSql454
+                    Log.Mode.minimal, SettingsDirs.LogsServerStateDir473, null, null, default, null, SettingsPatnerKeys.WgLogStart, SettingsPatnerKeys.WgLogComponent
                 );
-                DarkMessageBox.Show(msg, SettingsPatnerKeys.WgTitleAdminRequired458, DarkMessageBoxButtons.OK, DarkMessageBoxIcon.Error);
+                DarkMessageBox.Show(msg, SettingsPatnerKeys.WgMessageTitle, DarkMessageBoxButtons.OK, DarkMessageBoxIcon.Error);
                 return false;
             }
 
@@ -142,12 +142,12 @@ namespace Alarmmonitor.Class
             // installed.
             if (!IsValidTunnelName(confPath))
             {
-                string msg = SettingsPatnerKeys.WgInvalidTunnelNamePrefix602 + Path.GetFileName(confPath) + SettingsPatnerKeys.WgInvalidTunnelNameSuffix602;
+                string msg = SettingsPatnerKeys.WgInvalidTunnelNamePrefix + Path.GetFileName(confPath) + SettingsPatnerKeys.WgInvalidTunnelNameSuffix;
                 Log.AddLine(
                     FormMonitor.BuildLogLine(msg, FormMonitor.MessageType.System, FormMonitor.MessageDirection.Send, SettingsPatnerKeys.NoValue),
-                    Log.Mode.minimal, SettingsDirs.LogsServerStateDir473, null, null, default, null, SettingsPatnerKeys.WgLogAdminRequired458, SettingsPatnerKeys.WgLogExceptionSql454
+                    Log.Mode.minimal, SettingsDirs.LogsServerStateDir473, null, null, default, null, SettingsPatnerKeys.WgLogStart, SettingsPatnerKeys.WgLogComponent
                 );
-                DarkMessageBox.Show(msg, SettingsPatnerKeys.WgTitleAdminRequired458, DarkMessageBoxButtons.OK, DarkMessageBoxIcon.Error);
+                DarkMessageBox.Show(msg, SettingsPatnerKeys.WgMessageTitle, DarkMessageBoxButtons.OK, DarkMessageBoxIcon.Error);
                 return false;
             }
 
@@ -191,7 +191,7 @@ namespace Alarmmonitor.Class
                         Log.AddLine(
                             FormMonitor.BuildLogLine(reconnectMsg, FormMonitor.MessageType.System, FormMonitor.MessageDirection.Send,
                             SettingsPatnerKeys.NoValue),
-                            Log.Mode.minimal, SettingsDirs.LogsServerStateDir473, null, null, default, null, SettingsPatnerKeys.WgLogReconnect459, SettingsPatnerKeys.WgLogExceptionSql454
+                            Log.Mode.minimal, SettingsDirs.LogsServerStateDir473, null, null, default, null, SettingsPatnerKeys.WgLogReconnect, SettingsPatnerKeys.WgLogComponent
                         );
 
                         // The tunnel is rebuilt before the session is stopped and restarted, so
@@ -269,7 +269,7 @@ namespace Alarmmonitor.Class
                     {
                         Log.AddLine(
                             $"[WireGuard HIDDEN DELETE ERROR] {ex.Message}",
-                            Log.Mode.minimal, SettingsDirs.LogsServerStateDir473, null, null, default, null, SettingsPatnerKeys.WgLogHiddenDeleteError453, SettingsPatnerKeys.WgLogExceptionSql454);
+                            Log.Mode.minimal, SettingsDirs.LogsServerStateDir473, null, null, default, null, SettingsPatnerKeys.WgLogService, SettingsPatnerKeys.WgLogComponent);
                     }
 
                     // Tunnel temporär löschen, falls innerhalb der App schon gestartet wurde
@@ -305,7 +305,7 @@ namespace Alarmmonitor.Class
                 {
                     Log.AddLine(
                         $"[WireGuard START ERROR] {ex.Message}",
-                        Log.Mode.minimal, SettingsDirs.LogsServerStateDir473, null, null, default, null, SettingsPatnerKeys.WgLogHiddenDeleteError453, SettingsPatnerKeys.WgLogExceptionSql454);
+                        Log.Mode.minimal, SettingsDirs.LogsServerStateDir473, null, null, default, null, SettingsPatnerKeys.WgLogService, SettingsPatnerKeys.WgLogComponent);
                 }
             });
         }
@@ -428,14 +428,14 @@ namespace Alarmmonitor.Class
 
                     Log.AddLine(
                         $"[WireGuard SC] {args} TIMEOUT",
-                        Log.Mode.minimal, SettingsDirs.LogsServerStateDir473, null, null, default, null, SettingsPatnerKeys.WgLogScTimeout452, SettingsPatnerKeys.WgLogExceptionSql454);
+                        Log.Mode.minimal, SettingsDirs.LogsServerStateDir473, null, null, default, null, SettingsPatnerKeys.WgLogScExe, SettingsPatnerKeys.WgLogComponent);
                 }
             }
             catch (Exception ex)
             {
                 Log.AddLine(
                     $"[WireGuard SC] {args} | ERROR: {ex.Message}",
-                    Log.Mode.minimal, SettingsDirs.LogsServerStateDir473, null, null, default, null, SettingsPatnerKeys.WgLogScTimeout452, SettingsPatnerKeys.WgLogExceptionSql454);
+                    Log.Mode.minimal, SettingsDirs.LogsServerStateDir473, null, null, default, null, SettingsPatnerKeys.WgLogScExe, SettingsPatnerKeys.WgLogComponent);
             }
         }
 
