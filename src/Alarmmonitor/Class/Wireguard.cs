@@ -90,7 +90,7 @@ namespace Alarmmonitor.Class
                         SettingsPatnerKeys.NoValue
                     ),
                     Log.Mode.minimal,
-                    SettingsDirs.LogsServerStateDir473,
+                    SettingsDirs.VpnLogArea,
                     null, null, default, null,
                     SettingsPatnerKeys.WgLogConnection,
                     SettingsPatnerKeys.WgLogComponent
@@ -109,7 +109,7 @@ namespace Alarmmonitor.Class
                 string msg = SettingsPatnerKeys.WgAdminRequired;
                 Log.AddLine(
                     FormMonitor.BuildLogLine(msg, FormMonitor.MessageType.System, FormMonitor.MessageDirection.Send, SettingsPatnerKeys.NoValue),
-                    Log.Mode.minimal, SettingsDirs.LogsServerStateDir473, null, null, default, null, SettingsPatnerKeys.WgLogStart, SettingsPatnerKeys.WgLogComponent
+                    Log.Mode.minimal, SettingsDirs.VpnLogArea, null, null, default, null, SettingsPatnerKeys.WgLogStart, SettingsPatnerKeys.WgLogComponent
                 );
                 DarkMessageBox.Show(msg, SettingsPatnerKeys.WgMessageTitle, DarkMessageBoxButtons.OK, DarkMessageBoxIcon.Error);
                 return false;
@@ -120,7 +120,7 @@ namespace Alarmmonitor.Class
                 string msg = SettingsPatnerKeys.WgConfigNotFound + confPath;
                 Log.AddLine(
                     FormMonitor.BuildLogLine(msg, FormMonitor.MessageType.System, FormMonitor.MessageDirection.Send, SettingsPatnerKeys.NoValue),
-                    Log.Mode.minimal, SettingsDirs.LogsServerStateDir473, null, null, default, null, SettingsPatnerKeys.WgLogStart, SettingsPatnerKeys.WgLogComponent
+                    Log.Mode.minimal, SettingsDirs.VpnLogArea, null, null, default, null, SettingsPatnerKeys.WgLogStart, SettingsPatnerKeys.WgLogComponent
                 );
                 DarkMessageBox.Show(msg, SettingsPatnerKeys.WgMessageTitle, DarkMessageBoxButtons.OK, DarkMessageBoxIcon.Error);
                 return false;
@@ -131,7 +131,7 @@ namespace Alarmmonitor.Class
                 string msg = SettingsPatnerKeys.WgNotInstalled;
                 Log.AddLine(
                     FormMonitor.BuildLogLine(msg, FormMonitor.MessageType.System, FormMonitor.MessageDirection.Send, SettingsPatnerKeys.NoValue),
-                    Log.Mode.minimal, SettingsDirs.LogsServerStateDir473, null, null, default, null, SettingsPatnerKeys.WgLogStart, SettingsPatnerKeys.WgLogComponent
+                    Log.Mode.minimal, SettingsDirs.VpnLogArea, null, null, default, null, SettingsPatnerKeys.WgLogStart, SettingsPatnerKeys.WgLogComponent
                 );
                 DarkMessageBox.Show(msg, SettingsPatnerKeys.WgMessageTitle, DarkMessageBoxButtons.OK, DarkMessageBoxIcon.Error);
                 return false;
@@ -145,7 +145,7 @@ namespace Alarmmonitor.Class
                 string msg = SettingsPatnerKeys.WgInvalidTunnelNamePrefix + Path.GetFileName(confPath) + SettingsPatnerKeys.WgInvalidTunnelNameSuffix;
                 Log.AddLine(
                     FormMonitor.BuildLogLine(msg, FormMonitor.MessageType.System, FormMonitor.MessageDirection.Send, SettingsPatnerKeys.NoValue),
-                    Log.Mode.minimal, SettingsDirs.LogsServerStateDir473, null, null, default, null, SettingsPatnerKeys.WgLogStart, SettingsPatnerKeys.WgLogComponent
+                    Log.Mode.minimal, SettingsDirs.VpnLogArea, null, null, default, null, SettingsPatnerKeys.WgLogStart, SettingsPatnerKeys.WgLogComponent
                 );
                 DarkMessageBox.Show(msg, SettingsPatnerKeys.WgMessageTitle, DarkMessageBoxButtons.OK, DarkMessageBoxIcon.Error);
                 return false;
@@ -191,7 +191,7 @@ namespace Alarmmonitor.Class
                         Log.AddLine(
                             FormMonitor.BuildLogLine(reconnectMsg, FormMonitor.MessageType.System, FormMonitor.MessageDirection.Send,
                             SettingsPatnerKeys.NoValue),
-                            Log.Mode.minimal, SettingsDirs.LogsServerStateDir473, null, null, default, null, SettingsPatnerKeys.WgLogReconnect, SettingsPatnerKeys.WgLogComponent
+                            Log.Mode.minimal, SettingsDirs.VpnLogArea, null, null, default, null, SettingsPatnerKeys.WgLogReconnect, SettingsPatnerKeys.WgLogComponent
                         );
 
                         // The tunnel is rebuilt before the session is stopped and restarted, so
@@ -269,7 +269,7 @@ namespace Alarmmonitor.Class
                     {
                         Log.AddLine(
                             $"[WireGuard HIDDEN DELETE ERROR] {ex.Message}",
-                            Log.Mode.minimal, SettingsDirs.LogsServerStateDir473, null, null, default, null, SettingsPatnerKeys.WgLogService, SettingsPatnerKeys.WgLogComponent);
+                            Log.Mode.minimal, SettingsDirs.VpnLogArea, null, null, default, null, SettingsPatnerKeys.WgLogService, SettingsPatnerKeys.WgLogComponent);
                     }
 
                     // Tunnel temporär löschen, falls innerhalb der App schon gestartet wurde
@@ -305,7 +305,7 @@ namespace Alarmmonitor.Class
                 {
                     Log.AddLine(
                         $"[WireGuard START ERROR] {ex.Message}",
-                        Log.Mode.minimal, SettingsDirs.LogsServerStateDir473, null, null, default, null, SettingsPatnerKeys.WgLogService, SettingsPatnerKeys.WgLogComponent);
+                        Log.Mode.minimal, SettingsDirs.VpnLogArea, null, null, default, null, SettingsPatnerKeys.WgLogService, SettingsPatnerKeys.WgLogComponent);
                 }
             });
         }
@@ -428,14 +428,14 @@ namespace Alarmmonitor.Class
 
                     Log.AddLine(
                         $"[WireGuard SC] {args} TIMEOUT",
-                        Log.Mode.minimal, SettingsDirs.LogsServerStateDir473, null, null, default, null, SettingsPatnerKeys.WgLogScExe, SettingsPatnerKeys.WgLogComponent);
+                        Log.Mode.minimal, SettingsDirs.VpnLogArea, null, null, default, null, SettingsPatnerKeys.WgLogScExe, SettingsPatnerKeys.WgLogComponent);
                 }
             }
             catch (Exception ex)
             {
                 Log.AddLine(
                     $"[WireGuard SC] {args} | ERROR: {ex.Message}",
-                    Log.Mode.minimal, SettingsDirs.LogsServerStateDir473, null, null, default, null, SettingsPatnerKeys.WgLogScExe, SettingsPatnerKeys.WgLogComponent);
+                    Log.Mode.minimal, SettingsDirs.VpnLogArea, null, null, default, null, SettingsPatnerKeys.WgLogScExe, SettingsPatnerKeys.WgLogComponent);
             }
         }
 

@@ -26,6 +26,6 @@ namespace Alarmmonitor.Form.Styles
     /// <summary>Benannte Log-Bereiche des WireGuard-Tunnels.</summary>
     public static class SettingsDirs
     {
-        public const string LogsServerStateDir473 = "VPN";
+        public const string VpnLogArea = "VPN";
     }
 }
