@@ -505,11 +505,11 @@ namespace Alarmmonitor.Class.Telephony
         {
             if (Settings.SipIntercomOnly)
             {
-                Log.AddLine(Strings.Anrttng17, Log.Mode.minimal, Strings.LogSip, null, number); return null;
+                Log.AddLine(Strings.CallIntercomOnly, Log.Mode.minimal, Strings.LogSip, null, number); return null;
             }
             // No transport means StartAsync never ran or failed, so dialling reports an error
             // rather than creating a stack on its own.
-            if (_sipTransport == null) { SetState(SipState.Fehler, Strings.Anrttng18); return null; }
+            if (_sipTransport == null) { SetState(SipState.Fehler, Strings.CallPhoneNotStarted); return null; }
             string clean = CleanNumber(number);
             // Nothing dialable is left after cleaning, e.g. "abc" becomes empty. No leg or record
             // is created.
@@ -586,8 +586,8 @@ namespace Alarmmonitor.Class.Telephony
                     Legs.Add(leg);
 
                 RefreshState();
-                Log.AddLine(Strings.Anrttng19, Log.Mode.minimal, Strings.LogSip, Strings.Abgang, leg.Party2);
-                Gesprochen(leg, Strings.Anrttng20);
+                Log.AddLine(Strings.CallSettingUp, Log.Mode.minimal, Strings.LogSip, Strings.Abgang, leg.Party2);
+                Gesprochen(leg, Strings.Dialing);
 
                 var mediaSession = CreateMediaSession(leg);
                 string targetUri = clean.Contains('@') ? $"sip:{clean}" : $"sip:{clean}@{Settings.SipServer}";
@@ -604,8 +604,8 @@ namespace Alarmmonitor.Class.Telephony
                 bool ok = await leg.UserAgent.Call(descriptor, mediaSession, 0).ConfigureAwait(false);
                 if (!ok)
                 {
-                    Log.AddLine(Strings.Anrttng21, Log.Mode.minimal, Strings.LogSip, Strings.Abgang, leg.Party2);
-                    Gesprochen(leg, Strings.Anrttng22);
+                    Log.AddLine(Strings.CallSetupFailed, Log.Mode.minimal, Strings.LogSip, Strings.Abgang, leg.Party2);
+                    Gesprochen(leg, Strings.NotReached);
                     // A failed Call may already have triggered FailedHandler, which removed the
                     // leg. RemoveLeg returns early the second time.
                     RemoveLeg(leg, false);
@@ -614,7 +614,7 @@ namespace Alarmmonitor.Class.Telephony
             }
             catch (Exception excp)
             {
-                Log.AddLine(Strings.Anrttng23 + excp.Message, Log.Mode.minimal, Strings.LogSip, Strings.Abgang, leg.Party2);
+                Log.AddLine(Strings.CallFailed + excp.Message, Log.Mode.minimal, Strings.LogSip, Strings.Abgang, leg.Party2);
                 Gesprochen(leg, Strings.TriggerConnectFailed);
                 RemoveLeg(leg, false);
                 SetState(SipState.Fehler, excp.Message);
