@@ -32,25 +32,25 @@ namespace Alarmmonitor.Form
 
             // Mixed method groups are passed to RunStep, some ending in Async and some not, so
             // RunStep has to accept both kinds.
-            await RunStep(Settings.AutostartHouseControl, Texts.BM14, HouseControlManager.RequestAutostartAsync);
-            await RunStep(Settings.AutostartPegel, Texts.BM15, PegelManager.RequestAutostart);
-            await RunStep(Settings.AutostartSprechwunsch, Texts.BM16, SprechwunschManager.RequestAutostart);
-            await RunStep(Settings.AutostartWeatherData, Texts.BM17, WeatherMangager.RequestAutostart);
-            await RunStep(Settings.AutostartSend, Texts.BM18, DeviceManager.RequestAutostart);
-            await RunStep(Settings.AutostartCall, Texts.BM19, TelefonManager.RequestAutostart);
-            await RunStep(Settings.AutostartStatusTableau, Texts.BM20, WindowStatusTableau.StartTimer);
-            await RunStep(Settings.AutostartMap, Texts.BM21, MapManager.RequestAutostart);
-            await RunStep(Settings.AutostartCells, Texts.BM22, LoadDataManager.RequestAutostart);
-            await RunStep(Settings.AutostartDeviceStatus, Texts.BM23, DeviceStatusManager.RequestAutostart);
-            await RunStep(Settings.AutostartAlarmverwaltung, Texts.BM24, ReminderManager.RequestAutostart);
+            await RunStep(Settings.AutostartHouseControl, Texts.AutostartHouseControl, HouseControlManager.RequestAutostartAsync);
+            await RunStep(Settings.AutostartPegel, Texts.AutostartPegel, PegelManager.RequestAutostart);
+            await RunStep(Settings.AutostartSprechwunsch, Texts.AutostartSprechwunsch, SprechwunschManager.RequestAutostart);
+            await RunStep(Settings.AutostartWeatherData, Texts.AutostartWeatherData, WeatherMangager.RequestAutostart);
+            await RunStep(Settings.AutostartSend, Texts.AutostartSend, DeviceManager.RequestAutostart);
+            await RunStep(Settings.AutostartCall, Texts.AutostartCall, TelefonManager.RequestAutostart);
+            await RunStep(Settings.AutostartStatusTableau, Texts.AutostartStatusTableau, WindowStatusTableau.StartTimer);
+            await RunStep(Settings.AutostartMap, Texts.AutostartMap, MapManager.RequestAutostart);
+            await RunStep(Settings.AutostartCells, Texts.AutostartCells, LoadDataManager.RequestAutostart);
+            await RunStep(Settings.AutostartDeviceStatus, Texts.AutostartDeviceStatus, DeviceStatusManager.RequestAutostart);
+            await RunStep(Settings.AutostartAlarmverwaltung, Texts.AutostartAlarmverwaltung, ReminderManager.RequestAutostart);
             // Siren and radio start only when both the setting is on and the licence has the
             // matching feature; either one false skips the step.
-            await RunStep(Settings.AutostartSiren && Alarmmonitor.Class.Security.License.HasFeature(Alarmmonitor.Class.Security.License.LicenseFeature.SirenMonitoring), Texts.BM25, SirenManager.RequestAutostart);
-            await RunStep(Settings.AutostartRadio && Alarmmonitor.Class.Security.License.HasFeature(Alarmmonitor.Class.Security.License.LicenseFeature.RadioControl), Texts.BM26, RadioControlManager.RequestAutostartAsync);
+            await RunStep(Settings.AutostartSiren && Alarmmonitor.Class.Security.License.HasFeature(Alarmmonitor.Class.Security.License.LicenseFeature.SirenMonitoring), Texts.AutostartSiren, SirenManager.RequestAutostart);
+            await RunStep(Settings.AutostartRadio && Alarmmonitor.Class.Security.License.HasFeature(Alarmmonitor.Class.Security.License.LicenseFeature.RadioControl), Texts.AutostartRadio, RadioControlManager.RequestAutostartAsync);
 
             // The time logged covers every step, skipped ones included, measured from the
             // stopwatch started at the top.
-            Log.AddLine(Texts.BM27 + total.ElapsedMilliseconds + Texts.BM28, Log.Mode.most);
+            Log.AddLine(Texts.AutostartDoneAfter + total.ElapsedMilliseconds + Texts.MillisecondsSuffix, Log.Mode.most);
         }
     }
 }

@@ -1,24 +1,24 @@
 namespace Alarmmonitor.Form
 {
-    /// <summary>Benannte Texte des Monitorstarts (BM…) und des Sendedialogs der Einsatzmittel (ETW_…); jeder Name sagt seinen Wert.</summary>
+    /// <summary>Benannte Texte des Monitorstarts (Autostart…) und des Sendedialogs der Einsatzmittel (ETW_…); jeder Name sagt seinen Wert.</summary>
     public static class Texts
     {
         // Autostart der Dienste (FormMonitorLoaded)
-        public const string BM14 = "Autostart Haussteuerung";
-        public const string BM15 = "Autostart Pegel";
-        public const string BM16 = "Autostart Sprechwunsch";
-        public const string BM17 = "Autostart Wetterdaten";
-        public const string BM18 = "Autostart Senden";
-        public const string BM19 = "Autostart Notruf";
-        public const string BM20 = "Autostart Fahrzeugtableau";
-        public const string BM21 = "Autostart Karte";
-        public const string BM22 = "Autostart Funkzellen";
-        public const string BM23 = "Autostart Gerätestatus";
-        public const string BM24 = "Autostart Alarmverwaltung";
-        public const string BM25 = "Autostart Sirenenüberwachung";
-        public const string BM26 = "Autostart Funkgeräte";
-        public const string BM27 = "Autostart abgeschlossen nach ";
-        public const string BM28 = " ms";
+        public const string AutostartHouseControl = "Autostart Haussteuerung";
+        public const string AutostartPegel = "Autostart Pegel";
+        public const string AutostartSprechwunsch = "Autostart Sprechwunsch";
+        public const string AutostartWeatherData = "Autostart Wetterdaten";
+        public const string AutostartSend = "Autostart Senden";
+        public const string AutostartCall = "Autostart Notruf";
+        public const string AutostartStatusTableau = "Autostart Fahrzeugtableau";
+        public const string AutostartMap = "Autostart Karte";
+        public const string AutostartCells = "Autostart Funkzellen";
+        public const string AutostartDeviceStatus = "Autostart Gerätestatus";
+        public const string AutostartAlarmverwaltung = "Autostart Alarmverwaltung";
+        public const string AutostartSiren = "Autostart Sirenenüberwachung";
+        public const string AutostartRadio = "Autostart Funkgeräte";
+        public const string AutostartDoneAfter = "Autostart abgeschlossen nach ";
+        public const string MillisecondsSuffix = " ms";
 
         public const string Com_Senden = "Senden…";
 
