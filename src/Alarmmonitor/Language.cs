@@ -91,7 +91,7 @@ namespace Alarmmonitor
         public const string FormAlarmActionPurpose = "Aktion";
         public const string FrmSendStandardSdsSend = "SDS";
         public const string FrmSendFlashSdsSend = "Flash-SDS";
-        public const string FrmFireAlarmData32 = "mSDS";
+        public const string FrmSendMsdsSend = "mSDS";
         public const string FrmSendCalloutSend = "Callout";
         public const string FrmFireAlarmAvailabilityRequest = "Verfuegbarkeitsabfrage";
         public const string FormAlarmallFireboardalert = "Fireboard-Alarm";
@@ -99,7 +99,7 @@ namespace Alarmmonitor
         public const string current_weather = "Wetterdaten";
         public const string Web_WeatherUpdate = "Unwetterwarnung";
         public const string Web_AGTSendData = "AGT";
-        public const string FrmStatusData34 = "Status";
+        public const string FrmSendStatusSend = "Status";
         public const string FrmFormProgressCode = "Anruf";
         public const string Web_AlarmButton = "EmergencyEye";
         public const string DIVERA_AlarmAlert_Button = "DIVERA-Alarm";

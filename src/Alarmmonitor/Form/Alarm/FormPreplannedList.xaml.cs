@@ -199,7 +199,7 @@ namespace Alarmmonitor.Form.Alarm
         {
             SendMessage.SendType.StandardSDS => Alarmmonitor.Language.FrmSendStandardSdsSend,
             SendMessage.SendType.FlashSDS => Alarmmonitor.Language.FrmSendFlashSdsSend,
-            SendMessage.SendType.mSDS => Alarmmonitor.Language.FrmFireAlarmData32,
+            SendMessage.SendType.mSDS => Alarmmonitor.Language.FrmSendMsdsSend,
 
             SendMessage.SendType.CallOut => Alarmmonitor.Language.FrmSendCalloutSend,
             SendMessage.SendType.AskAvailability => Alarmmonitor.Language.FrmFireAlarmAvailabilityRequest,
@@ -209,7 +209,7 @@ namespace Alarmmonitor.Form.Alarm
             SendMessage.SendType.WeatherData => Alarmmonitor.Language.current_weather,
             SendMessage.SendType.WeatherWarning => Alarmmonitor.Language.Web_WeatherUpdate,
             SendMessage.SendType.AGT => Alarmmonitor.Language.Web_AGTSendData,
-            SendMessage.SendType.Status => Alarmmonitor.Language.FrmStatusData34,
+            SendMessage.SendType.Status => Alarmmonitor.Language.FrmSendStatusSend,
             SendMessage.SendType.Call => Alarmmonitor.Language.FrmFormProgressCode,
             SendMessage.SendType.Action => Alarmmonitor.Language.FormAlarmActionPurpose,
             SendMessage.SendType.EmergencyEye => Alarmmonitor.Language.Web_AlarmButton,
