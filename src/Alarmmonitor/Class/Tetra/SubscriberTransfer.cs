@@ -259,21 +259,21 @@ namespace Alarmmonitor.Class.Tetra
             // not false.
             switch (value.Trim().ToLowerInvariant())
             {
-                case Lits.declaration_17:
-                case Lits.declaration_18:
-                case Lits.MUTE:
-                case Lits.declaration_20:
-                case Lits.declaration_21:
-                case Lits.declaration_22:
-                case Lits.declaration_23:
-                case Lits.declaration_24:
+                case Lits.YesJa:
+                case Lits.YesJ:
+                case Lits.YesX:
+                case Lits.YesTrue:
+                case Lits.YesYes:
+                case Lits.YesY:
+                case Lits.YesOne:
+                case Lits.YesWahr:
                     return true;
-                case Lits.declaration_4:
-                case Lits.declaration_26:
-                case Lits.declaration_27:
-                case Lits.declaration_28:
-                case Lits.declaration_29:
-                case Lits.declaration_30:
+                case Lits.NoFalse:
+                case Lits.NoNein:
+                case Lits.NoN:
+                case Lits.NoNo:
+                case Lits.NoZero:
+                case Lits.NoFalsch:
                     return false;
                 default:
                     return null;
@@ -496,7 +496,7 @@ namespace Alarmmonitor.Class.Tetra
         public static string MakeUniqueName(string? name, Subscriber? ignore = null)
         {
             // The base name is trimmed, but its case is kept. Only the comparison is normalized.
-            string baseName = string.IsNullOrWhiteSpace(name) ? Lits.declaration_31 : name.Trim();
+            string baseName = string.IsNullOrWhiteSpace(name) ? Lits.DefaultContactName : name.Trim();
             if (!NameExists(baseName, ignore))
                 return baseName;
 
@@ -664,7 +664,7 @@ namespace Alarmmonitor.Class.Tetra
         public static DateTime? ParseBirthday(string? text)
         {
             text = (text ?? StringTable.GetCachedString20()).Trim();
-            if (text.Length == 0 || text.StartsWith(Lits.Vu, StringComparison.Ordinal))
+            if (text.Length == 0 || text.StartsWith(Lits.EmptyDatePrefix, StringComparison.Ordinal))
                 return null;
 
             // The text is cut to 10 characters, so a JSON timestamp such as "1975-03-21T00:00:00"
@@ -944,9 +944,9 @@ namespace Alarmmonitor.Class.Tetra
                 case JsonValueKind.String:
                     return element.GetString() ?? StringTable.GetCachedString20();
                 case JsonValueKind.True:
-                    return Lits.declaration_20;
+                    return Lits.YesTrue;
                 case JsonValueKind.False:
-                    return Lits.declaration_4;
+                    return Lits.NoFalse;
                 case JsonValueKind.Null:
                 case JsonValueKind.Undefined:
                     return StringTable.GetCachedString20();
@@ -1000,7 +1000,7 @@ namespace Alarmmonitor.Class.Tetra
         public static void ExportCsv(string path, IEnumerable<Subscriber>? kontakte = null)
         {
             var sb = new StringBuilder();
-            sb.AppendLine(Lits.Chr_20);
+            sb.AppendLine(Lits.CsvHeader);
             string yes = StringTable.GetCachedString310();
             string no = StringTable.GetCachedString14();
             foreach (var c in kontakte ?? Subscriber.SubscriberList)
