@@ -7,6 +7,6 @@ namespace Alarmmonitor.Class.Maps
         public const string Gebiet = "#AB47BC";
 
         /// <summary>Ortsteil: blau.</summary>
-        public const string Odg = "#42A5F5";
+        public const string Ortsteil = "#42A5F5";
     }
 }

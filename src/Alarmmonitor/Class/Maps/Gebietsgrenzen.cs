@@ -314,7 +314,7 @@ namespace Alarmmonitor.Class.Maps
                     Name = Anzeige,
                     Beschreibung = $"Amtliche Grenze ({Schluessel})",
                     Punkte = aussen.Select(p => new Kartenpunkt(p.Lat, p.Lon)).ToList(),
-                    Farbe = Stufe == Stufe.Gemeinde ? Farben.Gebiet : Farben.Odg,
+                    Farbe = Stufe == Stufe.Gemeinde ? Farben.Gebiet : Farben.Ortsteil,
                     Deckkraft = 0.08,
                     GueltigBis = DateTime.Today.AddDays(1).AddSeconds(-1),
                 };
