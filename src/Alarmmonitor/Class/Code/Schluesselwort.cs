@@ -34,7 +34,7 @@ namespace Alarmmonitor.Class.Code
 
         // Hex-Nutzdaten: Text-SDS (Protokoll-ID 82/8A/8C, Nachrichtentyp 0)
         public const string CTSDSRRAW = "820";
-        public const string TYPO0FFFFFFF = "8A0";
+        public const string TEXTSDS8A = "8A0";
         public const string SIMPLEMSG = "8C0";
 
         // Hex-Nutzdaten, die als ungültig gemeldet werden

@@ -446,7 +446,7 @@ namespace Alarmmonitor.Class.SerialCom
                         // Text and status SDS payloads
                         if ((rxData.Contains(StringTable.aCM()) && rxData.Contains(StringTable.aCm())) ||
                                     rxData.Contains(Schluesselwort.SIMPLEMSG) ||
-                                    rxData.Contains(Schluesselwort.TYPO0FFFFFFF) ||
+                                    rxData.Contains(Schluesselwort.TEXTSDS8A) ||
                                     rxData.Contains(Schluesselwort.CTSDSRRAW))
                         {
                             // Lines that carry both callout markers, and lines of 4 characters or
@@ -669,7 +669,7 @@ namespace Alarmmonitor.Class.SerialCom
 
                 // Plain text SDS
                 if ((!hex.Contains(StringTable.aCM()) && hex.Substring(0, 3) == Schluesselwort.CTSDSRRAW) ||
-                    hex.Substring(0, 3) == Schluesselwort.TYPO0FFFFFFF)
+                    hex.Substring(0, 3) == Schluesselwort.TEXTSDS8A)
                 {
                     SdsIncoming.HandleTextSds(SdsIncoming.HexToText(hex.Substring(8)), issi, senderName, device, Lip.ProcessorLogTopic);
                 }
