@@ -202,16 +202,16 @@ namespace Alarmmonitor.Form
             //Relais
             if (CommunicationToRelais.SerialPortRelais != null && !CommunicationToRelais.SerialPortRelais.IsOpen && !string.IsNullOrEmpty(Settings.ComPortUsbRelais) && Settings.UseUsbRelais)
             {
-                // overviewLoaded latches the relay loss report so it is logged only once per
+                // relayLossReported latches the relay loss report so it is logged only once per
                 // outage. Line 186 clears the latch once the port is open again, so the next loss
                 // is reported again.
-                if (overviewLoaded == false)
+                if (relayLossReported == false)
                 {
                     string meldung = StringTable.GetCachedString118();
                     string tt = meldung + StringTable.GetCachedString119() + Settings.ComPortUsbRelais + StringTable.GetCachedString120() + Settings.UseUsbRelais + StringTable.GetCachedString121() + CommunicationToRelais.SerialPortRelais.PortName + StringTable.GetCachedString122() + CommunicationToRelais.SerialPortRelais.IsOpen;
                     Log.AddLine(BuildLogLine(tt, MessageType.System, MessageDirection.Send, StringTable.GetCachedString20()), Log.Mode.minimal, StringTable.GetCachedString45(), softwareType: StringTable.GetCachedString116());
                     AddMainListBox(meldung, Alarmmonitor.Form.FormMonitor.MessageType.System, Alarmmonitor.Form.FormMonitor.MessageDirection.Send, StringTable.GetCachedString20());
-                    overviewLoaded = true;
+                    relayLossReported = true;
                 }
 
                 // The relay is retried on every call while it stays closed.
@@ -219,7 +219,7 @@ namespace Alarmmonitor.Form
             }
             else if (CommunicationToRelais.SerialPortRelais?.IsOpen == true)
             {
-                overviewLoaded = false;
+                relayLossReported = false;
             }
         }
 

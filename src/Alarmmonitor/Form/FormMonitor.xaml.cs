@@ -131,7 +131,7 @@ public partial class FormMonitor
     private const int ResponseTimeoutMinutes = 20;
     private static AlarmmonitorPingClient pingClient;
     private int pendingCount;
-    private bool overviewLoaded;
+    private bool relayLossReported;
     private ScreensUI.TpInfosControl infoControl;
     private bool mapReady;
     private bool tabsInitialized;
