@@ -251,7 +251,7 @@ namespace AlarmJobs
                 stringBuilder.AppendLine(
                     $"{exercise.DateEvent.ToString(StringTable.TextAt950())}{StringTable.GetCachedString19()}{exercise.TimeEvent}{StringTable.GetCachedString19()}{exercise.TopicEvent?.Replace(';', ',')}{StringTable.GetCachedString19()}{exercise.Descripton?.Replace(';', ',')}{StringTable.GetCachedString19()}{exercise.Place?.Replace(';', ',')}{StringTable.GetCachedString19()}{exercise.UUID}");
             // Overwrites the whole file on every save.
-            File.WriteAllText(StringTable.GetCachedString91(), ((object)stringBuilder).ToString(), Encoding.UTF8);
+            File.WriteAllText(StringTable.GetCachedString91(), stringBuilder.ToString(), Encoding.UTF8);
             // Runs the reload on the UI thread, because the timer callback runs on a pool thread.
             Application.Current.Dispatcher.Invoke((Action)ScreenCalendar.ReadCsv);
         }
