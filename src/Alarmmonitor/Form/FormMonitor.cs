@@ -71,7 +71,7 @@ public partial class FormMonitor
     }
 
     /// <summary>
-    /// Baut aus den in Sect. 8 ausgewerteten Alarm-Koordinaten die Wege2-Route: letzte bekannte RIC-Position bzw. GPS des
+    /// Baut aus den ausgewerteten Alarm-Koordinaten die Wege2-Route: letzte bekannte RIC-Position bzw. GPS des
     /// zuerst alarmierten Fahrzeugs (originale Rufadresse beim Alarmstart) ueber den aufbereiteten Status 2 bis zur
     /// originalen Rufadresse - bzw. beim Statuspunkt-Alarm (`Punkt`) vorhandene Status-2-Einheiten bis zur Punkt-Angabe.
     /// Wurde fuer diesen Alarm bereits eine Route gebildet, erzwingt ein spaeter nachgereichter Statuspunkt keinen neuen
