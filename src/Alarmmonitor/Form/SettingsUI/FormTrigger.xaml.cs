@@ -201,7 +201,7 @@ namespace Alarmmonitor.Form.SettingsUI
             useStatusValueCheck.IsChecked = selected.UseStatusValue;
             statusValueBox.Text = selected.StatusValue?.ToString() ?? FormTriggerResources.TriggerNot_set;
 
-            // EX044: Geraetewahl fuer StatusValue aus der zentralen Resolver-Logik aufbauen.
+            // Geraetewahl fuer StatusValue aus der zentralen Resolver-Logik aufbauen.
             var radioDeviceOptions = new List<RadioDeviceOption>
             {
                 new()
