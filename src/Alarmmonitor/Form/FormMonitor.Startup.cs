@@ -203,8 +203,8 @@ namespace Alarmmonitor.Form
             if (CommunicationToRelais.SerialPortRelais != null && !CommunicationToRelais.SerialPortRelais.IsOpen && !string.IsNullOrEmpty(Settings.ComPortUsbRelais) && Settings.UseUsbRelais)
             {
                 // relayLossReported latches the relay loss report so it is logged only once per
-                // outage. Line 186 clears the latch once the port is open again, so the next loss
-                // is reported again.
+                // outage. The else-if branch below clears the latch once the port is open again,
+                // so the next loss is reported again.
                 if (relayLossReported == false)
                 {
                     string meldung = StringTable.GetCachedString118();
