@@ -325,9 +325,7 @@ namespace Alarmmonitor.Class.Maps
         public enum Stufe
         {
             Gemeinde,
-            Ortsteil,
-            /// <summary>Name, unter dem KartenZeichnung den Ortsteil blau zeichnet.</summary>
-            StatusA = Ortsteil
+            Ortsteil
         }
     }
 }

@@ -133,8 +133,8 @@ namespace Alarmmonitor.Class.Maps
         public static void ZeichneGebiet(SKCanvas canvas, Gebietsgrenzen.Gebiet gebiet,
             StaticMapRenderer.MapViewport viewport, bool beschriftung = true)
         {
-            // StatusA areas are blue; every other level is purple.
-            SKColor farbe = gebiet.Stufe == Gebietsgrenzen.Stufe.StatusA
+            // Ortsteil areas are blue; every other level is purple.
+            SKColor farbe = gebiet.Stufe == Gebietsgrenzen.Stufe.Ortsteil
                 ? new SKColor(66, 165, 245)
                 : new SKColor(171, 71, 188);
             using SKPaint stroke = new SKPaint
