@@ -27,8 +27,5 @@ namespace AlarmJobs
                 Alarmmonitor.Class.Log.AddLine("Audio " + path + ": " + ex.Message, Alarmmonitor.Class.Log.Mode.most);
             }
         }
-
-        /// <summary>Same as <see cref="Play"/>.</summary>
-        public static void a(string? path) => Play(path);
     }
 }

@@ -31,7 +31,7 @@ namespace Alarmmonitor.Form
 
             for (int i = 0; i < repeatCount; i++)
             {
-                AudioPlayer.a(Settings.AudioCalloutPath);
+                AudioPlayer.Play(Settings.AudioCalloutPath);
 
                 // No pause follows the last play, so the total time is repeats times the sound
                 // length plus (repeats - 1) pauses.

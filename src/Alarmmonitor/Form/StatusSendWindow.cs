@@ -315,7 +315,7 @@ namespace Alarmmonitor.Form
             FinishCapture(restoreBackground: false);
 
             // The audio cue plays on every completed hold, even when no tile key can be read.
-            if (Alarmmonitor.Class.Settings.UseAudioStatus) AlarmJobs.AudioPlayer.a(Alarmmonitor.Class.Settings.AudioStatusPath);
+            if (Alarmmonitor.Class.Settings.UseAudioStatus) AlarmJobs.AudioPlayer.Play(Alarmmonitor.Class.Settings.AudioStatusPath);
             if (currentBorder == null || tileKey == null) return;
 
             // When the key has no status value, the tile falls back to normal, unless it is the

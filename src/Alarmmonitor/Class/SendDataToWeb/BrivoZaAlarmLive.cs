@@ -237,7 +237,7 @@ namespace Alarmmonitor.Class.SendDataToWeb
             if (state == AlarmNotifications.AlarmStateEvaluator.AlarmOutcome.Pending)
             {
                 // No alarm is raised; only play the announcement file when audible callout is enabled
-                if (Settings.UseAudioCallout) AlarmJobs.AudioPlayer.a(Settings.AudioCalloutPath);
+                if (Settings.UseAudioCallout) AlarmJobs.AudioPlayer.Play(Settings.AudioCalloutPath);
                 return true;
             }
             // The alarm manager belongs to the UI, so the add is marshalled to the WPF dispatcher;
