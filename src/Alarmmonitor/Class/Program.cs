@@ -110,7 +110,7 @@ public class Program
             host = null;
             try
             {
-                host = HostFactory.a();
+                host = HostFactory.Open();
                 var app = new Application();
                 Alarmmonitor.Form.Styles.Theme.Apply(app);
                 // Handled = true keeps the app running after UI exceptions; the dialog is
@@ -139,7 +139,7 @@ public class Program
                     // danach trotzdem starten. Nie ewig blocken.
                     if (!FormMonitor.WeatherInitTask.IsCompleted)
                     {
-                        host.a("Warte auf Wetter-Vorladung …");
+                        host.SetProgress("Warte auf Wetter-Vorladung …");
                         // The 20 s wait is above the 15 s weather API timeout, so a normal timeout
                         // still completes in time.
                         var fertig = await Task.WhenAny(FormMonitor.WeatherInitTask, Task.Delay(TimeSpan.FromSeconds(20)));
@@ -155,7 +155,7 @@ public class Program
                     monitor.Show();
                     // The loader is closed only after the monitor is visible, so there is no gap
                     // without a window.
-                    host.A();
+                    host.Close();
                 }));
                 app.Run();
             }
@@ -163,7 +163,7 @@ public class Program
             {
                 // Closes the loader on a startup failure too; host may still be null if
                 // HostFactory itself threw.
-                host?.A();
+                host?.Close();
                 if (ex.InnerException != null)
                     Log.AddLine("Fehler beim Aufstarten des Programmes: " + Environment.NewLine + ex.InnerException.ToString(),
                             Log.Mode.minimal, StyleConfig.Colors.logOthers, null, null, default, null, "startup", "system");

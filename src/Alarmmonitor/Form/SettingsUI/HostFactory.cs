@@ -15,7 +15,7 @@ public static class HostFactory
     private static HostController? _current;
 
     /// <summary>Opens the loader and returns its controller.</summary>
-    public static HostController a()
+    public static HostController Open()
     {
         var ready = new ManualResetEventSlim();
         HostController? host = null;
@@ -74,13 +74,13 @@ public sealed class HostController
     }
 
     /// <summary>Shows a progress text.</summary>
-    public void a(string text) => _dispatcher.BeginInvoke(() => _progress.Text = text);
+    public void SetProgress(string text) => _dispatcher.BeginInvoke(() => _progress.Text = text);
 
     /// <summary>Shows the brand (licence mode and customer).</summary>
     public void SetBrand(string text) => _dispatcher.BeginInvoke(() => _brand.Text = text);
 
     /// <summary>Closes the loader; more calls do nothing.</summary>
-    public void A()
+    public void Close()
     {
         if (IsClosed) return;
         _dispatcher.BeginInvoke(() => { if (!IsClosed) _window.Close(); });
