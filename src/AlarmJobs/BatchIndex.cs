@@ -42,7 +42,7 @@ namespace AlarmJobs
         }
 
         /// <summary>Sends the records of the last maxAgeMinutes to a client as one index line.</summary>
-        public static void A(int maxAgeMinutes, Action<string> send)
+        public static void SendRecent(int maxAgeMinutes, Action<string> send)
         {
             DateTime since = DateTime.Now.AddMinutes(-maxAgeMinutes);
             List<string> items;

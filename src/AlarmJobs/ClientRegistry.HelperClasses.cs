@@ -169,8 +169,8 @@ namespace AlarmJobs
                         SendLine(currentPager);
                     }
 
-                    ReadingIndex.A(maxAgeMinutes, new Action<string>(SendLine));
-                    BatchIndex.A(maxAgeMinutes, new Action<string>(SendLine));
+                    ReadingIndex.SendRecent(maxAgeMinutes, new Action<string>(SendLine));
+                    BatchIndex.SendRecent(maxAgeMinutes, new Action<string>(SendLine));
                     SendLine(Subscriber.BuildStateBulk(maxAgeMinutes));
                     ClientRegistry.SendRecentAlarms(RecipientId, maxAgeMinutes);
                 }

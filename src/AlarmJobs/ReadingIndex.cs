@@ -22,7 +22,7 @@ namespace AlarmJobs
             ByTag.GetOrAdd(tagId, _ => new ConcurrentQueue<(DateTime, double, double?)>()).Enqueue((at, value, secondary));
 
         /// <summary>Sends the readings of the last maxAgeMinutes as one batch line (id;timestamp;value[;secondary] joined by '|').</summary>
-        public static void A(int maxAgeMinutes, Action<string> send)
+        public static void SendRecent(int maxAgeMinutes, Action<string> send)
         {
             DateTime since = DateTime.Now.AddMinutes(-maxAgeMinutes);
             List<string> entries = new List<string>();

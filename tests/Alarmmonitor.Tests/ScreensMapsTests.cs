@@ -41,7 +41,7 @@ public class ScreensMapsTests
             ReadingIndex.Add(name, at.AddMinutes(15), 120, 9.5);
             ReadingIndex.Add(name, DateTime.Now.AddHours(-3), 80, null);
             string? batch = null;
-            ReadingIndex.A(120, line => batch = line);
+            ReadingIndex.SendRecent(120, line => batch = line);
             Assert.Contains(name + ";" + at.AddMinutes(15).ToString(CultureInfo.InvariantCulture) + ";120;9.5", batch);
             Assert.DoesNotContain(";80", batch);
 
