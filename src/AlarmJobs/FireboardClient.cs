@@ -25,9 +25,7 @@ namespace AlarmJobs
 
         // The callers' names for the posts below.
         public static Task<bool> SendAlarmAsync(FullAlarmData alarmData) => PostAlarmAsync(alarmData);
-        public static Task<bool> A(FullAlarmData alarmData) => PostAlarmAsync(alarmData);
         public static Task<bool> HandleAlarm(FullAlarmData alarmData) => PostAlarmAsync(alarmData);
-        public static void A(string alarmLine) => SendAlarm(alarmLine);
         public static void HandleAlarm(string alarmLine) => SendAlarm(alarmLine);
         public static Task<bool> SendAlarmAsync(string einsatznummer, string stichwort, string meldebild, string ort, string strasse, string hausnummer, string latitude, string longitude, string ortshinweis, string bemerkung, string comment, string notes, string ortsteil)
             => PostMessageAsync(einsatznummer, stichwort, meldebild, ort, strasse, hausnummer, latitude, longitude, ortshinweis, bemerkung, comment, notes, ortsteil);

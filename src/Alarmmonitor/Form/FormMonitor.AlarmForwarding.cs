@@ -85,7 +85,7 @@ namespace Alarmmonitor.Form
 
         private static async Task SendAlarmAsync(Class.Alarm.FullAlarmData alarm)
         {
-            await FireboardClient.A(alarm);
+            await FireboardClient.PostAlarmAsync(alarm);
         }
 
         private static bool MatchesSub(Class.Alarm.SubAddress subAddress, string subName)

@@ -43,7 +43,7 @@ namespace Alarmmonitor.Form
             {
                 // Fireboard alarms take only the free text. No receivers from the selected list
                 // are used.
-                global::AlarmJobs.FireboardClient.A(this.TextMessage.Text);
+                global::AlarmJobs.FireboardClient.SendAlarm(this.TextMessage.Text);
             }
             else if (sendType == SendMessage.SendType.DIVERAAlarm)
             {
