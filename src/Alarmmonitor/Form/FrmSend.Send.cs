@@ -105,7 +105,7 @@ namespace Alarmmonitor.Form
                 // lambda runs. The lambda must not read the controls itself.
                 var chatId = this.GetMsgType();
                 string message = this.TextMessage.Text;
-                BackgroundWork.Run(StringTable.BBz(), () => Alarmmonitor.Class.Telegram.FrmTelegramm.A(chatId, message, CancellationToken.None), null, StringTable.aOQ(), StringTable.GetCachedString275());
+                BackgroundWork.Run(StringTable.BBz(), () => Alarmmonitor.Class.Telegram.FrmTelegramm.SendText(chatId, message, CancellationToken.None), null, StringTable.aOQ(), StringTable.GetCachedString275());
             }
             else if (sendType == SendMessage.SendType.Call)
             {

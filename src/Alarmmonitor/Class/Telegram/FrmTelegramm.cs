@@ -9,7 +9,7 @@ namespace Alarmmonitor.Class.Telegram
     [SupportedOSPlatform("windows")]
     public static class FrmTelegramm
     {
-        public static Task<bool> A(SendMsgToTelegram.MsgType typ, string text, CancellationToken cancellationToken)
+        public static Task<bool> SendText(SendMsgToTelegram.MsgType typ, string text, CancellationToken cancellationToken)
             => SendMsgToTelegram.Send(typ, SendMsgToTelegram.TextPicture.Text, text, manual: true);
     }
 }
