@@ -53,7 +53,7 @@ namespace Alarmmonitor.Form
                     // its access key is blank, the alarm is skipped without any log entry.
                     DIVERAAlarm diveraAlarm = DIVERAAlarm.alarm_list.FirstOrDefault();
                     if (diveraAlarm != null && !string.IsNullOrWhiteSpace(diveraAlarm._acceskey))
-                        BackgroundWork.Run(StringTable.BBz(), () => global::AlarmJobs.RcX.A(diveraAlarm, this.TextMessage.Text), null, StringTable.aOQ(), StringTable.GetCachedString275());
+                        BackgroundWork.Run(StringTable.BBz(), () => global::AlarmJobs.DiveraDispatcher.SendMessageAsync(diveraAlarm._acceskey, this.TextMessage.Text), null, StringTable.aOQ(), StringTable.GetCachedString275());
                 }
             }
             else if (sendType == SendMessage.SendType.DIVERAMessage)
