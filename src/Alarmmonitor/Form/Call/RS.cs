@@ -4,6 +4,6 @@ namespace Alarmmonitor.Form.Call
     internal static class RS
     {
         /// <summary>Log line when a click on a waveform could not seek.</summary>
-        public const string q = "Wellenform: Springen fehlgeschlagen: ";
+        public const string WaveformSeekFailed = "Wellenform: Springen fehlgeschlagen: ";
     }
 }
