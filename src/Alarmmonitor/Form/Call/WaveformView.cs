@@ -204,7 +204,7 @@ namespace Alarmmonitor.Form.Call
             }
             catch (Exception ex)
             {
-                Class.Log.AddLine(RS.WaveformSeekFailed + ex.Message, Class.Log.Mode.most, global::Localization.StringTable.GetCachedString45(), null, null);
+                Class.Log.AddLine(RecordingTexts.WaveformSeekFailed + ex.Message, Class.Log.Mode.most, global::Localization.StringTable.GetCachedString45(), null, null);
             }
         }
 
