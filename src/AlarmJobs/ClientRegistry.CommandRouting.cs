@@ -223,16 +223,16 @@ namespace AlarmJobs
 
             if (command.StartsWith(StringTable.GetCachedString403(), StringComparison.OrdinalIgnoreCase))
             {
-                GroupEightSettings pttSettings = new GroupEightSettings();
-                pttSettings.RadioId = command.Substring(15);
+                PttHeldRequest pttRequest = new PttHeldRequest();
+                pttRequest.RadioId = command.Substring(15);
                 ComToMotorola motor = null;
-                if (IsPrefixedRemote(pttSettings.RadioId))
+                if (IsPrefixedRemote(pttRequest.RadioId))
                 {
-                    motor = FindComForPort(pttSettings.RadioId);
+                    motor = FindComForPort(pttRequest.RadioId);
                 }
                 else
                 {
-                    motor = FormMonitor.ComToMotorolaList.FirstOrDefault(pttSettings.Matches);
+                    motor = FormMonitor.ComToMotorolaList.FirstOrDefault(pttRequest.Matches);
                 }
                 if (motor != null)
                 {
@@ -243,16 +243,16 @@ namespace AlarmJobs
 
             if (command.StartsWith(StringTable.BbM(), StringComparison.OrdinalIgnoreCase))
             {
-                GroupNineSettings hangUpSettings = new GroupNineSettings();
-                hangUpSettings.SerialId = command.Substring(15);
+                HangUpRequest hangUpRequest = new HangUpRequest();
+                hangUpRequest.SerialId = command.Substring(15);
                 ComToMotorola motor = null;
-                if (IsPrefixedRemote(hangUpSettings.SerialId))
+                if (IsPrefixedRemote(hangUpRequest.SerialId))
                 {
-                    motor = FindComForPort(hangUpSettings.SerialId);
+                    motor = FindComForPort(hangUpRequest.SerialId);
                 }
                 else
                 {
-                    motor = FormMonitor.ComToMotorolaList.FirstOrDefault(hangUpSettings.Matches);
+                    motor = FormMonitor.ComToMotorolaList.FirstOrDefault(hangUpRequest.Matches);
                 }
                 if (motor != null)
                 {

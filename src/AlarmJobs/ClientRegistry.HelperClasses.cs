@@ -32,17 +32,17 @@ namespace AlarmJobs
             internal bool Matches(ComToMotorola com) => com.Id.Equals(ExpectedId, StringComparison.OrdinalIgnoreCase);
         }
 
-        private sealed class GroupEightSettings
+        private sealed class PttHeldRequest
         {
             public string RadioId;
-            public GroupEightSettings() { }
+            public PttHeldRequest() { }
             internal bool Matches(ComToMotorola com) => com.Id.Equals(RadioId, StringComparison.OrdinalIgnoreCase);
         }
 
-        private sealed class GroupNineSettings
+        private sealed class HangUpRequest
         {
             public string SerialId;
-            public GroupNineSettings() { }
+            public HangUpRequest() { }
             internal bool Matches(ComToMotorola com) => com.Id.Equals(SerialId, StringComparison.OrdinalIgnoreCase);
         }
 
