@@ -24,7 +24,7 @@ namespace AlarmJobs
 
             if (command.StartsWith(StringTable.Bhg(), StringComparison.OrdinalIgnoreCase))
             {
-                ComIdFilterFirst comFilter = new ComIdFilterFirst();
+                CmgsRequest comFilter = new CmgsRequest();
                 if (!CheckPermission(clientKey, StringTable.BHc()))
                 {
                     await TrySendToRemoteAsync(clientKey, StringTable.BHD());
@@ -74,7 +74,7 @@ namespace AlarmJobs
 
             if (command.StartsWith(StringTable.aIU(), StringComparison.OrdinalIgnoreCase))
             {
-                ComIdFilterSecond lookup = new ComIdFilterSecond();
+                AtPassthroughRequest lookup = new AtPassthroughRequest();
                 string[] parts = command.Substring(9).Split('|', 3, StringSplitOptions.None);
                 lookup.LookupId = parts[0];
                 string requestId = parts[1];
@@ -156,7 +156,7 @@ namespace AlarmJobs
 
             if (command.StartsWith(StringTable.BhJ(), StringComparison.OrdinalIgnoreCase))
             {
-                ComIdFilterFifth reference = new ComIdFilterFifth();
+                GroupSwitchRequest reference = new GroupSwitchRequest();
                 string[] parts = command.Substring(16).Split('|');
                 reference.ReferenceId = parts[0];
                 string raw = parts[1];

@@ -431,12 +431,12 @@ namespace AlarmJobs
             public Alarmmonitor.Form.FormMonitor Form;
             internal void CloseForm() => Form.Close();
         }
-        private sealed class ComIdFilterFirst
+        private sealed class CmgsRequest
         {
             public string ComId;
             internal bool MatchesComId(Alarmmonitor.Class.SerialCom.ComToMotorola radio) => radio.Id.Equals(ComId, System.StringComparison.OrdinalIgnoreCase);
         }
-        private sealed class ComIdFilterSecond
+        private sealed class AtPassthroughRequest
         {
             public string LookupId;
             internal bool MatchesComId(Alarmmonitor.Class.SerialCom.ComToMotorola radio) => radio.Id.Equals(LookupId, System.StringComparison.OrdinalIgnoreCase);
@@ -451,7 +451,7 @@ namespace AlarmJobs
             public string TargetId;
             internal bool MatchesComId(Alarmmonitor.Class.SerialCom.ComToMotorola radio) => radio.Id.Equals(TargetId, System.StringComparison.OrdinalIgnoreCase);
         }
-        private sealed class ComIdFilterFifth
+        private sealed class GroupSwitchRequest
         {
             public string ReferenceId;
             internal bool MatchesComId(Alarmmonitor.Class.SerialCom.ComToMotorola radio) => radio.Id.Equals(ReferenceId, System.StringComparison.OrdinalIgnoreCase);
