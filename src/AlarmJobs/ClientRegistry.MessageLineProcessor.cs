@@ -41,7 +41,7 @@ namespace AlarmJobs
             private bool StatusSent;
             private bool NotifySent;
             private string CommandArgs;
-            private string RequestId2;
+            private string CommandRequestId;
             private PagerRequest CommandRequest;
             private PagerResult CommandResult;
             private string CommandResultText;
