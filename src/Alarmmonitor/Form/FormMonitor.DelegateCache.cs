@@ -19,7 +19,7 @@ namespace Alarmmonitor.Form;
 
 public partial class FormMonitor : UserControl
 {
-    private sealed partial class DelegateCache2
+    private sealed partial class DelegateCache
     {
         internal void ReactivateTimerTick(object sender, EventArgs e)
         {

@@ -49,7 +49,7 @@ public partial class FormMonitor
     /// <summary>Calendar reminders already played ("date um time").</summary>
     private readonly List<string> audiodatelist = new();
 
-    private static readonly DelegateCache2 delegates = new();
+    private static readonly DelegateCache delegates = new();
     private void ReactivateTimerTick(object? sender, EventArgs e) => delegates.ReactivateTimerTick(sender!, e);
     private Task InitFlorixAsync() => delegates.InitFlorixAsync();
     private Task ProcessPendingAsync() => delegates.ProcessPendingAsync();
