@@ -90,7 +90,7 @@ internal static class AlarmHistoryStore
             // A corrupt file is logged, copied aside and treated as empty, so the next append
             // overwrites it with only the new entry.
             Log.AddLine($"Beim Einlesen der Aenderungshistorie {alarmId} ist ein Fehler aufgetreten: {ex}", Log.Mode.most);
-            try { File.Copy(path, path + "." + DateTime.Now.ToString("yyyyMMddHHmmss") + ".bak", false); } catch { }
+            Functions.CopyAside(path);
             return new List<AlarmHistoryEntry>();
         }
     }

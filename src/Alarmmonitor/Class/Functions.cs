@@ -109,6 +109,12 @@ namespace Alarmmonitor.Class
             return File.Exists(path) ? File.ReadAllBytes(path) : null;
         }
 
+        /// <summary>Legt eine unlesbare Datendatei als Datei.yyyyMMddHHmmss.bak daneben ab, bevor das naechste Speichern sie ersetzt; ein Fehler dabei wird uebergangen.</summary>
+        public static void CopyAside(string path)
+        {
+            try { File.Copy(path, path + "." + DateTime.Now.ToString("yyyyMMddHHmmss") + ".bak", false); } catch { }
+        }
+
         // ---------- Farben ----------
 
         public static Brush ToBrush(System.Drawing.Color color)

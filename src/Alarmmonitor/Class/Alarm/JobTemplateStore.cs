@@ -116,7 +116,7 @@ public static class JobTemplateStore
         {
             Log.AddLine("Fehler beim Laden der Jobvorlagen (" + _pfad + "): " + ex.Message,
                 Log.Mode.minimal);
-            try { File.Copy(_pfad, _pfad + "." + DateTime.Now.ToString("yyyyMMddHHmmss") + ".bak", false); } catch { }
+            Functions.CopyAside(_pfad);
             return new();
         }
     }

@@ -56,7 +56,7 @@ namespace Alarmmonitor.Class.AlarmActions
             {
                 Log.AddLine("AlarmAction.ReadJson: " + ex.Message, Log.Mode.minimal);
                 // Unlesbare Datei sichern, bevor sie beim naechsten Speichern ersetzt wird
-                try { File.Copy(FilePath, FilePath + "." + DateTime.Now.ToString("yyyyMMddHHmmss") + ".bak", false); } catch { }
+                Functions.CopyAside(FilePath);
                 ActionList = new();
             }
         }

@@ -28,7 +28,7 @@ namespace Alarmmonitor.Class.Fuenfton
             {
                 Log.AddLine("FuenftonStore.Load: " + ex.Message, Log.Mode.most);
                 // Unlesbare Datei sichern, bevor sie beim nächsten Speichern ersetzt wird
-                try { File.Copy(FILE, FILE + "." + DateTime.Now.ToString("yyyyMMddHHmmss") + ".bak", false); } catch { }
+                Functions.CopyAside(FILE);
             }
             return new();
         }

@@ -50,7 +50,7 @@ namespace Alarmmonitor.Class.Maps
             {
                 Log.AddLine("Lagekarte: " + ex.Message, Log.Mode.minimal);
                 // Unlesbare Datei sichern, bevor sie beim nächsten Speichern ersetzt wird
-                try { File.Copy(Datei, Datei + "." + DateTime.Now.ToString("yyyyMMddHHmmss") + ".bak", false); } catch { }
+                Functions.CopyAside(Datei);
             }
             return new LagekarteInhalt();
         }
