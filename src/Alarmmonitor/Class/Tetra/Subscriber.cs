@@ -113,7 +113,7 @@ namespace Alarmmonitor.Class.Tetra
         }
 
         public string _telephone;
-        // Passwort als SHA256-Hash (Base64), niemals Klartext
+        // Passwort als gesalzener PBKDF2-Hash "Salz:Hash" (Base64), niemals Klartext; ältere Einträge ohne ':' sind SHA256-Hashes
         public string _passwordHash;
         public DateTime? _Birthday;
 
@@ -423,15 +423,16 @@ namespace Alarmmonitor.Class.Tetra
         }
 
         public static string HashPassword(string password)
-        {
-            using var sha = System.Security.Cryptography.SHA256.Create();
-            var bytes = System.Text.Encoding.UTF8.GetBytes(password);
-            return Convert.ToBase64String(sha.ComputeHash(bytes));
-        }
+            => HashPassword(password, System.Security.Cryptography.RandomNumberGenerator.GetBytes(16));
+        private static string HashPassword(string password, byte[] salt)
+            => Convert.ToBase64String(salt) + ":" + Convert.ToBase64String(System.Security.Cryptography.Rfc2898DeriveBytes.Pbkdf2(password, salt, 100000, System.Security.Cryptography.HashAlgorithmName.SHA256, 32));
         public static bool VerifyPassword(string password, string hash)
         {
             if (string.IsNullOrEmpty(hash)) return false;
-            var computed = System.Text.Encoding.UTF8.GetBytes(HashPassword(password));
+            int colon = hash.IndexOf(':');
+            var computed = System.Text.Encoding.UTF8.GetBytes(colon < 0
+                ? Convert.ToBase64String(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(password)))
+                : HashPassword(password, Convert.FromBase64String(hash.Substring(0, colon))));
             var expected = System.Text.Encoding.UTF8.GetBytes(hash);
             return System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(computed, expected);
         }
