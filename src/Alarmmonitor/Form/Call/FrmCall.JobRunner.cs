@@ -95,9 +95,9 @@ namespace Alarmmonitor.Form.Call
 				}
 
 				Alarmmonitor.Class.CallNet.CallNetwork.NormalizeJobIds(callAlarm);
-				// Matches by instance only; a job not found in the loaded record is appended to it
-				// so the status changes below are saved.
-				AlarmJobData job = callAlarm.AlarmJobs.FirstOrDefault(x => ReferenceEquals(x, requestedJob));
+				// Matches by job Id, as the record is read fresh from storage; a job not found in it
+				// is appended so the status changes below are saved.
+				AlarmJobData job = callAlarm.AlarmJobs.FirstOrDefault(x => x.Id == requestedJob.Id);
 				if (job == null)
 				{
 					job = requestedJob;
