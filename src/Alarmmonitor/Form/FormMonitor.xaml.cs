@@ -450,25 +450,14 @@ public partial class FormMonitor
         if (select != null)
             w.SelectSubscriber(select);
 
-        // The callback is tied to the window becoming visible, not to the close. It fires at most
-        // once, and both handlers detach on the first visible change or on close. This stops
-        // repeated calls from stacking handlers on a reused window.
+        // The callback runs once when the window closes; its handler then detaches.
         if (onClosed is not null)
         {
             w.Closed += SubscriberOnHelperClosed;
-            w.IsVisibleChanged += OnVisibleOneShot;
 
             void SubscriberOnHelperClosed(object? s, EventArgs e)
             {
-                w.IsVisibleChanged -= OnVisibleOneShot;
                 w.Closed -= SubscriberOnHelperClosed;
-            }
-            void OnVisibleOneShot(object sender, System.Windows.DependencyPropertyChangedEventArgs e)
-            {
-                // Hiding the window also raises IsVisibleChanged, so only the transition to
-                // visible counts.
-                if (!w.IsVisible) return;
-                w.IsVisibleChanged -= OnVisibleOneShot;
                 onClosed();
             }
         }
