@@ -155,7 +155,7 @@ public partial class FormBrivoZaSettings : Window
         Settings.TicketPassword = this._passwordVisible ? this.TicketPasswordTextBox.Text : this.TicketPasswordBox.Password;
 
         // The header is written first, then always exactly three rows, even when a row is blank.
-        var alarms = new List<string> { "Name;Suadresse1;Suadresse2;Suadresse3;Suadresse4;Suadresse5;AccessKey;GSSI" };
+        var alarms = new List<string> { "Name;AccessKey;GSSI;Suadresse1;Suadresse2;Suadresse3;Suadresse4;Suadresse5" };
         alarms.Add(FormatAlarmObject(this.Alarm1NameTextBox.Text, this.Alarm1AccessKeyTextBox.Text, this.Alarm1GssiTextBox.Text,
             this.Alarm1Subaddress1ComboBox, this.Alarm1Subaddress2ComboBox, this.Alarm1Subaddress3ComboBox, this.Alarm1Subaddress4ComboBox, this.Alarm1Subaddress5ComboBox));
         alarms.Add(FormatAlarmObject(this.Alarm2NameTextBox.Text, this.Alarm2AccessKeyTextBox.Text, this.Alarm2GssiTextBox.Text,
