@@ -373,10 +373,10 @@ namespace Alarmmonitor.Form.SettingsUI
         // Blitz-SDS senden und das Funkgerät öffnen.
         private void NextMenuButton_Click(object sender, RoutedEventArgs e)
         {
-            // Flashing removes the selected entry and selects index 0, so OpenRadio then works
-            // with that new selection, not with the entry that was flashed.
-            FlashSelected();
+            // The radio is opened first, because flashing removes the selected entry and selects
+            // index 0.
             OpenRadio(true);
+            FlashSelected();
         }
 
         private void Speechlist_MouseDoubleClick(object sender, MouseButtonEventArgs e)
