@@ -256,9 +256,9 @@ namespace Alarmmonitor.Class.SendDataToWeb
                                         Alarmmonitor.Form.FormMonitor.SetMainListBoxStateStatic(_mainListEntryId, Localization.StringTable.PL(), true);
                                         OnMessage?.Invoke(Localization.StringTable.BLo(), logSessionId);
                                         Alarmmonitor.Class.Log.AddLine($"{Localization.StringTable.BLP()}{logSessionId}{Localization.StringTable.BLp()}", Alarmmonitor.Class.Log.Mode.minimal, Localization.StringTable.GetCachedString77(), null, null, default, null, Localization.StringTable.BLi(), Localization.StringTable.BLJ());
-                                        // Clears _pollingCts. If a newer session has replaced it
-                                        // by this point, that newer loop is the one cancelled.
-                                        StopEmergencyEyeLogs();
+                                        // Clears _pollingCts only while it is this loop's, so a
+                                        // newer session keeps polling.
+                                        if (_pollingCts?.Token == cancellationToken) StopEmergencyEyeLogs();
                                         // Returning leaves the using block and disposes the
                                         // polling client.
                                         return; // Session is over
@@ -267,11 +267,10 @@ namespace Alarmmonitor.Class.SendDataToWeb
                             }
                         }
                     }
-                    catch (System.Threading.Tasks.TaskCanceledException)
+                    catch (System.Threading.Tasks.TaskCanceledException) when (cancellationToken.IsCancellationRequested)
                     {
                         // This covers cancellation through StopEmergencyEyeLogs. An HttpClient
-                        // timeout also surfaces as TaskCanceledException and likewise ends the
-                        // loop.
+                        // timeout is not a cancellation and is logged below like other failures.
                         return;
                     }
                     catch (System.Exception ex)
