@@ -113,7 +113,8 @@ namespace Alarmmonitor.Class.Tetra
         }
 
         public string _telephone;
-        // Passwort als gesalzener PBKDF2-Hash "Salz:Hash" (Base64), niemals Klartext; ältere Einträge ohne ':' sind SHA256-Hashes
+        // Passwort als gesalzener PBKDF2-Hash "Salz:Hash" (Base64), niemals Klartext;
+        // ältere Einträge ohne ':' sind SHA256-Hashes
         public string _passwordHash;
         public DateTime? _Birthday;
 
